@@ -1,0 +1,118 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace RenroRel
+{
+    /// <summary>
+    /// Interaction logic for SelectionVelocityDialog.xaml
+    /// </summary>
+    public partial class SelectionVelocityDialog : MahApps.Metro.Controls.MetroWindow
+    {
+        /// <summary>
+        /// Stays -1 unless OK is pressed.
+        /// </summary>
+        public int newVelocity = -1;
+        public bool velocityByPercent;
+        public int cresendoVelocity;
+
+        public SelectionVelocityDialog(int iStartingVelocity)
+        {
+            InitializeComponent();
+
+            startVelocityTextBox.Value = iStartingVelocity;
+            endVelocityTextBox.Value = iStartingVelocity;
+
+            UpdateSliders();
+        }
+
+        /// <summary>
+        /// Sliders run from 0 to 1, so each is value divided by maximum, e.g. 64/127 ≈ 0.504.
+        /// </summary>
+        private void UpdateSliders()
+        {
+            startVelocitySlider.Value = (double)startVelocityTextBox.Value / (double)startVelocityTextBox.Maximum;
+            endVelocitySlider.Value = (double)endVelocityTextBox.Value / (double)endVelocityTextBox.Maximum;
+        }
+        /// <summary>
+        /// Truncates, e.g. 0.5 × 127 = 63.5 gives 63. The resulting ValueChanged calls
+        /// UpdateSliders back, and this settles once a round trip yields the same integer.
+        /// </summary>
+        private void UpdateFromSliders()
+        {
+            startVelocityTextBox.Value = (int)(startVelocitySlider.Value*startVelocityTextBox.Maximum);
+            endVelocityTextBox.Value = (int)(endVelocitySlider.Value * endVelocityTextBox.Maximum);
+        }
+
+        /// <summary>
+        /// Both values are copied whether or not crescendo is checked. velocityByPercent tells the
+        /// caller which unit they are in.
+        /// </summary>
+        private void OKButton_Click(object sender, RoutedEventArgs e)
+        {
+            newVelocity = (int)startVelocityTextBox.Value;
+            velocityByPercent = changeByPercent.IsChecked == true;
+            cresendoVelocity = (int)endVelocityTextBox.Value;
+            this.DialogResult = true;
+        }
+
+        private void cresendoCheckBox_Checked(object sender, RoutedEventArgs e)
+        {
+            endVelocityTextBox.IsEnabled = true;
+            endVelocitySlider.IsEnabled = true;
+        }
+
+        private void cresendoCheckBox_Unchecked(object sender, RoutedEventArgs e)
+        {
+            endVelocityTextBox.IsEnabled = false;
+            endVelocitySlider.IsEnabled = false;
+        }
+
+        /// <summary>
+        /// Wired to both Checked and Unchecked, so it branches on IsChecked. It rescales between
+        /// 0–127 and 0–200%, e.g. 64 gives 100% and 100% gives back 63, so a round trip can lose a
+        /// step.
+        /// </summary>
+        private void changeByPercent_Checked(object sender, RoutedEventArgs e)
+        {
+            if (changeByPercent.IsChecked == true)
+            {
+                startVelocityTextBox.StringFormat = "{0}%";
+                // Maximum is raised before Value is scaled, so results above 127 are not clamped.
+                startVelocityTextBox.Maximum = 200;
+                startVelocityTextBox.Value = (int)(startVelocityTextBox.Value * 200 / 127);
+                endVelocityTextBox.StringFormat = "{0}%";
+                endVelocityTextBox.Maximum = 200;
+                endVelocityTextBox.Value = (int)(endVelocityTextBox.Value * 200 / 127);
+            }
+            else
+            {
+                startVelocityTextBox.StringFormat = "N0";
+                startVelocityTextBox.Maximum = 127;
+                startVelocityTextBox.Value = (int)(startVelocityTextBox.Value * 127 / 200);
+                endVelocityTextBox.StringFormat = "N0";
+                endVelocityTextBox.Maximum = 127;
+                endVelocityTextBox.Value = (int)(endVelocityTextBox.Value * 127 / 200);
+            }
+        }
+
+        private void startVelocityTextBox_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double?> e)
+        {
+            UpdateSliders();
+        }
+
+        private void endVelocityTextBox_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double?> e)
+        {
+            UpdateSliders();
+        }
+
+        private void startVelocitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            UpdateFromSliders();
+        }
+
+        private void endVelocitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            UpdateFromSliders();
+        }
+    }
+}

@@ -1,0 +1,80 @@
+using System.Windows;
+
+namespace RenroRel
+{
+    public partial class StaffOptionsDialog : MahApps.Metro.Controls.MetroWindow
+    {
+        public bool applyChangesToAllTracks;
+        private ViewOptions viewOpt;
+
+        /// <summary>
+        /// Clears the changed flags first, so the setters called on OK mark only edits made in this
+        /// dialog.
+        /// </summary>
+        public StaffOptionsDialog(ViewOptions viewOpts)
+        {
+            InitializeComponent();
+
+            viewOpt = viewOpts;
+            viewOpt.ResetChangedFlags();
+        }
+
+        private void MetroWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Combo item order must match the enum order, because indices are cast straight to and
+            // from ClefEnumType, MeasureWidth and NoteColor.
+            clefTypeCombo.SelectedIndex = (int)viewOpt.m_eClefType;
+            // Position and index mirror each other, index = 42 - position: position 7 gives index
+            // 35, position 21 gives index 21 (C4).
+            splitAtPitchCombo.SelectedIndex = 35 - viewOpt.m_iTrebleClefCutoffPos + 7; // low C is index 35
+            lyricsCheckBox.IsChecked = viewOpt.m_bShowLyrics;
+            commentsCheckBox.IsChecked = viewOpt.m_bShowComments;
+            otherCheckBox.IsChecked = viewOpt.m_bShowOtherText;
+            barNumCheckBox.IsChecked = viewOpt.m_bShowBarNumbers;
+            condenseMeasureCheck.IsChecked = viewOpt.m_bCondenseMeasureWhenPossible;
+            measureWidthsCombo.SelectedIndex = (int)viewOpt.m_eMeasureWidth;
+            noteColorCombo.SelectedIndex = (int)viewOpt.m_eNoteColor;
+            // Stored as a fraction, so 0.25 shows as 25 in the 0 to 100 box.
+            timeGroupMergeBox.Value = viewOpt.m_dTimeGroupMerge * 100.0;
+            beamNoteToleranceBox.Value = viewOpt.m_dBeamPosTolerance * 100.0;
+            // Slider steps 0 to 15 map to scales 0.5 to 2.0 in tenths; scale 1.0 is step 5.
+            drawScaleSlider.Value = (viewOpt.GetDrawScale() - 0.5) * 10.0;
+            displayTriplet3.IsChecked = viewOpt.GetDisplayTriplet3();
+        }
+
+        private void OKButton_Click(object sender, RoutedEventArgs e)
+        {
+            // put dialog settings back into viewOptions
+            // only change view settings if changed
+            viewOpt.SetClefType(
+                (MSong.MEnums.ClefEnumType)clefTypeCombo.SelectedIndex);
+            viewOpt.SetTrebleClefCutoffPos(
+                7 - splitAtPitchCombo.SelectedIndex + 35);  // low C is index 35
+            viewOpt.SetShowLyrics(lyricsCheckBox.IsChecked == true);
+            viewOpt.SetShowComments(commentsCheckBox.IsChecked == true);
+            viewOpt.SetShowOtherText(otherCheckBox.IsChecked == true);
+            viewOpt.SetShowBarNumbers(barNumCheckBox.IsChecked == true);
+            viewOpt.SetCondenseMeasureWhenPossible(condenseMeasureCheck.IsChecked == true);
+            viewOpt.SetMeasureWidth(
+                (ViewOptions.MeasureWidth)measureWidthsCombo.SelectedIndex);
+            viewOpt.SetNoteColor(
+                (ViewOptions.NoteColor)noteColorCombo.SelectedIndex);
+            viewOpt.SetTimeGroupMerge(
+                (double)timeGroupMergeBox.Value / 100.0);
+            viewOpt.SetBeamPosTolerance(
+                (double)beamNoteToleranceBox.Value / 100.0);
+            viewOpt.SetDrawScale(0.5 + drawScaleSlider.Value * 0.1);
+            viewOpt.SetDisplayTriplet3(displayTriplet3.IsChecked == true);
+
+            // Read by the caller after the dialog closes; it stays false on Cancel.
+            applyChangesToAllTracks = applyToAllCheck.IsChecked == true;
+
+            this.DialogResult = true;
+        }
+
+        private void HelpButton_Click(object sender, RoutedEventArgs e)
+        {
+            MainWindow.LoadHelp("mm_cs114.html");
+        }
+    }
+}

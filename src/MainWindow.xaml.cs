@@ -16,6 +16,15 @@ namespace RenroRel
 		}
 
 		/// <summary>
+		/// The unlock check that ShutdownWin calls after UnlockWin stored the name and code. The
+		/// format of a valid code is not part of this program, so no code is accepted.
+		/// </summary>
+		public bool CU()
+		{
+			return false;
+		}
+
+		/// <summary>
 		/// Opens a page of the help that ships in the Help folder beside the program.
 		/// </summary>
 		public static void LoadHelp( string htmlPage )

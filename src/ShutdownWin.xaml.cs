@@ -20,13 +20,13 @@ namespace RenroRel
         /// </summary>
         private void reviewsButton_Click(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start( "http://www.contoso-labs.example/reviews.html" );
+            System.Diagnostics.Process.Start( new System.Diagnostics.ProcessStartInfo( "http://www.contoso-labs.example/reviews.html" ) { UseShellExecute = true } );
             Close();
         }
 
         private void purchaseButton_Click(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start( "http://www.contoso-labs.example/creditorder.html" );
+            System.Diagnostics.Process.Start( new System.Diagnostics.ProcessStartInfo( "http://www.contoso-labs.example/creditorder.html" ) { UseShellExecute = true } );
             Close();
         }
 

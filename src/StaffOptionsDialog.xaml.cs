@@ -6,6 +6,9 @@ namespace RenroRel
     {
         public bool applyChangesToAllTracks;
         private ViewOptions viewOpt;
+        // ClefEnumType of each clefTypeCombo item: treble, bass, treble and bass
+        private static MSong.MEnums.ClefEnumType[] eaComboClef = { MSong.MEnums.ClefEnumType.TREBLE_CLEF_UP_STEM,
+            MSong.MEnums.ClefEnumType.BASS_CLEF_UP_STEM, MSong.MEnums.ClefEnumType.GRAND_CLEF };
 
         /// <summary>
         /// Clears the changed flags first, so the setters called on OK mark only edits made in this
@@ -22,8 +25,8 @@ namespace RenroRel
         private void MetroWindow_Loaded(object sender, RoutedEventArgs e)
         {
             // Combo item order must match the enum order, because indices are cast straight to and
-            // from ClefEnumType, MeasureWidth and NoteColor.
-            clefTypeCombo.SelectedIndex = (int)viewOpt.m_eClefType;
+            // from MeasureWidth and NoteColor. The clef goes through eaComboClef.
+            clefTypeCombo.SelectedIndex = System.Array.IndexOf(eaComboClef, viewOpt.m_eClefType);
             // Position and index mirror each other, index = 42 - position: position 7 gives index
             // 35, position 21 gives index 21 (C4).
             splitAtPitchCombo.SelectedIndex = 35 - viewOpt.m_iTrebleClefCutoffPos + 7; // low C is index 35
@@ -47,7 +50,7 @@ namespace RenroRel
             // put dialog settings back into viewOptions
             // only change view settings if changed
             viewOpt.SetClefType(
-                (MSong.MEnums.ClefEnumType)clefTypeCombo.SelectedIndex);
+                eaComboClef[clefTypeCombo.SelectedIndex]);
             viewOpt.SetTrebleClefCutoffPos(
                 7 - splitAtPitchCombo.SelectedIndex + 35);  // low C is index 35
             viewOpt.SetShowLyrics(lyricsCheckBox.IsChecked == true);

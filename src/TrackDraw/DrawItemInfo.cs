@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using RenroRel.MSong;
-using RenroRel.MSong.MEnums;
+using static RenroRel.MSong.MEnums;
 
 namespace RenroRel.TrackDraw
 {

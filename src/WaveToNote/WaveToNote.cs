@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static WaveToNote.WaveToNoteResult;
-using static WaveToNote.WaveToNoteOptions;
+using WaveToNoteResult;
+using WaveToNoteOptions;
 
 namespace WaveToNote
 {
@@ -1740,14 +1740,13 @@ namespace WaveToNote
                     (int)MusicalKey.E_MINOR, (int)MusicalKey.C_SHARP_MINOR, (int)MusicalKey.B_MINOR, (int)MusicalKey.F_SHARP_MINOR
                 };
                 int knownNote = -1;
-                for(int k=1;k<keyProbabilities.Length;k++)
+                for(int k=0;k<keyProbabilities.Length;k++)
                 {
                     if (knownNote == -1 || keyProbabilities[sequence[k]] > keyProbabilities[knownNote])
                     {
                         knownNote = sequence[k];
                     }
                 }
-                // because first note (C_MAJOR) is zero, we allways override it.
                 musicalKey = (MusicalKey)knownNote;
             }
         }

@@ -157,8 +157,9 @@ namespace RenroRel.Writer
             }
         }
         /// <summary>
-        /// Writes a one-byte length and then the value in the fewest big-endian bytes. Example:
-        /// 500000 (0x07A120) gives 03 07 A1 20.
+        /// Writes a one-byte length and then the value big-endian in 3 bytes, as the tempo meta
+        /// event requires, or in 4 when it does not fit in 3. Example: 500000 (0x07A120) gives
+        /// 03 07 A1 20.
         /// </summary>
         public void WriteVarLenNum(uint ulNum)
         {
@@ -170,23 +171,12 @@ namespace RenroRel.Writer
                 WriteUChar((byte)((ulNum & 0xff00) >> 8));
                 WriteUChar((byte)((ulNum) & 0xff));
             }
-            else if (ulNum >= 0x10000)
+            else
             {
                 WriteUChar(0x03);
                 WriteUChar((byte)(ulNum >> 16));
                 WriteUChar((byte)((ulNum & 0xff00) >> 8));
                 WriteUChar((byte)((ulNum) & 0xff));
-            }
-            else if (ulNum >= 0x100)
-            {
-                WriteUChar(0x02);
-                WriteUChar((byte)(ulNum >> 8));
-                WriteUChar((byte)((ulNum) & 0xff));
-            }
-            else
-            {
-                WriteUChar(0x01);
-                WriteUChar((byte)ulNum);
             }
         }
 
@@ -477,6 +467,7 @@ namespace RenroRel.Writer
         public void WriteNote(uint ulDeltaTime, byte ucChannel, byte ucPitch, byte ucVelocity, int iBank, byte ucInstrument, uint uDuration, byte ucNoteOffVelocity)
         {
             CheckWaiting(ref ulDeltaTime);
+            CheckWaitingForExistingNote(ref ulDeltaTime, ucChannel, ucPitch);
             // Only the first emitted event carries ulDeltaTime. Later events at this tick get
             // delta 0.
             if (iBank != _iLastBank)

@@ -1,4 +1,4 @@
-using GenericDraw;
+using RenroRel.GenericDraw;
 using JalreLin;
 using MahApps.Metro.Controls;
 using MusicXml.Domain;

@@ -9,7 +9,6 @@ using NAudio.Dsp;
 
 using SharpDX;
 using SharpDX.Direct2D1;
-using SharpDX.Direct3D9;
 
 using System.Runtime;
 using System.Windows.Threading;

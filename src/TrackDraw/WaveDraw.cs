@@ -1,5 +1,5 @@
 using DrawWave;
-using GenericDraw;
+using RenroRel.GenericDraw;
 using JalreLin;
 using RenroRel.MSong;
 using SharpDX.Direct2D1;

@@ -338,6 +338,7 @@ namespace RenroRel.MSong
             }
 
             oTempos.Add(new SongTempo(oAtTime, ulTempo));
+            iTempoIndex = oTempos.Count - 1;
         }
         
         //must test for pointer efficiency
@@ -782,7 +783,8 @@ namespace RenroRel.MSong
             //For every time & key change (beside 1st)
             for (; iStoreIter < oTimeAndKeySigs.Count; ++iStoreIter)
             {
-                int iNextStoreBeats = UtilFunc.barsiTObeatsi(oTimeAndKeySigs[iStoreIter].GetAtBar(),
+                int iStoreBars = oTimeAndKeySigs[iStoreIter].GetAtBar() - oTimeAndKeySigs[iStoreIter - 1].GetAtBar();
+                int iNextStoreBeats = UtilFunc.barsiTObeatsi(iStoreBars,
                     iCurrNumerator);
 
                 if (lInputBeats <= iNextStoreBeats)
@@ -792,8 +794,9 @@ namespace RenroRel.MSong
                     return;
                 }
 
-                lBars += oTimeAndKeySigs[iStoreIter].GetAtBar();
+                lBars += iStoreBars;
                 lInputBeats -= iNextStoreBeats;
+                iCurrNumerator = oTimeAndKeySigs[iStoreIter].GetNumerator();
             }
 
             //Do the last storage part
@@ -1016,7 +1019,7 @@ namespace RenroRel.MSong
                         oTimeAndKeySigs[iIterator].SetNumerator(ucNumerator);
                         oTimeAndKeySigs[iIterator].SetDenominator(ucDenominator);
                     }
-                    if ((int)eFlats > -7)
+                    if (eFlats != TimeAndKeySignature.Flats.KEY_UNDEFINED)
                     {
                         oTimeAndKeySigs[iIterator].SetFlats(eFlats);
                         oTimeAndKeySigs[iIterator].SetMajorMinor(eMajorMinor);
@@ -1237,9 +1240,12 @@ namespace RenroRel.MSong
             var oInvalidInstrument = new Instrument(-1, 255);
             
 
-            // Acts only for the index one past the last track: it appends a track and fills its
-            // defaults. 255 marks an unset default. A different channel sets the default back to
-            // 255, and a different valid instrument sets oInvalidInstrument.
+            // Tracks missing below uTrack are added with unset defaults. For the index one past
+            // the last track it appends a track and fills its defaults. 255 marks an unset
+            // default. A different channel sets the default back to 255, and a different valid
+            // instrument sets oInvalidInstrument.
+            while (uTrack > oTracks.Count)
+                oTracks.Add(new Track());
             if (uTrack == oTracks.Count)
             {
                 pTrack = new Track();

@@ -1077,15 +1077,16 @@ namespace RenroRel.MSong
 		//		In song take out whats given in
 		public void CutBlock(MidiTime oStartTime, MidiTime oEndTime, ref Song pSongToFill)
 		{
-			// The cut removes up to oStartTime plus the copy's length with its last note, not up
-			// to oEndTime.
+			// The cut removes from oStartTime to the end of the copy's last note, not up to
+			// oEndTime. The copy starts at the first message at or after oStartTime.
 			if (oEndTime < oStartTime)
 				return;
 
 			//	Give the song to fill
 			CopyBlock(oStartTime, oEndTime, ref pSongToFill);
 			//	Then delete the time
-			DeleteTimeRange(oStartTime, oStartTime + pSongToFill.GetSongLengthWithLastNote(), LeaveHole.DELETE_HOLE);
+			GoToClosestTimeAfter(oStartTime);
+			DeleteTimeRange(oStartTime, GetCurrentTime() + pSongToFill.GetSongLengthWithLastNote(), LeaveHole.DELETE_HOLE);
 		}
 
 		//		In song clear whats given to the time, leaving the hole
@@ -1391,7 +1392,8 @@ namespace RenroRel.MSong
 				GoToClosestTimeAfter(oStartTime);
 				while (TimeNotEnd() && oTimeIter.GetCurrentTime() <= oEndTime)
 				{
-					oDesired = oTimeIter.GetCurrentTime() + oTotalTicksResize;
+					//	The time the point had before the earlier points' shifts moved it
+					oDesired = oTimeIter.GetCurrentTime() - oTotalTicksResize;
 					// Rounds to the nearest grid line, and exactly halfway rounds down. With a
 					// resolution of 120, time 250 goes to 240, 310 goes to 360, and 300 goes to
 					// 240. lTicksResolution must not be zero.
@@ -1401,14 +1403,15 @@ namespace RenroRel.MSong
 						oDesired.ticks += (int)lTicksResolution;
 					if (GetCurrentTime() != oDesired)
 					{
-						oTotalTicksResize = oDesired - GetCurrentTime();
+						MidiTime oShift = oDesired - GetCurrentTime();
 						// A move to the left is allowed only while it is shorter than the gap to
 						// the previous point. With a delta of 30, a move of -40 is skipped unless
 						// bDontAlignPastPrevious is false. Moves to the right always pass.
-						if (oTimeIter.X().GetDeltaTime() > (MidiTime)(-oTotalTicksResize.ticks) || !bDontAlignPastPrevious)
+						if (oTimeIter.X().GetDeltaTime() > (MidiTime)(-oShift.ticks) || !bDontAlignPastPrevious)
 						{
-							ShiftSongFiltered(GetCurrentTime(), oTotalTicksResize);
+							ShiftSongFiltered(GetCurrentTime(), oShift);
 							GoToClosestTimeAfter(oDesired);
+							oTotalTicksResize += oShift;
 						}
 					}
 					TimeNextFiltered();

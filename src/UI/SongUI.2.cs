@@ -59,7 +59,7 @@ namespace RenroRel.UI
 		}
 
 		/// <summary>
-		/// Saves under a new name, then deletes the previous file. An error while deleting is
+		/// Saves under a new name, then deletes the previous file if the name changed. An error while deleting is
 		/// ignored, and the rename still returns true.
 		/// </summary>
 		public bool Rename()
@@ -69,7 +69,7 @@ namespace RenroRel.UI
 			{
 				try
 				{
-					if (origFileName != null && origFileName.Length > 0)
+					if (origFileName != null && origFileName.Length > 0 && origFileName != song.GetFileName())
 					{
 						if (File.Exists(origFileName))
 						{
@@ -208,8 +208,8 @@ namespace RenroRel.UI
 		}
 
 		/// <summary>
-		/// The dialog starts at the current file name. The saved command count is recorded once a
-		/// name is chosen.
+		/// The dialog starts at the current file name. The saved command count is recorded once the
+		/// song is saved.
 		/// </summary>
 		public bool SongSaveAs()
 		{
@@ -224,7 +224,8 @@ namespace RenroRel.UI
 			if (result == true)
 			{
 				string filename = dlg.FileName;
-				mappGuts.SaveSong(filename, song, true);
+				if (!mappGuts.SaveSong(filename, song, true))
+					return false;
 				iNumCommandsAtLastSave = cmmdProcessor.NumCommandsExecuted();
 				return true;
 			}
@@ -339,7 +340,7 @@ namespace RenroRel.UI
 						while (iter.MsgNotEnd())
 						{
 							MidiMsg msg = iter.MsgX();
-							if (!channelUsed[msg.GetChannel()])
+							if (!channelUsed[msg.GetChannel() % 16])
 							{
 								MidiTime timeAfterDelete = default(MidiTime);
 								iter.DeleteCurrentMsg(false, ref timeAfterDelete);
@@ -459,6 +460,7 @@ namespace RenroRel.UI
 			if (result == true)
 			{
 				dSnapResolution = oSnapToDialog.dSnapResolution;
+				bSnapResolutionSetByUser = true;
 				RenroRel.Properties.Settings.Default.ShowSnapGuidelines = oSnapToDialog.bShowSnapGuidelines;
 				RenroRel.Properties.Settings.Default.Save();
 				DrawWindowFunc();
@@ -773,6 +775,7 @@ namespace RenroRel.UI
 					if (iSelectedSubWindow < subWindows.Count - 1 && subWindows[iSelectedSubWindow + 1].GetType() == typeof(ControllerSubWindow))
 						iIndex = iSelectedSubWindow + 1;
 					subWindows.RemoveAt(iIndex);
+					iViewScrollPos = Math.Max(0, Math.Min(iViewScrollPos, subWindows.Count - RenroRel.Properties.Settings.Default.MaxNumSubWindows));
 				}
 				else if (subWindows[iSelectedSubWindow].GetType() == typeof(NoteSubWindow))
 				{

@@ -715,6 +715,9 @@ namespace RenroRel.UI
 			subWindows.Clear();
 			iViewScrollPos = 0;
 			iSelectedSubWindow = -1;
+			// A new or opened song starts with its own undo history and reads as unchanged.
+			cmmdProcessor = new CommandProcessor(500, null);
+			iNumCommandsAtLastSave = 0;
 		}
 
 		public bool CanSave()
@@ -1002,13 +1005,13 @@ namespace RenroRel.UI
 			if (iNewPos != iViewScrollPos)
 			{
 				iViewScrollPos = iNewPos;
-				if (subWindows[iViewScrollPos].GetType() == typeof(ControllerSubWindow))
+				if (iViewScrollPos < subWindows.Count && subWindows[iViewScrollPos].GetType() == typeof(ControllerSubWindow))
 					iViewScrollPos++;
 				// Clamp so the last page is full. Example: 10 windows with 4 shown allows
 				// positions up to 6.
 				if (iViewScrollPos > subWindows.Count - GlobalSettings.GetIntSetting("MaxNumSubWindows"))
 				{
-					iViewScrollPos = subWindows.Count - GlobalSettings.GetIntSetting("MaxNumSubWindows");
+					iViewScrollPos = Math.Max(0, subWindows.Count - GlobalSettings.GetIntSetting("MaxNumSubWindows"));
 					if (iViewScrollPos > 0 && subWindows[iViewScrollPos].GetType() == typeof(ControllerSubWindow))
 						iViewScrollPos--;
 				}

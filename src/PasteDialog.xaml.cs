@@ -72,9 +72,13 @@ namespace RenroRel
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
             // Convert the one-based bar and beat back to zero-based before they become ticks in
-            // pasteAt.
-            song.BarTimeToTicks((int)barsTextBox.Value - 1, (int)beatsTextBox.Value - 1,
-                (int)ticksTextBox.Value, ref pasteAt);
+            // pasteAt. A position that does not fit the meter keeps the dialog open.
+            if (!song.BarTimeToTicks((int)barsTextBox.Value - 1, (int)beatsTextBox.Value - 1,
+                (int)ticksTextBox.Value, ref pasteAt))
+            {
+                MessageBox.Show(this, "Invalid paste position.", "Music Masterworks", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
             numCopies = (int)numCopiesBox.Value;
             ticksBetweenCopies = (int)spaceBetweenBox.Value;
 

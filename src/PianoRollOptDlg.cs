@@ -1,8 +1,5 @@
 using System.Windows;
-using RenroRel.MReadWrite;
 using System.Windows.Controls;
-using RenroRel.Tools;
-using RenroRel.PlayLib;
 using MahApps.Metro.Controls;
 using NAudio.Midi;
 

@@ -6,7 +6,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Generic;
 
 using RenroRel.MSong;
-using RenroRel.UI.NoteSubWindow;
+using static RenroRel.UI.NoteSubWindow;
 
 namespace RenroRel
 {
@@ -147,7 +147,7 @@ namespace RenroRel
         void SelectTracksBasedOnViewFilter()
         {
             // Any other track type leaves the view combo unselected.
-            if (trackType == NoteTrackType.PIANO_ROLL)
+            if (trackType == NoteTrackType.PIANO_ROLL_VIEW)
             {
                 ViewTypeCombo.SelectedIndex = 0;
             }

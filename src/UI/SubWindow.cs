@@ -367,7 +367,7 @@ namespace RenroRel.UI
                 if (me.leftMouseButton)
                 {
                     b = drawTrack.XToTime((int)me.upNoteAreaX, ref tUpTime, true, song.GetTicksPerQuarter());
-                    if ((me.upNoteAreaX != me.downX) && b & b)
+                    if ((me.upNoteAreaX != me.downNoteAreaX) && b & b)
                     {
                         if (tUpTime != me.msgTime)
                         {
@@ -391,7 +391,7 @@ namespace RenroRel.UI
                             }
                         }
                     }
-                    if (me.upNoteAreaY != me.downY)
+                    if (me.upNoteAreaY != me.downNoteAreaY)
                     {
                         if (b)
                         {
@@ -535,8 +535,8 @@ namespace RenroRel.UI
                 if (b == true)
                 {
                     MC_PasteBlock.TrackAssignMethod assignMethod = pasteDlg.bAssignByChannelAndInstrument
-                        ? MC_PasteBlock.TrackAssignMethod.ASSIGN_BY_CHANNEL_AND_INSTRUMENT
-                        : MC_PasteBlock.TrackAssignMethod.ASSIGN_TO_TRACK;
+                        ? MC_PasteBlock.TrackAssignMethod.ASSIGN_TRACK_BY_CHANNEL_AND_INSTRUMENT
+                        : MC_PasteBlock.TrackAssignMethod.FORCE_TRACK_CHANNEL_INSTRUMENT;
                     cmmdProcessor.Execute(new MC_PasteBlock(oSelectIter, pasteDlg.pasteAt, pasteDlg.pasteMethod,
                         uPlacementTrack, song.oTracks[uPlacementTrack].GetDefaultChannel(),
                         song.oTracks[uPlacementTrack].GetDefaultInstrument(), pasteDlg.numCopies,
@@ -563,7 +563,12 @@ namespace RenroRel.UI
             bool? b = insertDlg.ShowDialog();
             if (b == true)
             {
-                song.BarTimeToTicks(insertDlg.atBars, insertDlg.atBeats, insertDlg.atTicks, ref startTime);
+                // A beat or tick that does not fit the meter there gives no position.
+                if (!song.BarTimeToTicks(insertDlg.atBars, insertDlg.atBeats, insertDlg.atTicks, ref startTime))
+                {
+                    MessageBox.Show("Invalid position.", "Music MasterWorks", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    return;
+                }
                 // The amount is converted starting at startTime, not from tick 0.
                 song.AmountBarTimeToTicks(startTime, insertDlg.amountBars, insertDlg.amountBeats,
                     insertDlg.amountTicks, ref amountTime);
@@ -594,7 +599,12 @@ namespace RenroRel.UI
             bool? b = deleteDlg.ShowDialog();
             if (b == true)
             {
-                song.BarTimeToTicks(deleteDlg.atBars, deleteDlg.atBeats, deleteDlg.atTicks, ref startTime);
+                // A beat or tick that does not fit the meter there gives no position.
+                if (!song.BarTimeToTicks(deleteDlg.atBars, deleteDlg.atBeats, deleteDlg.atTicks, ref startTime))
+                {
+                    MessageBox.Show("Invalid position.", "Music MasterWorks", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    return;
+                }
                 song.AmountBarTimeToTicks(startTime, deleteDlg.amountBars, deleteDlg.amountBeats,
                     deleteDlg.amountTicks, ref amountTime);
                 // The same as InsertSpace: the copy shows every type, so deleting space shifts
@@ -629,7 +639,12 @@ namespace RenroRel.UI
             bool? b = rangeDlg.ShowDialog();
             if (b == true)
             {
-                song.BarTimeToTicks(rangeDlg.atBars, rangeDlg.atBeats, rangeDlg.atTicks, ref startTime);
+                // A beat or tick that does not fit the meter there gives no position.
+                if (!song.BarTimeToTicks(rangeDlg.atBars, rangeDlg.atBeats, rangeDlg.atTicks, ref startTime))
+                {
+                    MessageBox.Show("Invalid position.", "Music MasterWorks", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    return;
+                }
                 song.AmountBarTimeToTicks(startTime, rangeDlg.amountBars, rangeDlg.amountBeats,
                     rangeDlg.amountTicks, ref amountTime);
                 pSelectionRange = new SelectionRange();
@@ -822,7 +837,7 @@ namespace RenroRel.UI
 
         public void SetSelectedTrack(bool b)
         {
-            bIsSelectedTrack = true;
+            bIsSelectedTrack = b;
             EnsureSelectIsShown();
             NoteDurationChanged();
         }

@@ -1,7 +1,7 @@
 using System.Windows;
 using MahApps.Metro.Controls;
 
-namespace RenroRel.VST
+namespace RenroRel
 {
     /// <summary>
     /// Enters or edits the text of one lyric. The window opens at the screen point given, which is

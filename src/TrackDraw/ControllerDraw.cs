@@ -151,9 +151,9 @@ namespace RenroRel.TrackDraw
 
 
 
-            // Example: span 1, value 63, graphHeight 100, bottom 200 gives 200 - 5 - 64 * 100 /
-            // 127, about 144.6.
-            return noteDrawArea.Bottom - graphMargin - (controllerValue + 1) / octaveSpan * graphHeight / 127.0f;
+            // Example: span 1, value 63, graphHeight 100, bottom 200 gives 200 - 5 - 63 * 100 /
+            // 127, about 145.4.
+            return noteDrawArea.Bottom - graphMargin - controllerValue / octaveSpan * graphHeight / 127.0f;
         }
 
         /// <summary>

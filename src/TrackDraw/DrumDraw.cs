@@ -15,7 +15,7 @@ namespace RenroRel.TrackDraw
 	/// the drum about to be added. Rows, icons and hit rectangles all follow the sorted order from
 	/// GetDrumList.
 	/// </summary>
-	class DrumDraw : BaseTrackDraw
+	public class DrumDraw : BaseTrackDraw
 	{
 		private static int[] iaKeyYPos = { 73,67,61,55,49,37,31,25,19,13,7,1 };
 		private static int[] iaNoteToScroller = { 0,0,1,1,2,2,3,4,4,5,5,6 };
@@ -171,7 +171,8 @@ namespace RenroRel.TrackDraw
 
 		/// <summary>
 		/// Pitches 35 to 81 index the bitmap table from zero, so pitch 38 uses entry 3. Other
-		/// pitches, apart from 255, add nothing, so this list can be shorter than GetDrumList.
+		/// pitches, apart from 255, get a null entry (no icon), so each icon stays on its row of
+		/// GetDrumList.
 		/// </summary>
 		private void LoadDrumBitmaps(Object renderToTarget)
 		{
@@ -186,6 +187,10 @@ namespace RenroRel.TrackDraw
 				else if (drum == 255)
 				{
 					drumBitmaps.Add("AddDrum.png");
+				}
+				else
+				{
+					drumBitmaps.Add(null);
 				}
 			}
 		}
@@ -419,8 +424,12 @@ namespace RenroRel.TrackDraw
 			LoadDrumBitmaps(drawDevice);
 
 			DrawDrumTypes(drawDevice, wholeSubWin);
+			// The grid and notes are clipped to the note area, so the last bar line stays out of
+			// the right border.
+			drawDevice.SetClippingRegion(drawArea);
 			DrawBarGuidelines(drawDevice, drawArea);
 			DrawNotes(drawDevice, drawArea, selRange);
+			drawDevice.UnsetClippingRegion();
 
 			
 			drawDevice.UnsetClippingRegion();

@@ -124,11 +124,12 @@ namespace RenroRel.TrackDraw
             // Must run before DrawBarGuidelines, which reads it. Pixels per tick is quarter width
             // over ticks per quarter, so 96 px per quarter at 480 ticks per quarter gives 0.2.
             this.m_dTicksToPixels = viewOptions.m_iQuarterNumPixels * m_dXScale / songIter.GetSong().GetTicksPerQuarter();
+            // Set before the bar lines, so the last one, past the right edge, is clipped.
+            drawDevice.SetClippingRegion(drawArea);
             // This also sets oLastVisibleTime, which the tempo sum, the cue scan and TimeToX below
             // all read, so it must come first.
             this.DrawBarGuidelines(drawDevice, drawArea);
 
-            drawDevice.SetClippingRegion(drawArea);
             noteArea = drawArea;
             this.noteDrawArea = drawArea;
 
@@ -138,7 +139,7 @@ namespace RenroRel.TrackDraw
             uint ui32Tempo = drawIter.GetSong().GetTempoAt(m_LeftEdgeTime);
             MidiTime oPrevTempoTime = m_LeftEdgeTime;
             uint ui32LastTempo = ui32Tempo;
-            MidiTime oNextTempoTime = new MidiTime(oLastVisibleTime.ticks);
+            MidiTime oNextTempoTime = new MidiTime(m_LeftEdgeTime.ticks);
 
             // assuming from previous tempo time, adjust as needed for next tempos (if any exist)
             double dDrawAreaMicroSec = 0; // assume 0 starting tempo time
@@ -346,7 +347,7 @@ namespace RenroRel.TrackDraw
         private void DrawWave(DeviceDraw drawDevice, DrawRect drawArea, WavePlayInfo wavePlay, int numYSections, Song song)
         {
             uint ui32Tempo = song.GetTempoAt(wavePlay.drawStartTimeTicks);
-            MidiTime oPrevTempoTime = m_LeftEdgeTime;
+            MidiTime oPrevTempoTime = wavePlay.drawStartTimeTicks;
             uint ui32LastTempo = ui32Tempo;
             MidiTime oNextTempoTime = new MidiTime(0);
             int numTicksLen = 0;
@@ -362,7 +363,9 @@ namespace RenroRel.TrackDraw
                     break;
                 }
 
-                numTicksLen += (int)((microsMinusOld * song.GetTicksPerQuarter()) / ui32Tempo);
+                // This tempo's whole span is used up; the rest of the clip starts at the change.
+                numTicksLen += oNextTempoTime.ticks - oPrevTempoTime.ticks;
+                useradStart += microsecondsInTempo;
 
                 ui32Tempo = ui32LastTempo;
                 oPrevTempoTime = oNextTempoTime;

@@ -1,0 +1,129 @@
+using System.Collections.Generic;
+using JalreLin;
+using RenroRel.GenericDraw;
+using RenroRel.MSong;
+using RenroRel.TrackDraw;
+using Xunit;
+
+namespace RenroRel.Tests
+{
+	public class DrawerTests
+	{
+		//	Records lines (with the clip in force) and bitmaps; draws nothing
+		class RecDraw : DeviceDraw
+		{
+			public List<DrawRect> clips = new List<DrawRect>();
+			public List<float[]> lines = new List<float[]>();		//	x1, y1, x2, y2, clip right
+			public List<string> bitmaps = new List<string>();
+			public override void SetRenderDevice(object o) { }
+			public override object GetRenderDevice() { return null; }
+			public override void DrawLine(float x1, float y1, float x2, float y2, byte r, byte g, byte b, byte a)
+			{ lines.Add(new[] { x1, y1, x2, y2, clips.Count > 0 ? clips[clips.Count - 1].Right : -1 }); }
+			public override void DrawRectangle(DrawRect rc, byte r, byte g, byte b, byte a) { }
+			public override void DrawFilledRectangle(DrawRect rc, byte r, byte g, byte b, byte a, bool bb, byte br, byte bg, byte bbl, byte ba) { }
+			public override void DrawText(string f, float s, float x, float y, float w, float h, string t, byte r, byte g, byte b, bool c) { }
+			public override void TextDimensions(out float w, out float h) { w = 10; h = 10; }
+			public override void DrawBitmap(string f, DrawRect rc) { bitmaps.Add(f + "@" + rc.Top); }
+			public override void SetClippingRegion(DrawRect rc) { clips.Add(rc); }
+			public override void UnsetClippingRegion() { clips.RemoveAt(clips.Count - 1); }
+		}
+
+		//	Notes on channel 9, given as time, pitch, duration, ...
+		static Song MakeSong(params int[] ia)
+		{
+			Song s = new Song();
+			for (int i = 0; i < ia.Length; i += 3)
+				s.PutMessage(ia[i], new MidiMsgNote(9, 0, (byte)ia[i + 1], ia[i + 2], 100, -1, 0));
+			return s;
+		}
+
+		//	Draws d as SubWindow.Draw does; returns the note area and the notified item rects
+		static DrawRect DrawIt(BaseTrackDraw d, RecDraw dev, List<DrawRect> items, DrawRect rc, BaseTrackDraw.MasterSlave ms = BaseTrackDraw.MasterSlave.NEITHER)
+		{
+			DrawRect noteArea = new DrawRect();
+			items.Clear();
+			d.Draw(dev, ref rc, ref noteArea, false, ms, null, new Instrument(0));
+			return noteArea;
+		}
+
+		[Fact]
+		public void PianoRollNotesMapBackToTheirTimeAndPitch()
+		{
+			//	384 ticks per quarter, 30 px per quarter, 4/4: a bar is 120 px
+			Song s = MakeSong(0, 60, 384, 768, 64, 192, 1536, 67, 96);
+			List<DrawRect> items = new List<DrawRect>();
+			List<int> times = new List<int>();
+			PianoRollDraw d = new PianoRollDraw(s, new ViewFilter(), new ViewOptions(),
+				(l, t, r, b, iTime, iInBar, iPos, iType) => { items.Add(new DrawRect(l, t, r - l, b - t)); times.Add(iTime); }, () => 0.25);
+			DrawRect na = DrawIt(d, new RecDraw(), items, new DrawRect(0, 0, 600, 400));
+			Assert.Equal(88 + 200, na.Left);					//	frame and panel, then the keys
+			Assert.Equal(new[] { 0, 768, 1536 }, times);
+			int[] pitches = { 60, 64, 67 };
+			for (int i = 0; i < 3; i++)
+			{
+				float x = 0;
+				Assert.True(d.TimeToX(times[i], ref x));
+				Assert.Equal(na.Left + x + 1, items[i].Left);
+				MidiTime t = new MidiTime();
+				Assert.True(d.XToTime((int)(items[i].Left - na.Left), ref t, true, 384));
+				Assert.Equal(times[i], t.ticks);
+				int p = 0;
+				Assert.True(d.YToMIDIValue((int)(items[i].Top - na.Top) + 10, ref p));
+				Assert.Equal(pitches[i], p);
+			}
+			Assert.Equal(30f * 192 / 384 - 1, items[1].Width);		//	the duration less 1 px
+		}
+
+		[Fact]
+		public void DrumRowsIconsAndGridFollowTheDrumList()
+		{
+			//	Pitch 30 has no icon; the others keep their own rows. 35 is in use, so the drum to add is 255.
+			Song s = MakeSong(1536 + 384, 30, 96, 1536 + 768, 38, 96, 1536 + 1152, 35, 96);
+			List<DrawRect> items = new List<DrawRect>();
+			DrumDraw d = new DrumDraw(s, new ViewFilter(), new ViewOptions(),
+				(l, t, r, b, iTime, iInBar, iPos, iType) => items.Add(new DrawRect(l, t, r - l, b - t)), () => 0.25);
+			d.LeftEdgeTime = 1536;									//	bar 2
+			RecDraw dev = new RecDraw();
+			DrawRect na = DrawIt(d, dev, items, new DrawRect(0, 0, 600, 300));
+			//	no instrument icon, then rows 30, 35, 38, 255 from y 5 + 16, 32 px each
+			Assert.Equal(new[] { "@5", "@21", "drum.png@53", "drum.png@85", "AddDrum.png@117" }, dev.bitmaps);
+			byte[] hits = { 30, 38, 35 };
+			int[] times = { 1536 + 384, 1536 + 768, 1536 + 1152 };
+			for (int i = 0; i < 3; i++)
+			{
+				int p = 0;
+				Assert.True(d.YToMIDIValue((int)(items[i].Top + items[i].Height / 2), ref p));
+				Assert.Equal(hits[i], p);
+				MidiTime t = new MidiTime();
+				Assert.True(d.XToTime((int)(items[i].Left - na.Left), ref t, true, 384));
+				Assert.Equal(times[i], t.ticks);
+			}
+			//	bar lines every 120 px below the 16 px buffer; the grid is clipped to the note area
+			Assert.Contains(dev.lines, l => l[0] == na.Left + 120 && l[1] == na.Top + 16);
+			Assert.All(dev.lines.FindAll(l => l[0] > na.Left + 80), l => Assert.Equal(na.Right, l[4]));
+		}
+
+		[Fact]
+		public void ControllerValuesMapToTheGraphAndBack()
+		{
+			Song s = MakeSong(0, 60, 384);
+			List<DrawRect> items = new List<DrawRect>();
+			BaseTrackDraw.NotePosNotify npn = (l, t, r, b, iTime, iInBar, iPos, iType) => { };
+			PianoRollDraw master = new PianoRollDraw(s, new ViewFilter(), new ViewOptions(), npn, () => 0.25);
+			RecDraw dev = new RecDraw();
+			DrawIt(master, dev, items, new DrawRect(0, 0, 600, 300), BaseTrackDraw.MasterSlave.MASTER);
+			ControllerDraw c = new ControllerDraw(s, new ViewFilter(), new ViewOptions(), npn, () => 0.25, master.XToTime, master.TimeToX);
+			Assert.Equal(64, c.ucControllerViewed);				//	no control change in the song
+			//	a slave gives up 1 + 5 px, the graph 5 px each end: 143 - 16 = 127 px
+			DrawIt(c, dev, items, new DrawRect(0, 300, 600, 143), BaseTrackDraw.MasterSlave.SLAVE);
+			Assert.Equal(301 + 5, c.MIDIValueToY(127));
+			Assert.Equal(301 + 137 - 5, c.MIDIValueToY(0));
+			foreach (int v in new[] { 0, 1, 63, 126, 127 })
+			{
+				int iValue = -1;
+				Assert.True(c.YToMIDIValue((int)c.MIDIValueToY(v), ref iValue));
+				Assert.Equal(v, iValue);
+			}
+		}
+	}
+}

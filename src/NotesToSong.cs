@@ -44,6 +44,8 @@ namespace RenroRel
 
                 double dTicksPerMinute = ticksPerQuarter * SongTempo.TempoToBeatsPerMinute(ulTempo);
                 outSong = new Song();
+                // The times below are in ticksPerQuarter, so the song must count in them too.
+                outSong.SetTicksPerQuarter(ticksPerQuarter);
                 MidiMsgNote oMidiMessage;
                 MidiTime oTime;
                 MidiTime oDuration;
@@ -110,7 +112,7 @@ namespace RenroRel
                             outSong.PutMessage(oTime, pitchBendShift);
                             pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 6, (UInt16)((bendSemitones / 2) * 128));
                             outSong.PutMessage(oTime, pitchBendShift);
-                            MidiTime oTimeNext = new MidiTime(1);
+                            MidiTime oTimeNext = oTime + 1;
                             pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 99, 137);
                             outSong.PutMessage(oTimeNext, pitchBendShift);
                             pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 6, 8192);

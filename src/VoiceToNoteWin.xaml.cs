@@ -1,7 +1,6 @@
 using RenroRel.GenericDraw;
 using JalreLin;
 using MahApps.Metro.Controls;
-using MusicXml.Domain;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using SharpDX.Direct2D1;
@@ -131,6 +130,7 @@ namespace RenroRel
                 deviceMenu.Click += DeviceClick;
                 deviceMenu.IsCheckable = true;
                 deviceMenu.IsChecked = false;
+                devicesMenu.Items.Add(deviceMenu);
             }
 
             var deviceEnumerator = new MMDeviceEnumerator();
@@ -142,6 +142,7 @@ namespace RenroRel
                 deviceMenu.Click += DeviceClick;
                 deviceMenu.IsCheckable = true;
                 deviceMenu.IsChecked = false;
+                devicesMenu.Items.Add(deviceMenu);
             }
 
             timer.Tick += new EventHandler(timer_Tick);
@@ -167,7 +168,7 @@ namespace RenroRel
             // The device is identified by this text. A "(WASAPI)" or "(MME)" suffix decides which
             // capture API CreateWaveInDevice uses. Selecting a WASAPI device turns file recording
             // off.
-            selectedDevice = sender.ToString();
+            selectedDevice = ((MenuItem)sender).Header.ToString();
             if (selectedDevice.Contains("(WASAPI)") == true)
             {
                 recordToFile = VoiceToNoteWin.RecordToFile.NO_RECORD_TO_FILE;
@@ -182,7 +183,7 @@ namespace RenroRel
 
         private void SelectString(int iString)
         {
-
+            iSelectedString = iString;
         }
 
         private void ChangePitchRange(int lowMIDIPitch, int highMIDIPitch, int targetPitch)

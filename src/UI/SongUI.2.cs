@@ -585,7 +585,7 @@ namespace RenroRel.UI
 			else if (oTimeKeySig.eFlats == TimeAndKeySignature.Flats.KEY_A) correctToKey = WaveToNote.WaveToNote.MusicalKey.A_MAJOR;
 			else if (oTimeKeySig.eFlats == TimeAndKeySignature.Flats.KEY_Bf) correctToKey = WaveToNote.WaveToNote.MusicalKey.A_SHARP_MAJOR;
 			else if (oTimeKeySig.eFlats == TimeAndKeySignature.Flats.KEY_B) correctToKey = WaveToNote.WaveToNote.MusicalKey.B_MAJOR;
-			else if (oTimeKeySig.eFlats == TimeAndKeySignature.Flats.KEY_C) correctToKey = WaveToNote.WaveToNote.MusicalKey.C_MAJOR;
+			else if (oTimeKeySig.eFlats == TimeAndKeySignature.Flats.KEY_G) correctToKey = WaveToNote.WaveToNote.MusicalKey.G_MAJOR;
 			else if (oTimeKeySig.eFlats == TimeAndKeySignature.Flats.KEY_Df) correctToKey = WaveToNote.WaveToNote.MusicalKey.C_SHARP_MAJOR;
 			else if (oTimeKeySig.eFlats == TimeAndKeySignature.Flats.KEY_D) correctToKey = WaveToNote.WaveToNote.MusicalKey.D_MAJOR;
 			else if (oTimeKeySig.eFlats == TimeAndKeySignature.Flats.KEY_Ef) correctToKey = WaveToNote.WaveToNote.MusicalKey.D_SHARP_MAJOR;
@@ -609,43 +609,43 @@ namespace RenroRel.UI
 						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_A,
 								TimeAndKeySignature.MajorMinor.MAJOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.A_MINOR)
-						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_A,
+						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_C,
 								TimeAndKeySignature.MajorMinor.NATURAL_MINOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.B_MAJOR)
 						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_B,
 								TimeAndKeySignature.MajorMinor.MAJOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.B_MINOR)
-						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_B,
+						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_D,
 								TimeAndKeySignature.MajorMinor.NATURAL_MINOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.C_MAJOR)
 						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_C,
 								TimeAndKeySignature.MajorMinor.MAJOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.C_MINOR)
-						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_C,
+						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_Ef,
 								TimeAndKeySignature.MajorMinor.NATURAL_MINOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.D_MAJOR)
 						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_D,
 								TimeAndKeySignature.MajorMinor.MAJOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.D_MINOR)
-						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_D,
+						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_F,
 								TimeAndKeySignature.MajorMinor.NATURAL_MINOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.E_MAJOR)
 						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_E,
 								TimeAndKeySignature.MajorMinor.MAJOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.E_MINOR)
-						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_E,
+						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_G,
 								TimeAndKeySignature.MajorMinor.NATURAL_MINOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.F_MAJOR)
 						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_F,
 								TimeAndKeySignature.MajorMinor.MAJOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.F_MINOR)
-						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_F,
+						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_Af,
 								TimeAndKeySignature.MajorMinor.NATURAL_MINOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.G_MAJOR)
 						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_G,
 								TimeAndKeySignature.MajorMinor.MAJOR));
 					if (oVoiceToNPostWin.correctToKey == WaveToNote.WaveToNote.MusicalKey.G_MINOR)
-						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_G,
+						cmmdProcessor.Execute(new MC_SetTimeKeySig(song, 0, 4, 4, TimeAndKeySignature.Flats.KEY_Bf,
 								TimeAndKeySignature.MajorMinor.NATURAL_MINOR));
 				}
 				// INSERT places the converted notes at the play bar. The view then moves to the

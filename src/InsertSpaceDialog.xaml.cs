@@ -23,7 +23,7 @@ namespace RenroRel
 			this.song = sng;
 			this.InitializeComponent();
 			this.atBarsBox.Value = iAtBars + 1;
-			this.atBeatsBox.Value = iAtBeats;
+			this.atBeatsBox.Value = iAtBeats + 1;
 			this.atTicksBox.Value = iAtTicks;
 			this.amountBarsBox.Value = iAmountBars;
 			this.amountBeatsBox.Value = iAmountBeats;

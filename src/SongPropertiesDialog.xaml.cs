@@ -32,8 +32,11 @@ namespace RenroRel
         private void SelectTicksPerQuarter( int iTicksPerQuarterNote )
         {
             // Items are strings, so the match is by text; a value not in the list, such as 100,
-            // leaves nothing selected.
-            ticksCombo.SelectedItem = iTicksPerQuarterNote.ToString( );
+            // is added to it so that it can be selected.
+            string sTicks = iTicksPerQuarterNote.ToString( );
+            if ( !ticksCombo.Items.Contains( sTicks ) )
+                ticksCombo.Items.Add( sTicks );
+            ticksCombo.SelectedItem = sTicks;
         }
 
         private void OKButton_Click( object sender, RoutedEventArgs e )

@@ -122,8 +122,10 @@ namespace RenroRel
             if (dlg.ShowDialog() == true)
             {
                 MSong.MidiTime time_of_New_Tempo = new MSong.MidiTime();
+                // A beat past the bar's meter steps back to the bar's last beat; the dialog keeps
+                // the ticks within one beat, so the loop ends.
                 while (!song.BarTimeToTicks(dlg.bars, dlg.beats, dlg.ticks, ref time_of_New_Tempo))
-                    iBeat--;
+                    dlg.beats--;
 
                 // check first that tempo is after previous tempo
                 MSong.MidiTime lastTempoInTicks = new MSong.MidiTime();

@@ -1,8 +1,5 @@
 using System.Windows;
-using RenroRel.MReadWrite;
 using System.Windows.Controls;
-using RenroRel.Tools;
-using RenroRel.PlayLib;
 using MahApps.Metro.Controls;
 using NAudio.Midi;
 
@@ -55,6 +52,9 @@ namespace RenroRel
 
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
+            // Clears the changed flags first, so the setters below mark only edits made in this
+            // dialog.
+            viewOpt.ResetChangedFlags();
             if (noteDisplayLenCombo.SelectedIndex == 0)
                 viewOpt.SetQuarterNumPixels(16);
             else if (noteDisplayLenCombo.SelectedIndex == 1)
@@ -70,8 +70,8 @@ namespace RenroRel
             viewOpt.SetShowOtherText(otherCheckBox.IsChecked == true);
             viewOpt.SetShowBarNumbers(barNumCheckBox.IsChecked == true);
             viewOpt.SetNoteColor((ViewOptions.NoteColor)noteColorCombo.SelectedIndex);
-            viewOpt.m_bColorPianoKeys = (colorPianoCheck.IsChecked == true);
-            viewOpt.m_ePianoType = (MSong.MEnums.PianoType)pianoTypeCombo.SelectedIndex;
+            viewOpt.SetColorPianoKeys(colorPianoCheck.IsChecked == true);
+            viewOpt.SetPianoType((MSong.MEnums.PianoType)pianoTypeCombo.SelectedIndex);
             viewOpt.SetDrawScale(0.5 + drawScaleSlider.Value * 0.1);
             // This is only set on OK; the caller reads it after the dialog returns true.
             applyChangesToAllTracks = (applyToAllCheck.IsChecked == true);

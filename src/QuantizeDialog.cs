@@ -43,8 +43,8 @@ namespace RenroRel {
         }
 
         private void OKButton_Click(object sender, RoutedEventArgs e) {
-            // Index 0 means no alignment, and 1..4 mean 1/4 to 1/32. With nothing chosen this is
-            // -1.
+            // Index 0 means no alignment, and 1..9 mean 1/3 to 1/64 of a quarter note, in the
+            // order of the caller's divisors. With nothing chosen this is -1.
             alignTo = alignCombo.SelectedIndex;
             alignNoteBeginnings = alignBegin.IsChecked == true;
             alignNoteDurations = alignDurations.IsChecked == true;

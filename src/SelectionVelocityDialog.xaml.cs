@@ -44,14 +44,14 @@ namespace RenroRel
         }
 
         /// <summary>
-        /// Both values are copied whether or not crescendo is checked. velocityByPercent tells the
-        /// caller which unit they are in.
+        /// The end velocity is copied only when crescendo is checked, else it is 255 (none).
+        /// velocityByPercent tells the caller which unit they are in.
         /// </summary>
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
             newVelocity = (int)startVelocityTextBox.Value;
             velocityByPercent = changeByPercent.IsChecked == true;
-            cresendoVelocity = (int)endVelocityTextBox.Value;
+            cresendoVelocity = cresendoCheckBox.IsChecked == true ? (int)endVelocityTextBox.Value : 255;
             this.DialogResult = true;
         }
 
@@ -86,12 +86,13 @@ namespace RenroRel
             }
             else
             {
+                // Value is scaled before Maximum is lowered, so values above 127% are not clamped.
                 startVelocityTextBox.StringFormat = "N0";
-                startVelocityTextBox.Maximum = 127;
                 startVelocityTextBox.Value = (int)(startVelocityTextBox.Value * 127 / 200);
+                startVelocityTextBox.Maximum = 127;
                 endVelocityTextBox.StringFormat = "N0";
-                endVelocityTextBox.Maximum = 127;
                 endVelocityTextBox.Value = (int)(endVelocityTextBox.Value * 127 / 200);
+                endVelocityTextBox.Maximum = 127;
             }
         }
 

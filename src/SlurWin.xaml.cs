@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MahApps.Metro.Controls;
 using RenroRel.MSong;
-using RenroRel.MCommon;
 
 namespace RenroRel
 {
@@ -66,8 +65,9 @@ namespace RenroRel
             int bars = 0;
             int beats = 0;
             int ticks = 0;
-            MidiTime emin = new MidiTime();
-            song.TicksToBarTime(duration, out bars, out beats, out ticks, out emin);
+            // The duration is an amount, read in the meter at the slur's start, as OK converts it
+            // back.
+            song.AmountTicksToBarTime(startTime, duration, ref bars, ref beats, ref ticks);
 
             barsTextBox.Value = (int)bars;
             beatsTextBox.Value = (int)beats;
@@ -76,7 +76,7 @@ namespace RenroRel
 
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
-            song.AmountBarTimeToTicks(startTime, (int)barsTextBox.Value, (int)beatsTextBox.Value, (int)ticksTextBox.Value, out duration);
+            song.AmountBarTimeToTicks(startTime, (int)barsTextBox.Value, (int)beatsTextBox.Value, (int)ticksTextBox.Value, ref duration);
 
             pitchStart = (byte)(127 - startPitchCombo.SelectedIndex);
             pitchEnd = (byte)(127 - endPitchCombo.SelectedIndex);

@@ -239,7 +239,7 @@ namespace RenroRel.UI
 		{
 			int numBars = 0, numBeats = 0;
 			song.BeatsToBarAndBeats(song.GetNumBeatsInSong(), ref numBars, ref numBeats);
-			GoToBarDialog oGoToBarDialog = new GoToBarDialog(iLeftEdgeBars, numBars);
+			GoToBarDialog oGoToBarDialog = new GoToBarDialog(iLeftEdgeBars + 1, numBars);
 			oGoToBarDialog.ShowInTaskbar = false;
 			oGoToBarDialog.Owner = Application.Current.MainWindow;
 			Nullable<bool> result = oGoToBarDialog.ShowDialog();

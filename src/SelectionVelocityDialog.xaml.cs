@@ -86,7 +86,8 @@ namespace RenroRel
             }
             else
             {
-                // Value is scaled before Maximum is lowered, so values above 127% are not clamped.
+                // Value is scaled before Maximum is lowered, so a percent above 127 is not clamped
+                // before it is scaled.
                 startVelocityTextBox.StringFormat = "N0";
                 startVelocityTextBox.Value = (int)(startVelocityTextBox.Value * 127 / 200);
                 startVelocityTextBox.Maximum = 127;

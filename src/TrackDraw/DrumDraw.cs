@@ -529,23 +529,16 @@ namespace RenroRel.TrackDraw
 		}
 
 		/// <summary>
-		/// Index pitches.Count is the new-drum row. Indexes past it fail with pitch 0.
+		/// The rows are GetDrumList's, the pending new drum sorted in among them. Indexes past them
+		/// fail with pitch 0.
 		/// </summary>
 		public bool NoteYToPitch(int iY, ref byte ucPitch)
 		{
 			int i = GetDrumIndex(iY);
-			if (i >= 0)
+			if (i >= 0 && i <= pitches.Count)
 			{
-				if (i < pitches.Count)
-				{
-					ucPitch = GetDrumType(i);
-					return true;
-				}
-				else if (i == pitches.Count)
-				{
-					ucPitch = newDrumType;
-					return true;
-				}
+				ucPitch = GetDrumType(i);
+				return true;
 			}
 			ucPitch = 0;
 			return false;

@@ -12,7 +12,7 @@ namespace RenroRel
     public class MC_ClearBlock : MC_UndoableSongIter
     {
         public MC_ClearBlock(RenroRel.MSong.SongIter pPSelectIter, MidiTime oPStartTime, MidiTime oPEndTime, MidiMsg.MidiMsgType ePJustOneType = MidiMsg.MidiMsgType.MIDIMSG_UNDEFINED, int iPDetailType = -1)
-                :base((int)COMMAND_TYPES.CLEAR_BLOCK)
+                :base((int)MusicCommandEnum.MusicCmmdType.CLEAR_BLOCK)
         {
             // O(1)
             pSelectIter = pPSelectIter;
@@ -59,7 +59,7 @@ namespace RenroRel
                 pSongIter.GetViewFilter().SetTempShowType(eJustOneType, iDetailType);
             }
 
-            pSongIter.ClearBlock(GetStartTime(), GetEndTime(), out pUndoClip);
+            pSongIter.ClearBlock(GetStartTime(), GetEndTime(), ref pUndoClip);
 
             if (pSongIter.GetViewFilter() != null)
             {
@@ -123,7 +123,7 @@ namespace RenroRel
                              TrackAssignMethod ePAssignTrackMethod,
                              GlobalEdit glEdit,
                              Song pPPasteSong = null)
-                : base((int)COMMAND_TYPES.PASTE_BLOCK)
+                : base((int)MusicCommandEnum.MusicCmmdType.PASTE_BLOCK)
         {
             // O(1)
             pSelectIter = pPSelectIter;
@@ -187,7 +187,7 @@ namespace RenroRel
                 // The pasted span is cleared first, then the snapshot taken by Execute is written
                 // back over it.
                 pIterToUse.ClearBlock(oAtTime, oAtTime + ((pPasteSong.GetSongLengthWithLastNote().ticks + GetTicksBetweenCopies()) * GetNumCopies()),
-                             out pClip);
+                             ref pClip);
                 if (pUndoSong != null)
                 {
                     pIterToUse.PasteBlock(oAtTime, RenroRel.MSong.SongIter.PasteMethod.OVERWRITE, RenroRel.MSong.SongIter.TrackAssignMethod.PASTE_VERBATIM, oInstrumentTemplate, 0, 0, pUndoSong);
@@ -214,7 +214,7 @@ namespace RenroRel
                 SongIter oIterForPasteSong = new SongIter(pPasteSong, null, oGlobalEdit, false);
 
                 Song pTmpSong = null;
-                oIterForPasteSong.CopyBlock(0, pPasteSong.GetSongLengthWithLastNote(), out pTmpSong); // Makes a copy, preserves original.
+                oIterForPasteSong.CopyBlock(0, pPasteSong.GetSongLengthWithLastNote(), ref pTmpSong); // Makes a copy, preserves original.
                 pPasteSong = pTmpSong;
             }
 
@@ -244,7 +244,7 @@ namespace RenroRel
                 // Snapshot of what lies under the whole pasted span. It is taken with every
                 // message type shown, so undo restores all of them and not only the visible type.
                 pIterToUse.CopyBlock(oAtTime, oAtTime + ((pPasteSong.GetSongLengthWithLastNote().ticks + GetTicksBetweenCopies()) * GetNumCopies()),
-                             out pUndoSong);
+                             ref pUndoSong);
 
                 if (pSongIter.GetViewFilter() != null)
                 {
@@ -321,7 +321,7 @@ namespace RenroRel
     public class MC_InsertSpace : MC_UndoableSongIter
     {
         public MC_InsertSpace(RenroRel.MSong.SongIter pPSelectIter, MidiTime oPAtTime, MidiTime oPAmountTime)
-                :base((int)COMMAND_TYPES.INSERT_TIME)
+                :base((int)MusicCommandEnum.MusicCmmdType.INSERT_SPACE)
         {
             // O(1)
             pSelectIter = pPSelectIter;
@@ -375,7 +375,7 @@ namespace RenroRel
     public class MC_DeleteSpace : MC_UndoableSongIter
     {
         public MC_DeleteSpace(RenroRel.MSong.SongIter pPSelectIter, MidiTime oPAtTime, MidiTime oPAmountTime)
-                :base((int)COMMAND_TYPES.DELETE_TIME)
+                :base((int)MusicCommandEnum.MusicCmmdType.DELETE_SPACE)
         {
             // O(1)
             pSelectIter = pPSelectIter;
@@ -421,7 +421,7 @@ namespace RenroRel
 
             // The end passed here is inclusive. At tick 960 with 480 ticks, ticks 960 to 1439 are
             // copied, the same span DeleteRange removes.
-            pSongIter.CopyBlock(oAtTime, oAtTime + GetAmountTime() - 1, out pUndoSong);
+            pSongIter.CopyBlock(oAtTime, oAtTime + GetAmountTime() - 1, ref pUndoSong);
 
             pSongIter.DeleteRange(oAtTime, oAmountTime);
 
@@ -455,7 +455,7 @@ namespace RenroRel
     public class MC_PutMsgAtTime : MC_UndoableSongIter
     {
         public MC_PutMsgAtTime(RenroRel.MSong.SongIter pPSelectIter, MidiTime oPAtTime, MidiMsg pPMsg)
-                : base((int)COMMAND_TYPES.INSERT_MSG_AT_TIME)
+                : base((int)MusicCommandEnum.MusicCmmdType.ADD_MSG_AT_TIME)
         {
             // O(1)
             oAtTime = oPAtTime;
@@ -477,7 +477,7 @@ namespace RenroRel
             if (pSongIter.TimeNotEnd())
             {
                 MidiTime tElapsed = new MidiTime(0);
-                pSongIter.DeleteCurrentMsgWithPointer(pMsg, false, out tElapsed);
+                pSongIter.DeleteCurrentMsgWithPointer(pMsg, false, ref tElapsed);
             }
             this.SongIterFromFilterCleanup();
         }
@@ -616,7 +616,7 @@ namespace RenroRel
     public class MC_ChordIter : MC_SaveNotesBase
     {
         public MC_ChordIter(RenroRel.MSong.SongIter pPSongIter, int iPDirection, RenroRel.MSong.Chords oChords)
-                : base((int)COMMAND_TYPES.CHORD_ITER, pPSongIter)
+                : base((int)MusicCommandEnum.MusicCmmdType.CHORD_ITER, pPSongIter)
         {
             // O(1)
             oGlChords = oChords;
@@ -664,7 +664,7 @@ namespace RenroRel
     /// </summary>
     public class MC_ChordInvertUp : MC_SaveNotesBase
     {
-        public MC_ChordInvertUp(RenroRel.MSong.SongIter pPSongIter) : base((int)COMMAND_TYPES.CHORD_ITER, pPSongIter)
+        public MC_ChordInvertUp(RenroRel.MSong.SongIter pPSongIter) : base((int)MusicCommandEnum.MusicCmmdType.CHORD_INVERT, pPSongIter)
         {
             // O(1)
             pOldNotes = null;
@@ -697,7 +697,7 @@ namespace RenroRel
     /// </summary>
     public class MC_ChordInvertDown : MC_SaveNotesBase
     {
-        public MC_ChordInvertDown(RenroRel.MSong.SongIter pPSongIter) : base((int)COMMAND_TYPES.CHORD_ITER, pPSongIter)
+        public MC_ChordInvertDown(RenroRel.MSong.SongIter pPSongIter) : base((int)MusicCommandEnum.MusicCmmdType.CHORD_INVERT, pPSongIter)
         {
             // O(1)
             pOldNotes = null;
@@ -731,7 +731,7 @@ namespace RenroRel
     /// </summary>
     public class MC_ChordAnchor : MC_SaveNotesBase
     {
-        public MC_ChordAnchor(RenroRel.MSong.SongIter pSongIter, int noteOffset) : base((int)COMMAND_TYPES.CHORD_ANCHOR, pSongIter)
+        public MC_ChordAnchor(RenroRel.MSong.SongIter pSongIter, int noteOffset) : base((int)MusicCommandEnum.MusicCmmdType.CHORD_ANCHOR, pSongIter)
         {
             // O(1)
             pMsgAtPos = pSelectIter.MsgX().MakeCopy();
@@ -771,7 +771,7 @@ namespace RenroRel
     public class MC_InsertMsg : MC_UndoableSongIter
     {
         public MC_InsertMsg(RenroRel.MSong.SongIter pPSelectIter, MidiMsg pPMsg, MidiTime oPDeltaTime)
-                : base((int)COMMAND_TYPES.INSERT_MSG_DELAY_TIME)
+                : base((int)MusicCommandEnum.MusicCmmdType.INSERT_MSG)
         {
             // O(1)
             oDeltaTime = oPDeltaTime;
@@ -836,7 +836,7 @@ namespace RenroRel
     class MC_AddMultipleMsg : MC_SaveNotesBase
     {
         public MC_AddMultipleMsg(RenroRel.MSong.SongIter pPSelectIter, MidiMsg pPMsg)
-                : base((int)COMMAND_TYPES.ADD_MULTIPLE_MSG, pPSelectIter)
+                : base((int)MusicCommandEnum.MusicCmmdType.ADD_MULTIPLE_MSG, pPSelectIter)
         {
             // O(N)
             pSelectIter = pPSelectIter;
@@ -887,7 +887,7 @@ namespace RenroRel
     {
 
         public MC_Transpose(RenroRel.MSong.SongIter pPSelectIter, MidiTime oPStartTime, MidiTime oPEndTime, int iPHalfStepAdjust)
-                :base((int)COMMAND_TYPES.TRANSPOSE)
+                :base((int)MusicCommandEnum.MusicCmmdType.TRANSPOSE_BLOCK)
         {
             // O(1)
             pSelectIter = pPSelectIter;
@@ -948,7 +948,7 @@ namespace RenroRel
         public MC_SelectionProperties(RenroRel.MSong.SongIter pPSelectIter, MidiTime oPStartTime, MidiTime oPEndTime,
                                       bool bPVelocityByPercent, int iPNewVelocity,
                                       int iPCresendo, Instrument oPNewInstrument, int iPNewChannel)
-                :base((int)COMMAND_TYPES.SELECTION_PROPERTIES)
+                :base((int)MusicCommandEnum.MusicCmmdType.SELECTION_PROPERTIES)
         {
             // O(1)
             pSelectIter = pPSelectIter;
@@ -996,7 +996,7 @@ namespace RenroRel
 
             // The snapshot is taken before the change with every type shown, so undo also restores
             // messages the view hides.
-            pSongIter.CopyBlock(oStartTime, oEndTime, out pUndoSong);
+            pSongIter.CopyBlock(oStartTime, oEndTime, ref pUndoSong);
 
             if (pSongIter.GetViewFilter() != null)
             {

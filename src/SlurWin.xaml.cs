@@ -67,7 +67,7 @@ namespace RenroRel
             int beats = 0;
             int ticks = 0;
             MidiTime emin = new MidiTime();
-            song.TicksToBarTime(duration, out bars, out beats, out ticks, out emin);
+            song.TicksToBarTime(duration, ref bars, ref beats, ref ticks, ref emin);
 
             barsTextBox.Value = (int)bars;
             beatsTextBox.Value = (int)beats;
@@ -76,7 +76,7 @@ namespace RenroRel
 
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
-            song.AmountBarTimeToTicks(startTime, (int)barsTextBox.Value, (int)beatsTextBox.Value, (int)ticksTextBox.Value, out duration);
+            song.AmountBarTimeToTicks(startTime, (int)barsTextBox.Value, (int)beatsTextBox.Value, (int)ticksTextBox.Value, ref duration);
 
             pitchStart = (byte)(127 - startPitchCombo.SelectedIndex);
             pitchEnd = (byte)(127 - endPitchCombo.SelectedIndex);

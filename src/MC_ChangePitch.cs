@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using CommandPattern = RenroRel.MCommand;
 using MidiMsg = RenroRel.MSong.MidiMsg;
 using MidiMsgNote = RenroRel.MSong.MidiMsgNote;
@@ -143,7 +144,7 @@ namespace RenroRel
 
         /// <summary>
         /// The filter is kept by reference, not copied. Any later change to that filter object also
-        /// changes what Undo and redo work on.
+        /// changes what redo works on.
         /// </summary>
         public MC_ChangeDrumPitch(MidiSong sng, ViewFilter theViewFilt, byte origPitch, byte newPitch)
             : base((int)MusicCommandEnum.MusicCmmdType.CHANGE_DRUM_TYPE)
@@ -166,16 +167,35 @@ namespace RenroRel
 
         public override void Undo()
         {
-            // Undo is the same song-wide call as Execute, from time 0 to the song length, with the
-            // two pitches swapped.
-            SongIter pSongIter = new SongIter(song, viewFilt, null, false);
-            pSongIter.ChangePitchThroughout((MidiTime)0, song.GetSongLength(), setToPitch, originalPitch);   
+            // Only the notes Execute changed are turned back, found again at their times; notes
+            // that had the new pitch before stay.
+            SongIter pSongIter = new SongIter(song, null, null, false);
+            for (int i = 0; i < changedNotes.Count; i++)
+            {
+                pSongIter.GoToClosestTimeAfter(changedTimes[i]);
+                if (pSongIter.TimeNotEnd() && pSongIter.GetMessageThatMatches(changedNotes[i]) != null)
+                    ((MidiMsgNote)pSongIter.MsgX()).ChangePitch(originalPitch);
+            }
         }
 
         public override void Execute()
         {
             SongIter pSongIter = new SongIter(song, viewFilt, null, false);
+            // The notes about to change are kept, with the new pitch, for Undo.
+            changedTimes.Clear();
+            changedNotes.Clear();
+            for (pSongIter.TimeToTop(); pSongIter.TimeNotEnd(); pSongIter.TimeNextFiltered())
+                for (pSongIter.MsgToTop(); pSongIter.MsgNotEnd(); pSongIter.MsgNext())
+                    if (pSongIter.MsgX() is MidiMsgNote pNote && pNote.GetPitch() == originalPitch)
+                    {
+                        changedTimes.Add(pSongIter.GetCurrentTime());
+                        changedNotes.Add((MidiMsgNote)pNote.MakeCopy());
+                        changedNotes[changedNotes.Count - 1].ChangePitch(setToPitch);
+                    }
             pSongIter.ChangePitchThroughout((MidiTime)0, song.GetSongLength(), originalPitch, setToPitch);   
         }        
+
+        private List<MidiTime> changedTimes = new List<MidiTime>();
+        private List<MidiMsgNote> changedNotes = new List<MidiMsgNote>();
     }
 }

@@ -275,6 +275,7 @@ namespace RenroRel
         public override void Execute()
         {
             //save off the song's current time and key signatures
+            oTimeAndKeySigs.Clear();
             for (int iIndex = 0; iIndex < pSong.oTimeAndKeySigs.Count; iIndex++)
             {
                 // Each signature is copied, so SetTimeAndKeySig cannot alter the saved state
@@ -833,9 +834,13 @@ namespace RenroRel
             {
                 pSongIter.GetViewFilter().SetTempShowType(MidiMsg.MidiMsgType.MIDIMSG_UNDEFINED, -1);
             }
-            // Passing true also removes the message's time, and the amount removed is recorded for
-            // Undo.
-            pSongIter.DeleteCurrentMsgWithPointer(pSaveMsg, true, ref oSaveAmountTimeDeleted);
+            pSongIter.GoToClosestTimeAfter(oAtTime);
+            if (pSongIter.TimeNotEnd())
+            {
+                // Passing true also removes the message's time, and the amount removed is recorded
+                // for Undo.
+                pSongIter.DeleteCurrentMsgWithPointer(pSaveMsg, true, ref oSaveAmountTimeDeleted);
+            }
             if (pSongIter.GetViewFilter() != null)
             {
                 pSongIter.GetViewFilter().RestoreShowType();

@@ -171,10 +171,13 @@ namespace RenroRel
                     pSongIter.GetViewFilter().SetTempShowType(MidiMsg.MidiMsgType.MIDIMSG_UNDEFINED, -1);
                 }
 
-                // The span removed must equal the span Execute covered: clip length plus gap,
-                // times the number of copies. For example, (480 + 120) * 3 = 1800 ticks. INSERT
-                // leaves pUndoSong null, so deleting the inserted time is the whole undo.
-                pIterToUse.DeleteRange(oAtTime, ((pPasteSong.GetSongLengthWithLastNote().ticks + GetTicksBetweenCopies()) * GetNumCopies()));
+                // Each copy inserted the clip length at its own start, so the copies are taken
+                // out from the last to the first, the clip length at each. INSERT leaves pUndoSong
+                // null, so deleting the inserted time is the whole undo.
+                for (int i = GetNumCopies() - 1; i >= 0; i--)
+                {
+                    pIterToUse.DeleteRange(oAtTime + (pPasteSong.GetSongLengthWithLastNote().ticks + GetTicksBetweenCopies()) * i, pPasteSong.GetSongLengthWithLastNote());
+                }
 
                 if (pSongIter.GetViewFilter() != null)
                 {
@@ -404,7 +407,7 @@ namespace RenroRel
                 pSongIter.PasteBlock(oAtTime, RenroRel.MSong.SongIter.PasteMethod.MIX, RenroRel.MSong.SongIter.TrackAssignMethod.PASTE_VERBATIM, oInstrumentTemplate, 0, 0, pUndoSong);
             }
 
-            this.SongIterFromFilter();
+            this.SongIterFromFilterCleanup();
         }
 
         public override void Execute()
@@ -430,7 +433,7 @@ namespace RenroRel
                 pSongIter.GetViewFilter().RestoreShowType();
             }
 
-            this.SongIterFromFilter();
+            this.SongIterFromFilterCleanup();
         }
 
         public override string GetCommandName()

@@ -239,7 +239,7 @@ namespace RenroRel
 			{
 				// The song is changed first. The list is then rebuilt from it, so the rows follow
 				// the song's order.
-				this.song.DeleteTimeKey( index );
+				this.cmmdProcessor.Execute( new MC_DeleteTimeKey( this.song, index ) );
 				this.timeKeyListView.Items.RemoveAt( index );
 				this.UpdateListBox();
 				this.EnableDisableDelete();

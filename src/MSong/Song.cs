@@ -1701,7 +1701,25 @@ namespace RenroRel.MSong
 
         public void InsertTemposAndTimeKeySigsFromSong(Song pOtherSong, MidiTime oAtTime)
         {
+            // The other song's tempos go in at oAtTime plus their own tick, and its time and key
+            // signatures at the bar holding oAtTime plus their own bar.
+            int iIndex = 0;
+            for (int i = 0; i < pOtherSong.oTempos.Count; i++)
+            {
+                SetTempo(oAtTime + pOtherSong.oTempos[i].GetAtTime(), pOtherSong.oTempos[i].GetTempo(), false, ref iIndex);
+            }
 
+            int lAtBar = 0;
+            int iBeat = 0;
+            int iTick = 0;
+            MidiTime oTicksIntoBar = new MidiTime();
+            TicksToBarTime(oAtTime, ref lAtBar, ref iBeat, ref iTick, ref oTicksIntoBar);
+            for (int i = 0; i < pOtherSong.oTimeAndKeySigs.Count; i++)
+            {
+                TimeAndKeySignature pSig = pOtherSong.oTimeAndKeySigs[i];
+                SetTimeAndKeySig(lAtBar + pSig.GetAtBar(), (byte)pSig.GetNumerator(), (byte)pSig.GetDenominator(),
+                    pSig.GetFlats(), pSig.GetMajorMinor(), ref iIndex);
+            }
         }
     }
 }

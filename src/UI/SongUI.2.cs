@@ -208,6 +208,31 @@ namespace RenroRel.UI
 		}
 
 		/// <summary>
+		/// Called from File/Append. The chosen MIDI file is read into a new song, which is added
+		/// after the current song's end through the command processor, so it counts as a change.
+		/// </summary>
+		public void AppendSong()
+		{
+			if (!SongIsOpen())
+				return;
+			Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog();
+			dlg.DefaultExt = ".mid";
+			dlg.Multiselect = false;
+			dlg.Filter = "MIDI files (*.mid)|*.mid|MIDI files (*.midi)|*.midi|RMI files (*.rmi)|*.rmi";
+			if (dlg.ShowDialog() != true)
+				return;
+			Song appendSong = null;
+			if (!mappGuts.OpenSong(dlg.FileName, ref appendSong))
+			{
+				MsgBoxFunc("There was a problem opening " + dlg.FileName, 5, "Read Error");
+				return;
+			}
+			cmmdProcessor.Execute(new MC_AppendSong(song, appendSong));
+			CreateSubWinsForAllTracks();
+			DrawWindowFunc();
+		}
+
+		/// <summary>
 		/// The dialog starts at the current file name. The saved command count is recorded once a
 		/// name is chosen.
 		/// </summary>

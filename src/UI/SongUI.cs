@@ -358,7 +358,7 @@ namespace RenroRel.UI
 				MsgBoxFunc("Cannot delete the last track in the song.", 1);
 				return;
 			}
-			song.DeleteTrack((UInt16)(iSelectedSubWindow));
+			cmmdProcessor.Execute(new MC_DeleteTrack(song, (UInt16)(iSelectedSubWindow)));
 			subWindows.RemoveAt(iSelectedSubWindow);
 			// Tracks after the removed one shift down, so each later window is pointed at its new
 			// track number.

@@ -37,13 +37,11 @@ namespace RenroRel.Tests
 		}
 
 		//	The selection as a sub window holds it: on the first message at the time
-		static SongIter Sel(Song s, int iTime, int iMsg = 0)
+		static SongIter Sel(Song s, int iTime)
 		{
 			SongIter it = new SongIter(s, new ViewFilter(), null, true);
 			it.GoToClosestTimeAfter(iTime);
 			it.MsgToTop();
-			for (int i = 0; i < iMsg; i++)
-				it.MsgNext();
 			return it;
 		}
 
@@ -68,11 +66,12 @@ namespace RenroRel.Tests
 		const string TS = " T0=500000 S0=4/4k0 n1";
 
 		[Fact]
-		public void PutInsertDeleteAndMoveANote()
+		public void PutInsertAddDeleteAndMoveANote()
 		{
 			Song s = Song4();
 			Check(s, new MC_PutMsgAtTime(Sel(s, 0), 720, Note(67)), "0:60/240/100 480:62/240/100 720:67/240/100 960:64/240/100 1440:65/240/100" + TS);
 			Check(s, new MC_InsertMsg(Sel(s, 480), Note(67), 240), "0:60/240/100 480:67/240/100 720:62/240/100 1200:64/240/100 1680:65/240/100" + TS);
+			Check(s, new MC_AddMultipleMsg(Sel(s, 480), Note(66)), "0:60/240/100 480:62/240/100 480:66/240/100 960:64/240/100 1440:65/240/100" + TS);
 			Check(s, new MC_DeleteMsg(Sel(s, 480)), "0:60/240/100 720:64/240/100 1200:65/240/100" + TS);
 			Check(s, new MC_ClearMsg(Sel(s, 480)), "0:60/240/100 960:64/240/100 1440:65/240/100" + TS);
 			Check(s, new MC_MoveMsg(Sel(s, 480), 120, false), "0:60/240/100 600:62/240/100 960:64/240/100 1440:65/240/100" + TS);

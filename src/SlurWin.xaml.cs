@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MahApps.Metro.Controls;
 using RenroRel.MSong;
-using RenroRel.MCommon;
 
 namespace RenroRel
 {
@@ -66,8 +65,9 @@ namespace RenroRel
             int bars = 0;
             int beats = 0;
             int ticks = 0;
-            MidiTime emin = new MidiTime();
-            song.TicksToBarTime(duration, ref bars, ref beats, ref ticks, ref emin);
+            // The duration is an amount, read in the meter at the slur's start, as OK converts it
+            // back.
+            song.AmountTicksToBarTime(startTime, duration, ref bars, ref beats, ref ticks);
 
             barsTextBox.Value = (int)bars;
             beatsTextBox.Value = (int)beats;

@@ -247,7 +247,7 @@ namespace RenroRel
                 // Snapshot of what lies under the whole pasted span. It is taken with every
                 // message type shown, so undo restores all of them and not only the visible type.
                 pIterToUse.CopyBlock(oAtTime, oAtTime + ((pPasteSong.GetSongLengthWithLastNote().ticks + GetTicksBetweenCopies()) * GetNumCopies()),
-                             ref pUndoSong);
+                             ref pUndoSong, true);
 
                 if (pSongIter.GetViewFilter() != null)
                 {
@@ -424,7 +424,7 @@ namespace RenroRel
 
             // The end passed here is inclusive. At tick 960 with 480 ticks, ticks 960 to 1439 are
             // copied, the same span DeleteRange removes.
-            pSongIter.CopyBlock(oAtTime, oAtTime + GetAmountTime() - 1, ref pUndoSong);
+            pSongIter.CopyBlock(oAtTime, oAtTime + GetAmountTime() - 1, ref pUndoSong, true);
 
             pSongIter.DeleteRange(oAtTime, oAmountTime);
 
@@ -999,7 +999,7 @@ namespace RenroRel
 
             // The snapshot is taken before the change with every type shown, so undo also restores
             // messages the view hides.
-            pSongIter.CopyBlock(oStartTime, oEndTime, ref pUndoSong);
+            pSongIter.CopyBlock(oStartTime, oEndTime, ref pUndoSong, true);
 
             if (pSongIter.GetViewFilter() != null)
             {

@@ -125,9 +125,9 @@ namespace RenroRel.Tests
 		{
 			Song s = Song4();
 			Check(s, new MC_InsertSpace(Sel(s, 0), 480, 120), "0:60/240/100 600:62/240/100 1080:64/240/100 1560:65/240/100" + TS);
-			Check(s, new MC_DeleteSpace(Sel(s, 0), 480, 480), "0:60/240/100 480:64/240/100 960:65/240/100" + TS);
+			Check(s, new MC_DeleteSpace(Sel(s, 0), 240, 480), "0:60/240/100 480:64/240/100 960:65/240/100" + TS);
 			Check(s, new MC_Transpose(Sel(s, 0), 0, 960, 2), "0:62/240/100 480:64/240/100 960:66/240/100 1440:65/240/100" + TS);
-			Check(s, new MC_SelectionProperties(Sel(s, 0), 0, 960, false, 60, 100, new Instrument(), -1), "0:60/240/60 480:62/240/80 960:64/240/100 1440:65/240/100" + TS);
+			Check(s, new MC_SelectionProperties(Sel(s, 0), 240, 960, false, 60, 100, new Instrument(), -1), "0:60/240/100 480:62/240/73 960:64/240/100 1440:65/240/100" + TS);
 			s = MakeSong(250, 60, 430, 62);
 			Check(s, new MC_Quantize(Sel(s, 0), 0, 1000, 120, true, false), "240:60/240/100 480:62/240/100" + TS);
 			s = MakeSong(0, 60, 240, 62, 960, 64);

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using JalreLin;
+using RenroRel.MSong;
+using RenroRel.TrackDraw;
+using Xunit;
+using static RenroRel.MSong.MEnums;
+
+namespace RenroRel.Tests
+{
+	public class StaffDrawTests
+	{
+		//	As NoteSubWindow creates it (snap 1/16), laid out in an 800 x 300 note area
+		static StaffDraw Layout(Song s, ClefEnumType eClef = ClefEnumType.TREBLE_CLEF_UP_STEM)
+		{
+			ViewOptions vo = new ViewOptions();
+			vo.m_eClefType = eClef;
+			StaffDraw o = new StaffDraw(s, new ViewFilter(), vo, (l, t, r, b, iTime, iInBar, iMsg, iType) => { }, () => 1.0 / 16);
+			o.Layout(new DrawRect(0, 0, 800, 300));
+			return o;
+		}
+
+		//	Notes given as time, pitch, length, ...
+		static Song MakeSong(params int[] ia)
+		{
+			Song s = new Song();			//	4/4, 384 ticks per quarter
+			for (int i = 0; i < ia.Length; i += 3)
+				s.PutMessage(ia[i], new MidiMsgNote(0, 0, (byte)ia[i + 1], ia[i + 2], 100, -1, 0));
+			return s;
+		}
+
+		static List<DrawItemInfo> Items(MeasureDrawInfo m)
+		{
+			List<DrawItemInfo> l = new List<DrawItemInfo>();
+			for (int i = 0; i < m.NumTimeGroups(); i++)
+				l.AddRange(m.GetTimeGroup(i));
+			return l;
+		}
+
+		[Fact]
+		public void BarLaysOutDurationTypesAndFillingRests()
+		{
+			StaffDraw o = Layout(MakeSong(0, 72, 384, 384, 74, 192, 576, 76, 288, 864, 77, 96,
+				960, 79, 128, 1088, 77, 128, 1216, 76, 128, 1536 + 384, 72, 384));
+			string[] sa = { "", "" };
+			for (int i = 0; i < 2; i++)
+				foreach (DrawItemInfo d in Items(o.oMeasures[i]))
+					sa[i] += (d is NoteDrawItem n ? "N" + n.GetDurationType() : "R" + ((RestDrawItem)d).GetDurationType()).Replace("NDT_", "") + " ";
+			Assert.Equal("N4 N8 N8D N16 N12 N12 N12 R8 ", sa[0]);
+			Assert.Equal("R4 N4 R2 ", sa[1]);
+			Assert.Equal(NoteDurationType.NDT_1, ((RestDrawItem)Items(o.oMeasures[2])[0]).GetDurationType());
+		}
+
+		[Fact]
+		public void AccidentalsFollowKeyAndBar()
+		{
+			Song s = MakeSong(0, 65, 192, 384, 66, 192, 768, 66, 192, 1344, 71, 192, 1536, 66, 192);
+			s.PutToTop();
+			s.PutMessage(1152, new MidiMsgNote(0, 0, 70, 192, 100, -1, 0, 0, MidiMsgNote.AccidentalType.AT_FLAT));
+			s.SetKeySig(0, TimeAndKeySignature.Flats.KEY_D, TimeAndKeySignature.MajorMinor.MAJOR);
+			StaffDraw o = Layout(s);
+			List<NoteDrawItem> l = new List<NoteDrawItem>();
+			string sShown = "";
+			for (int i = 0; i < 2; i++)
+				foreach (DrawItemInfo d in Items(o.oMeasures[i]))
+					if (d is NoteDrawItem n)
+					{
+						l.Add(n);
+						sShown += n.GetSharpFlatDisplayType() + (o.AccidentalShown(n) ? "+ " : "- ");
+					}
+			Assert.Equal("SN_NATURAL+ SN_SHARP+ SN_SHARP- SN_FLAT+ SN_NATURAL+ SN_SHARP- ", sShown);
+			Assert.Equal(l[4].GetNoteStaffDrawPos(), l[3].GetNoteStaffDrawPos());		//	B flat on B's line
+		}
+
+		[Fact]
+		public void PitchAndStaffPositionRoundTrip()
+		{
+			Song s = new Song();
+			s.SetKeySig(0, TimeAndKeySignature.Flats.KEY_G, TimeAndKeySignature.MajorMinor.MAJOR);
+			int[] iaInG = { 43, 48, 50, 52, 54, 55, 57, 59, 60, 62, 64, 66, 67, 69, 71, 72, 79 };
+			foreach (ClefEnumType e in new[] { ClefEnumType.TREBLE_CLEF_UP_STEM, ClefEnumType.BASS_CLEF_UP_STEM, ClefEnumType.GRAND_CLEF })
+			{
+				StaffDraw o = Layout(s, e);
+				foreach (int iPitch in iaInG)
+				{
+					int iValue = 0;
+					Assert.True(o.YToMIDIValue((int)Math.Round(o.MIDIValueToY(iPitch)), ref iValue));
+					Assert.Equal(iPitch, iValue);
+				}
+				int iF = 0;
+				o.YToMIDIValue((int)o.MIDIValueToY(65), ref iF);
+				Assert.Equal(66, iF);			//	the F line is F sharp in G
+				float fStep = o.MIDIValueToY(59) - o.MIDIValueToY(60);
+				Assert.Equal(e == ClefEnumType.GRAND_CLEF ? 45 : 5, fStep);		//	B3 goes to the bass staff
+			}
+			Assert.Equal(40, Layout(s).MIDIValueToY(64) - Layout(s).MIDIValueToY(77));		//	treble E4 to F5 lines
+			StaffDraw oBass = Layout(s, ClefEnumType.BASS_CLEF_UP_STEM);
+			Assert.Equal(40, oBass.MIDIValueToY(43) - oBass.MIDIValueToY(57));			//	bass G2 to A3 lines
+		}
+
+		[Fact]
+		public void TimeToXAndBackAcrossMeterChange()
+		{
+			Song s = new Song();
+			s.SetTimeSig(1, 3, 4);
+			StaffDraw o = Layout(s);
+			float fX = 0, fEndOfBar0 = 0;
+			MidiTime oTime = new MidiTime();
+			foreach (int t in new[] { 0, 100, 1535, 1536, 1536 + 700, 1536 + 1152, 1536 + 1152 + 1000 })
+			{
+				Assert.True(o.TimeToX(t, ref fX));
+				Assert.True(o.XToTime((int)fX, ref oTime, false, 384));
+				Assert.InRange(t - oTime.ticks, 0, 16);
+				if (t == 1535)
+					fEndOfBar0 = fX;
+			}
+			o.TimeToX(1536, ref fX);
+			Assert.True(fX - fEndOfBar0 > 30);			//	bar 1 opens with its 3/4
+			o.TimeToX(1536 + 1152 + 500, ref fX);
+			o.XToTime((int)fX, ref oTime, true, 384);
+			Assert.Equal(1536 + 1152 + 480, oTime.ticks);		//	snapped within the bar
+		}
+	}
+}

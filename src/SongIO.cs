@@ -56,6 +56,7 @@ namespace RenroRel
             byte sTrackChannel = 0;
             int iLastLSBController = -1;
             int iLastMSBAmount = -1;
+            MidiMsgControlChange pLastMSBMsg = null;
             List<MidiMsgNote> cOrphanList = new List<MidiMsgNote>();
 
             MidiReader reader = new MidiReader();
@@ -94,7 +95,7 @@ namespace RenroRel
                     MSMTimeSignature pTimeSigChange;
                     MSMKeySignature pKeySigChange;
                     MSMText pMetaEvent;
-                    if ( pTempoTrack.MsgX().eType > MidiStreamMessage.MSMType.MSM_NOTE_OFF + 1 ) 
+                    if ( pTempoTrack.MsgX().eType > MidiStreamMessage.MSMType.MSM_SMPTE_OFFSET ) 
                     {
                         MidiTimeMessage pMessageWithTime = (MidiTimeMessage)pTempoTrack.MsgX();
                         msgEndTime.ticks += (int)pMessageWithTime.GetDeltaTime();
@@ -252,7 +253,7 @@ namespace RenroRel
                         MSMPolyAfterTouch pAfterTouchEventPoly;
                         MSMChannelAfterTouch pAfterTouchEventChannel;
                         MidiTimeMessage pMessageWithTime;
-                        if ( pTrack.MsgX().eType > MidiStreamMessage.MSMType.MSM_NOTE_OFF ) 
+                        if ( pTrack.MsgX().eType > MidiStreamMessage.MSMType.MSM_SMPTE_OFFSET ) 
                         {
                             pMessageWithTime = (MidiTimeMessage)pTrack.MsgX();
                             // 255 means this message gives no channel. Only note-on, pitch wheel
@@ -424,10 +425,12 @@ namespace RenroRel
                                     }
                                     break;
                                 case MidiStreamMessage.MSMType.MSM_POLY_AFTERTOUCH:
+                                    bSkipTrack = false;
                                     pAfterTouchEventPoly = (MSMPolyAfterTouch)pTrack.MsgX();
                                     pSong.PutMessage( msgEndTime, new MidiMsgPolyAftertouch( pAfterTouchEventPoly.GetChannel(), (ushort)sNumber, pAfterTouchEventPoly.GetNote(), pAfterTouchEventPoly.GetAfterTouchAmount() ) );
                                     break;
                                 case MidiStreamMessage.MSMType.MSM_CHANNEL_AFTERTOUCH:
+                                    bSkipTrack = false;
                                     pAfterTouchEventChannel = (MSMChannelAfterTouch)pTrack.MsgX();
                                     pSong.PutMessage( msgEndTime, new MidiMsgChannelAftertouch( pAfterTouchEventChannel.GetChannel(), (ushort)sNumber, pAfterTouchEventChannel.GetAfterTouchAmount() ) );
                                     break;
@@ -446,19 +449,20 @@ namespace RenroRel
                                     sChannel = pContChange.GetChannel();
                                     // A 14-bit controller arrives as an MSB message and then its
                                     // LSB. The MSB is stored at once as MSB*128. If the next
-                                    // controller message is the matching LSB, a second message
-                                    // with MSB*128+LSB is stored under the MSB's controller
-                                    // number. For example, MSB 64 and LSB 5 give 8197.
+                                    // controller message is the matching LSB, that message takes
+                                    // the value MSB*128+LSB. For example, MSB 64 and LSB 5 give
+                                    // 8197.
                                     // iLastLSBController holds the MSB controller number still
                                     // waiting for its LSB.
                                     if ( ( iLastLSBController != -1 ) && ( UtilFunc.IsControllerLSBOf(pContChange.GetControlType(), (byte)iLastLSBController ) ) ) 
                                     {
-                                        pSong.PutMessage( msgEndTime, new MidiMsgControlChange( sChannel, (ushort)sNumber, (byte)iLastLSBController, (ushort)( iLastMSBAmount * 128 + pContChange.GetControlAmount() ) ) );
+                                        pLastMSBMsg.SetControlPos( (ushort)( iLastMSBAmount * 128 + pContChange.GetControlAmount() ) );
                                         iLastLSBController = -1;
                                     }
                                     else if ( UtilFunc.Is2ByteController(pContChange.GetControlType() ) ) 
                                     {
-                                        pSong.PutMessage( msgEndTime, new MidiMsgControlChange( sChannel, (ushort)sNumber, pContChange.GetControlType(), (ushort)( pContChange.GetControlAmount() * 128 ) ) );
+                                        pLastMSBMsg = new MidiMsgControlChange( sChannel, (ushort)sNumber, pContChange.GetControlType(), (ushort)( pContChange.GetControlAmount() * 128 ) );
+                                        pSong.PutMessage( msgEndTime, pLastMSBMsg );
                                         iLastLSBController = pContChange.GetControlType();
                                         iLastMSBAmount = pContChange.GetControlAmount();
                                     }
@@ -600,7 +604,7 @@ namespace RenroRel
             {
                 // Each tempo change crossed adds its span at the old rate before the rate
                 // switches.
-                while ((iTempoIter + 1 < pTempoArray.Count) && (pTempoArray[iTempoIter].GetAtTime() < oMIDITime)) 
+                while ((iTempoIter + 1 < pTempoArray.Count) && (pTempoArray[iTempoIter + 1].GetAtTime() <= oMIDITime)) 
                 {
                     iTempoIter++;
                     dSplitSecondTime += (int)(pTempoArray[iTempoIter].GetAtTime().ticks - (double)iLastMIDITime ) * dTicksToSplitSeconds;
@@ -719,11 +723,24 @@ namespace RenroRel
             msgEndTime = 0;
             pSong.FirstTimeAndKeySig( out pNextTimeAndKeySig );
             // Author and instructions are written as the first and second comments at time 0. The
-            // loader maps the first two tick-0 comments back to these fields in this order.
+            // loader maps the first two tick-0 comments back to these fields in this order, so
+            // both are written even when empty. The track-zero messages the loader kept follow.
             oWriter.WriteText( 0, MIDIToMemoryWriter.TextType.TT_TRACK_NAME, pSong.GetTitle() );
-            oWriter.WriteText( 0, MIDIToMemoryWriter.TextType.TT_COMMENT, pSong.GetAuthor() );
-            oWriter.WriteText( 0, MIDIToMemoryWriter.TextType.TT_COMMENT, pSong.GetInstructions() );
+            oWriter.WriteText( 0, MIDIToMemoryWriter.TextType.TT_COMMENT, pSong.GetAuthor() ?? "" );
+            oWriter.WriteText( 0, MIDIToMemoryWriter.TextType.TT_COMMENT, pSong.GetInstructions() ?? "" );
             oWriter.WriteText( 0, MIDIToMemoryWriter.TextType.TT_COPYRIGHT_NOTICE, pSong.GetCopyright() );
+            for ( int iZeroIter = 0; iZeroIter < pSong.GetNumTrackZeroMessages(); iZeroIter++ ) 
+            {
+                pMsg = pSong.GetTrackZeroMessage( iZeroIter );
+                if ( pMsg.GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_TEXT ) 
+                {
+                    oWriter.WriteText( 0, (MIDIToMemoryWriter.TextType)( (MidiMsgText)pMsg ).GetTextType(), ( (MidiMsgText)pMsg ).GetText() );
+                }
+                else if ( pMsg.GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_SYS_EXCLUSIVE ) 
+                {
+                    oWriter.WriteSysExclusive( 0, ( (MidiMsgSysExclusive)pMsg ).GetDataLen(), ( (MidiMsgSysExclusive)pMsg ).GetData() );
+                }
+            }
             oWriter.WriteTimeSig( 0, (byte)pNextTimeAndKeySig.GetNumerator(), (byte)pNextTimeAndKeySig.GetDenominator() );
             oWriter.WriteKeySig( 0, (byte)pNextTimeAndKeySig.GetFlats(), (MIDIToMemoryWriter.ScaleType)pNextTimeAndKeySig.GetMajorMinor() );
             oWriter.WriteTempo( 0, uTempoChange );

@@ -232,6 +232,7 @@ namespace RenroRel.MSong
 
 		public byte GetControllerNumber() { return ucController; }
 		public ushort GetControlPos() { return uControlPos; }
+		public void SetControlPos(ushort u) { uControlPos = u; }
 		public override int GetTypeDetail() { return ucController; }
 		public bool IsDefaultValue() { return uControlPos == MEnums.iaControllerDefaultVal[ucController]; }
 

@@ -542,8 +542,7 @@ namespace RenroRel.Writer
             WriteCompressedNum(ulDeltaTime);
             WriteUChar(0xFF);
             WriteUChar(ucType);
-            // The length is written as a single raw byte.
-            WriteUChar(ucDataLen);
+            WriteCompressedNum(ucDataLen);
             for (uint i=0;i<ucDataLen;i++)
             {
                 WriteUChar(ucpData[i]);

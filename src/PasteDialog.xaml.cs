@@ -72,9 +72,13 @@ namespace RenroRel
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
             // Convert the one-based bar and beat back to zero-based before they become ticks in
-            // pasteAt.
-            song.BarTimeToTicks((int)barsTextBox.Value - 1, (int)beatsTextBox.Value - 1,
-                (int)ticksTextBox.Value, ref pasteAt);
+            // pasteAt. A position that does not fit the meter keeps the dialog open.
+            if (!song.BarTimeToTicks((int)barsTextBox.Value - 1, (int)beatsTextBox.Value - 1,
+                (int)ticksTextBox.Value, ref pasteAt))
+            {
+                MessageBox.Show(this, "Invalid paste position.", "Music Masterworks", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
             numCopies = (int)numCopiesBox.Value;
             ticksBetweenCopies = (int)spaceBetweenBox.Value;
 
@@ -113,65 +117,6 @@ namespace RenroRel
         private void HelpButton_Click(object sender, RoutedEventArgs e)
         {
             MainWindow.LoadHelp("mm_paste.html");
-        }
-    }
-
-    public class SelectionRange
-    {
-        // these are per midi start and end time in ticks
-        public MidiTime oStartTime = new MidiTime(0);
-        public MidiTime oEndTime = new MidiTime(0);
-
-        public void SetStartTime(MidiTime oPStartTime)
-        {
-            oStartTime = oPStartTime;
-        }
-
-        public void SetEndTime(MidiTime oPEndTime)
-        {
-            oEndTime = oPEndTime;
-            // Only the end is clamped, so set the start first to keep the range from being
-            // reversed.
-            if (oEndTime < oStartTime)
-            {
-                oEndTime = oStartTime;
-            }
-        }
-
-        public MidiTime GetStartTime()
-        {
-            return oStartTime;
-        }
-
-        public MidiTime GetEndTime()
-        {
-            return oEndTime;
-        }
-    }
-
-    public class MetronomeInfo
-    {
-        public int iTicksPerBeat;
-        public int iNumCountInBeats;
-
-        public byte iMetronomeChannel;
-        public byte iMetronomeInstrument;
-        public byte iMetronomePitch;
-        public byte iMetronomeVolume;
-        public int iMetronomeDuration; // in ticks
-        
-        public MetronomeInfo()
-        {
-            iTicksPerBeat = 384;
-            iNumCountInBeats = 0;
-
-            // Zero-based channel 9 is General MIDI channel 10, the percussion channel.
-            iMetronomeChannel = 9;
-            iMetronomeInstrument = 0;
-            iMetronomePitch = 42; // Closed hihat
-            iMetronomeVolume = 64;
-            // 196 ticks is about half a beat at 384 ticks per beat.
-            iMetronomeDuration = 196;
         }
     }
 }

@@ -358,12 +358,16 @@ namespace RenroRel.UI
 				MsgBoxFunc("Cannot delete the last track in the song.", 1);
 				return;
 			}
-			cmmdProcessor.Execute(new MC_DeleteTrack(song, (UInt16)(iSelectedSubWindow)));
+			UInt16 uTrack = 0, uShownTrack = 0;
+			subWindows[iSelectedSubWindow].GetViewFilter().GetFirstTrackShown(ref uTrack);
+			cmmdProcessor.Execute(new MC_DeleteTrack(song, uTrack));
 			subWindows.RemoveAt(iSelectedSubWindow);
-			// Tracks after the removed one shift down, so each later window is pointed at its new
-			// track number.
-			for (int i = iSelectedSubWindow; i < subWindows.Count; i++)
-				subWindows[i].SetViewedTrack((UInt16)(i));
+			iViewScrollPos = Math.Max(0, Math.Min(iViewScrollPos, subWindows.Count - GlobalSettings.GetIntSetting("MaxNumSubWindows")));
+			// Tracks after the removed one shift down, so each window of a later track is pointed
+			// at its new track number.
+			for (int i = 0; i < subWindows.Count; i++)
+				if (subWindows[i].GetViewFilter().GetFirstTrackShown(ref uShownTrack) && uShownTrack > uTrack)
+					subWindows[i].SetViewedTrack((UInt16)(uShownTrack - 1));
 			CreateScrollBarsFunc(Math.Min(subWindows.Count, GlobalSettings.GetIntSetting("MaxNumSubWindows")));
 			SetSelectedSubWindow(0);
 			DrawWindowFunc();

@@ -54,6 +54,7 @@ namespace RenroRel
             // Saving persists the values for later runs; without it, the changes last only for
             // this session.
             Properties.Settings.Default.Save();
+            this.DialogResult = true;
         }
 
         private void HelpButton_Click(object sender, RoutedEventArgs e)

@@ -97,7 +97,7 @@ namespace RenroRel
             else
                 writeOverRadio.IsChecked = true;
 
-            if (assignMethod == MSong.SongIter.TrackAssignMethod.ASSIGN_TRACK_BY_CHANNEL_AND_INSTRUMENT)
+            if (assignMethod == MSong.SongIter.TrackAssignMethod.FORCE_TRACK_CHANNEL_INSTRUMENT)
                 forceRadio.IsChecked = true;
             else
                 assignRadio.IsChecked = true;
@@ -210,8 +210,9 @@ namespace RenroRel
                 return;
             }
             // This is a length, not a position, so the boxes are already zero-based and nothing is
-            // subtracted.
-            if (!editSong.BarTimeToTicks((int)amountBarsBox.Value, (int)amountBeatsBox.Value, (int)amountTicksBox.Value, ref fitToTime))
+            // subtracted. It is read only when fitting is on.
+            bFitToTime = (fitToTimeCheckbox.IsChecked == true);
+            if (bFitToTime && !editSong.BarTimeToTicks((int)amountBarsBox.Value, (int)amountBeatsBox.Value, (int)amountTicksBox.Value, ref fitToTime))
             {
                 System.Windows.MessageBox.Show(this, "Invalid fit-to time.", "Music Masterworks", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;

@@ -733,10 +733,9 @@ namespace RenroRel
             // int.MaxValue marks that no change is pending on that side.
             oFirstSongTempoChange = int.MaxValue;
             msgEndTime = int.MaxValue;
-            bool bCustomDelayInsertedAlready = false;
 
             // This loop merges time signature changes and tempo changes into one ascending list on
-            // the tempo track. oLastTimeSig holds the absolute tick of the last change written,
+            // the tempo track. oLastTimeSig holds the output tick of the last change written,
             // and oFirstSongTempoChange holds the next time signature's tick. When both fall on
             // the same tick, the tempo is written first because the comparison is strict.
             do 
@@ -767,48 +766,31 @@ namespace RenroRel
                 {
                     if ( oFirstSongTempoChange < msgEndTime ) 
                     {
-                        MidiTime msgRelEndTime = oFirstSongTempoChange - oLastTimeSig;
-                        // The count-in delay is added only to the first delta, because every later
-                        // delta is relative to the one before it.
-                        if ( !bCustomDelayInsertedAlready ) 
+                        // A change up to the start tick goes at the output start. A later one keeps
+                        // its distance from the start, after the count-in, like the notes. For
+                        // example, start 1000, count-in 1920: a change at 1480 goes at 2400.
+                        MidiTime msgOutTime = 0;
+                        if ( oFirstSongTempoChange.ticks > iTicksStartTime ) 
                         {
-                            msgRelEndTime += iNumCusomMetronomeTicks;
-                            bCustomDelayInsertedAlready = true;
-                        }
-                        if ( msgRelEndTime < iTicksStartTime ) 
-                        {
-                            msgRelEndTime = 0;
-                        }
-                        else 
-                        {
-                            msgRelEndTime -= iTicksStartTime;
+                            msgOutTime = oFirstSongTempoChange - iTicksStartTime + iNumCusomMetronomeTicks;
                         }
 
-                        oWriter.WriteTimeSig( (uint)msgRelEndTime.ticks, (byte)pNextTimeAndKeySig.GetNumerator(), (byte)pNextTimeAndKeySig.GetDenominator() );
+                        oWriter.WriteTimeSig( (uint)( msgOutTime - oLastTimeSig ).ticks, (byte)pNextTimeAndKeySig.GetNumerator(), (byte)pNextTimeAndKeySig.GetDenominator() );
                         // The key signature uses delta 0, so it lands on the same tick as its time
                         // signature.
                         oWriter.WriteKeySig( 0, (byte)pNextTimeAndKeySig.GetFlats(), (MIDIToMemoryWriter.ScaleType)pNextTimeAndKeySig.GetMajorMinor() );
-                        oLastTimeSig = oFirstSongTempoChange;
+                        oLastTimeSig = msgOutTime;
                         oFirstSongTempoChange = int.MaxValue;
                     }
                     else 
                     {
-                        MidiTime msgRelEndTime = msgEndTime - oLastTimeSig;
-                        if ( !bCustomDelayInsertedAlready ) 
+                        MidiTime msgOutTime = 0;
+                        if ( msgEndTime.ticks > iTicksStartTime ) 
                         {
-                            msgRelEndTime += iNumCusomMetronomeTicks;
-                            bCustomDelayInsertedAlready = true;
+                            msgOutTime = msgEndTime - iTicksStartTime + iNumCusomMetronomeTicks;
                         }
-                        if ( msgRelEndTime < iTicksStartTime ) 
-                        {
-                            msgRelEndTime = 0;
-                        }
-                        else 
-                        {
-                            msgRelEndTime -= iTicksStartTime;
-                        }
-                        oWriter.WriteTempo( (uint)msgRelEndTime.ticks, uTempoChange );
-                        oLastTimeSig = msgEndTime;
+                        oWriter.WriteTempo( (uint)( msgOutTime - oLastTimeSig ).ticks, uTempoChange );
+                        oLastTimeSig = msgOutTime;
                         msgEndTime = int.MaxValue;
                     }
                 }
@@ -1015,9 +997,9 @@ namespace RenroRel
 
             if (metronomeInfo != null) {
                 // iTicksPerBeat must be positive. Zero throws in the modulo, and a negative value
-                // keeps the loop from reaching stopIter. For example, a start of 1000 with 480
-                // ticks per beat gives a first delta of 40.
-                int initialDelta = iTicksStartTime % metronomeInfo.iTicksPerBeat;
+                // keeps the loop from reaching stopIter. The first click comes on the first beat
+                // from the start: a start of 1000 with 480 ticks per beat gives a delta of 440.
+                int initialDelta = ( metronomeInfo.iTicksPerBeat - iTicksStartTime % metronomeInfo.iTicksPerBeat ) % metronomeInfo.iTicksPerBeat;
                 oWriter.MakeNewTrack();
                 MidiTime metronomeIter = iTicksStartTime + initialDelta;
                 MidiTime stopIter = lastWriteTime + iNumCusomMetronomeTicks;

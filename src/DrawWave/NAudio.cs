@@ -335,8 +335,8 @@ namespace DrawWave
 
     /// <summary>
     /// Reads the whole data chunk into memory and converts it to 16-bit. Mono and stereo are
-    /// accepted with IEEE float or 8, 16, 24 or 32-bit PCM. Other channel counts or PCM depths
-    /// return false.
+    /// accepted with IEEE float or 8, 16, 24 or 32-bit PCM, plain or extensible. Other channel
+    /// counts or PCM depths return false.
     /// </summary>
     static private bool LoadWaveFileToArray(string waveFileName, out short[,] wArray, out int sampPerSec)
     {
@@ -344,11 +344,16 @@ namespace DrawWave
       sampPerSec = 0;
       using (WaveFileReader wfR = new WaveFileReader(waveFileName))
       {
+        // A WAVE_FORMAT_EXTENSIBLE file is read as the PCM or float format it wraps: its sub-format
+        // GUID starts, 6 bytes into the extra data, with that format's tag.
+        WaveFormatEncoding encoding = wfR.WaveFormat.Encoding;
+        if (encoding == WaveFormatEncoding.Extensible)
+          encoding = (WaveFormatEncoding)BitConverter.ToUInt16(((WaveFormatExtraData)wfR.WaveFormat).ExtraData, 6);
         if (wfR.WaveFormat.Channels == 2)
         {
           sampPerSec = wfR.WaveFormat.SampleRate;
           int nSamplesToUse = 0;
-          if (wfR.WaveFormat.Encoding == WaveFormatEncoding.IeeeFloat)
+          if (encoding == WaveFormatEncoding.IeeeFloat)
           {
             byte[] byteArr = new byte[wfR.Length];
             wfR.Read(byteArr, 0, (int)wfR.Length);
@@ -362,7 +367,7 @@ namespace DrawWave
               wArray[iter % 2, iter / 2] = (short)(BitConverter.ToSingle(byteArr, iter * 4) * Int16.MaxValue);
             }
           }
-          else if (wfR.WaveFormat.Encoding == WaveFormatEncoding.Pcm)
+          else if (encoding == WaveFormatEncoding.Pcm)
           {
             if (wfR.WaveFormat.BitsPerSample == 8)
             {
@@ -372,7 +377,8 @@ namespace DrawWave
               wArray = new short[2, nSamplesToUse / 2];
               for (int iter = 0; iter < nSamplesToUse; ++iter)
               {
-                wArray[iter % 2, iter / 2] = (short)(byteArr[iter]);
+                // 8-bit samples are unsigned around 128: 192 becomes 16384.
+                wArray[iter % 2, iter / 2] = (short)((byteArr[iter] - 128) << 8);
               }
             }
             else if (wfR.WaveFormat.BitsPerSample == 16)
@@ -421,7 +427,7 @@ namespace DrawWave
         {
           sampPerSec = wfR.WaveFormat.SampleRate;
           int nSamplesToUse = 0;
-          if (wfR.WaveFormat.Encoding == WaveFormatEncoding.IeeeFloat)
+          if (encoding == WaveFormatEncoding.IeeeFloat)
           {
             byte[] byteArr = new byte[wfR.Length];
             wfR.Read(byteArr, 0, (int)wfR.Length);
@@ -432,7 +438,7 @@ namespace DrawWave
               wArray[0, iter] = (short)(BitConverter.ToSingle(byteArr, iter * 4) * Int16.MaxValue);
             }
           }
-          else if (wfR.WaveFormat.Encoding == WaveFormatEncoding.Pcm)
+          else if (encoding == WaveFormatEncoding.Pcm)
           {
             if (wfR.WaveFormat.BitsPerSample == 8)
             {
@@ -442,7 +448,7 @@ namespace DrawWave
               wArray = new short[1, nSamplesToUse];
               for (int iter = 0; iter < nSamplesToUse; ++iter)
               {
-                wArray[0, iter] = (byteArr[iter]);
+                wArray[0, iter] = (short)((byteArr[iter] - 128) << 8);
               }
             }
             else if (wfR.WaveFormat.BitsPerSample == 16)

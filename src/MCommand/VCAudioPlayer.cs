@@ -116,10 +116,10 @@ namespace RenroRel.MCommand
         {
             this._bUseFirstTimeSigForBeat =  bUseFirstTimeSigForBeat;
             this.metronomeInfo.iNumCountInBeats = iMetronomeCountInBeats;
-            this.metronomeInfo.iMetronomeChannel = (int)iMetronomeChannel;
-            this.metronomeInfo.iMetronomeInstrument = (int)iMetronomeInstrument;
-            this.metronomeInfo.iMetronomePitch = (int)iMetronomePitch;
-            this.metronomeInfo.iMetronomeVolume = (int)iMetronomeVolume;
+            this.metronomeInfo.iMetronomeChannel = iMetronomeChannel;
+            this.metronomeInfo.iMetronomeInstrument = iMetronomeInstrument;
+            this.metronomeInfo.iMetronomePitch = iMetronomePitch;
+            this.metronomeInfo.iMetronomeVolume = iMetronomeVolume;
             this._iMetronomeBeatEverySetting = iMetronomeBeatEvery;
             this._iMetronomeNoteDurationSetting = iMetronomeNoteDuration;
         }
@@ -238,7 +238,7 @@ namespace RenroRel.MCommand
                 SongIO songIO = new SongIO();
                 MIDIToMemoryWriter memWriter = new MIDIToMemoryWriter(song.GetTicksPerQuarter(), null);
                 if (!songIO.SaveSongToMemory(memWriter, song, oPStartTime.ticks, oPEndTime.ticks, false, pPPlayFilter, dInitialPlayDelay, bMetronome ? this.metronomeInfo : null))
-                    return true;
+                    return false;
 
                 // The done-block and transfer-done events must exist before hVCSentBlock is set,
                 // because the helper opens them by name while handling the block.
@@ -263,7 +263,7 @@ namespace RenroRel.MCommand
                 this.AddWaveData(ref playInfo, song, (int)oPStartTime.ticks, (int)oPEndTime.ticks, pPPlayFilter, dInitialPlayDelay);
 
                 MemoryMappedFile fileNotifyTimes = null;
-                if (songIO.aMIDINotifyTimes.Length > 1)
+                if (songIO.numNotifications > 0)
                 {
                     if (eRecordSongToWave == VCAudioPlayer.WaveRecordType.RECORD_SONG_TO_WAVE)
                     {
@@ -469,11 +469,11 @@ namespace RenroRel.MCommand
             double dInputQN = (double)song.GetTicksPerQuarter() * 1000000.0 / uTempo;
             double dDivisorToMillis = 1.0 / dInputQN;
 
-            double dPlayTime = (songIter.GetCurrentTime().ticks - startTime) * dDivisorToMillis;
             songIter.GoToClosestTimeAfter(new MidiTime(startTime));
             while (songIter.GetCurrentTime() <= (MidiTime)endTime && songIter.TimeNotEnd())
             {
-                dPlayTime += songIter.GetCurrentDeltaTime().ticks * dDivisorToMillis;
+                // Seconds from the start of the range to this time point.
+                double dPlayTime = (songIter.GetCurrentTime().ticks - startTime) * dDivisorToMillis;
                 songIter.MsgToTop();
                 while (songIter.MsgNotEnd())
                 {
@@ -553,7 +553,7 @@ namespace RenroRel.MCommand
             // Index 0 is the time notify, 1 is the auto-stop, and 2 is the record receive, which
             // exists only if it was opened. The 100 ms timeout lets the loop notice
             // _bStopThreadASAP.
-            while ((ret == WaitHandle.WaitTimeout || ret == 0 || ret == 1 || ret == 2) && !this._bStopThreadASAP)
+            while ((ret == WaitHandle.WaitTimeout || ret == 0 || ret == 1 || ret == 2) && !this._bStopThreadASAP && this.audioThread == Thread.CurrentThread)
             {
                 if (ret == 0)
                 {
@@ -625,7 +625,7 @@ namespace RenroRel.MCommand
                     // Timestamps are scaled into song ticks and rounded to nearest. With 480 ticks
                     // per quarter and a uTempo of 500000, the factor is 0.000096, so a difference
                     // of 10,000,000 becomes 960 ticks. Negative results clamp to tick 0.
-                    int iTime = (int)((uAtTime - recordInfoStruct.startingTime) * dDivisorToMillis + 0.5);
+                    int iTime = (int)(((Int64)uAtTime - (Int64)recordInfoStruct.startingTime) * dDivisorToMillis + 0.5);
                     if (iTime < 0)
                         iTime = 0;
                     MidiTime atTime = (MidiTime)iTime;
@@ -779,22 +779,30 @@ namespace RenroRel.MCommand
                     {
                         loopbackRecorder.StopRecording();
                     }
-                    if (this.waveRecorder != null && this.waveRecorder.IsRecording)
-                    {
-                        this.waveRecorder.StopRecording();
-                        string wavefilename;
-                        int i;
-                        // The recorded wave is dropped from the cache and re-cached from the file
-                        // now on disk. With song null, only a name that contains "_MM" and exists
-                        // avoids using the song.
-                        this.waveCache.Remove(this.waveRecorder.streamingWave.GetFileName());
-                        wavefilename = this.waveRecorder.streamingWave.GetFileName();
-                        CacheWave(this.waveRecorder.streamingWave.GetFileName(), true, null, out wavefilename, out i);
-                        this.waveRecorder = null;
-                        this._bRecordingWave = false;
-                    }
+                    this.StopWaveRecorder();
                 }
                 return (true);
+            }
+        }
+
+        /// <summary>
+        /// Ends a wave recording and re-caches the recorded file from disk.
+        /// </summary>
+        private void StopWaveRecorder()
+        {
+            if (this.waveRecorder != null && this.waveRecorder.IsRecording)
+            {
+                this.waveRecorder.StopRecording();
+                string wavefilename;
+                int i;
+                // The recorded wave is dropped from the cache and re-cached from the file
+                // now on disk. With song null, only a name that contains "_MM" and exists
+                // avoids using the song.
+                this.waveCache.Remove(this.waveRecorder.streamingWave.GetFileName());
+                wavefilename = this.waveRecorder.streamingWave.GetFileName();
+                CacheWave(this.waveRecorder.streamingWave.GetFileName(), true, null, out wavefilename, out i);
+                this.waveRecorder = null;
+                this._bRecordingWave = false;
             }
         }
 
@@ -1021,9 +1029,9 @@ namespace RenroRel.MCommand
             if (this.audioThread != null)
             {
                 this._bStopThreadASAP = true;
-                // The thread has 2 seconds to exit on its own flag before it is aborted.
-                if(!this.audioThread.Join(2000))
-                    this.audioThread.Abort();
+                // The thread has 2 seconds to exit on its own flag. One still waiting on LockingVar
+                // ends on the flag, or on no longer being audioThread, once it gets the lock.
+                this.audioThread.Join(2000);
                 this.audioThread = null;
             }
          }
@@ -1055,6 +1063,7 @@ namespace RenroRel.MCommand
                         this.sErrorMsg = "VCFinallyStopped wait failed!";
                     }
                     this._bMusicPlaying = false;
+                    this.StopWaveRecorder();
                 }
                 if (loopbackRecorder._isRecording)
                 {

@@ -134,7 +134,7 @@ namespace RenroRel.UI
 
 		public bool SelectMIDIOutDevice(int index, bool bInit = false)
 		{
-			audioPlayer.SetMIDIOutputDevice(index);
+			audioPlayer.SetMIDIOutputDevice(index, 0);
 			if (bInit)
 				if (!audioPlayer.InitAudioSystem())
 				{
@@ -269,17 +269,22 @@ namespace RenroRel.UI
 			bool alignRecordNoteDuration = false;
 			bool bFitToTime = false;
 			MidiTime fitToTime = new MidiTime(0);
-			bool bQuantize = false;
-			int quantPercent = 0;
+			bool bDeleteDeadTimeBegin = false;
+			int iCountInTicks = 0;
 			bool playMetronome = RenroRel.Properties.Settings.Default.MetronomeOnMIDI;
 			bool bPlayDuringRecord = RenroRel.Properties.Settings.Default.PlayDuringRecord;
 			// get metronome settings, playline position, and song tempo
 			// send it to the recording dialog window
 			uint tempo = song.GetTempoAt(putRecordAtTime);
+			// The saved metronome settings go to the player, which clicks and counts in with them.
+			audioPlayer.SetMetronome(RenroRel.Properties.Settings.Default.MetronomeTimeSig, RenroRel.Properties.Settings.Default.MetronomeCountInBeats,
+					(byte)RenroRel.Properties.Settings.Default.MetronomeChannel, (byte)RenroRel.Properties.Settings.Default.MetronomeInstrument,
+					(byte)RenroRel.Properties.Settings.Default.MetronomePitch, (byte)RenroRel.Properties.Settings.Default.MetronomeVolume,
+					RenroRel.Properties.Settings.Default.MetronomeBeatEvery, RenroRel.Properties.Settings.Default.MetronomeNoteDuration);
 			SongIter tempIterator = new SongIter(song);
 			RecordDialog oRecordDialog = new RecordDialog(audioPlayer, song, tempo, putRecordAtTime,
 					eRecordPasteMethod, eRecordTrackAssignMethod, alignRecord, alignRecordToTicks,
-					alignRecordNoteBegin, alignRecordNoteDuration, bFitToTime, fitToTime, bQuantize, quantPercent,
+					alignRecordNoteBegin, alignRecordNoteDuration, bFitToTime, fitToTime, bDeleteDeadTimeBegin, iCountInTicks,
 					playMetronome, bPlayDuringRecord);
 			oRecordDialog.ShowInTaskbar = false;
 			oRecordDialog.Owner = Application.Current.MainWindow;
@@ -302,9 +307,9 @@ namespace RenroRel.UI
 					}
 				}
 				//////////////  QUANTIZING AND FITTING
-				if (bFitToTime)
+				if (oRecordDialog.bFitToTime)
 					iter.FitToTime((MidiTime)0, oRecordDialog.recordedSong.GetSongLength(), oRecordDialog.fitToTime, true);
-				if (alignRecord)
+				if (oRecordDialog.bAlignTo)
 					iter.AlignBlock((MidiTime)0, oRecordDialog.recordedSong.GetSongLength(), oRecordDialog.alignToTicks, oRecordDialog.bAlignNoteBegin, oRecordDialog.bAlignNoteDuration, true, false, false);
 				/////////////// MAKE ZERO WIDTH AND LEFT CHANNELS AND INSTRUMENTS
 				if (oRecordDialog.assignMethod == SongIter.TrackAssignMethod.ASSIGN_TRACK_BY_CHANNEL_AND_INSTRUMENT)
@@ -508,7 +513,8 @@ namespace RenroRel.UI
 					}
 					else if (reader.WaveFormat.Encoding == NAudio.Wave.WaveFormatEncoding.Pcm)
 					{
-						// Each 8-bit byte is copied as one sample value.
+						// 8-bit samples are unsigned around 128 and are centred and scaled to 16 bits;
+						// example: 192 becomes 16384.
 						if (reader.WaveFormat.BitsPerSample == 8)
 						{
 							byte[] dataArray = new byte[reader.Length];
@@ -516,7 +522,7 @@ namespace RenroRel.UI
 							numSamples = (Int32)(reader.Length);
 							shortArray = new short[numSamples];
 							for (int i = 0; i < numSamples; i++)
-								shortArray[i] = dataArray[i];
+								shortArray[i] = (short)((dataArray[i] - 128) << 8);
 						}
 						else if (reader.WaveFormat.BitsPerSample == 16)
 						{

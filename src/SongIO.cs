@@ -862,12 +862,11 @@ namespace RenroRel
                     // Notifications are kept at least ticksPerQuarter/4 apart. For example, 480
                     // ticks per quarter gives 120.
                     int iMinTimeBetweenNotifies = pSong.GetTicksPerQuarter() / 4;
-                    // The first call sets the rate at the start tick and is then reset to 0, so
-                    // times count from the start. The second call moves past the count-in, so the
-                    // first notification comes after it.
+                    // The first call sets the rate at the start tick. Times count from the output
+                    // start: the count-in plays at that rate (changes up to the start tick go at
+                    // the output start), so the first notification comes after it.
                     RunningMIDITimeToDirectXRefTime( pTempoArray, ref iMIDIDirectXRefTempoIter, pSong.GetTicksPerQuarter(), ref dDirectXRefTime, ref dTicksToSplitSeconds, ref iLastMidiTime, breakWritePos );
-                    dDirectXRefTime = 0;
-                    RunningMIDITimeToDirectXRefTime( pTempoArray, ref iMIDIDirectXRefTempoIter, pSong.GetTicksPerQuarter(), ref dDirectXRefTime, ref dTicksToSplitSeconds, ref iLastMidiTime, breakWritePos + iNumCusomMetronomeTicks );
+                    dDirectXRefTime = iNumCusomMetronomeTicks * dTicksToSplitSeconds;
                     int iNoteNotifyIterPos = 0;
                     InsertNoteNotifyTime( ref iNoteNotifyIterPos, (int)dDirectXRefTime, iMinTimeBetweenNotifies, iTicksStartTime );
                     if ( iTicksStartTime > lastWriteTime ) 
@@ -891,7 +890,7 @@ namespace RenroRel
                             msgEndTime += iNumCusomMetronomeTicks;
                             bCustomDelayInsertedAlready2 = true;
                         }
-                        RunningMIDITimeToDirectXRefTime( pTempoArray, ref iMIDIDirectXRefTempoIter, pSong.GetTicksPerQuarter(), ref dDirectXRefTime, ref dTicksToSplitSeconds, ref iLastMidiTime, pSongIter.GetCurrentTime() + iNumCusomMetronomeTicks );
+                        RunningMIDITimeToDirectXRefTime( pTempoArray, ref iMIDIDirectXRefTempoIter, pSong.GetTicksPerQuarter(), ref dDirectXRefTime, ref dTicksToSplitSeconds, ref iLastMidiTime, pSongIter.GetCurrentTime() );
 
                         pSongIter.MsgToTop();
                         while ( pSongIter.MsgNotEnd() ) 
@@ -990,7 +989,7 @@ namespace RenroRel
                     }
 
                     // A closing notification marks the end of each written track.
-                    RunningMIDITimeToDirectXRefTime( pTempoArray, ref iMIDIDirectXRefTempoIter, pSong.GetTicksPerQuarter(), ref dDirectXRefTime, ref dTicksToSplitSeconds, ref iLastMidiTime, lastWriteTime + iNumCusomMetronomeTicks );
+                    RunningMIDITimeToDirectXRefTime( pTempoArray, ref iMIDIDirectXRefTempoIter, pSong.GetTicksPerQuarter(), ref dDirectXRefTime, ref dTicksToSplitSeconds, ref iLastMidiTime, lastWriteTime );
                     InsertNoteNotifyTime( ref iNoteNotifyIterPos, (int)dDirectXRefTime, iMinTimeBetweenNotifies, lastWriteTime.ticks );
                 }
             }

@@ -2,13 +2,89 @@ using System;
 using System.IO;
 using System.Linq;
 using DrawWave;
+using NAudio.Midi;
 using NAudio.Wave;
+using RenroRel.MCommand;
+using RenroRel.MSong;
+using RenroRel.Writer;
 using Xunit;
 
 namespace RenroRel.Tests
 {
 	public class AudioTests
 	{
+		// 4/4, 384 ticks: tempo 250000 from 2304, 3/4 from bar 2 (3072), notes at 1536 and 2688.
+		static Song MakeSong()
+		{
+			Song s = new Song();
+			int iIndex = 0;
+			s.SetTempo( 2304, 250000, false, ref iIndex );
+			s.SetTimeSig( 2, 3, 4 );
+			s.PutTrack( 0, new Instrument() );
+			s.PutMessage( 1536, new MidiMsgNote( 0, 0, 60, 100, 90, -1, 0 ) );
+			s.PutMessage( 2688, new MidiMsgNote( 0, 0, 62, 100, 90, -1, 0 ) );
+			return s;
+		}
+
+		[Fact]
+		public void PlayImageFromMidSongWithCountIn()
+		{
+			// As PlayRange builds it, from tick 1000 with a two-beat count-in (768 ticks): song tick t
+			// plays at t - 1000 + 768.
+			MetronomeInfo m = new MetronomeInfo();
+			m.iTicksPerBeat = 384;
+			m.iNumCountInBeats = 2;
+			SongIO io = new SongIO();
+			MIDIToMemoryWriter w = new MIDIToMemoryWriter( 384, null );
+			Assert.True( io.SaveSongToMemory( w, MakeSong(), 1000, 4000, false, null, 0, m ) );
+			MidiFile f = new MidiFile( new MemoryStream( w.MIDIFileBuffer(), 0, w.MidiFileBufferLen() ), false );
+			var all = Enumerable.Range( 0, f.Tracks ).SelectMany( t => f.Events[t].Select( e => new { t, e } ) ).ToList();
+			Assert.Equal( new[] { "0:500000", "2072:250000" }, all.Where( x => x.e is TempoEvent ).Select( x => x.e.AbsoluteTime + ":" + ( (TempoEvent)x.e ).MicrosecondsPerQuarterNote ) );
+			Assert.Equal( new[] { "0:4", "2840:3" }, all.Where( x => x.e is TimeSignatureEvent ).Select( x => x.e.AbsoluteTime + ":" + ( (TimeSignatureEvent)x.e ).Numerator ) );
+			Assert.Equal( new long[] { 1304, 2456 }, all.Where( x => x.e is NoteOnEvent n && n.Velocity > 0 && n.Channel == 1 ).Select( x => x.e.AbsoluteTime ) );
+			// Clicks on channel 10 on every beat (song ticks 384, 768, ...), in the last track.
+			var clicks = all.Where( x => x.e is NoteOnEvent n && n.Velocity > 0 && n.Channel == 10 ).ToList();
+			Assert.Equal( new long[] { 152, 536, 920 }, clicks.Take( 3 ).Select( x => x.e.AbsoluteTime ) );
+			Assert.True( clicks.All( x => x.t == f.Tracks - 1 && ( x.e.AbsoluteTime + 1000 - 768 ) % 384 == 0 ) );
+
+			// Song ticks with their times in 1/10000 s: 1 s of count-in at 500000, the note at 1536
+			// .698 s later, the one at 2688 1 s + 384 ticks at 250000 after that.
+			Assert.Equal( new[] { 1000, 1536, 2688, 2788 }, io.aMIDINotifyTimes.Take( io.numNotifications ) );
+			Assert.Equal( new[] { 10000, 16979, 29479, 30130 }, io.aDirectXRefNotifyTimes.Take( io.numNotifications ) );
+		}
+
+		[Fact]
+		public void RecordedBytesBecomeNotes()
+		{
+			// MRData records: 100 ns time, channel 1-16, length, message without the channel nibble.
+			MemoryStream ms = new MemoryStream();
+			BinaryWriter bw = new BinaryWriter( ms );
+			Action<ulong, uint, byte[]> rec = ( t, c, msg ) => { bw.Write( t ); bw.Write( c ); bw.Write( (uint)msg.Length ); bw.Write( msg ); };
+			const ulong uStart = 5000000000;
+			rec( uStart + 1000000, 2, new byte[] { 0x90, 60, 100 } );	// at tick 100, inside the count-in
+			rec( uStart - 10000, 1, new byte[] { 0x90, 64, 80 } );		// before the start
+			rec( uStart + 7000000, 2, new byte[] { 0x80, 60, 0 } );
+			rec( uStart + 10000000, 1, new byte[] { 0x90, 64, 0 } );
+			rec( uStart + 10500000, 1, new byte[] { 0xC0, 5 } );
+			rec( uStart + 11000000, 1, new byte[] { 0x90, 67, 70 } );
+			rec( uStart + 12000000, 1, new byte[] { 0x80, 67, 10 } );
+			RecordInfoSharedMem info;
+			info.uNumBytes = (uint)ms.Length;
+			info.startingTime = uStart;
+			Song s = new Song();
+			s.SetTicksPerQuarter( 500 );	// at 500000 a tick is 1 ms; a 500-tick count-in
+			new VCAudioPlayer( null, null ).ProcessMIDIRecording( info, ms.ToArray(), s, 500000, 500 );
+			var notes = new System.Collections.Generic.List<string>();
+			SongIter it = new SongIter( s, null, null );
+			for( it.TimeToTop(); it.TimeNotEnd(); it.TimeNext() )
+				for( it.MsgToTop(); it.MsgNotEnd(); it.MsgNext() )
+				{
+					MidiMsgNote n = (MidiMsgNote)it.MsgX();
+					notes.Add( it.GetCurrentTime().ticks + " " + n.GetChannel() + " " + n.GetPitch() + " " + n.GetDuration().ticks + " " + n.GetVelocity() + " " + n.GetInstrument() + " " + n.GetNoteOffVelocity() );
+				}
+			Assert.Equal( new[] { "0 1 60 600 100 0 0", "0 0 64 1000 80 0 0", "600 0 67 100 70 5 10" }, notes );
+		}
+
 		static readonly int[] aiWave = { -1, -3, 2, 4, 3 };
 
 		// min, max, mean of samples <= 0, mean of samples > 0 over 0..4, in units of the format's scale.

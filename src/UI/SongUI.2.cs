@@ -307,7 +307,7 @@ namespace RenroRel.UI
 					(byte)RenroRel.Properties.Settings.Default.MetronomeChannel, (byte)RenroRel.Properties.Settings.Default.MetronomeInstrument,
 					(byte)RenroRel.Properties.Settings.Default.MetronomePitch, (byte)RenroRel.Properties.Settings.Default.MetronomeVolume,
 					RenroRel.Properties.Settings.Default.MetronomeBeatEvery, RenroRel.Properties.Settings.Default.MetronomeNoteDuration);
-			SongIter tempIterator = new SongIter(song);
+			SongIter tempIterator = new SongIter(song, null, globalEdit);
 			RecordDialog oRecordDialog = new RecordDialog(audioPlayer, song, tempo, putRecordAtTime,
 					eRecordPasteMethod, eRecordTrackAssignMethod, alignRecord, alignRecordToTicks,
 					alignRecordNoteBegin, alignRecordNoteDuration, bFitToTime, fitToTime, bDeleteDeadTimeBegin, iCountInTicks,
@@ -317,7 +317,7 @@ namespace RenroRel.UI
 			Nullable<bool> result = oRecordDialog.ShowDialog();
 			if (result == true)
 			{
-				SongIter iter = new SongIter(oRecordDialog.recordedSong);
+				SongIter iter = new SongIter(oRecordDialog.recordedSong, null, globalEdit);
 				UInt16 uTrack;
 				Byte uChannel;
 				Instrument oInst;

@@ -12,6 +12,7 @@ namespace RenroRel.Tests
 {
 	//	Sub-windows made as SongUI makes them (track 0, 384 ticks per quarter, new notes a quarter
 	//	long, snap a quarter); the WindowsBase stand-in lets NoteSubWindow and KeyTranslator load.
+	[Collection("PlayOnHesitation")]
 	public class SubWindowTests
 	{
 		class NoDraw : DeviceDraw

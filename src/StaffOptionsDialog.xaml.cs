@@ -27,9 +27,10 @@ namespace RenroRel
             // Combo item order must match the enum order, because indices are cast straight to and
             // from MeasureWidth and NoteColor. The clef goes through eaComboClef.
             clefTypeCombo.SelectedIndex = System.Array.IndexOf(eaComboClef, viewOpt.m_eClefType);
-            // Position and index mirror each other, index = 42 - position: position 7 gives index
-            // 35, position 21 gives index 21 (C4).
-            splitAtPitchCombo.SelectedIndex = 35 - viewOpt.m_iTrebleClefCutoffPos + 7; // low C is index 35
+            // Position and index mirror each other, index = 56 - position, the position counting
+            // letter steps from MIDI pitch 0 as the staff drawing does: position 21 (C2) gives
+            // index 35, position 35 (C4) gives index 21.
+            splitAtPitchCombo.SelectedIndex = 35 - viewOpt.m_iTrebleClefCutoffPos + 21; // low C is index 35
             lyricsCheckBox.IsChecked = viewOpt.m_bShowLyrics;
             commentsCheckBox.IsChecked = viewOpt.m_bShowComments;
             otherCheckBox.IsChecked = viewOpt.m_bShowOtherText;
@@ -52,7 +53,7 @@ namespace RenroRel
             viewOpt.SetClefType(
                 eaComboClef[clefTypeCombo.SelectedIndex]);
             viewOpt.SetTrebleClefCutoffPos(
-                7 - splitAtPitchCombo.SelectedIndex + 35);  // low C is index 35
+                21 - splitAtPitchCombo.SelectedIndex + 35);  // low C is index 35
             viewOpt.SetShowLyrics(lyricsCheckBox.IsChecked == true);
             viewOpt.SetShowComments(commentsCheckBox.IsChecked == true);
             viewOpt.SetShowOtherText(otherCheckBox.IsChecked == true);

@@ -214,15 +214,15 @@ namespace RenroRel
 		/// <summary>
 		/// Enables each item by its Tag: "song" needs an open song, "save" a song that can be saved,
 		/// "undo"/"redo" a command to take back or repeat, "play" an open song not playing, "stop"
-		/// a song playing. The MIDI device lists are filled as they open.
+		/// a song playing. The MIDI device lists are filled as their menu opens.
 		/// </summary>
 		private void Menu_SubmenuOpened(object sender, RoutedEventArgs e)
 		{
 			MenuItem menu = e.OriginalSource as MenuItem;
-			if (menu == menuMidiOut || menu == menuMidiIn)
+			if (menu == menuMidi)
 			{
-				FillDeviceMenu(menu);
-				return;
+				FillDeviceMenu(menuMidiOut);
+				FillDeviceMenu(menuMidiIn);
 			}
 			bool bOpen = songUI.SongIsOpen();
 			foreach (MenuItem item in menu.Items.OfType<MenuItem>())

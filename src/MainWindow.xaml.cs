@@ -400,11 +400,12 @@ namespace RenroRel
 
 		/// <summary>
 		/// Puts each window's scroll bar at the right of its border; a window without a vertical
-		/// scroll hides its bar.
+		/// scroll hides its bar. A new song may be drawn before its bars are made, so only the
+		/// bars of shown windows are placed.
 		/// </summary>
 		private void PlaceScrollBars()
 		{
-			for (int i = 0; i < trackScrollBars.Count; i++)
+			for (int i = 0; i < Math.Min(trackScrollBars.Count, songUI.GetSubWinPlayBarRects().Count); i++)
 			{
 				DrawRect trackRect = default(DrawRect), trackRectWithBorder = default(DrawRect);
 				songUI.GetShownTrackRects(i, ref trackRect, ref trackRectWithBorder);

@@ -69,6 +69,9 @@ namespace RenroRel.MCommand
         private LoopbackRecorder loopbackRecorder = new LoopbackRecorder();
         private Process audioEXEProcess = null;
         private MemoryMappedFile recordInfoFile = null;
+        // Held so the maps stay open until the helper has read them.
+        private MemoryMappedFile initParamsFile = null;
+        private MemoryMappedFile waveDataFile = null;
         private RecordInfoSharedMem recordInfoStruct;
         public Song recordedSong = null;
         public Dictionary<string, DrawWave.IWaveform> waveCache = new Dictionary<string, DrawWave.IWaveform>();
@@ -305,6 +308,14 @@ namespace RenroRel.MCommand
                     this._bRecordingWave = true;
                 }
 
+                // Time and record signals a stopped play left set are cleared before this play
+                // starts. The record-receive event is optional.
+                EventWaitHandle hSignal;
+                if (EventWaitHandle.TryOpenExisting("RenroRelAudioTimeNotify" + Process.GetCurrentProcess().Id.ToString(), out hSignal))
+                    hSignal.Reset();
+                if (EventWaitHandle.TryOpenExisting("MRReceiveMsg" + Process.GetCurrentProcess().Id.ToString(), out hSignal))
+                    hSignal.Reset();
+
                 // This is signalled only after all shared memory for this play has been written.
                 // The helper reads it and then sets hVCDoneBlock.
                 this.hVCSentBlock.Set();
@@ -316,6 +327,8 @@ namespace RenroRel.MCommand
                     file.Dispose();
                     if (fileNotifyTimes != null) 
                         fileNotifyTimes.Dispose();
+                    if (this.waveDataFile != null)
+                        this.waveDataFile.Dispose();
                     file2.Dispose();
                     // These stop events are created by the helper while it handles the block, so
                     // they can only be opened after hVCDoneBlock. OpenExisting throws if they are
@@ -350,6 +363,8 @@ namespace RenroRel.MCommand
                     file.Dispose();
                     if (fileNotifyTimes != null)
                         fileNotifyTimes.Dispose();
+                    if (this.waveDataFile != null)
+                        this.waveDataFile.Dispose();
                     file2.Dispose();
                     this.sErrorMsg = "hVCDoneBlock Wait Timeout.";
                     this._bMusicPlaying = false;
@@ -508,8 +523,8 @@ namespace RenroRel.MCommand
             {
                 // Each wave gets a 4096-byte slot: the float play time at offset 0, the repeat
                 // count at 8, and the ASCII file name from 12. A name must fit in 4084 bytes.
-                MemoryMappedFile file = MemoryMappedFile.CreateNew("PlayWavesData" + this._uPlayIter.ToString(), playInfo.numWaveFiles * 4096);
-                MemoryMappedViewAccessor accessor = file.CreateViewAccessor();
+                this.waveDataFile = MemoryMappedFile.CreateNew("PlayWavesData" + this._uPlayIter.ToString(), playInfo.numWaveFiles * 4096);
+                MemoryMappedViewAccessor accessor = this.waveDataFile.CreateViewAccessor();
                 Int64 iOffset = 0;
                 for(Int32 i = 0; i < arrWaveFiles.Count; i++)
                 {
@@ -868,8 +883,8 @@ namespace RenroRel.MCommand
                 InitParamsSharedMem oInitParams = default(InitParamsSharedMem);
                 // The init parameters must be in shared memory before the Initialize event is set,
                 // because the helper reads them on that signal.
-                MemoryMappedFile file2 = MemoryMappedFile.CreateOrOpen("InitParamsSharedMem" + Process.GetCurrentProcess().Id.ToString(), Marshal.SizeOf(typeof(InitParamsSharedMem)));
-                MemoryMappedViewAccessor accessor2 = file2.CreateViewAccessor();
+                this.initParamsFile = MemoryMappedFile.CreateOrOpen("InitParamsSharedMem" + Process.GetCurrentProcess().Id.ToString(), Marshal.SizeOf(typeof(InitParamsSharedMem)));
+                MemoryMappedViewAccessor accessor2 = this.initParamsFile.CreateViewAccessor();
                 oInitParams._iMIDIOutputDevice = this._iMIDIOutputDevice;
                 oInitParams._uMIDIOutputLatency = 0u;
                 oInitParams._bInitMIDIRecord = 1; //Always on for now for midi record check
@@ -968,6 +983,7 @@ namespace RenroRel.MCommand
             this._bVCAudioEXERunning = false;
             this._bMusicPlaying = false;
             this._bRecordingMIDI = false;
+            this.StopWaveRecorder();
             this._bRecordingWave = false;
         }
 

@@ -59,7 +59,7 @@ namespace RenroRelAudio
             hShutdown = Create("RenroRelAudioShutdown" + sPid);
             hTimeNotify = Create("RenroRelAudioTimeNotify" + sPid);
             hMRReceive = Create("MRReceiveMsg" + sPid);
-            // Left zero-filled: every init is answered with an empty error message.
+            // Rewritten on every init: empty, or why the MIDI output failed to open.
             initErrFile = MemoryMappedFile.CreateOrOpen("RenroRelInitErrMsg" + sPid, Marshal.SizeOf(typeof(ErrorMessageSharedMem)));
             timeNotifyFile = MemoryMappedFile.CreateOrOpen("MMTimeNotifyStruct" + sPid, Marshal.SizeOf(typeof(TimeNotifyStruct)));
             timeNotifyAccessor = timeNotifyFile.CreateViewAccessor();
@@ -88,7 +88,15 @@ namespace RenroRelAudio
                 {
                     if (play != null)
                         play.Final();
-                    play = new PlayBlock();
+                    // The program drops the block's maps if it waited in vain; the block is then lost.
+                    try
+                    {
+                        play = new PlayBlock();
+                    }
+                    catch (Exception)
+                    {
+                        play = null;
+                    }
                 }
                 else if (i == 3)
                 {
@@ -119,7 +127,8 @@ namespace RenroRelAudio
         /// <summary>
         /// Rereads InitParams and reopens the MIDI devices. The output number is one-based (the
         /// program's default 1 is the first device); an input of -1 is the first device. A device
-        /// that is missing or fails to open is left out; the error message stays empty.
+        /// that is missing or fails to open is left out; an output that fails to open is reported
+        /// in the init error block, which is emptied otherwise.
         /// </summary>
         private static void Initialize()
         {
@@ -133,6 +142,7 @@ namespace RenroRelAudio
                 midiIn.Dispose();
             midiIn = null;
             bEchoMIDI = (initParams._bEchoMIDI != 0);
+            string sError = "";
             lock (midiLock)
             {
                 if (midiOut != null)
@@ -146,10 +156,12 @@ namespace RenroRelAudio
                     if (MidiOut.NumberOfDevices > 0)
                         midiOut = new MidiOut(iOut);
                 }
-                catch (NAudio.MmException)
+                catch (NAudio.MmException ex)
                 {
+                    sError = ex.Message;
                 }
             }
+            WriteError(initErrFile, sError);
             int iIn = Math.Max(initParams._iMIDIInputDevice, 0);
             try
             {
@@ -164,6 +176,16 @@ namespace RenroRelAudio
             {
                 midiIn = null;
             }
+        }
+
+        /// <summary>Writes a message, cut to 255 characters, into an error block.</summary>
+        public static unsafe void WriteError(MemoryMappedFile file, string sMsg)
+        {
+            ErrorMessageSharedMem errorMsg = default(ErrorMessageSharedMem);
+            for (int i = 0; i < sMsg.Length && i < 255; i++)
+                errorMsg.caErrorMessage[i] = sMsg[i];
+            using (MemoryMappedViewAccessor accessor = file.CreateViewAccessor())
+                accessor.Write(0, ref errorMsg);
         }
 
         public static void Send(int iMsg)
@@ -210,8 +232,15 @@ namespace RenroRelAudio
             int iStatus = e.RawMessage & 0xFF;
             if (iStatus < 0x80 || iStatus >= 0xF0)
                 return;
-            if (bEchoMIDI)
-                Send(e.RawMessage);
+            // A failing echo must not end the helper from the device's callback.
+            try
+            {
+                if (bEchoMIDI)
+                    Send(e.RawMessage);
+            }
+            catch (Exception)
+            {
+            }
             lock (recordLock)
             {
                 if (recordData == null)
@@ -322,7 +351,16 @@ namespace RenroRelAudio
                         byte[] name = new byte[4096 - 12];
                         accessor.ReadArray(i * 4096 + 12, name, 0, name.Length);
                         int iLen = Array.IndexOf(name, (byte)0);
-                        AudioFileReader reader = new AudioFileReader(Encoding.ASCII.GetString(name, 0, iLen < 0 ? name.Length : iLen));
+                        // A cue file that is missing or busy (the take being recorded) is left out.
+                        AudioFileReader reader;
+                        try
+                        {
+                            reader = new AudioFileReader(Encoding.ASCII.GetString(name, 0, iLen < 0 ? name.Length : iLen));
+                        }
+                        catch (Exception)
+                        {
+                            continue;
+                        }
                         WaveOutEvent waveOut = new WaveOutEvent();
                         waveOut.Init(reader);
                         int iLeft = iReps;
@@ -342,9 +380,9 @@ namespace RenroRelAudio
                 }
             }
 
-            // While MIDI is recorded the play runs until the user stops it, so the take is handed
-            // over; an auto-stop would end it without a transfer.
-            if (!bRecordMIDI)
+            // While MIDI or a wave is recorded (stopPlayTime 0) the play runs until the user stops
+            // it, so the take is handed over; an auto-stop would end it without a transfer.
+            if (playInfo.stopPlayTime != 0)
                 items.Add(Tuple.Create(dEndMs, (Action)(() => hAutoStop.Set())));
         }
 
@@ -421,7 +459,14 @@ namespace RenroRelAudio
                 {
                     if (hHalt.WaitOne(Math.Max(0, (int)(item.Item1 - clock.Elapsed.TotalMilliseconds))))
                         return;
-                    item.Item2();
+                    // A failing device skips the action; the play goes on.
+                    try
+                    {
+                        item.Item2();
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             });
             thread.Start();
@@ -444,7 +489,7 @@ namespace RenroRelAudio
 
         /// <summary>
         /// The user's stop. A MIDI take is handed over as RecordInfo and MRData before
-        /// MRTransferDone is set.
+        /// MRTransferDone is set; a repeated stop hands over an empty take.
         /// </summary>
         public void Stop()
         {
@@ -454,7 +499,7 @@ namespace RenroRelAudio
             byte[] take;
             lock (Program.recordLock)
             {
-                take = Program.recordData.ToArray();
+                take = (Program.recordData == null) ? new byte[0] : Program.recordData.ToArray();
                 Program.recordData = null;
             }
             RecordInfoSharedMem recordInfo;
@@ -491,14 +536,10 @@ namespace RenroRelAudio
             hMRTransferDone.Dispose();
         }
 
-        private unsafe void WriteError(string sMsg)
+        private void WriteError(string sMsg)
         {
-            ErrorMessageSharedMem errorMsg = default(ErrorMessageSharedMem);
-            for (int i = 0; i < sMsg.Length && i < 255; i++)
-                errorMsg.caErrorMessage[i] = sMsg[i];
             errorFile = MemoryMappedFile.CreateOrOpen("RenroRelErrorMsg" + sSuffix, Marshal.SizeOf(typeof(ErrorMessageSharedMem)));
-            using (MemoryMappedViewAccessor accessor = errorFile.CreateViewAccessor())
-                accessor.Write(0, ref errorMsg);
+            Program.WriteError(errorFile, sMsg);
         }
     }
 }

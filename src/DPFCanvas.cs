@@ -55,11 +55,13 @@ namespace RenroRel
         /// </summary>
         protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
         {
-            base.OnRenderSizeChanged(sizeInfo);
             int iWidth = (int)Math.Ceiling(sizeInfo.NewSize.Width);
             int iHeight = (int)Math.Ceiling(sizeInfo.NewSize.Height);
             if (iWidth <= 0 || iHeight <= 0)
+            {
+                base.OnRenderSizeChanged(sizeInfo);
                 return;
+            }
 
             var newBitmap = new SharpDX.WIC.Bitmap(imagingFactory, iWidth, iHeight,
                 SharpDX.WIC.PixelFormat.Format32bppPBGRA, SharpDX.WIC.BitmapCreateCacheOption.CacheOnLoad);
@@ -80,6 +82,8 @@ namespace RenroRel
             shownBitmap = new WriteableBitmap(iWidth, iHeight, 96, 96, PixelFormats.Pbgra32, null);
             CopyToShownBitmap();
             InvalidateVisual();
+            // Raises SizeChanged, whose handlers draw on the new target.
+            base.OnRenderSizeChanged(sizeInfo);
         }
 
         protected override void OnRender(DrawingContext drawingContext)

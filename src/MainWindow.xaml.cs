@@ -48,8 +48,8 @@ namespace RenroRel
 			this.flashTimer.Tick += (s, e) => DrawOnCanvas(rt => songUI.DrawSelected(rt, false));
 			this.menuActions = new Dictionary<string, Action>
 			{
-				{ "menuNew", () => songUI.NewSong() },
-				{ "menuOpen", () => songUI.OpenSong() },
+				{ "menuNew", () => { songUI.NewSong(); ShowSongStart(); } },
+				{ "menuOpen", () => { songUI.OpenSong(); ShowSongStart(); } },
 				{ "menuAppend", () => songUI.AppendSong() },
 				{ "menuSave", () => songUI.SongSave() },
 				{ "menuSaveAs", () => songUI.SongSaveAs() },
@@ -146,7 +146,10 @@ namespace RenroRel
 
 			string[] args = Environment.GetCommandLineArgs();
 			if (args.Length > 1 && File.Exists(args[1]))
-				songUI.OpenSong(args[1]);
+			{
+				if (songUI.OpenSong(args[1]) == null)
+					songUI.NewSong();
+			}
 			else if (Properties.Settings.Default.AskToSeeTutorial)
 			{
 				StartupQuestionsWin startWin = new StartupQuestionsWin();
@@ -173,8 +176,19 @@ namespace RenroRel
 			}
 			else
 				songUI.NewSong();
+			ShowSongStart();
 			SongChanged();
 			mainCanvas.Focus();
+		}
+
+		/// <summary>
+		/// Puts the views of a new or opened song at its start, which also sizes the time scroll bar
+		/// to the song's bars.
+		/// </summary>
+		private void ShowSongStart()
+		{
+			if (songUI.SongIsOpen())
+				songUI.ChangeTimePosForAll(0, false);
 		}
 
 		/// <summary>
@@ -213,8 +227,9 @@ namespace RenroRel
 
 		/// <summary>
 		/// Enables each item by its Tag: "song" needs an open song, "save" a song that can be saved,
-		/// "undo"/"redo" a command to take back or repeat, "play" an open song not playing, "stop"
-		/// a song playing. The MIDI device lists are filled as their menu opens.
+		/// "undo"/"redo" a command to take back or repeat, "play" and "edit" an open song not
+		/// playing, "idle" no song playing (the player's time notices walk the song's windows),
+		/// "stop" a song playing. The MIDI device lists are filled as their menu opens.
 		/// </summary>
 		private void Menu_SubmenuOpened(object sender, RoutedEventArgs e)
 		{
@@ -233,7 +248,9 @@ namespace RenroRel
 					case "save": item.IsEnabled = bOpen && songUI.CanSave(); break;
 					case "undo": item.IsEnabled = songUI.CanUndo(); break;
 					case "redo": item.IsEnabled = songUI.CanRedo(); break;
-					case "play": item.IsEnabled = bOpen && !songUI.IsPlaying(); break;
+					case "play":
+					case "edit": item.IsEnabled = bOpen && !songUI.IsPlaying(); break;
+					case "idle": item.IsEnabled = !songUI.IsPlaying(); break;
 					case "stop": item.IsEnabled = songUI.IsPlaying(); break;
 				}
 			}
@@ -260,7 +277,7 @@ namespace RenroRel
 
 		private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
 		{
-			if (!songUI.SongIsOpen() || e.OriginalSource is TextBox)
+			if (!songUI.SongIsOpen() || e.OriginalSource is TextBox || e.OriginalSource is MenuItem)
 				return;
 			KeyCommand eKeyCommand = default(KeyCommand);
 			Key key = (e.Key == Key.System) ? e.SystemKey : e.Key;
@@ -295,7 +312,10 @@ namespace RenroRel
 			Point p = e.GetPosition(mainCanvas);
 			mainCanvas.Focus();
 			if (e.ClickCount == 2)
+			{
+				songUI.MouseDown(0, true, p.X, p.Y);
 				songUI.DoubleClick(0, p.X, p.Y);
+			}
 			else
 			{
 				mainCanvas.CaptureMouse();
@@ -329,12 +349,14 @@ namespace RenroRel
 				ScrollBar bar = trackScrollBars[iShown];
 				bar.Value = Math.Max(bar.Minimum, Math.Min(bar.Maximum, bar.Value - e.Delta / 1200.0));
 				songUI.WithinTrackVerticalScroll(iShown, bar.Value);
+				DrawWindow();
 			}
 		}
 
 		private void mainCanvas_TouchDown(object sender, TouchEventArgs e)
 		{
 			Point p = e.GetTouchPoint(mainCanvas).Position;
+			e.TouchDevice.Capture(mainCanvas);
 			songUI.TouchDown(e.TouchDevice.Id, p.X, p.Y);
 			e.Handled = true;
 		}
@@ -389,7 +411,7 @@ namespace RenroRel
 				bar.LargeChange = 0.2;
 				bar.ViewportSize = 0.2;
 				int iShown = i;
-				bar.Scroll += (s, e) => songUI.WithinTrackVerticalScroll(iShown, ((ScrollBar)s).Value);
+				bar.Scroll += (s, e) => { songUI.WithinTrackVerticalScroll(iShown, ((ScrollBar)s).Value); DrawWindow(); };
 				trackScrollBars.Add(bar);
 				scrollBarCanvas.Children.Add(bar);
 			}
@@ -455,11 +477,17 @@ namespace RenroRel
 				Dispatcher.BeginInvoke(new Action(() => DrawWindow(iSelectedSubWin)));
 				return;
 			}
-			Point offset = mainCanvas.IsVisible ? mainCanvas.PointToScreen(new Point(0, 0)) : new Point(0, 0);
+			// The screen offset (for dialogs placed at a note) in the units that window positions use.
+			Point offset = new Point(0, 0);
+			PresentationSource source = PresentationSource.FromVisual(mainCanvas);
+			if (source != null)
+				offset = source.CompositionTarget.TransformFromDevice.Transform(mainCanvas.PointToScreen(offset));
 			DrawRect drawArea = new DrawRect(0, 0, (float)mainCanvas.ActualWidth, (float)mainCanvas.ActualHeight);
 			DrawOnCanvas(rt => songUI.Draw(rt, drawArea, offset.X, offset.Y, iSelectedSubWin));
 			if (songUI.SongIsOpen())
 				PlaceScrollBars();
+			else if (trackScrollBars.Count > 0)
+				CreateScrollBars(0);
 			DrawPlayBars();
 		}
 

@@ -806,6 +806,12 @@ namespace RenroRel.UI
 					if (iSelectedSubWindow < subWindows.Count - 1 && subWindows[iSelectedSubWindow + 1].GetType() == typeof(ControllerSubWindow))
 						iIndex = iSelectedSubWindow + 1;
 					subWindows.RemoveAt(iIndex);
+					// A removed selected view hands the selection to the window above it.
+					if (iSelectedSubWindow >= iIndex)
+					{
+						iSelectedSubWindow = -1;
+						SetSelectedSubWindow(iIndex - 1);
+					}
 					iViewScrollPos = Math.Max(0, Math.Min(iViewScrollPos, subWindows.Count - RenroRel.Properties.Settings.Default.MaxNumSubWindows));
 				}
 				else if (subWindows[iSelectedSubWindow].GetType() == typeof(NoteSubWindow))

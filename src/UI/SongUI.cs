@@ -346,8 +346,7 @@ namespace RenroRel.UI
 		}
 
 		/// <summary>
-		/// The selected window index is passed to the song as the track number. The last remaining
-		/// track cannot be deleted.
+		/// The selected window's track is deleted. The last remaining track cannot be deleted.
 		/// </summary>
 		public void DeleteTrack()
 		{

@@ -55,6 +55,11 @@ namespace RenroRel.Tests
 			Assert.False(ui.CanRedo());
 			Assert.False(ui.ChangedSinceLastSave());
 			Assert.Equal(0, NumNotes(ui.song, 0));
+			//	Removing a selected controller view selects its track's window
+			ui.ControllerViewToggle();
+			ui.SetSelectedSubWindow(1);
+			ui.ControllerViewToggle();
+			Assert.Equal(0, ui.iSelectedSubWindow);
 			Properties.Settings.Default.PlayOnHesitation = true;
 		}
 

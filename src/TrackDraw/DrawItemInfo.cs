@@ -471,18 +471,17 @@ namespace RenroRel.TrackDraw
 
         /// <summary>
         /// Rows are picked by casting ClefEnumType to int, so row order must follow that enum's
-        /// numeric order. The 14 columns are reached as 7 + (int)Flats, so Flats values must lie
-        /// between -7 and 6, or the lookup throws IndexOutOfRangeException. Column 7, where the
-        /// Flats value is 0, holds 0 in every row.
+        /// numeric order. The 15 columns are reached as 7 + (int)Flats, for the -7 to 7 a MIDI
+        /// file's key signature can hold. Column 7, where the Flats value is 0, holds 0 in every row.
         /// </summary>
         public static int[,] KeySigStaffLinePositions =
         {
-                { 0, 3, 6, 2, 5, 1, 4, 0, 0, 3, -1, 2, 5, 1 },	// treble clef up stems
-                { 0, 3, 6, 2, 5, 1, 4, 0, 0, 3, -1, 2, 5, 1 },	// treble clef down stems
-                { 0, 5, 8, 4, 7, 3, 6, 0, 2, 5, 1, 4, 7, 3 },	// bass clef up stems
-                { 0, 4, 7, 3, 6, 2, 5, 0, 1, 4,  0, 3, 6, 2 },	// bass clef down stems
-                { 0, 2, 5, 1, 4, 0, 3, 0, 6, 2, 5, 1,  4, 0 },	// alto clef
-                { 0, 3, 6, 2, 5, 1, 4, 0, 0, 3, -1, 2, 5, 1 }	// none
+                { 7, 3, 6, 2, 5, 1, 4, 0, 0, 3, -1, 2, 5, 1, 4 },	// treble clef up stems
+                { 7, 3, 6, 2, 5, 1, 4, 0, 0, 3, -1, 2, 5, 1, 4 },	// treble clef down stems
+                { 9, 5, 8, 4, 7, 3, 6, 0, 2, 5, 1, 4, 7, 3, 6 },	// bass clef up stems
+                { 8, 4, 7, 3, 6, 2, 5, 0, 1, 4,  0, 3, 6, 2, 5 },	// bass clef down stems
+                { 6, 2, 5, 1, 4, 0, 3, 0, 6, 2, 5, 1,  4, 0, 3 },	// alto clef
+                { 7, 3, 6, 2, 5, 1, 4, 0, 0, 3, -1, 2, 5, 1, 4 }	// none
         };
         /// <summary>
         /// Stays Undefined_Duration until SetSmallestNote is called, so readers must allow for that

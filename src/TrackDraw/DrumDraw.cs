@@ -222,8 +222,9 @@ namespace RenroRel.TrackDraw
 
 		/// <summary>
 		/// Integer division floors the time to a snap cell counted from the left edge, so 250 ticks
-		/// with 120 tick cells becomes 240. A snap size of zero ticks throws DivideByZeroException.
-		/// The callback still gets the unsnapped time.
+		/// with 120 tick cells becomes 240. Draw keeps the cell at least one tick, as a fine snap
+		/// in a song of few ticks per quarter would round it to zero. The callback still gets the
+		/// unsnapped time.
 		/// </summary>
 		private void DrawNote(GenericDraw.DeviceDraw drawDevice, MidiMsgNote pNote, int lTimeFromBegin, MidiTime oCurrentTime,
 										 int iMsgPos, DrawRect drawArea, bool bInSelection)
@@ -405,7 +406,7 @@ namespace RenroRel.TrackDraw
 			iKeyHeight = (int)(32 * m_dXScale);
 			// The snap resolution is a fraction of a whole note. With 480 ticks per quarter, 1/16
 			// gives 480*4/16 = 120 ticks.
-			iSnapTicks = (int) (songIter.GetSong().GetTicksPerQuarter() * 4 * GetSnapResolutionFunc());
+			iSnapTicks = Math.Max(1, (int) (songIter.GetSong().GetTicksPerQuarter() * 4 * GetSnapResolutionFunc()));
 			// The small addition keeps a value like 15.9999999 from truncating to 15. With 1/16
 			// this gives 16 snap cells per bar.
 			iSnapBeats = (int)(1 / GetSnapResolutionFunc() + .0000001);
@@ -469,7 +470,7 @@ namespace RenroRel.TrackDraw
 			// If we need to snap it, recalculate the time to snap to the beginning of the snap size that contains it
 			if (bSnap)
 			{
-				iSnapTicks = (int)(iTicksPerQuarter * 4 * this.GetSnapResolutionFunc());
+				iSnapTicks = Math.Max(1, (int)(iTicksPerQuarter * 4 * this.GetSnapResolutionFunc()));
 				oAtTime = (MidiTime)(oAtTime.ticks / iSnapTicks * iSnapTicks);
 			}
 

@@ -337,9 +337,9 @@ namespace RenroRel.TrackDraw
             if (bSnap)
             {
                 // The snap unit is the snap resolution of a whole note. At 480 ticks per quarter
-                // and 0.25, that is 480 ticks. Integer division rounds the time down to the
-                // previous grid line.
-                iTimeOfSnapUnit = (int)(iTicksPerQuarter * 4.0 * GetSnapResolutionFunc());
+                // and 0.25, that is 480 ticks, and never under 1. Integer division rounds the time
+                // down to the previous grid line.
+                iTimeOfSnapUnit = Math.Max(1, (int)(iTicksPerQuarter * 4.0 * GetSnapResolutionFunc()));
                 iTicks = oAtTime.ticks;
                 oAtTime = (iTicks / iTimeOfSnapUnit) * iTimeOfSnapUnit;
             }

@@ -503,7 +503,7 @@ namespace RenroRel.TrackDraw
 
             if (bSnap)
             {
-                int iSnapResolution = (int)(iTicksPerQuarter * 4 * GetSnapResolutionFunc());
+                int iSnapResolution = Math.Max(1, (int)(iTicksPerQuarter * 4 * GetSnapResolutionFunc()));
                 // Integer division rounds down to the grid: 480 ticks per quarter at resolution
                 // 0.25 gives a 480-tick grid, so tick 1000 snaps to 960.
                 oAtTime = new MidiTime((oAtTime.ticks / iSnapResolution) * iSnapResolution);

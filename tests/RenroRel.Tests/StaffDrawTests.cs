@@ -99,6 +99,15 @@ namespace RenroRel.Tests
 		}
 
 		[Fact]
+		public void SevenSharpAndSevenFlatKeysPlaceTheirLastAccidental()
+		{
+			MeasureDrawInfo m = new MeasureDrawInfo();		//	treble; position 0 is the top line
+			Assert.Equal(4, m.GetKeySigStaffLinePos((TimeAndKeySignature.Flats)7));			//	B sharp on the middle line
+			Assert.Equal(7, m.GetKeySigStaffLinePos((TimeAndKeySignature.Flats)(-7)));		//	F flat in the bottom space
+			Assert.Equal(9, m.GetGrandClefBassLinePos((TimeAndKeySignature.Flats)(-7)));	//	F flat under the bass staff
+		}
+
+		[Fact]
 		public void TimeToXAndBackAcrossMeterChange()
 		{
 			Song s = new Song();

@@ -49,7 +49,8 @@ namespace RenroRel
             // by 120 is looked for at 600 and then moved by -120.
             MidiTime oUndoStartTime = new MidiTime(oAtTime.ticks + oTimeMoveAmount.ticks);
             pSongIter.GoToClosestTimeAfter(oUndoStartTime);
-            if (pSongIter.TimeNotEnd())
+            // A refused move (before time 0) left the message where it was, so there is nothing to undo.
+            if (pSongIter.TimeNotEnd() && pSongIter.GetCurrentTime() == oUndoStartTime)
             {
                 if (pSongIter.GetMessageThatMatches(msg) != null)
                 {

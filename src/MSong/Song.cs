@@ -1345,12 +1345,12 @@ namespace RenroRel.MSong
         public void SetInstrumentDefault(int iTrack, Instrument oInstrument)
         {
             // The first instrument becomes the default; a different one later replaces it with new
-            // Instrument(-1, 0).
+            // Instrument(-1, 0). A message without an instrument (255) leaves it.
             if (oTracks[iTrack].GetDefaultInstrument().instrument == 255)//default option
             {
                 oTracks[iTrack].SetDefaultInstrument(oInstrument);
             }
-            else if (oTracks[iTrack].GetDefaultInstrument() != oInstrument)
+            else if (oTracks[iTrack].GetDefaultInstrument() != oInstrument && oInstrument.instrument != 255)
             {
                 oTracks[iTrack].SetDefaultInstrument(new Instrument(-1, 0));
             }

@@ -283,7 +283,7 @@ namespace RenroRel.MSong
 		{
 			byte ucBasisPitch = pBasisNote.GetPitch();
 			// Patterns are tried from the last to the first, so a higher index wins when several
-			// match. ucBasisPitch plus each offset must stay inside ucaPitches.
+			// match. A pattern reaching above pitch 127 does not match.
 			for (int i = oGlChords.GetNumChordPatterns() - 1; i >= 0; i--)
 			{
 				bool bGoodChordPattern = true;
@@ -292,7 +292,7 @@ namespace RenroRel.MSong
 					// 99 marks a slot that is not checked.
 					int iRel = oGlChords.chords[i].relativeNotes[j];
 					// 99 is for an 'invalid' note where we don't care if a note is there or not
-					if (iRel != 99 && ucaPitches[ucBasisPitch + iRel] == false)
+					if (iRel != 99 && (ucBasisPitch + iRel > 127 || ucaPitches[ucBasisPitch + iRel] == false))
 					{
 						bGoodChordPattern = false;
 						break;
@@ -332,7 +332,7 @@ namespace RenroRel.MSong
 			for (int j = 0; j < (int)oGlChords.chords[iChordIndex].relativeNotes.Count; j++)
 			{
 				int iRel = oGlChords.chords[iChordIndex].relativeNotes[j];
-				if (iRel != 99)
+				if (iRel != 99 && pBasisNote.GetPitch() + iRel <= 127)
 				{
 					byte ucPitchNew = (byte)(pBasisNote.GetPitch() + iRel);
 
@@ -1782,7 +1782,8 @@ namespace RenroRel.MSong
 					int iNumCloseNotes = 0;
 					GetOldNotes(ref pOldNotes, 0, ref iNumCloseNotes);
 
-					AddMessage(
+					if (pBasisNote.GetPitch() + iNewNoteOffset >= 0 && pBasisNote.GetPitch() + iNewNoteOffset <= 127)
+						AddMessage(
 						new MidiMsgNote(pBasisNote.GetChannel(),
 						pBasisNote.GetTrack(),
 						(byte)(pBasisNote.GetPitch() + iNewNoteOffset),
@@ -1831,7 +1832,7 @@ namespace RenroRel.MSong
 						ucLowestPitch = Math.Min(pNextNote.GetPitch(), ucLowestPitch);
 
 					pBasisNote.ChangePitch(ucLowestPitch);
-					if (GetMessageThatMatches(pBasisNote) != null)
+					if (ucLowestPitch <= 115 && GetMessageThatMatches(pBasisNote) != null)
 						((MidiMsgNote)MsgX()).ChangePitch((byte)(pBasisNote.GetPitch() + 12));
 				}
 			}
@@ -1862,7 +1863,7 @@ namespace RenroRel.MSong
 						ucHighPitch = Math.Max(pNextNote.GetPitch(), ucHighPitch);
 
 					pBasisNote.ChangePitch(ucHighPitch);
-					if (GetMessageThatMatches(pBasisNote) != null)
+					if (ucHighPitch >= 12 && GetMessageThatMatches(pBasisNote) != null)
 						((MidiMsgNote)MsgX()).ChangePitch((byte)(pBasisNote.GetPitch() - 12));
 				}
 			}

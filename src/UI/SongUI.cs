@@ -360,7 +360,8 @@ namespace RenroRel.UI
 			UInt16 uTrack = 0, uShownTrack = 0;
 			subWindows[iSelectedSubWindow].GetViewFilter().GetFirstTrackShown(ref uTrack);
 			cmmdProcessor.Execute(new MC_DeleteTrack(song, uTrack));
-			subWindows.RemoveAt(iSelectedSubWindow);
+			// The track's window goes together with its controller view.
+			subWindows.RemoveAll(w => w.GetViewFilter().GetFirstTrackShown(ref uShownTrack) && uShownTrack == uTrack);
 			iViewScrollPos = Math.Max(0, Math.Min(iViewScrollPos, subWindows.Count - GlobalSettings.GetIntSetting("MaxNumSubWindows")));
 			// Tracks after the removed one shift down, so each window of a later track is pointed
 			// at its new track number.

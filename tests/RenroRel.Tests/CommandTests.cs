@@ -75,6 +75,8 @@ namespace RenroRel.Tests
 			Check(s, new MC_DeleteMsg(Sel(s, 480)), "0:60/240/100 720:64/240/100 1200:65/240/100" + TS);
 			Check(s, new MC_ClearMsg(Sel(s, 480)), "0:60/240/100 960:64/240/100 1440:65/240/100" + TS);
 			Check(s, new MC_MoveMsg(Sel(s, 480), 120, false), "0:60/240/100 600:62/240/100 960:64/240/100 1440:65/240/100" + TS);
+			//	A move before time 0 is refused, and its undo leaves the note too
+			Check(s, new MC_MoveMsg(Sel(s, 0), -120, false), "0:60/240/100 480:62/240/100 960:64/240/100 1440:65/240/100" + TS);
 		}
 
 		[Fact]
@@ -100,6 +102,11 @@ namespace RenroRel.Tests
 			s = MakeSong(0, 60, 0, 64, 0, 67);
 			Check(s, new MC_ChordInvertUp(Sel(s, 0)), "0:72/240/100 0:64/240/100 0:67/240/100" + TS);
 			Check(s, new MC_ChordInvertDown(Sel(s, 0)), "0:60/240/100 0:64/240/100 0:55/240/100" + TS);
+			//	Pitches stay in 0..127: no note an octave below 5, no pattern reaching past 127
+			s = MakeSong(0, 5);
+			Check(s, new MC_ChordAnchor(Sel(s, 0), -12), "0:5/240/100" + TS);
+			s = MakeSong(0, 120, 0, 124, 0, 127);
+			Check(s, new MC_ChordIter(Sel(s, 0), 1, oChords), "0:120/240/100 0:123/240/100 0:127/240/100" + TS);
 		}
 
 		[Fact]
@@ -118,6 +125,12 @@ namespace RenroRel.Tests
 			Check(s, new MC_CutBlock(Sel(s, 0), 240, 1000, ge), "0:60/240/100 480:65/240/100" + TS);
 			Assert.Equal("0:62/240/100 480:64/240/100 T0=500000 S0=4/4k0 n1", Snap(ge.GetClipboard()));
 			Check(s, new MC_ClearBlock(Sel(s, 0), 400, 1000), "0:60/240/100 1440:65/240/100" + TS);
+			//	Putting a cleared lyric back leaves the track's instrument
+			s = MakeSong(480, 60);
+			s.oTracks[0].SetDefaultInstrument(new Instrument(5));
+			s.PutMessage(0, new MidiMsgText(0, MidiMsgText.TextType.TT_LYRIC, "la"));
+			Check(s, new MC_ClearBlock(Sel(s, 0), 0, 0), "480:60/240/100" + TS);
+			Assert.Equal(5, s.oTracks[0].GetDefaultInstrument().instrument);
 		}
 
 		[Fact]

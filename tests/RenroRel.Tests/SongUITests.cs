@@ -89,6 +89,10 @@ namespace RenroRel.Tests
 			//	Track 2 (3 notes) is gone; the later tracks moved down one
 			Assert.Equal(new[] { 1, 2, 4, 5, 6 }, new[] { NumNotes(ui.song, 0), NumNotes(ui.song, 1), NumNotes(ui.song, 2), NumNotes(ui.song, 3), NumNotes(ui.song, 4) });
 			Assert.True(ui.ChangedSinceLastSave());
+			//	Deleting track 0 takes its controller view with it
+			ui.SetSelectedSubWindow(0);
+			ui.DeleteTrack();
+			Assert.Equal(0, ui.NumTrackScrollPositions());
 			File.Delete(sFile);
 		}
 	}

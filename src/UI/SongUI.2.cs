@@ -201,6 +201,9 @@ namespace RenroRel.UI
 					MsgBoxFunc("There was a problem opening " + fileNameToOpen, 5, "Read Error");
 					return null;
 				}
+				// A file without note tracks opens with one track, as a new song starts.
+				if (song.oTracks.Count == 0)
+					song.PutTrack(0, new Instrument((byte)0));
 				CreateTracksForSong();
 				return fileNameToOpen;
 			}

@@ -93,6 +93,10 @@ namespace RenroRel.Tests
 			ui.SetSelectedSubWindow(0);
 			ui.DeleteTrack();
 			Assert.Equal(0, ui.NumTrackScrollPositions());
+			//	A file with only a tempo track opens with one track to edit
+			File.WriteAllBytes(sFile, new byte[] { 0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6, 0, 1, 0, 1, 1, 0xE0, 0x4D, 0x54, 0x72, 0x6B, 0, 0, 0, 11, 0, 0xFF, 0x51, 3, 7, 0xA1, 0x20, 0, 0xFF, 0x2F, 0 });
+			Assert.Equal(sFile, ui.OpenSong(sFile));
+			Assert.Equal(1, ui.song.NumActiveTracks());
 			File.Delete(sFile);
 		}
 	}

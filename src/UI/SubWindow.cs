@@ -1291,8 +1291,8 @@ namespace RenroRel.UI
                 // grid snaps back to the previous grid line first. Example: 480 per quarter and
                 // snap 0.25 give a step of -480. At tick 1000, -1000 % -480 is -40, so the note
                 // moves to 960. At 960 the remainder is 0 and the note moves the full -480. The
-                // snap must give a step of at least one tick, because the modulo divides by it.
-                timeChange.ticks = -(int)((song.GetTicksPerQuarter() * 4) * GetSnapResolutionFunc());
+                // step is kept at one tick or more, because the modulo divides by it.
+                timeChange.ticks = Math.Min(-1, -(int)((song.GetTicksPerQuarter() * 4) * GetSnapResolutionFunc()));
                 int iRemainder = (-oSelectIter.GetCurrentTime().ticks % timeChange.ticks);
                 if (iRemainder != 0)
                 {
@@ -1312,7 +1312,7 @@ namespace RenroRel.UI
 
             if (oSelectIter.OnMsg())
             {
-                timeChange.ticks = (int)((song.GetTicksPerQuarter() * 4) * GetSnapResolutionFunc());
+                timeChange.ticks = Math.Max(1, (int)((song.GetTicksPerQuarter() * 4) * GetSnapResolutionFunc()));
                 // Move to the next grid line. Example with a 480 step: at 1000 the remainder is
                 // 40, so the move is 440, to 1440. At 960 the remainder is 0, so the move is a
                 // full 480.

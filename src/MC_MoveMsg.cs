@@ -822,8 +822,17 @@ namespace RenroRel
         {
             SongIterFromFilter();
             // The space is re-inserted first, so the message lands at oAtTime inside the restored
-            // gap rather than among the messages that shifted earlier.
+            // gap rather than among the messages that shifted earlier. Every type is shown, as
+            // when Execute closed the gap.
+            if (pSongIter.GetViewFilter() != null)
+            {
+                pSongIter.GetViewFilter().SetTempShowType(MidiMsg.MidiMsgType.MIDIMSG_UNDEFINED, -1);
+            }
             pSongIter.InsertSpace(oAtTime, oSaveAmountTimeDeleted);
+            if (pSongIter.GetViewFilter() != null)
+            {
+                pSongIter.GetViewFilter().RestoreShowType();
+            }
             pSongIter.PutMessageAtTime(pSaveMsg, oAtTime);
             pSaveMsg = pSaveMsg.MakeCopy();
             SongIterFromFilterCleanup();

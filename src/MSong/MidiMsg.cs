@@ -118,11 +118,12 @@ namespace RenroRel.MSong
 			return iaConsonanceRank[ucPitch % 12] * 256;
 		}
 
-		//	Length, velocities and spelling are left out: commands change them on the song's note and
-		//		still have to find it from their copy
+		//	Length and velocity tell apart equal pitches at one time; commands keep their copy in step
+		//		with what they change. Note-off velocity and spelling are left out
 		public override bool Compare(MidiMsg pMsg)
 		{
-			return base.Compare(pMsg) && ((MidiMsgNote)pMsg).ucPitch == ucPitch && ((MidiMsgNote)pMsg).ucInstrument == ucInstrument;
+			return base.Compare(pMsg) && ((MidiMsgNote)pMsg).ucPitch == ucPitch && ((MidiMsgNote)pMsg).ucInstrument == ucInstrument
+				&& ((MidiMsgNote)pMsg).oDuration == oDuration && ((MidiMsgNote)pMsg).ucVelocity == ucVelocity;
 		}
 	}
 

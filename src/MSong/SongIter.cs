@@ -1078,7 +1078,8 @@ namespace RenroRel.MSong
 		public void CutBlock(MidiTime oStartTime, MidiTime oEndTime, ref Song pSongToFill)
 		{
 			// The cut removes from oStartTime to the end of the copy's last note, not up to
-			// oEndTime. The copy starts at the first message at or after oStartTime.
+			// oEndTime. The copy starts at the first message at or after oStartTime; a range
+			// with no message removes no time.
 			if (oEndTime < oStartTime)
 				return;
 
@@ -1086,7 +1087,8 @@ namespace RenroRel.MSong
 			CopyBlock(oStartTime, oEndTime, ref pSongToFill);
 			//	Then delete the time
 			GoToClosestTimeAfter(oStartTime);
-			DeleteTimeRange(oStartTime, GetCurrentTime() + pSongToFill.GetSongLengthWithLastNote(), LeaveHole.DELETE_HOLE);
+			if (TimeNotEnd() && GetCurrentTime() <= oEndTime)
+				DeleteTimeRange(oStartTime, GetCurrentTime() + pSongToFill.GetSongLengthWithLastNote(), LeaveHole.DELETE_HOLE);
 		}
 
 		//		In song clear whats given to the time, leaving the hole
@@ -1105,23 +1107,9 @@ namespace RenroRel.MSong
 			oEndTime += 1;
 			CopyBlock(oStartTime, oEndTime, ref pUndoSongToFill,true);
 
-			//	Then delete the time, enough to cover the width of what was copied
+			//	Then delete the time, what was copied and no later point (undo gives back only the copy)
 			if (pUndoSongToFill != null)
-			{
-				MidiTime oUndoTimeEndDelBlock;
-				MidiTime oUntilDeleteTime = pUndoSongToFill.GetSongLength();
-				MidiTime oLastNoteDeleteTime = pUndoSongToFill.GetSongLengthWithLastNote();
-				
-				// When both lengths match, one extra tick is deleted to include the last tick.
-				// Otherwise the delete runs to the end of the longest note. Starting at 960 with
-				// lengths 240 and 360, the clear ends at 1320.
-				if (oUntilDeleteTime == oLastNoteDeleteTime)
-					oUndoTimeEndDelBlock = (MidiTime)(oStartTime + oUntilDeleteTime + 1);
-				else
-					oUndoTimeEndDelBlock = (MidiTime)(oStartTime + oLastNoteDeleteTime);
-
-				DeleteTimeRange(oStartTime, oUndoTimeEndDelBlock, LeaveHole.LEAVE_HOLE);
-			}
+				DeleteTimeRange(oStartTime, oEndTime + 1, LeaveHole.LEAVE_HOLE);
 		}
 
 		//		oAtTime:				Dest Song time gets drop at
@@ -1677,6 +1665,8 @@ namespace RenroRel.MSong
 
 					//	Setup for grabbing messages at the basis note's time
 					pSaveFilter = new ViewFilter(viewFilter);
+					// Undo replaces every note the caller's filter shows, so those are the ones kept
+					GetOldNotes(ref pOldNotes, 0, ref iNumOldNotes);
 					// A temporary filter limits the cursor to notes on the basis note's track,
 					// channel and instrument. The saved filter is restored on every return path
 					// inside this branch.
@@ -1692,7 +1682,8 @@ namespace RenroRel.MSong
 
 					//	Part 1)		Get the notes we know about that are already on
 					ucaPitches[pBasisNote.GetPitch()] = true;
-					GetOldNotes(ref pOldNotes, pBasisNote.GetPitch(),  ref iNumOldNotes,  /*out*/ ucaPitches);
+					List<MidiMsgNote> pChordNotes = null;
+					GetOldNotes(ref pChordNotes, pBasisNote.GetPitch(),  ref iNumOldNotes,  /*out*/ ucaPitches);
 
 					//	Part 2)		Match a new chord pattern with the notes already on if possible
 					iChordIndex = MatchChordPattern((MidiMsgNote)pBasisNote, ucaPitches, oGlChords);
@@ -1822,17 +1813,17 @@ namespace RenroRel.MSong
 				if (pMsg.GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 				{
 					pBasisNote = (MidiMsgNote)pMsg.MakeCopy();
-					int iNumCloseNotes = 0;
+					int iNumCloseNotes = 0, iMsgPos = -1;
 					GetOldNotes(ref pOldNotes, 0, ref iNumCloseNotes);
 
 					// The search starts above any MIDI pitch, so the lowest note found always
-					// replaces it. The matching note is raised 12.
+					// replaces it. The note of that pitch on the selected note's channel is raised 12.
 					byte ucLowestPitch = 255;
 					foreach (MidiMsgNote pNextNote in pOldNotes)
 						ucLowestPitch = Math.Min(pNextNote.GetPitch(), ucLowestPitch);
 
 					pBasisNote.ChangePitch(ucLowestPitch);
-					if (ucLowestPitch <= 115 && GetMessageThatMatches(pBasisNote) != null)
+					if (ucLowestPitch <= 115 && IsPitchAtTime(ref iMsgPos, ucLowestPitch, pBasisNote.GetChannel()))
 						((MidiMsgNote)MsgX()).ChangePitch((byte)(pBasisNote.GetPitch() + 12));
 				}
 			}
@@ -1853,17 +1844,17 @@ namespace RenroRel.MSong
 				if (pMsg.GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 				{
 					pBasisNote = (MidiMsgNote)pMsg.MakeCopy();
-					int iNumCloseNotes = 0;
+					int iNumCloseNotes = 0, iMsgPos = -1;
 					GetOldNotes(ref pOldNotes, 0, ref iNumCloseNotes);
 
-					// The search starts at 0, so the highest note found replaces it. The matching
-					// note is lowered 12.
+					// The search starts at 0, so the highest note found replaces it. The note of
+					// that pitch on the selected note's channel is lowered 12.
 					byte ucHighPitch = 0;
 					foreach (MidiMsgNote pNextNote in pOldNotes)
 						ucHighPitch = Math.Max(pNextNote.GetPitch(), ucHighPitch);
 
 					pBasisNote.ChangePitch(ucHighPitch);
-					if (ucHighPitch >= 12 && GetMessageThatMatches(pBasisNote) != null)
+					if (ucHighPitch >= 12 && IsPitchAtTime(ref iMsgPos, ucHighPitch, pBasisNote.GetChannel()))
 						((MidiMsgNote)MsgX()).ChangePitch((byte)(pBasisNote.GetPitch() - 12));
 				}
 			}

@@ -70,6 +70,8 @@ namespace RenroRel.Tests
 		{
 			Song s = Song4();
 			Check(s, new MC_PutMsgAtTime(Sel(s, 0), 720, Note(67)), "0:60/240/100 480:62/240/100 720:67/240/100 960:64/240/100 1440:65/240/100" + TS);
+			//	Undo takes out the note put, not an equal pitch of another length
+			Check(s, new MC_PutMsgAtTime(Sel(s, 0), 480, new MidiMsgNote(0, 0, 62, 120, 100, -1, 0)), "0:60/240/100 480:62/240/100 480:62/120/100 960:64/240/100 1440:65/240/100" + TS);
 			Check(s, new MC_InsertMsg(Sel(s, 480), Note(67), 240), "0:60/240/100 480:67/240/100 720:62/240/100 1200:64/240/100 1680:65/240/100" + TS);
 			Check(s, new MC_AddMultipleMsg(Sel(s, 480), Note(66)), "0:60/240/100 480:62/240/100 480:66/240/100 960:64/240/100 1440:65/240/100" + TS);
 			Check(s, new MC_DeleteMsg(Sel(s, 480)), "0:60/240/100 720:64/240/100 1200:65/240/100" + TS);
@@ -77,6 +79,12 @@ namespace RenroRel.Tests
 			Check(s, new MC_MoveMsg(Sel(s, 480), 120, false), "0:60/240/100 600:62/240/100 960:64/240/100 1440:65/240/100" + TS);
 			//	A move before time 0 is refused, and its undo leaves the note too
 			Check(s, new MC_MoveMsg(Sel(s, 0), -120, false), "0:60/240/100 480:62/240/100 960:64/240/100 1440:65/240/100" + TS);
+			//	Undo of a delete gives back the time it closed before a message the filter hides
+			s = MakeSong(0, 60);
+			s.PutMessage(960, new MidiMsgText(0, MidiMsgText.TextType.TT_LYRIC, "la"));
+			SongIter it = Sel(s, 0);
+			it.GetViewFilter().SetShowOnlyType(MidiMsg.MidiMsgType.MIDIMSG_NOTE);
+			Check(s, new MC_DeleteMsg(it), "0:la" + TS);
 		}
 
 		[Fact]
@@ -99,6 +107,9 @@ namespace RenroRel.Tests
 			Song s = MakeSong(0, 60, 480, 62);
 			Check(s, new MC_ChordIter(Sel(s, 480), 1, oChords), "0:60/240/100 480:62/240/100 480:66/240/100 480:69/240/100" + TS);
 			Check(s, new MC_ChordAnchor(Sel(s, 480), 7), "0:60/240/100 480:62/240/100 480:69/240/100" + TS);
+			//	Undo keeps the notes of other tracks at that time
+			s.PutMessage(480, Note(50, 1));
+			Check(s, new MC_ChordIter(Sel(s, 480), 1, oChords), "0:60/240/100 480:t1/50/240/100 480:62/240/100 480:66/240/100 480:69/240/100" + TS);
 			s = MakeSong(0, 60, 0, 64, 0, 67);
 			Check(s, new MC_ChordInvertUp(Sel(s, 0)), "0:72/240/100 0:64/240/100 0:67/240/100" + TS);
 			Check(s, new MC_ChordInvertDown(Sel(s, 0)), "0:60/240/100 0:64/240/100 0:55/240/100" + TS);
@@ -125,6 +136,10 @@ namespace RenroRel.Tests
 			Check(s, new MC_CutBlock(Sel(s, 0), 240, 1000, ge), "0:60/240/100 480:65/240/100" + TS);
 			Assert.Equal("0:62/240/100 480:64/240/100 T0=500000 S0=4/4k0 n1", Snap(ge.GetClipboard()));
 			Check(s, new MC_ClearBlock(Sel(s, 0), 400, 1000), "0:60/240/100 1440:65/240/100" + TS);
+			//	A range with no message cuts no time; a clear leaves later notes under a long one
+			Check(s, new MC_CutBlock(Sel(s, 0), 100, 200, ge), Snap(s));
+			((MidiMsgNote)Sel(s, 0).MsgX()).ChangeDuration(960);
+			Check(s, new MC_ClearBlock(Sel(s, 0), 0, 0), "480:62/240/100 960:64/240/100 1440:65/240/100" + TS);
 			//	Putting a cleared lyric back leaves the track's instrument
 			s = MakeSong(480, 60);
 			s.oTracks[0].SetDefaultInstrument(new Instrument(5));

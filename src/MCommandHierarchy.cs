@@ -562,25 +562,27 @@ namespace RenroRel
                 if (pSongIter.TimeNotEnd())
                 {
                     pSongIter.ReplaceNotes(pOldNotes);
-                    pSongIter.MsgToTop();
+                    // The selection is the cursor, unless the command has let it go.
+                    SongIter oCursor = (pSelectIter != null) ? pSelectIter : pSongIter;
+                    oCursor.GoToClosestTimeAfter(oAtTime);
                     // After the old notes are back, the cursor is moved to the note with the
                     // remembered pitch.
-                    while (pSongIter.MsgNotEnd() == true)
+                    while (oCursor.MsgNotEnd() == true)
                     {
-                        if (pSongIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
+                        if (oCursor.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
                         {
-                            if (((MidiMsgNote)pSongIter.MsgX()).GetPitch() == GetNotePitchOn())
+                            if (((MidiMsgNote)oCursor.MsgX()).GetPitch() == GetNotePitchOn())
                             {
                                 break;
                             }
                         }
-                        pSongIter.MsgNext();
+                        oCursor.MsgNext();
                     }
                     // If no note has that pitch, the cursor returns to the first message at this
                     // time rather than staying past the end.
-                    if (!pSongIter.MsgNotEnd())
+                    if (!oCursor.MsgNotEnd())
                     {
-                        pSongIter.MsgToTop();
+                        oCursor.MsgToTop();
                     }
                 }
             }

@@ -1214,6 +1214,10 @@ namespace RenroRel.MSong
                             // examined.
                             pSongPointIter = pSongPointIter.Previous;
                         }
+                        else
+                        {
+                            continue;
+                        }
                     }
                 }
 

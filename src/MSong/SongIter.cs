@@ -859,13 +859,13 @@ namespace RenroRel.MSong
 			TimeNextFiltered();
 			if (oTimeIter.NotEnd())
 			{
-				// The gap to the next visible point is the most that can be closed. A note on the
-				// message current at that point caps it at the note's duration.
+				// The gap to the next visible point is the most that can be closed. A deleted note
+				// caps it at the note's duration.
 				amtToShift = oTimeIter.X().GetDeltaTime();
 				//	If widen or shorten note to fit 
-				if (MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
-					if ((MidiTime)((MidiMsgNote)MsgX()).GetDuration() < amtToShift)
-						amtToShift = (MidiTime)((MidiMsgNote)MsgX()).GetDuration();
+				if (oSaveMsgIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
+					if ((MidiTime)((MidiMsgNote)oSaveMsgIter.MsgX()).GetDuration() < amtToShift)
+						amtToShift = (MidiTime)((MidiMsgNote)oSaveMsgIter.MsgX()).GetDuration();
 			}
 			else
 				amtToShift = (MidiTime)0;

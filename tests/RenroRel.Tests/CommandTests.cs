@@ -79,12 +79,16 @@ namespace RenroRel.Tests
 			Check(s, new MC_MoveMsg(Sel(s, 480), 120, false), "0:60/240/100 600:62/240/100 960:64/240/100 1440:65/240/100" + TS);
 			//	A move before time 0 is refused, and its undo leaves the note too
 			Check(s, new MC_MoveMsg(Sel(s, 0), -120, false), "0:60/240/100 480:62/240/100 960:64/240/100 1440:65/240/100" + TS);
+			//	A deleted note closes no more time than its own length
+			s = MakeSong(0, 60, 960, 62);
+			((MidiMsgNote)Sel(s, 960).MsgX()).ChangeDuration(480);
+			Check(s, new MC_DeleteMsg(Sel(s, 0)), "720:62/480/100" + TS);
 			//	Undo of a delete gives back the time it closed before a message the filter hides
 			s = MakeSong(0, 60);
 			s.PutMessage(960, new MidiMsgText(0, MidiMsgText.TextType.TT_LYRIC, "la"));
 			SongIter it = Sel(s, 0);
 			it.GetViewFilter().SetShowOnlyType(MidiMsg.MidiMsgType.MIDIMSG_NOTE);
-			Check(s, new MC_DeleteMsg(it), "0:la" + TS);
+			Check(s, new MC_DeleteMsg(it), "720:la" + TS);
 		}
 
 		[Fact]
@@ -113,6 +117,14 @@ namespace RenroRel.Tests
 			s = MakeSong(0, 60, 0, 64, 0, 67);
 			Check(s, new MC_ChordInvertUp(Sel(s, 0)), "0:72/240/100 0:64/240/100 0:67/240/100" + TS);
 			Check(s, new MC_ChordInvertDown(Sel(s, 0)), "0:60/240/100 0:64/240/100 0:55/240/100" + TS);
+			//	Undo puts the selection back on its note, not on the lyric the notes moved past
+			s = MakeSong(0, 60);
+			s.PutMessage(0, new MidiMsgText(0, MidiMsgText.TextType.TT_LYRIC, "la"));
+			SongIter it = Sel(s, 0);
+			CommandProcessor cp = new CommandProcessor(10);
+			cp.Execute(new MC_ChordAnchor(it, 7));
+			cp.Undo();
+			Assert.Equal(60, ((MidiMsgNote)it.MsgX()).GetPitch());
 			//	Pitches stay in 0..127: no note an octave below 5, no pattern reaching past 127
 			s = MakeSong(0, 5);
 			Check(s, new MC_ChordAnchor(Sel(s, 0), -12), "0:5/240/100" + TS);
@@ -173,7 +185,7 @@ namespace RenroRel.Tests
 
 			s.PutTrack(0, new Instrument(0));
 			s.PutMessage(0, Note(70, 1));
-			Check(s, new MC_DeleteTrack(s, 0), "0:t1/70/240/100 T0=500000 T960=250000 S0=4/4k0 n1");
+			Check(s, new MC_DeleteTrack(s, 0), "0:70/240/100 T0=500000 T960=250000 S0=4/4k0 n1");
 
 			s = Song4();
 			Song oOther = MakeSong(0, 70, 480, 72);

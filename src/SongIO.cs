@@ -781,35 +781,29 @@ namespace RenroRel
 
                 if ( bMoreTimeSig || bMoreTempoChange ) 
                 {
+                    // A change up to the start tick goes at the output start. A later one keeps
+                    // its distance from the start, after the count-in, like the notes. For
+                    // example, start 1000, count-in 1920: a change at 1480 goes at 2400.
+                    MidiTime msgChangeTime = ( oFirstSongTempoChange < msgEndTime ) ? oFirstSongTempoChange : msgEndTime;
+                    MidiTime msgOutTime = 0;
+                    if ( msgChangeTime.ticks > iTicksStartTime ) 
+                    {
+                        msgOutTime = msgChangeTime - iTicksStartTime + iNumCusomMetronomeTicks;
+                    }
                     if ( oFirstSongTempoChange < msgEndTime ) 
                     {
-                        // A change up to the start tick goes at the output start. A later one keeps
-                        // its distance from the start, after the count-in, like the notes. For
-                        // example, start 1000, count-in 1920: a change at 1480 goes at 2400.
-                        MidiTime msgOutTime = 0;
-                        if ( oFirstSongTempoChange.ticks > iTicksStartTime ) 
-                        {
-                            msgOutTime = oFirstSongTempoChange - iTicksStartTime + iNumCusomMetronomeTicks;
-                        }
-
                         oWriter.WriteTimeSig( (uint)( msgOutTime - oLastTimeSig ).ticks, (byte)pNextTimeAndKeySig.GetNumerator(), (byte)pNextTimeAndKeySig.GetDenominator() );
                         // The key signature uses delta 0, so it lands on the same tick as its time
                         // signature.
                         oWriter.WriteKeySig( 0, (byte)pNextTimeAndKeySig.GetFlats(), (MIDIToMemoryWriter.ScaleType)pNextTimeAndKeySig.GetMajorMinor() );
-                        oLastTimeSig = msgOutTime;
                         oFirstSongTempoChange = int.MaxValue;
                     }
                     else 
                     {
-                        MidiTime msgOutTime = 0;
-                        if ( msgEndTime.ticks > iTicksStartTime ) 
-                        {
-                            msgOutTime = msgEndTime - iTicksStartTime + iNumCusomMetronomeTicks;
-                        }
                         oWriter.WriteTempo( (uint)( msgOutTime - oLastTimeSig ).ticks, uTempoChange );
-                        oLastTimeSig = msgOutTime;
                         msgEndTime = int.MaxValue;
                     }
+                    oLastTimeSig = msgOutTime;
                 }
             } 
             while ( bMoreTimeSig || bMoreTempoChange );

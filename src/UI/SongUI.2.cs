@@ -59,8 +59,8 @@ namespace RenroRel.UI
 		}
 
 		/// <summary>
-		/// Saves under a new name, then deletes the previous file if the name changed. An error while deleting is
-		/// ignored, and the rename still returns true.
+		/// Saves under a new name, then deletes the previous file if the name changed. An error
+		/// while deleting is ignored, and the rename still returns true.
 		/// </summary>
 		public bool Rename()
 		{

@@ -563,12 +563,8 @@ namespace RenroRel.UI
             bool? b = insertDlg.ShowDialog();
             if (b == true)
             {
-                // A beat or tick that does not fit the meter there gives no position.
-                if (!song.BarTimeToTicks(insertDlg.atBars, insertDlg.atBeats, insertDlg.atTicks, ref startTime))
-                {
-                    MessageBox.Show("Invalid position.", "Music MasterWorks", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                if (!DialogPositionToTicks(insertDlg.atBars, insertDlg.atBeats, insertDlg.atTicks, ref startTime))
                     return;
-                }
                 // The amount is converted starting at startTime, not from tick 0.
                 song.AmountBarTimeToTicks(startTime, insertDlg.amountBars, insertDlg.amountBeats,
                     insertDlg.amountTicks, ref amountTime);
@@ -599,12 +595,8 @@ namespace RenroRel.UI
             bool? b = deleteDlg.ShowDialog();
             if (b == true)
             {
-                // A beat or tick that does not fit the meter there gives no position.
-                if (!song.BarTimeToTicks(deleteDlg.atBars, deleteDlg.atBeats, deleteDlg.atTicks, ref startTime))
-                {
-                    MessageBox.Show("Invalid position.", "Music MasterWorks", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                if (!DialogPositionToTicks(deleteDlg.atBars, deleteDlg.atBeats, deleteDlg.atTicks, ref startTime))
                     return;
-                }
                 song.AmountBarTimeToTicks(startTime, deleteDlg.amountBars, deleteDlg.amountBeats,
                     deleteDlg.amountTicks, ref amountTime);
                 // The same as InsertSpace: the copy shows every type, so deleting space shifts
@@ -639,12 +631,8 @@ namespace RenroRel.UI
             bool? b = rangeDlg.ShowDialog();
             if (b == true)
             {
-                // A beat or tick that does not fit the meter there gives no position.
-                if (!song.BarTimeToTicks(rangeDlg.atBars, rangeDlg.atBeats, rangeDlg.atTicks, ref startTime))
-                {
-                    MessageBox.Show("Invalid position.", "Music MasterWorks", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                if (!DialogPositionToTicks(rangeDlg.atBars, rangeDlg.atBeats, rangeDlg.atTicks, ref startTime))
                     return;
-                }
                 song.AmountBarTimeToTicks(startTime, rangeDlg.amountBars, rangeDlg.amountBeats,
                     rangeDlg.amountTicks, ref amountTime);
                 pSelectionRange = new SelectionRange();
@@ -833,6 +821,18 @@ namespace RenroRel.UI
             // A 5-pixel border on each side, so width and height lose 10.
             subWinRectWithBorder = new JalreLin.DrawRect(subWinRect.Left + 5, subWinRect.Top + 5,
                subWinRect.Width - 10, subWinRect.Height - 10);
+        }
+
+        /// <summary>
+        /// Converts a dialog's bar, beat and tick. One that does not fit the meter there gives no
+        /// position, and the user is told.
+        /// </summary>
+        private bool DialogPositionToTicks(int iBars, int iBeats, int iTicks, ref MidiTime oTime)
+        {
+            if (song.BarTimeToTicks(iBars, iBeats, iTicks, ref oTime))
+                return true;
+            MessageBox.Show("Invalid position.", "Music MasterWorks", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            return false;
         }
 
         public void SetSelectedTrack(bool b)

@@ -217,7 +217,7 @@ namespace RenroRel
                 SongIter oIterForPasteSong = new SongIter(pPasteSong, null, oGlobalEdit, false);
 
                 Song pTmpSong = null;
-                oIterForPasteSong.CopyBlock(0, pPasteSong.GetSongLengthWithLastNote(), ref pTmpSong); // Makes a copy, preserves original.
+                oIterForPasteSong.CopyBlock(0, pPasteSong.GetSongLengthWithLastNote(), ref pTmpSong, true); // Makes a copy, keeps its times.
                 pPasteSong = pTmpSong;
             }
 

@@ -202,6 +202,9 @@ namespace RenroRel.MSong
                     pSongPoint.GetMessage(iMsgIndex).ChangeDuration(oDuration);
                 }
             }
+            // Each tempo's time is scaled the same way, so it stays at its place in the music.
+            foreach (SongTempo oTempo in oTempos)
+                oTempo.SetAtTime((int)((float)((int)oTempo.GetAtTime()) * iTicksPerQuarter / iOldTicksPerQuarter));
         }
 
         public int GetTicksPerQuarter()

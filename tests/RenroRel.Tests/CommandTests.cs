@@ -145,6 +145,9 @@ namespace RenroRel.Tests
 				"0:60/240/100 480:60/240/100 960:62/240/100 1200:62/240/100 1320:60/240/100 1800:62/240/100 2400:64/240/100 2880:65/240/100" + TS);
 			Check(s, new MC_PasteBlock(Sel(s, 0), 480, MC_PasteBlock.PasteMethod.MIX, 0, 0, new Instrument(0), 2, 120, MC_PasteBlock.TrackAssignMethod.FORCE_TRACK_CHANNEL_INSTRUMENT, ge),
 				"0:60/240/100 480:62/240/100 480:60/240/100 960:64/240/100 960:62/240/100 1320:60/240/100 1440:65/240/100 1800:62/240/100" + TS);
+			//	A song pasted whole (a take) keeps the time before its first note
+			Check(s, new MC_PasteBlock(Sel(s, 0), 480, MC_PasteBlock.PasteMethod.MIX, 0, 0, new Instrument(0), 1, 0, MC_PasteBlock.TrackAssignMethod.FORCE_TRACK_CHANNEL_INSTRUMENT, ge, MakeSong(240, 70)),
+				"0:60/240/100 480:62/240/100 720:70/240/100 960:64/240/100 1440:65/240/100" + TS);
 			Check(s, new MC_CutBlock(Sel(s, 0), 240, 1000, ge), "0:60/240/100 480:65/240/100" + TS);
 			Assert.Equal("0:62/240/100 480:64/240/100 T0=500000 S0=4/4k0 n1", Snap(ge.GetClipboard()));
 			Check(s, new MC_ClearBlock(Sel(s, 0), 400, 1000), "0:60/240/100 1440:65/240/100" + TS);
@@ -186,6 +189,8 @@ namespace RenroRel.Tests
 			s.PutTrack(0, new Instrument(0));
 			s.PutMessage(0, Note(70, 1));
 			Check(s, new MC_DeleteTrack(s, 0), "0:70/240/100 T0=500000 T960=250000 S0=4/4k0 n1");
+			//	A new resolution keeps each tempo at its place in the music
+			Check(s, new MC_SongProperties(s, "", "", "", "", 480), "0:70/300/100 T0=500000 T1200=250000 S0=4/4k0 n1");
 
 			s = Song4();
 			Song oOther = MakeSong(0, 70, 480, 72);

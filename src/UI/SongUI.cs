@@ -735,7 +735,7 @@ namespace RenroRel.UI
 		/// </summary>
 		public bool ChangedSinceLastSave()
 		{
-			return (cmmdProcessor.NumCommandsExecuted() > iNumCommandsAtLastSave);
+			return (cmmdProcessor.NumCommandsExecuted() != iNumCommandsAtLastSave);
 		}
 
 		/// <summary>

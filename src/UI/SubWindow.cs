@@ -1944,10 +1944,9 @@ namespace RenroRel.UI
                     }
                 }
             }
-            // Only a default channel of 255 that is also hidden is replaced, by the first shown
-            // channel in 0..15. If none is shown, it is left as is.
-            if (song.oTracks[uPlacementTrack].GetDefaultChannel() == 255 &&
-               !viewFilter.IsChannelShown(song.oTracks[uPlacementTrack].GetDefaultChannel()))
+            // A default channel of 255 is replaced by the first shown channel in 0..15, so new
+            // messages get a real channel. If none is shown, it is left as is.
+            if (song.oTracks[uPlacementTrack].GetDefaultChannel() == 255)
             {
                 for (byte j = 0; j < 16; j++)
                 {

@@ -99,5 +99,35 @@ namespace RenroRel.Tests
 			Assert.Equal(1, ui.song.NumActiveTracks());
 			File.Delete(sFile);
 		}
+
+		[Fact]
+		public void NewNoteInAMultiChannelTrackSavesOnAShownChannelAndUndoAfterSaveIsAChange()
+		{
+			//	One track on channels 0 and 1 reads back with default channel 255
+			Song s = new Song();
+			s.PutTrack(0, new Instrument((byte)0));
+			s.PutMessage(0, new MidiMsgNote(0, 0, 60, 240, 100, -1, 0));
+			s.PutMessage(480, new MidiMsgNote(1, 0, 62, 240, 100, -1, 0));
+			string sFile = Path.Combine(Path.GetTempPath(), "songui-channels.mid");
+			Assert.True(new MAppGuts().SaveSong(sFile, s));
+			SongUI ui = MakeUI(new List<string>());
+			Properties.Settings.Default.PlayOnHesitation = false;
+			ui.OpenSong(sFile);
+			ui.ExecuteKeyCommand(KeyCommand.KC_ADD_NOTE_ONTO_END);
+			ui.ExecuteKeyCommand(KeyCommand.KC_ADD_NOTE_ONTO_END);
+			Assert.True(ui.SongSave());
+			//	An undo after the save is a change
+			ui.ExecuteKeyCommand(KeyCommand.KC_UNDO);
+			Assert.True(ui.ChangedSinceLastSave());
+			//	The file holds both new notes, on channel 0, the first shown
+			Assert.Equal(sFile, ui.OpenSong(sFile));
+			Assert.Equal(4, NumNotes(ui.song, 0));
+			SongIter it = new SongIter(ui.song, null, null);
+			it.GoToClosestTimeAfter(ui.song.GetSongLength());
+			it.MsgToTop();
+			Assert.Equal(0, it.MsgX().GetChannel());
+			File.Delete(sFile);
+			Properties.Settings.Default.PlayOnHesitation = true;
+		}
 	}
 }

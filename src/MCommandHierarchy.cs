@@ -476,12 +476,16 @@ namespace RenroRel
         {
             // O(1)
             this.SongIterFromFilter();
+            // Shows every type, as the callers do only around Execute, so undo finds the lyric,
+            // slur or cue it put.
+            pSongIter.GetViewFilter().SetTempShowType(MidiMsg.MidiMsgType.MIDIMSG_UNDEFINED, -1);
             pSongIter.GoToClosestTimeAfter(oAtTime);
             if (pSongIter.TimeNotEnd())
             {
                 MidiTime tElapsed = new MidiTime(0);
                 pSongIter.DeleteCurrentMsgWithPointer(pMsg, false, ref tElapsed);
             }
+            pSongIter.GetViewFilter().RestoreShowType();
             this.SongIterFromFilterCleanup();
         }
 

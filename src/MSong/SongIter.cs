@@ -1249,12 +1249,12 @@ namespace RenroRel.MSong
 			MidiMsg pMsg;
 			SaveCurrentTimes(oTimeIter.GetSong(), this);
 
-			// The old length counts the longest visible message at the last point in the range.
-			// Without it, the block would come out short by that message's length.
+			// The old length runs to the end of the longest visible message at the last point in
+			// the range, not past the range's end by that message's length.
 			oHighlightLength = oEndTime - oStartTime;	//	The old length before it gets expanded/shrunk
 			GoToClosestTimeBefore(oEndTime);
 			if (oTimeIter.NotEnd() && oTimeIter.GetCurrentTime() >= oStartTime)	//	If there are current messages
-				oHighlightLength += GetLongestMessageInFilter();					//	Need to add duration of last point otherwise off by length of last note
+				oHighlightLength = oTimeIter.GetCurrentTime() - oStartTime + GetLongestMessageInFilter();	//	Up to the end of the last point's longest note
 
 			// When bShrinkExpandRestOfSong is set and the block grows, the rest of the song is
 			// first pushed out past oEndTime to make room.

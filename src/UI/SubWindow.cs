@@ -700,7 +700,8 @@ namespace RenroRel.UI
                 if (quantizeDlg.fitToTime)
                 {
                     MidiTime fitTime = default(MidiTime);
-                    song.BarTimeToTicks(quantizeDlg.amountBars, quantizeDlg.amountBeats, quantizeDlg.amountTicks, ref fitTime);
+                    if (!DialogPositionToTicks(quantizeDlg.amountBars, quantizeDlg.amountBeats, quantizeDlg.amountTicks, ref fitTime))
+                        return true;
                     cmmdProcessor.Execute(new MC_FitToTime(oSelectIter, pSelectionRange.GetStartTime(),
                         pSelectionRange.GetEndTime(), fitTime, quantizeDlg.fitToTimeExpand));
                 }

@@ -89,6 +89,15 @@ namespace RenroRel.Tests
 			SongIter it = Sel(s, 0);
 			it.GetViewFilter().SetShowOnlyType(MidiMsg.MidiMsgType.MIDIMSG_NOTE);
 			Check(s, new MC_DeleteMsg(it), "720:la" + TS);
+			//	A lyric put through the widened filter, as Add Lyric does: undo takes it out, redo puts back one
+			CommandProcessor cp = new CommandProcessor(10);
+			it.GetViewFilter().SetTempShowType(MidiMsg.MidiMsgType.MIDIMSG_UNDEFINED, -1);
+			cp.Execute(new MC_PutMsgAtTime(it, 480, new MidiMsgText(0, MidiMsgText.TextType.TT_LYRIC, "lo")));
+			it.GetViewFilter().RestoreShowType();
+			cp.Undo();
+			Assert.Equal("0:60/240/100 960:la" + TS, Snap(s));
+			cp.Redo();
+			Assert.Equal("0:60/240/100 480:lo 960:la" + TS, Snap(s));
 		}
 
 		[Fact]
@@ -172,6 +181,9 @@ namespace RenroRel.Tests
 			Check(s, new MC_Quantize(Sel(s, 0), 0, 1000, 120, true, false), "240:60/240/100 480:62/240/100" + TS);
 			s = MakeSong(0, 60, 240, 62, 960, 64);
 			Check(s, new MC_FitToTime(Sel(s, 0), 0, 240, 960, true), "0:60/480/100 480:62/480/100 1440:64/240/100" + TS);
+			//	A range past its last note is as long as up to that note's end: 0-1439 is 1440 ticks
+			s = MakeSong(0, 60, 1200, 62, 1440, 64);
+			Check(s, new MC_FitToTime(Sel(s, 0), 0, 1439, 720, true), "0:60/120/100 600:62/120/100 720:64/240/100" + TS);
 		}
 
 		[Fact]

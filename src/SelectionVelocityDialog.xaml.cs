@@ -30,6 +30,8 @@ namespace RenroRel
         /// </summary>
         private void UpdateSliders()
         {
+            // The boxes get their XAML value 0 before the sliders exist; the sliders start at 0 too.
+            if (endVelocitySlider == null) return;
             startVelocitySlider.Value = (double)startVelocityTextBox.Value / (double)startVelocityTextBox.Maximum;
             endVelocitySlider.Value = (double)endVelocityTextBox.Value / (double)endVelocityTextBox.Maximum;
         }

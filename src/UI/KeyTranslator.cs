@@ -113,6 +113,8 @@ namespace RenroRel.UI
 			new KeyTranslation(KeyCommand.KC_UP_IN_PITCH,								System.Windows.Input.Key.Up,			ModKeyState.MODK_OFF,		ModKeyState.MODK_OFF,		ModKeyState.MODK_OFF),
 			new KeyTranslation(KeyCommand.KC_DOWN_HALF_STEP,							System.Windows.Input.Key.Down,			ModKeyState.MODK_OFF,		ModKeyState.MODK_ON,		ModKeyState.MODK_OFF),
 			new KeyTranslation(KeyCommand.KC_UP_HALF_STEP,								System.Windows.Input.Key.Up,			ModKeyState.MODK_OFF,		ModKeyState.MODK_ON,		ModKeyState.MODK_OFF),
+			new KeyTranslation(KeyCommand.KC_DOWN_TO_KEY,								System.Windows.Input.Key.Down,			ModKeyState.MODK_ON,		ModKeyState.MODK_ON,		ModKeyState.MODK_OFF),
+			new KeyTranslation(KeyCommand.KC_UP_TO_KEY,									System.Windows.Input.Key.Up,			ModKeyState.MODK_ON,		ModKeyState.MODK_ON,		ModKeyState.MODK_OFF),
 			new KeyTranslation(KeyCommand.KC_DOWN_HALF_STEP,							System.Windows.Input.Key.H,				ModKeyState.MODK_OFF,		ModKeyState.MODK_OFF,		ModKeyState.MODK_OFF),
 			new KeyTranslation(KeyCommand.KC_UP_HALF_STEP,								System.Windows.Input.Key.Y,				ModKeyState.MODK_OFF,		ModKeyState.MODK_OFF,		ModKeyState.MODK_OFF),
 			new KeyTranslation(KeyCommand.KC_BACKWARD_IN_TIME,							System.Windows.Input.Key.Left,			ModKeyState.MODK_OFF,		ModKeyState.MODK_OFF,		ModKeyState.MODK_OFF),

@@ -175,6 +175,8 @@ namespace RenroRel
             m_bShowCommentsChanged = false;
             m_bShowOtherTextChanged = false;
             m_bNoteColorChanged = false;
+            displayTriplet3Changed = false;
+            drawScaleChanged = false;
         }
 
         /// <summary>

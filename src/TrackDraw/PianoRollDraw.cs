@@ -375,7 +375,7 @@ namespace RenroRel.TrackDraw
         public bool NoteYToPitch(int iY, ref byte ucPitch)
         {
             int iKeyHeight7 = iKeyHeight * 7, iOctave;
-            int[] iaNoteToY = { 0, 1, 2, 2, 3, 4, 4, 5, 5, 6, 6, 7 };
+            int[] iaNoteToY = { 1, 1, 2, 2, 3, 4, 4, 5, 5, 6, 6, 7 };
             if (iY < 0 || iY >= noteDrawArea.Height)
             {
                 return false;
@@ -753,7 +753,7 @@ namespace RenroRel.TrackDraw
                     whiteKeyRect.Left = drawArea.Left;
                     whiteKeyRect.Width = iPianoKeysWidth - 1;
                     Tuple<byte, byte, byte> fillColor = new Tuple<byte, byte, byte>(255, 255, 255);
-                    if (viewOptions.m_bColorOctavesAcross)
+                    if (viewOptions.m_bColorPianoKeys)
                         fillColor = octaveColorsLight[iOct2];
                     drawDevice.DrawFilledRectangle(whiteKeyRect, fillColor.Item1, fillColor.Item2, fillColor.Item3, 255, true, 0, 0, 0, 255);
 

@@ -72,6 +72,48 @@ namespace RenroRel.Tests
 				Assert.Equal(pitches[i], p);
 			}
 			Assert.Equal(30f * 192 / 384 - 1, items[1].Width);		//	the duration less 1 px
+
+			//	every pitch at time 0, told by its duration: at every scroll position (a C top row at
+			//	0.5) the middle of each whole note rectangle maps back to its pitch
+			List<int> durs = new List<int>();
+			s = new Song();
+			for (int p = 0; p < 128; p++)
+				s.PutMessage(0, new MidiMsgNote(9, 0, (byte)p, p + 1, 100, -1, 0));
+			d = new PianoRollDraw(s, new ViewFilter(), new ViewOptions(),
+				(l, t, r, b, iTime, iInBar, iPos, iType) => { items.Add(new DrawRect(l, t, r - l, b - t)); durs.Add(iType); }, () => 0.25);
+			for (int i = 0; i <= 96; i++)
+			{
+				d.SetVertScrollPos(i / 96.0);
+				durs.Clear();
+				na = DrawIt(d, new RecDraw(), items, new DrawRect(0, 0, 600, 400));
+				for (int j = 0; j < items.Count; j++)
+				{
+					int p = -1;
+					if (items[j].Height == 28 && d.YToMIDIValue((int)(items[j].Top - na.Top) + 14, ref p))
+						Assert.Equal(durs[j] - 1, p);
+				}
+			}
+		}
+
+		[Fact]
+		public void ApplyToAllPassesOnlyTheLatestChanges()
+		{
+			//	as the options dialog does: flags cleared, its settings made, then Apply to all
+			Song s = new Song();
+			s.PutTrack(0, new Instrument(0));
+			s.PutTrack(1, new Instrument(0));
+			ViewOptions vo = s.GetTrackViewOptions(0), vo1 = s.GetTrackViewOptions(1);
+			vo.ResetChangedFlags();
+			vo.SetDrawScale(1.5);
+			vo.SetDisplayTriplet3(false);
+			s.SetAllTrackViewOptions(vo);
+			vo1.SetDrawScale(1);									//	track 1 on its own
+			vo1.SetDisplayTriplet3(true);
+			vo.ResetChangedFlags();
+			vo.SetShowLyrics(false);								//	the only change this time
+			s.SetAllTrackViewOptions(vo);
+			Assert.Equal(1, vo1.GetDrawScale());
+			Assert.True(vo1.GetDisplayTriplet3());
 		}
 
 		[Fact]

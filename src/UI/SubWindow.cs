@@ -1542,6 +1542,8 @@ namespace RenroRel.UI
                 viewFilter.SetTrackShown((ushort)selTracks[i], true);
                 oSelectIter.viewFilter.SetTrackShown((ushort)selTracks[i], true);
             }
+            // The placement moves to the chosen track first, so the defaults below are its own.
+            SetPlacementVars();
             // Channel and instrument are narrowed only for a single track. Channel must be in
             // 0..254 and instrument 0 or more. Otherwise all are shown.
             if (iSelChannel >= 0 && iSelChannel < 255 && selTracks.Count == 1)

@@ -28,7 +28,7 @@ namespace RenroRel.VST
                 drumList.Items.Add((i + 35) + "  " + saDrumNames[i]);
             selectedDrum = drumPitch;
             // A note outside 35..81 leaves nothing selected.
-            drumList.SelectedIndex = drumPitch - 35 < saDrumNames.Length ? drumPitch - 35 : -1;
+            drumList.SelectedIndex = drumPitch >= 35 && drumPitch - 35 < saDrumNames.Length ? drumPitch - 35 : -1;
             drumList.ScrollIntoView(drumList.SelectedItem);
         }
 

@@ -120,6 +120,22 @@ namespace RenroRel.Tests
 			Assert.Equal("768:60:384", Keys(w, s, K.KC_SELECT_NOTES_FORWARD, K.KC_CLEAR_SELECTION));
 		}
 		[Fact]
+		public void ViewSettingsSendNewNotesToTheChosenTrack()
+		{
+			Song s = new Song();
+			NoteSubWindow w = Note(s);
+			s.PutTrack(0, new Instrument((byte)0));
+			w.SetDefaultTrackChannelInstrument(new List<int> { 1 }, 1, new Instrument((byte)40));		//	as View Settings does
+			Keys(w, s, K.KC_ADD_NOTE_ONTO_END);
+			SongIter it = new SongIter(s, null, null);
+			it.TimeToTop();
+			it.MsgToTop();
+			MidiMsgNote n = (MidiMsgNote)it.MsgX();
+			Assert.Equal("1 1 40", n.GetTrack() + " " + n.GetChannel() + " " + n.GetInstrument());
+			Assert.Equal("0 0", s.oTracks[0].GetDefaultChannel() + " " + s.oTracks[0].GetDefaultInstrument().instrument);
+		}
+
+		[Fact]
 		public void KeyTranslatorTakesTheRowMatchingKeyAndModifiers()
 		{
 			KeyTranslator kt = new KeyTranslator();

@@ -425,7 +425,7 @@ namespace RenroRel.MCommand
             {
                 // The return value is true even when the entry is already cached. numRep is always
                 // 1.
-                if (!waveCache.ContainsKey(wavFileName))
+                if (!waveCache.ContainsKey(useOrigNameForCacheKey ? origWaveFileName : wavFileName))
                 {
                     if (useOrigNameForCacheKey)
                         waveCache.Add(origWaveFileName, new NAudioStereoWaveform(wavFileName));

@@ -46,10 +46,16 @@ namespace RenroRel.UI
 
         /// <summary>
         /// Asks for a .wav file and puts it at the right-click time. The wave is cached under its
-        /// own name, which is the name the cue holds.
+        /// own name, which is the name the cue holds. Its converted copy goes beside the song, so an
+        /// unsaved song is refused first.
         /// </summary>
         public override void InsertWaveAtClick()
         {
+            if (song.GetFileName() == null || song.GetFileName().Length == 0)
+            {
+                System.Windows.MessageBox.Show("This function requires the song to be saved first.", "Music Masterworks", System.Windows.MessageBoxButton.OK);
+                return;
+            }
             OpenFileDialog openDlg = new OpenFileDialog();
             openDlg.Filter = "Wave files (*.wav)|*.wav";
             if (openDlg.ShowDialog() == true)

@@ -135,5 +135,23 @@ namespace RenroRel.Tests
 			stream.AddStreamingChunk( bytes.Skip( 4 ).ToArray(), 6 );
 			CheckSection( stream, 0, 100 );
 		}
+
+		[Fact]
+		public void OneWaveCuedTwiceIsCachedOnce()
+		{
+			// As File > Open does: each cue's wave is cached under the cue's name, its copy beside the song.
+			string sDir = Directory.CreateTempSubdirectory().FullName;
+			string sWave = Path.Combine( sDir, "take.wav" );
+			using( var w = new WaveFileWriter( sWave, new WaveFormat( 44100, 16, 1 ) ) )
+				w.Write( new byte[ 10 ], 0, 10 );
+			Song s = MakeSong();
+			s.SetFileName( Path.Combine( sDir, "song.mid" ) );
+			s.PutMessage( 0, new MidiMsgText( 0, MidiMsgText.TextType.TT_CUE_POINT, "Audio:" + sWave ) );
+			s.PutMessage( 384, new MidiMsgText( 0, MidiMsgText.TextType.TT_CUE_POINT, "Audio:" + sWave ) );
+			VCAudioPlayer p = new VCAudioPlayer( null, null );
+			p.SetupWaveCache( s );
+			Assert.Equal( new[] { sWave }, p.waveCache.Keys );
+			Directory.Delete( sDir, true );
+		}
 	}
 }

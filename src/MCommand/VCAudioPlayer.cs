@@ -127,6 +127,18 @@ namespace RenroRel.MCommand
             this._iMetronomeNoteDurationSetting = iMetronomeNoteDuration;
         }
 
+        /// <summary>
+        /// Takes the saved metronome settings (Song › Metronome…), with which a play asked to click
+        /// clicks and counts in. A MIDI or wave record hands them over before it plays.
+        /// </summary>
+        public void SetMetronome()
+        {
+            this.SetMetronome(Properties.Settings.Default.MetronomeTimeSig, Properties.Settings.Default.MetronomeCountInBeats,
+                    (byte)Properties.Settings.Default.MetronomeChannel, (byte)Properties.Settings.Default.MetronomeInstrument,
+                    (byte)Properties.Settings.Default.MetronomePitch, (byte)Properties.Settings.Default.MetronomeVolume,
+                    Properties.Settings.Default.MetronomeBeatEvery, Properties.Settings.Default.MetronomeNoteDuration);
+        }
+
         public void SetMetronomeBeatDuration(Song pSong, Int32 iAtTime, ref Int32 iTimeBetweenMetronomeBeats, ref Int32 iNoteDuration, ref Int32 iMetronomeOffset)
         {
             iTimeBetweenMetronomeBeats = 0;

@@ -306,10 +306,7 @@ namespace RenroRel.UI
 			// send it to the recording dialog window
 			uint tempo = song.GetTempoAt(putRecordAtTime);
 			// The saved metronome settings go to the player, which clicks and counts in with them.
-			audioPlayer.SetMetronome(RenroRel.Properties.Settings.Default.MetronomeTimeSig, RenroRel.Properties.Settings.Default.MetronomeCountInBeats,
-					(byte)RenroRel.Properties.Settings.Default.MetronomeChannel, (byte)RenroRel.Properties.Settings.Default.MetronomeInstrument,
-					(byte)RenroRel.Properties.Settings.Default.MetronomePitch, (byte)RenroRel.Properties.Settings.Default.MetronomeVolume,
-					RenroRel.Properties.Settings.Default.MetronomeBeatEvery, RenroRel.Properties.Settings.Default.MetronomeNoteDuration);
+			audioPlayer.SetMetronome();
 			SongIter tempIterator = new SongIter(song, null, globalEdit);
 			RecordDialog oRecordDialog = new RecordDialog(audioPlayer, song, tempo, putRecordAtTime,
 					eRecordPasteMethod, eRecordTrackAssignMethod, alignRecord, alignRecordToTicks,
@@ -760,7 +757,9 @@ namespace RenroRel.UI
 																	new DrawWave.NAStreamingWaveform.NewWaveData(NewWaveRecordData));
 			audioPlayer.AddWaveformToCache(newStream);
 			// PLAY THE TRACK AS USUAL, WITH AUTOMATIC WAVE RECORD
-			if (!audioPlayer.PlayRange(song, (MidiTime)playBarAtTime.ticks, new MidiTime(song.GetSongLengthWithLastNote().ticks), null, false, false, waveFile, false, VCAudioPlayer.WaveRecordType.RECORD_WAVE, newStream))
+			// The saved metronome clicks along when it is asked for while recording audio.
+			audioPlayer.SetMetronome();
+			if (!audioPlayer.PlayRange(song, (MidiTime)playBarAtTime.ticks, new MidiTime(song.GetSongLengthWithLastNote().ticks), null, RenroRel.Properties.Settings.Default.MetronomeOnWave, false, waveFile, false, VCAudioPlayer.WaveRecordType.RECORD_WAVE, newStream))
 				MsgBoxFunc(audioPlayer.GetErrorMsg(), 6);
 		}
 

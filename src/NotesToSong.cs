@@ -24,9 +24,10 @@ namespace RenroRel
         }
 
         /// <summary>
-        /// Returns false and a null song when there are no notes.
+        /// Returns false and a null song when there are no notes. dSnapResolution is the snap grid
+        /// (Song › Snap To…) as a fraction of a whole note, which Quantize aligns the notes to.
         /// </summary>
-        public static bool ConvertNotesToSong(WaveToNoteResult.WaveToNotesResult wtn, int ticksPerQuarter, out Song outSong, UInt32 ulTempo, UInt16 uDefaultTrack, Byte ucDefaultChannel, Instrument oDefaultInstrument)
+        public static bool ConvertNotesToSong(WaveToNoteResult.WaveToNotesResult wtn, int ticksPerQuarter, double dSnapResolution, out Song outSong, UInt32 ulTempo, UInt16 uDefaultTrack, Byte ucDefaultChannel, Instrument oDefaultInstrument)
         {
             // Smoothing history, cleared per note so averages never span two notes.
             List<int> aRecentPBLevels = new List<int>();
@@ -260,6 +261,10 @@ namespace RenroRel
                     // Used for placement only under the erase-rests policy.
                     lastNoteEnd = oTime + oDuration;
                 }
+                // Quantize aligns the starts and lengths to the grid as a record aligns its take;
+                // otherwise the notes keep their sung times.
+                if (Properties.Settings.Default.WTNQuantize)
+                    new SongIter(outSong, null, null).AlignBlock((MidiTime)0, outSong.GetSongLength(), Math.Max(1, (int)(ticksPerQuarter * 4 * dSnapResolution)), true, true);
                 
                 return true;
             }

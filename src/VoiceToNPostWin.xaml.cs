@@ -11,7 +11,7 @@ namespace RenroRel
     /// <summary>
     /// Turns recorded or loaded samples into notes: the conversion runs while the dialog shows its
     /// progress, then the user picks the key the notes are corrected to, and OK builds outSong
-    /// from them in the caller's track, channel, instrument, tempo and resolution.
+    /// from them in the caller's track, channel, instrument, tempo, resolution and snap grid.
     /// </summary>
     public partial class VoiceToNPostWin : MetroWindow
     {
@@ -31,11 +31,12 @@ namespace RenroRel
         private Instrument instrument;
         private uint tempo;
         private int ticksPerQuarter;
+        private double snapResolution;
         private WaveToNote.WaveToNote wtn = new WaveToNote.WaveToNote();
 
         public VoiceToNPostWin(WaveToNotesOptions wtnOptions, short[] shortArray, uint uNumSamples, uint uSampleRate,
             ushort uTrack, byte ucChannel, Instrument oInstrument, uint uTempo, int iTicksPerQuarter,
-            WaveToNote.WaveToNote.MusicalKey eCorrectToKey)
+            double dSnapResolution, WaveToNote.WaveToNote.MusicalKey eCorrectToKey)
         {
             InitializeComponent();
             options = wtnOptions;
@@ -47,6 +48,7 @@ namespace RenroRel
             instrument = oInstrument;
             tempo = uTempo;
             ticksPerQuarter = iTicksPerQuarter;
+            snapResolution = dSnapResolution;
             correctToKey = eCorrectToKey;
         }
 
@@ -84,7 +86,7 @@ namespace RenroRel
         {
             correctToKey = (WaveToNote.WaveToNote.MusicalKey)keyCombo.SelectedIndex;
             wtn.CorrectNotesBasedOnKey(ref correctToKey, Properties.Settings.Default.WTNKeyCorrectionFraction, options);
-            NotesToSong.ConvertNotesToSong(wtn, ticksPerQuarter, out outSong, tempo, track, channel, instrument);
+            NotesToSong.ConvertNotesToSong(wtn, ticksPerQuarter, snapResolution, out outSong, tempo, track, channel, instrument);
             DialogResult = true;
         }
     }

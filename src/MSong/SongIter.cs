@@ -1378,7 +1378,8 @@ namespace RenroRel.MSong
 			if (bAlignNoteStarts == true)
 			{
 				GoToClosestTimeAfter(oStartTime);
-				while (TimeNotEnd() && oTimeIter.GetCurrentTime() <= oEndTime)
+				//	The end is a time before the shifts, so a point moved past it is still in the range
+				while (TimeNotEnd() && oTimeIter.GetCurrentTime() - oTotalTicksResize <= oEndTime)
 				{
 					//	The time the point had before the earlier points' shifts moved it
 					oDesired = oTimeIter.GetCurrentTime() - oTotalTicksResize;
@@ -1410,7 +1411,7 @@ namespace RenroRel.MSong
 			if (bAlignNoteDurations == true)
 			{
 				GoToClosestTimeAfter(oStartTime);
-				while (TimeNotEnd() && oTimeIter.GetCurrentTime() <= oEndTime)
+				while (TimeNotEnd() && oTimeIter.GetCurrentTime() <= oEndTime + oTotalTicksResize)
 				{
 					MsgToTop();
 					while (MsgNotEnd())

@@ -628,7 +628,7 @@ namespace RenroRel.UI
 			else if (oTimeKeySig.eFlats == TimeAndKeySignature.Flats.KEY_Af) correctToKey = WaveToNote.WaveToNote.MusicalKey.G_SHARP_MAJOR;
 
 			VoiceToNPostWin oVoiceToNPostWin = new VoiceToNPostWin(waveToNoteOptions, shortArray, numSamples, sampleRate,
-										uTrack, uChannel, oInst, tempo, song.GetTicksPerQuarter(), correctToKey);
+										uTrack, uChannel, oInst, tempo, song.GetTicksPerQuarter(), dSnapResolution, correctToKey);
 			oVoiceToNPostWin.ShowInTaskbar = false;
 			oVoiceToNPostWin.Owner = Application.Current.MainWindow;
 			Nullable<bool> result = oVoiceToNPostWin.ShowDialog();

@@ -40,19 +40,26 @@ namespace RenroRel.Tests
 			//	480 ticks per quarter at 100 bpm: 800 ticks a second
 			string[] expected = { "800:60/400 1600:62/200", "0:60/400 800:62/200", "0:60/400 400:62/200" };
 			Song s;
+			Setting("WTNQuantize", false);		//	the notes keep their sung times
 			for (int iPolicy = 0; iPolicy < 3; iPolicy++)
 			{
 				Setting("WTNDeleteRests", iPolicy);		//	the "Delete rests" combo: None, Short, All
-				Assert.True(NotesToSong.ConvertNotesToSong(w, 480, out s, 600000, 0, 0, new Instrument()));
+				Assert.True(NotesToSong.ConvertNotesToSong(w, 480, 1.0 / 4, out s, 600000, 0, 0, new Instrument()));
 				Assert.Equal(480, s.GetTicksPerQuarter());
 				Assert.Equal(expected[iPolicy], string.Join(" ", Msgs(s)));
 			}
 			//	The pitch-bend range set-up ends one tick after each note's start
 			Setting("WTNIncludePitchBend", true);
-			NotesToSong.ConvertNotesToSong(w, 480, out s, 600000, 0, 0, new Instrument());
+			NotesToSong.ConvertNotesToSong(w, 480, 1.0 / 4, out s, 600000, 0, 0, new Instrument());
 			Setting("WTNIncludePitchBend", false);
 			Setting("WTNDeleteRests", 1);
 			Assert.Equal(new[] { "1:cc99", "401:cc99" }, Msgs(s).Where(m => m.EndsWith("cc99")));
+			//	Quantize aligns the sung starts and lengths to the snap grid, here a half note (960 ticks)
+			Setting("WTNDeleteRests", 0);
+			Setting("WTNQuantize", true);
+			NotesToSong.ConvertNotesToSong(w, 480, 1.0 / 2, out s, 600000, 0, 0, new Instrument());
+			Setting("WTNDeleteRests", 1);
+			Assert.Equal("960:60/960 1920:62/960", string.Join(" ", Msgs(s)));
 		}
 	}
 }

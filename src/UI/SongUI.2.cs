@@ -306,10 +306,7 @@ namespace RenroRel.UI
 			// send it to the recording dialog window
 			uint tempo = song.GetTempoAt(putRecordAtTime);
 			// The saved metronome settings go to the player, which clicks and counts in with them.
-			audioPlayer.SetMetronome(RenroRel.Properties.Settings.Default.MetronomeTimeSig, RenroRel.Properties.Settings.Default.MetronomeCountInBeats,
-					(byte)RenroRel.Properties.Settings.Default.MetronomeChannel, (byte)RenroRel.Properties.Settings.Default.MetronomeInstrument,
-					(byte)RenroRel.Properties.Settings.Default.MetronomePitch, (byte)RenroRel.Properties.Settings.Default.MetronomeVolume,
-					RenroRel.Properties.Settings.Default.MetronomeBeatEvery, RenroRel.Properties.Settings.Default.MetronomeNoteDuration);
+			audioPlayer.SetMetronome();
 			SongIter tempIterator = new SongIter(song, null, globalEdit);
 			RecordDialog oRecordDialog = new RecordDialog(audioPlayer, song, tempo, putRecordAtTime,
 					eRecordPasteMethod, eRecordTrackAssignMethod, alignRecord, alignRecordToTicks,
@@ -631,7 +628,7 @@ namespace RenroRel.UI
 			else if (oTimeKeySig.eFlats == TimeAndKeySignature.Flats.KEY_Af) correctToKey = WaveToNote.WaveToNote.MusicalKey.G_SHARP_MAJOR;
 
 			VoiceToNPostWin oVoiceToNPostWin = new VoiceToNPostWin(waveToNoteOptions, shortArray, numSamples, sampleRate,
-										uTrack, uChannel, oInst, tempo, song.GetTicksPerQuarter(), correctToKey);
+										uTrack, uChannel, oInst, tempo, song.GetTicksPerQuarter(), dSnapResolution, correctToKey);
 			oVoiceToNPostWin.ShowInTaskbar = false;
 			oVoiceToNPostWin.Owner = Application.Current.MainWindow;
 			Nullable<bool> result = oVoiceToNPostWin.ShowDialog();
@@ -760,7 +757,9 @@ namespace RenroRel.UI
 																	new DrawWave.NAStreamingWaveform.NewWaveData(NewWaveRecordData));
 			audioPlayer.AddWaveformToCache(newStream);
 			// PLAY THE TRACK AS USUAL, WITH AUTOMATIC WAVE RECORD
-			if (!audioPlayer.PlayRange(song, (MidiTime)playBarAtTime.ticks, new MidiTime(song.GetSongLengthWithLastNote().ticks), null, false, false, waveFile, false, VCAudioPlayer.WaveRecordType.RECORD_WAVE, newStream))
+			// The saved metronome clicks along when it is asked for while recording audio.
+			audioPlayer.SetMetronome();
+			if (!audioPlayer.PlayRange(song, (MidiTime)playBarAtTime.ticks, new MidiTime(song.GetSongLengthWithLastNote().ticks), null, RenroRel.Properties.Settings.Default.MetronomeOnWave, false, waveFile, false, VCAudioPlayer.WaveRecordType.RECORD_WAVE, newStream))
 				MsgBoxFunc(audioPlayer.GetErrorMsg(), 6);
 		}
 

@@ -508,7 +508,8 @@ namespace RenroRel.TrackDraw
 
         /// <summary>
         /// An empty bar gets a whole rest. Otherwise each rest is the longest undotted one that fits
-        /// and starts on a multiple of its own length, if one does.
+        /// and starts on a multiple of its own length, if one does; triplet rests only where the time
+        /// left is no sum of plain values, that is no multiple of a 1/64.
         /// </summary>
         void AddRests(SortedDictionary<int, List<DrawItemInfo>> oTimes, int c, int iFrom, int iTo, int iBarTicks)
         {
@@ -523,7 +524,8 @@ namespace RenroRel.TrackDraw
                 int iType = -1;
                 for (int iPass = 0; iPass < 2 && iType < 0; iPass++)
                     for (int i = iaLength.Length - 1; i >= 0 && iType < 0; i--)
-                        if (iaLength[i] % 9 != 0 && Ticks(i) <= iTo - iFrom && (iPass == 1 || iFrom % Ticks(i) == 0))
+                        if (iaLength[i] % 9 != 0 && (iaLength[i] % 3 == 0 || (iTo - iFrom) % Ticks(0) != 0) &&
+                            Ticks(i) <= iTo - iFrom && (iPass == 1 || iFrom % Ticks(i) == 0))
                             iType = i;
                 AddItem(oTimes, iFrom, new RestDrawItem(iFrom, (NoteDurationType)iType, iType == 16 ? iMid - 2 : iMid, Ticks(iType)));
                 iFrom += Ticks(iType);

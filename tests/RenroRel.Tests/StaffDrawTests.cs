@@ -37,18 +37,31 @@ namespace RenroRel.Tests
 			return l;
 		}
 
+		//	Bar i's items: N (~N tied on from the note before) or R, and the duration type
+		static string Bar(StaffDraw o, int i)
+		{
+			string s = "";
+			foreach (DrawItemInfo d in Items(o.oMeasures[i]))
+				s += (d is NoteDrawItem n ? (n.GetEndTieIndex() < 0 ? "N" : "~N") + n.GetDurationType() : "R" + ((RestDrawItem)d).GetDurationType()).Replace("NDT_", "") + " ";
+			return s;
+		}
+
 		[Fact]
 		public void BarLaysOutDurationTypesAndFillingRests()
 		{
 			StaffDraw o = Layout(MakeSong(0, 72, 384, 384, 74, 192, 576, 76, 288, 864, 77, 96,
 				960, 79, 128, 1088, 77, 128, 1216, 76, 128, 1536 + 384, 72, 384));
-			string[] sa = { "", "" };
-			for (int i = 0; i < 2; i++)
-				foreach (DrawItemInfo d in Items(o.oMeasures[i]))
-					sa[i] += (d is NoteDrawItem n ? "N" + n.GetDurationType() : "R" + ((RestDrawItem)d).GetDurationType()).Replace("NDT_", "") + " ";
-			Assert.Equal("N4 N8 N8D N16 N12 N12 N12 R8 ", sa[0]);
-			Assert.Equal("R4 N4 R2 ", sa[1]);
+			Assert.Equal("N4 N8 N8D N16 N12 N12 N12 R8 ", Bar(o, 0));
+			Assert.Equal("R4 N4 R2 ", Bar(o, 1));
 			Assert.Equal(NoteDurationType.NDT_1, ((RestDrawItem)Items(o.oMeasures[2])[0]).GetDurationType());
+		}
+
+		[Fact]
+		public void RestsAddUpToTheGap()
+		{
+			StaffDraw o = Layout(MakeSong(576, 72, 384, 1536, 72, 128, 1792, 72, 128));
+			Assert.Equal("R4 R8 N4 R8 R4 ", Bar(o, 0));			//	a dotted quarter's gap takes plain rests
+			Assert.Equal("N12 R12 N12 R4 R2 ", Bar(o, 1));		//	a triplet eighth's gap a triplet rest
 		}
 
 		[Fact]

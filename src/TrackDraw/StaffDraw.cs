@@ -50,7 +50,7 @@ namespace RenroRel.TrackDraw
 
         ClefEnumType[] eaSubClef = { ClefEnumType.TREBLE_CLEF_UP_STEM, ClefEnumType.BASS_CLEF_UP_STEM };
         int iNumSubClefs = 1;
-        TimeAndKeySignature oFirstSig;
+        TimeAndKeySignature oFirstSig, oClickSig;
         int iTPQ = 384;
         int iStep = 5;
         float fOriginY, fScrollRange, fHeadW;
@@ -198,7 +198,7 @@ namespace RenroRel.TrackDraw
                 if (iStart < iSongEnd && iStart + iTicks >= iSongEnd)
                     m.SetLastMeasure();
                 if (oPrev == null)
-                    oFirstSig = m.GetTimeKeySig();
+                    oFirstSig = oClickSig = m.GetTimeKeySig();
                 oPrev = oSig;
                 LayoutMeasure(m, it);
 
@@ -804,6 +804,7 @@ namespace RenroRel.TrackDraw
                             t = t / iSnap * iSnap;
                     }
                     oAtTime = mm.GetAtTime() + t;
+                    oClickSig = oMeasures[i].GetTimeKeySig();
                     return true;
                 }
             }
@@ -811,7 +812,8 @@ namespace RenroRel.TrackDraw
         }
 
         /// <summary>
-        /// The staff position under Y, as a pitch in the key of the first bar shown.
+        /// The staff position under Y, as a pitch in the key of the bar XToTime last found (of the
+        /// first bar shown until it finds one).
         /// </summary>
         public override bool YToMIDIValue(int iY, ref int value)
         {
@@ -824,7 +826,7 @@ namespace RenroRel.TrackDraw
                 c = iY > (Y(AbsPos(PosOf(iCut, 0), 0)) + Y(AbsPos(PosOf(iCut - 1, 1), 1))) / 2 ? 1 : 0;
             }
             int d = Math.Max(0, iaClefOrigin[(int)eaSubClef[c]] - (int)Math.Round((iY - Y(AbsPos(0, c))) / iStep));
-            value = Math.Max(0, Math.Min(127, (d / 7) * 12 + iaNaturalPc[d % 7] + KeyAlterations(oFirstSig)[d % 7]));
+            value = Math.Max(0, Math.Min(127, (d / 7) * 12 + iaNaturalPc[d % 7] + KeyAlterations(oClickSig)[d % 7]));
             return true;
         }
 

@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using JalreLin;
 using RenroRel.MSong;
 using RenroRel.TrackDraw;
+using RenroRel.UI;
 using Xunit;
 using static RenroRel.MSong.MEnums;
 
 namespace RenroRel.Tests
 {
+	[Collection("PlayOnHesitation")]
 	public class StaffDrawTests
 	{
 		//	As NoteSubWindow creates it (snap 1/16), laid out in an 800 x 300 note area
@@ -109,6 +111,20 @@ namespace RenroRel.Tests
 			Assert.Equal(40, Layout(s).MIDIValueToY(64) - Layout(s).MIDIValueToY(77));		//	treble E4 to F5 lines
 			StaffDraw oBass = Layout(s, ClefEnumType.BASS_CLEF_UP_STEM);
 			Assert.Equal(40, oBass.MIDIValueToY(43) - oBass.MIDIValueToY(57));			//	bass G2 to A3 lines
+		}
+
+		[Fact]
+		public void ClickTakesItsPitchInTheKeyOfItsBar()
+		{
+			Song s = new Song();
+			s.SetKeySig(1, TimeAndKeySignature.Flats.KEY_D, TimeAndKeySignature.MajorMinor.MAJOR);
+			NoteSubWindow w = SubWindowTests.Note(s);
+			w.SetTrackType(NoteSubWindow.NoteTrackType.STAFF_VIEW);
+			DrawRect na = SubWindowTests.Lay(w);
+			float fX = 0;
+			w.drawTrack.TimeToX(1536, ref fX);
+			SubWindowTests.Click(w, na.Left + fX + 1, na.Top + w.drawTrack.MIDIValueToY(77));	//	the top F line in bar 2
+			Assert.Equal("1536:78:384", SubWindowTests.Msgs(s));		//	F sharp in D major
 		}
 
 		[Fact]

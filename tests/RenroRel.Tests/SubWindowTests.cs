@@ -50,7 +50,7 @@ namespace RenroRel.Tests
 			return l.ToArray();
 		}
 
-		static NoteSubWindow Note(Song s)
+		internal static NoteSubWindow Note(Song s)
 		{
 			s.PutTrack(0, new Instrument((byte)0));
 			object[] a = Args(s, 0);
@@ -61,7 +61,7 @@ namespace RenroRel.Tests
 		}
 
 		//	"time:pitch:duration" of each note, or "time:controller=value"
-		static string Msgs(Song s)
+		internal static string Msgs(Song s)
 		{
 			List<string> l = new List<string>();
 			SongIter it = new SongIter(s, null, null);
@@ -141,14 +141,14 @@ namespace RenroRel.Tests
 		}
 
 		//	Lays the window out at 0,0 600x200 with nothing drawn; returns its note area
-		static DrawRect Lay(SubWindow w, SubWindow.MasterSlave ms = SubWindow.MasterSlave.NEITHER)
+		internal static DrawRect Lay(SubWindow w, SubWindow.MasterSlave ms = SubWindow.MasterSlave.NEITHER)
 		{
 			w.SetWindowRect(new DrawRect(0, 0, 600, 200));
 			w.Draw(new NoDraw(), true, ms, 0, 0);
 			return w.subWinRectNoteArea;
 		}
 
-		static void Click(SubWindow w, double x, double y)
+		internal static void Click(SubWindow w, double x, double y)
 		{
 			MouseEvent me = new MouseEvent(1, true, x, y, 0);
 			w.PointerDown(me);

@@ -73,13 +73,13 @@ namespace RenroRel.TrackDraw
         float Y(int iAbsPos) { return fOriginY + iAbsPos * iStep; }
 
         /// <summary>
-        /// The nearest duration type; of two equally near, the longer.
+        /// The longest duration type that fits in iTicks; the shortest if none does.
         /// </summary>
         NoteDurationType TypeOf(int iTicks)
         {
             int iBest = 0;
             for (int i = 1; i < iaLength.Length; i++)
-                if (Math.Abs(Ticks(i) - iTicks) <= Math.Abs(Ticks(iBest) - iTicks))
+                if (Ticks(i) <= iTicks)
                     iBest = i;
             return (NoteDurationType)iBest;
         }
@@ -169,7 +169,15 @@ namespace RenroRel.TrackDraw
             int iSongEnd = song.GetSongLengthWithLastNote().ticks;
             SongIter it = new SongIter(songIter);
             it.GetViewFilter().SetShowAllTypes();
-            it.GoToClosestTimeAfter(iStart);
+            // Notes held into the first bar shown come tied into it, as from a bar that ends at its start.
+            for (it.GoToClosestTimeAfter(0); it.TimeNotEnd() && it.GetCurrentTime().ticks < iStart; it.TimeNextFiltered())
+                for (it.MsgToTop(); it.MsgNotEnd(); it.MsgNext())
+                    if (it.MsgX() is MidiMsgNote pHeld && it.GetCurrentTime().ticks + pHeld.GetDuration().ticks > iStart)
+                    {
+                        TimeAndKeySignature oHeldSig;
+                        song.TimeKeyAt(it.GetCurrentTime(), out oHeldSig);
+                        SpellNote(null, 0, it.MsgPos(), pHeld, it.GetCurrentTime().ticks + pHeld.GetDuration().ticks - iStart, 0, oHeldSig);
+                    }
 
             TimeAndKeySignature oPrev = null;
             float fX = 0;
@@ -246,19 +254,39 @@ namespace RenroRel.TrackDraw
             oTimes[iKey].Add(o);
         }
 
-        NoteDrawItem MakeNote(int t, int iMsgPos, int iPos, int c, int iTicks, int iBarTicks, byte ucVel, StaffNoteType eAcc, int iColor)
+        NoteDrawItem MakeNote(SortedDictionary<int, List<DrawItemInfo>> oTimes, int t, int iMsgPos, int iPos, int c, int iTicks, int iBarTicks, byte ucVel, StaffNoteType eAcc, int iColor)
         {
-            int iShown = Math.Min(iTicks, iBarTicks - t), iTop = TopLinePos(c);
+            int iShown = Math.Min(iTicks, iBarTicks - t), iTop = TopLinePos(c), iFit = Ticks((int)TypeOf(iShown));
             int iLedger = iPos < iTop - 1 ? (iTop - iPos) / 2 : (iPos > iTop + 9 ? (iPos - iTop - 8) / 2 : 0);
             NoteDrawItem o = new NoteDrawItem(t, iMsgPos, iPos, iLedger, iShown, TypeOf(iShown), ucVel, eAcc, iColor, c);
-            // The rest of a note that outlasts its bar comes back tied at the start of the next.
-            if (iTicks > iShown)
+            // What the longest value that fits leaves of the bar's part comes tied after it; the
+            // rest of a note that outlasts its bar comes back tied at the start of the next.
+            if (iShown - iFit >= Ticks(0))
+            {
+                o.SetBeginTieIndex(iNumTies);
+                TieOn(oTimes, o, t + iFit, iTicks - iFit, iBarTicks, iNumTies++);
+            }
+            else if (iTicks > iShown)
             {
                 o.SetReallyLongNoteTicks(iTicks);
                 o.SetBeginTieIndex(iNumTies);
                 oTiedOver.Add(Tuple.Create(o, iTicks - iShown, iNumTies++));
             }
             return o;
+        }
+
+        void TieOn(SortedDictionary<int, List<DrawItemInfo>> oTimes, NoteDrawItem o, int t, int iTicks, int iBarTicks, int iTie)
+        {
+            NoteDrawItem n = MakeNote(oTimes, t, o.GetMsgPos(), o.GetNoteStaffDrawPos(), o.GetSubClef(), iTicks, iBarTicks,
+                o.GetVelocity(), o.GetSharpFlatDisplayType(), o.GetRainbowColor());
+            n.SetEndTieIndex(iTie);
+            AddItem(oTimes, t, n);
+        }
+
+        NoteDrawItem SpellNote(SortedDictionary<int, List<DrawItemInfo>> oTimes, int t, int iMsgPos, MidiMsgNote pNote, int iTicks, int iBarTicks, TimeAndKeySignature oSig)
+        {
+            int iAlter, d = Spell(pNote.GetPitch(), pNote.GetAccidental(), oSig, out iAlter), c = SubClefOf(d);
+            return MakeNote(oTimes, t, iMsgPos, PosOf(d, c), c, iTicks, iBarTicks, pNote.GetVelocity(), (StaffNoteType)((iAlter + 3) % 3), NoteColor(pNote));
         }
 
         int NoteColor(MidiMsgNote pNote)
@@ -312,7 +340,7 @@ namespace RenroRel.TrackDraw
         void LayoutMeasure(MeasureDrawInfo m, SongIter it)
         {
             Song song = songIter.GetSong();
-            int iStart = m.GetStartTime(), iTicks = m.GetTotalNumTicksInMeasure(), iKey = -1, iAlter;
+            int iStart = m.GetStartTime(), iTicks = m.GetTotalNumTicksInMeasure(), iKey = -1;
             TimeAndKeySignature oSig = m.GetTimeKeySig();
             SortedDictionary<int, List<DrawItemInfo>> oTimes = new SortedDictionary<int, List<DrawItemInfo>>();
             int iMerge = (int)(iTicks * viewOptions.m_dTimeGroupMerge);
@@ -321,10 +349,7 @@ namespace RenroRel.TrackDraw
             oTiedOver.Clear();
             foreach (Tuple<NoteDrawItem, int, int> o in oTied)
             {
-                NoteDrawItem n = MakeNote(0, o.Item1.GetMsgPos(), o.Item1.GetNoteStaffDrawPos(), o.Item1.GetSubClef(), o.Item2, iTicks,
-                    o.Item1.GetVelocity(), o.Item1.GetSharpFlatDisplayType(), o.Item1.GetRainbowColor());
-                n.SetEndTieIndex(o.Item3);
-                AddItem(oTimes, 0, n);
+                TieOn(oTimes, o.Item1, 0, o.Item2, iTicks, o.Item3);
                 iKey = 0;
             }
             // Messages closer than m_dTimeGroupMerge of a bar to a group's first join that group.
@@ -335,12 +360,7 @@ namespace RenroRel.TrackDraw
                 {
                     DrawItemInfo o = null;
                     if (it.MsgX() is MidiMsgNote pNote)
-                    {
-                        int d = Spell(pNote.GetPitch(), pNote.GetAccidental(), oSig, out iAlter);
-                        int c = SubClefOf(d);
-                        o = MakeNote(t, it.MsgPos(), PosOf(d, c), c, pNote.GetDuration().ticks, iTicks, pNote.GetVelocity(),
-                            (StaffNoteType)((iAlter + 3) % 3), NoteColor(pNote));
-                    }
+                        o = SpellNote(oTimes, t, it.MsgPos(), pNote, pNote.GetDuration().ticks, iTicks, oSig);
                     else if (it.MsgX() is MidiMsgText pText)
                         o = MakeText(t, it.MsgPos(), pText, oSig);
                     if (o != null)

@@ -67,6 +67,26 @@ namespace RenroRel.Tests
 		}
 
 		[Fact]
+		public void LengthOfNoSingleValueIsTiedOnInItsBar()
+		{
+			Song s = MakeSong(0, 72, 960, 1536, 72, 2688);
+			s.SetTimeSig(1, 7, 8);
+			StaffDraw o = Layout(s);
+			Assert.Equal("N2 ~N8 R8 R4 ", Bar(o, 0));		//	five eighths
+			Assert.Equal("N2D ~N8 ", Bar(o, 1));			//	a 7/8 bar,
+			Assert.Equal("~N2D ~N8 ", Bar(o, 2));			//	and one tied into the next
+		}
+
+		[Fact]
+		public void NoteHeldFromBeforeTheViewIsDrawnTied()
+		{
+			StaffDraw o = Layout(MakeSong(0, 72, 4608));
+			o.LeftEdgeTime = 1536;
+			o.Layout(new DrawRect(0, 0, 800, 300));
+			Assert.Equal("~N1 ~N1 R1 ", Bar(o, 0) + Bar(o, 1) + Bar(o, 2));
+		}
+
+		[Fact]
 		public void AccidentalsFollowKeyAndBar()
 		{
 			Song s = MakeSong(0, 65, 192, 384, 66, 192, 768, 66, 192, 1344, 71, 192, 1536, 66, 192);

@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using JalreLin;
 using RenroRel.MSong;
 using RenroRel.TrackDraw;
+using RenroRel.UI;
 using Xunit;
 using static RenroRel.MSong.MEnums;
 
 namespace RenroRel.Tests
 {
+	[Collection("PlayOnHesitation")]
 	public class StaffDrawTests
 	{
 		//	As NoteSubWindow creates it (snap 1/16), laid out in an 800 x 300 note area
@@ -37,18 +39,51 @@ namespace RenroRel.Tests
 			return l;
 		}
 
+		//	Bar i's items: N (~N tied on from the note before) or R, and the duration type
+		static string Bar(StaffDraw o, int i)
+		{
+			string s = "";
+			foreach (DrawItemInfo d in Items(o.oMeasures[i]))
+				s += (d is NoteDrawItem n ? (n.GetEndTieIndex() < 0 ? "N" : "~N") + n.GetDurationType() : "R" + ((RestDrawItem)d).GetDurationType()).Replace("NDT_", "") + " ";
+			return s;
+		}
+
 		[Fact]
 		public void BarLaysOutDurationTypesAndFillingRests()
 		{
 			StaffDraw o = Layout(MakeSong(0, 72, 384, 384, 74, 192, 576, 76, 288, 864, 77, 96,
 				960, 79, 128, 1088, 77, 128, 1216, 76, 128, 1536 + 384, 72, 384));
-			string[] sa = { "", "" };
-			for (int i = 0; i < 2; i++)
-				foreach (DrawItemInfo d in Items(o.oMeasures[i]))
-					sa[i] += (d is NoteDrawItem n ? "N" + n.GetDurationType() : "R" + ((RestDrawItem)d).GetDurationType()).Replace("NDT_", "") + " ";
-			Assert.Equal("N4 N8 N8D N16 N12 N12 N12 R8 ", sa[0]);
-			Assert.Equal("R4 N4 R2 ", sa[1]);
+			Assert.Equal("N4 N8 N8D N16 N12 N12 N12 R8 ", Bar(o, 0));
+			Assert.Equal("R4 N4 R2 ", Bar(o, 1));
 			Assert.Equal(NoteDurationType.NDT_1, ((RestDrawItem)Items(o.oMeasures[2])[0]).GetDurationType());
+		}
+
+		[Fact]
+		public void RestsAddUpToTheGap()
+		{
+			StaffDraw o = Layout(MakeSong(576, 72, 384, 1536, 72, 128, 1792, 72, 128));
+			Assert.Equal("R4 R8 N4 R8 R4 ", Bar(o, 0));			//	a dotted quarter's gap takes plain rests
+			Assert.Equal("N12 R12 N12 R4 R2 ", Bar(o, 1));		//	a triplet eighth's gap a triplet rest
+		}
+
+		[Fact]
+		public void LengthOfNoSingleValueIsTiedOnInItsBar()
+		{
+			Song s = MakeSong(0, 72, 960, 1536, 72, 2688);
+			s.SetTimeSig(1, 7, 8);
+			StaffDraw o = Layout(s);
+			Assert.Equal("N2 ~N8 R8 R4 ", Bar(o, 0));		//	five eighths
+			Assert.Equal("N2D ~N8 ", Bar(o, 1));			//	a 7/8 bar,
+			Assert.Equal("~N2D ~N8 ", Bar(o, 2));			//	and one tied into the next
+		}
+
+		[Fact]
+		public void NoteHeldFromBeforeTheViewIsDrawnTied()
+		{
+			StaffDraw o = Layout(MakeSong(0, 72, 4608));
+			o.LeftEdgeTime = 1536;
+			o.Layout(new DrawRect(0, 0, 800, 300));
+			Assert.Equal("~N1 ~N1 R1 ", Bar(o, 0) + Bar(o, 1) + Bar(o, 2));
 		}
 
 		[Fact]
@@ -96,6 +131,20 @@ namespace RenroRel.Tests
 			Assert.Equal(40, Layout(s).MIDIValueToY(64) - Layout(s).MIDIValueToY(77));		//	treble E4 to F5 lines
 			StaffDraw oBass = Layout(s, ClefEnumType.BASS_CLEF_UP_STEM);
 			Assert.Equal(40, oBass.MIDIValueToY(43) - oBass.MIDIValueToY(57));			//	bass G2 to A3 lines
+		}
+
+		[Fact]
+		public void ClickTakesItsPitchInTheKeyOfItsBar()
+		{
+			Song s = new Song();
+			s.SetKeySig(1, TimeAndKeySignature.Flats.KEY_D, TimeAndKeySignature.MajorMinor.MAJOR);
+			NoteSubWindow w = SubWindowTests.Note(s);
+			w.SetTrackType(NoteSubWindow.NoteTrackType.STAFF_VIEW);
+			DrawRect na = SubWindowTests.Lay(w);
+			float fX = 0;
+			w.drawTrack.TimeToX(1536, ref fX);
+			SubWindowTests.Click(w, na.Left + fX + 1, na.Top + w.drawTrack.MIDIValueToY(77));	//	the top F line in bar 2
+			Assert.Equal("1536:78:384", SubWindowTests.Msgs(s));		//	F sharp in D major
 		}
 
 		[Fact]

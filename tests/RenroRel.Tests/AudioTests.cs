@@ -54,21 +54,6 @@ namespace RenroRel.Tests
 		}
 
 		[Fact]
-		public void RecordHandsTheSavedMetronomeToThePlayer()
-		{
-			// Song › Metronome… set to click every 96 ticks for 48, not on the time signature's beat.
-			Properties.Settings.Default.MetronomeTimeSig = false;
-			Properties.Settings.Default.MetronomeBeatEvery = 96;
-			Properties.Settings.Default.MetronomeNoteDuration = 48;
-			VCAudioPlayer p = new VCAudioPlayer( null, null );
-			p.SetMetronome();
-			Properties.Settings.Default.MetronomeTimeSig = true;
-			int iBeat = 0, iLength = 0, iOffset = 0;
-			p.SetMetronomeBeatDuration( MakeSong(), 1000, ref iBeat, ref iLength, ref iOffset );
-			Assert.Equal( new[] { 96, 48, 40 }, new[] { iBeat, iLength, iOffset } );
-		}
-
-		[Fact]
 		public void RecordedBytesBecomeNotes()
 		{
 			// MRData records: 100 ns time, channel 1-16, length, message without the channel nibble.

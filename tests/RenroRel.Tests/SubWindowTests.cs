@@ -119,6 +119,7 @@ namespace RenroRel.Tests
 			Keys(w, s, K.KC_ADD_NOTE_AFTER_CURRENT, K.KC_ADD_NOTE_AFTER_CURRENT, K.KC_BACKWARD_IN_TIME, K.KC_BACKWARD_IN_TIME);
 			Assert.Equal("768:60:384", Keys(w, s, K.KC_SELECT_NOTES_FORWARD, K.KC_CLEAR_SELECTION));
 		}
+
 		[Fact]
 		public void ViewSettingsSendNewNotesToTheChosenTrack()
 		{

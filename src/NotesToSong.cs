@@ -264,7 +264,7 @@ namespace RenroRel
                 // Quantize aligns the starts and lengths to the grid as a record aligns its take;
                 // otherwise the notes keep their sung times.
                 if (Properties.Settings.Default.WTNQuantize)
-                    new SongIter(outSong, null, null).AlignBlock((MidiTime)0, outSong.GetSongLength(), Math.Max(1, (int)(ticksPerQuarter * 4 * dSnapResolution)), true, true);
+                    new SongIter(outSong, null, null).AlignBlock((MidiTime)0, outSong.GetSongLength(), Math.Max(1, UtilFunc.ticksperqiTOticksperbarl(ticksPerQuarter, dSnapResolution)), true, true);
                 
                 return true;
             }

@@ -727,6 +727,7 @@ namespace RenroRel
         private MidiTime oStartTime;
         private MidiTime oEndTime;
         private MidiSong pUndoSong; //holds track and time of cut for undo
+        private MidiTime oAmountCut; //time the cut took out, for undo
         private GlobalEdit oGlobalEdit;
 
         public MC_CutBlock(SongIter pPSelectIter, MidiTime oPStartTime, MidiTime oPEndTime, GlobalEdit glEdit)
@@ -750,7 +751,19 @@ namespace RenroRel
             if (pUndoSong != null)
             {
                 MidiInstrument oDummyInstr = new MidiInstrument();
-                pSongIter.PasteBlock(oStartTime, SongIter.PasteMethod.INSERT, SongIter.TrackAssignMethod.PASTE_VERBATIM, 
+                // The time the cut took out goes back first, as it may be shorter than the copy
+                // with its last note, then the copy is mixed into it. Every type is shown, as
+                // when Execute closed the time.
+                if (pSongIter.GetViewFilter() != null)
+                {
+                    pSongIter.GetViewFilter().SetTempShowType(MidiMsg.MidiMsgType.MIDIMSG_UNDEFINED, -1);
+                }
+                pSongIter.InsertSpace(oStartTime, oAmountCut);
+                if (pSongIter.GetViewFilter() != null)
+                {
+                    pSongIter.GetViewFilter().RestoreShowType();
+                }
+                pSongIter.PasteBlock(oStartTime, SongIter.PasteMethod.MIX, SongIter.TrackAssignMethod.PASTE_VERBATIM, 
 									oDummyInstr, 0, 0, pUndoSong);
             }
             SongIterFromFilterCleanup();
@@ -765,7 +778,7 @@ namespace RenroRel
             // The block is copied into pUndoSong before the cut, so Undo still has the removed
             // content. The cut then goes to the shared clipboard.
             pSongIter.CopyBlock(oStartTime, oEndTime, ref pUndoSong, true);
-            pSongIter.CutBlock(oStartTime, oEndTime, ref oGlobalEdit.pClipboardCut);
+            oAmountCut = pSongIter.CutBlock(oStartTime, oEndTime, ref oGlobalEdit.pClipboardCut);
             if (pSongIter.GetViewFilter() != null)
             {
                 pSongIter.GetViewFilter().RestoreShowType();

@@ -1075,20 +1075,30 @@ namespace RenroRel.MSong
 		}
 
 		//		In song take out whats given in
-		public void CutBlock(MidiTime oStartTime, MidiTime oEndTime, ref Song pSongToFill)
+		//		Returns the time taken out
+		public MidiTime CutBlock(MidiTime oStartTime, MidiTime oEndTime, ref Song pSongToFill)
 		{
 			// The cut removes from oStartTime to the end of the copy's last note, not up to
-			// oEndTime. The copy starts at the first message at or after oStartTime; a range
-			// with no message removes no time.
+			// oEndTime, but stops at the first point after oEndTime, which was not copied. The
+			// copy starts at the first message at or after oStartTime; a range with no message
+			// removes no time.
+			MidiTime oCutEnd = oStartTime;
 			if (oEndTime < oStartTime)
-				return;
+				return (MidiTime)0;
 
 			//	Give the song to fill
 			CopyBlock(oStartTime, oEndTime, ref pSongToFill);
 			//	Then delete the time
 			GoToClosestTimeAfter(oStartTime);
 			if (TimeNotEnd() && GetCurrentTime() <= oEndTime)
-				DeleteTimeRange(oStartTime, GetCurrentTime() + pSongToFill.GetSongLengthWithLastNote(), LeaveHole.DELETE_HOLE);
+			{
+				oCutEnd = GetCurrentTime() + pSongToFill.GetSongLengthWithLastNote();
+				GoToClosestTimeAfter(oEndTime + 1);
+				if (TimeNotEnd() && GetCurrentTime() < oCutEnd)
+					oCutEnd = GetCurrentTime();
+				DeleteTimeRange(oStartTime, oCutEnd, LeaveHole.DELETE_HOLE);
+			}
+			return oCutEnd - oStartTime;
 		}
 
 		//		In song clear whats given to the time, leaving the hole

@@ -162,6 +162,15 @@ namespace RenroRel.Tests
 			Check(s, new MC_ClearBlock(Sel(s, 0), 400, 1000), "0:60/240/100 1440:65/240/100" + TS);
 			//	A range with no message cuts no time; a clear leaves later notes under a long one
 			Check(s, new MC_CutBlock(Sel(s, 0), 100, 200, ge), Snap(s));
+			//	A cut note lasting past the range closes time only up to the next point, which stays, and a
+			//		lyric there comes back to its time on undo though the view shows notes only
+			s = MakeSong(0, 60, 480, 62);
+			((MidiMsgNote)Sel(s, 0).MsgX()).ChangeDuration(960);
+			s.PutMessage(240, new MidiMsgText(0, MidiMsgText.TextType.TT_LYRIC, "la"));
+			SongIter it = Sel(s, 0);
+			it.GetViewFilter().SetShowOnlyType(MidiMsg.MidiMsgType.MIDIMSG_NOTE);
+			Check(s, new MC_CutBlock(it, 0, 239, ge), "0:la 240:62/240/100" + TS);
+			s = Song4();
 			((MidiMsgNote)Sel(s, 0).MsgX()).ChangeDuration(960);
 			Check(s, new MC_ClearBlock(Sel(s, 0), 0, 0), "480:62/240/100 960:64/240/100 1440:65/240/100" + TS);
 			//	Putting a cleared lyric back leaves the track's instrument

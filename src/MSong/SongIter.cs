@@ -64,8 +64,9 @@ namespace RenroRel.MSong
 			oTimeIter = new SongTimeIter(oSongIter.oTimeIter, false);
 			oMsgIter = new SongMsgIter(oSongIter.oMsgIter);
 			// The filter is copied, so changing one cursor's filter leaves the other unchanged.
-			// The copy is not registered for updates.
+			// The copy is not registered for updates. The edit context (the clipboard) is shared.
 			Init(new ViewFilter(oSongIter.viewFilter));	//	New address for filter
+			this.oGlobalEdit = oSongIter.oGlobalEdit;
 		}
 
 		~SongIter()

@@ -123,6 +123,12 @@ namespace RenroRel.Tests
 			Assert.Equal("0:60 240:70 360:71 480:62", Notes(s));
 			Assert.Equal(4, s.NumActiveTracks());
 			Assert.Equal(5, s.oTracks[3].GetDefaultInstrument().instrument);
+
+			//	A copy of a cursor pastes from the clipboard too
+			GlobalEdit ge = new GlobalEdit();
+			ge.SetClipboard(oClip);
+			new SongIter(new SongIter(s, null, ge)).PasteBlock(0, SongIter.PasteMethod.MIX, SongIter.TrackAssignMethod.PASTE_VERBATIM, new Instrument(), 0, 0);
+			Assert.Equal("0:60 0:70 120:71 240:70 360:71 480:62", Notes(s));
 		}
 
 		[Fact]

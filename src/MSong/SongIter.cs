@@ -1463,7 +1463,7 @@ namespace RenroRel.MSong
 							// pPastNotes holds the notes still sounding from earlier points, each
 							// with its remaining length. A note whose remaining length fits inside
 							// the gap to this point has ended and is dropped.
-							if (pPastNotes[i].oDuration <= GetCurrentDeltaTime())
+							if (pPastNotes[i].oDuration <= GetFilteredDeltaTime())
 							{
 								pPastNotes.RemoveAt(i);
 								i--;
@@ -1477,12 +1477,12 @@ namespace RenroRel.MSong
 									// The note is cut so it ends where this point starts. A note
 									// of 240 with 240 remaining, reaching a point 100 later,
 									// becomes 240 - (240 - 100) = 100.
-									pPastNotes[i].pNote.ChangeDuration((MidiTime)(pPastNotes[i].pNote.GetDuration().ticks - (pPastNotes[i].oDuration.ticks - GetCurrentDeltaTime().ticks)));
+									pPastNotes[i].pNote.ChangeDuration((MidiTime)(pPastNotes[i].pNote.GetDuration().ticks - (pPastNotes[i].oDuration.ticks - GetFilteredDeltaTime().ticks)));
 									pPastNotes.RemoveAt(i);
 									i--;
 								}
 								else
-									pPastNotes[i].oDuration -= GetCurrentDeltaTime();
+									pPastNotes[i].oDuration -= GetFilteredDeltaTime();
 							}
 						}
 				}

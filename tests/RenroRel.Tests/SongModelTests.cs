@@ -165,6 +165,18 @@ namespace RenroRel.Tests
 			Song s = MakeSong(250, 60, 430, 62);
 			new SongIter(s, null, null).AlignBlock(0, 1000, 120, true, false);
 			Assert.Equal("240:60 480:62", Notes(s));
+
+			//	A length is cut where its pitch comes again, counting the time of a hidden track's point between
+			s = MakeSong(0, 60, 200, 60);
+			s.PutMessage(100, new MidiMsgNote(1, 1, 70, 240, 100, -1, 0));
+			ViewFilter f = new ViewFilter();
+			f.SetAllTracks(false);
+			f.SetTrackShown(0, true);
+			SongIter it = new SongIter(s, f, null);
+			it.AlignBlock(0, 1000, 120, false, true);
+			it.TimeToTop();
+			it.MsgToTop();
+			Assert.Equal(200, it.MsgX().GetDuration().ticks);
 		}
 
 		[Fact]

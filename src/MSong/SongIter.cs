@@ -1676,7 +1676,7 @@ namespace RenroRel.MSong
 					pBasisNote = (MidiMsgNote)pMsg.MakeCopy();
 
 					//	Setup for grabbing messages at the basis note's time
-					pSaveFilter = new ViewFilter(viewFilter);
+					pSaveFilter = viewFilter;
 					// Undo replaces every note the caller's filter shows, so those are the ones kept
 					GetOldNotes(ref pOldNotes, 0, ref iNumOldNotes);
 					// A temporary filter limits the cursor to notes on the basis note's track,

@@ -200,6 +200,17 @@ namespace RenroRel.Tests
 			Assert.Equal("0:60 0:la 0:Audio:a.wav", Notes(s, f));
 			it.RestoreShowOnlyNotes();
 			Assert.Equal("0:Audio:a.wav", Notes(s, f));
+
+			//	After a chord step the cursor still follows the filter it shares with the view
+			Chords oChords = new Chords();
+			oChords.ReadInChords();
+			f.SetShowAllTypes();
+			it.TimeToTop();
+			it.MsgToTop();
+			it.ChordIter(1, oChords);
+			f.SetShowOnlyType(MidiMsg.MidiMsgType.MIDIMSG_TEXT);
+			it.MsgToTop();
+			Assert.Equal("Audio:a.wav", ((MidiMsgText)it.MsgX()).GetText());
 		}
 
 		[Fact]

@@ -55,12 +55,12 @@ namespace RenroRel
                 if (pSongIter.GetMessageThatMatches(msg) != null)
                 {
                     // The selection is re-pointed only if the move succeeded, and only when the
-                    // iterator lands exactly on the target time. Otherwise it is left wherever
+                    // iterator lands exactly on the original time. Otherwise it is left wherever
                     // GoToClosestTimeAfter put it.
                     if (pSongIter.MoveMsgInTime((MidiTime)(-oTimeMoveAmount.ticks), bDrag))
                     {
-                        pSelectIter.GoToClosestTimeAfter(oUndoStartTime);
-                        if (pSelectIter.GetCurrentTime() == oUndoStartTime)
+                        pSelectIter.GoToClosestTimeAfter(oAtTime);
+                        if (pSelectIter.GetCurrentTime() == oAtTime)
                             pSelectIter.GetMessageThatMatches(msg);
                     }
                 }

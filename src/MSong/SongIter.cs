@@ -1235,7 +1235,7 @@ namespace RenroRel.MSong
 			SaveCurrentTimes(oTimeIter.GetSong(), this);
 
 			//	1) Delete the time
-			DeleteTimeRange(oAtTime, (MidiTime)(oAtTime + oAmountTime - 1), LeaveHole.LEAVE_HOLE);
+			DeleteTimeRange(oAtTime, (MidiTime)(oAtTime + oAmountTime), LeaveHole.LEAVE_HOLE);
 			//	2) Then fix the rest of the song so the end is too.
 			ShiftSongFiltered(oAtTime, (MidiTime)(-oAmountTime.ticks), false);
 

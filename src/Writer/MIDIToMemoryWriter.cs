@@ -202,7 +202,7 @@ namespace RenroRel.Writer
         /// </summary>
         public void CheckWaiting(ref uint ulDeltaTime)
         {
-            ushort ulEarliestNoteOff;
+            uint ulEarliestNoteOff;
             int iEarliest;
 
             if (_aWaitingNoteOffs.Count == 0 || ulDeltaTime == 0)
@@ -214,14 +214,14 @@ namespace RenroRel.Writer
             {
                 do
                 {
-                    ulEarliestNoteOff = 65535;
+                    ulEarliestNoteOff = uint.MaxValue;
                     iEarliest = 0;
 
                     for (int i = 0; i < _aWaitingNoteOffs.Count; i++)
                     {
                         if (_aWaitingNoteOffs[i].Duration() < ulEarliestNoteOff)
                         {
-                            ulEarliestNoteOff = (ushort)_aWaitingNoteOffs[i].Duration();
+                            ulEarliestNoteOff = (uint)_aWaitingNoteOffs[i].Duration();
                             iEarliest = i;
                         }
                     }
@@ -230,7 +230,7 @@ namespace RenroRel.Writer
                         ulDeltaTime -= ulEarliestNoteOff;
                         for (int i = 0; i < _aWaitingNoteOffs.Count; i++)
                         {
-                            _aWaitingNoteOffs[i].SetDuration(_aWaitingNoteOffs[i].Duration() - ulEarliestNoteOff);
+                            _aWaitingNoteOffs[i].SetDuration(_aWaitingNoteOffs[i].Duration() - (int)ulEarliestNoteOff);
                         }
 
                         WriteCompressedNum(ulEarliestNoteOff);
@@ -288,7 +288,7 @@ namespace RenroRel.Writer
 
             while (_aWaitingNoteOffs.Count > 0)
             {
-                ulEarliestNoteOff = 65535;
+                ulEarliestNoteOff = uint.MaxValue;
                 iEarliest = 0;
                 for (int i = 0; i < _aWaitingNoteOffs.Count; i++)
                 {
@@ -581,9 +581,8 @@ namespace RenroRel.Writer
         {
             try
             {
-                FileStream  fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                fs.Write(_ucaMIDIFileBuffer, 0, _iBufferPos);
-                fs.Close();
+                using (FileStream  fs = new FileStream(filename, FileMode.Create, FileAccess.Write))
+                    fs.Write(_ucaMIDIFileBuffer, 0, _iBufferPos);
                 return true;
             }
             catch(Exception)

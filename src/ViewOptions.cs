@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace RenroRel
 {
@@ -224,6 +225,12 @@ namespace RenroRel
             m_bCondenseMeasureWhenPossible = false;
             m_bCondenseMeasureWhenPossibleChanged = false;
 
+            displayTriplet3 = true;
+            displayTriplet3Changed = false;
+
+            drawScale = 1;
+            drawScaleChanged = false;
+
             m_eMeasureWidth = MeasureWidth.MW_MAX_32;
             m_bMeasureWidthChanged = false;
         
@@ -334,14 +341,14 @@ namespace RenroRel
                 Convert.ToString(Convert.ToInt16(m_eTrackType)) + "," +
                 Convert.ToString(Convert.ToInt16(m_eClefType)) + "," +
                 Convert.ToString(m_iTrebleClefCutoffPos) + "," +
-                Convert.ToString(m_dTimeGroupMerge) + "," +
-                Convert.ToString(m_dBeamPosTolerance) + "," +
-                Convert.ToString(m_dPrintScaleModifier) + "," +
+                Convert.ToString(m_dTimeGroupMerge, CultureInfo.InvariantCulture) + "," +
+                Convert.ToString(m_dBeamPosTolerance, CultureInfo.InvariantCulture) + "," +
+                Convert.ToString(m_dPrintScaleModifier, CultureInfo.InvariantCulture) + "," +
                 Convert.ToString(m_iQuarterNumPixels) + "," +
                 Convert.ToString(Convert.ToInt16(m_ePianoType)) + "," +
                 Convert.ToString(Convert.ToInt16(m_bCondenseMeasureWhenPossible)) + "," +
                 Convert.ToString((int)m_eMeasureWidth) + "," +
-                Convert.ToString(drawScale) + "," +
+                Convert.ToString(drawScale, CultureInfo.InvariantCulture) + "," +
                 Convert.ToString(Convert.ToInt16(displayTriplet3)));
         }
 
@@ -377,14 +384,14 @@ namespace RenroRel
                 // Integers are read through Int16, so a value above 32767 throws OverflowException
                 // and ends in the catch.
                 m_iTrebleClefCutoffPos = Convert.ToInt16(settings[7]);
-                m_dTimeGroupMerge = Convert.ToDouble(settings[8]);
-                m_dBeamPosTolerance = Convert.ToDouble(settings[9]);
-                m_dPrintScaleModifier = Convert.ToDouble(settings[10]);
+                m_dTimeGroupMerge = Convert.ToDouble(settings[8], CultureInfo.InvariantCulture);
+                m_dBeamPosTolerance = Convert.ToDouble(settings[9], CultureInfo.InvariantCulture);
+                m_dPrintScaleModifier = Convert.ToDouble(settings[10], CultureInfo.InvariantCulture);
                 m_iQuarterNumPixels = Convert.ToInt16(settings[11]);
                 m_ePianoType = (MSong.MEnums.PianoType)(Convert.ToInt16(settings[12]));
                 m_bCondenseMeasureWhenPossible = Convert.ToBoolean(Convert.ToInt16(settings[13]));			
                 m_eMeasureWidth = (MeasureWidth)(Convert.ToInt16(settings[14]));
-                drawScale = Convert.ToDouble(settings[15]);
+                drawScale = Convert.ToDouble(settings[15], CultureInfo.InvariantCulture);
                 displayTriplet3 = Convert.ToBoolean(Convert.ToInt16(settings[16]));	
             }
             catch

@@ -117,6 +117,22 @@ namespace RenroRel.Tests
 		}
 
 		[Fact]
+		public void SavedOptionsReadBackUnderACommaCulture()
+		{
+			System.Globalization.CultureInfo ci = System.Globalization.CultureInfo.CurrentCulture;
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			ViewOptions vo = new ViewOptions(), vo2 = new ViewOptions();
+			vo.SetBeamPosTolerance(.05);
+			vo.SetDrawScale(1.5);
+			vo.SetDisplayTriplet3(false);
+			vo2.SetV7Settings(vo.GetV7Settings());
+			System.Globalization.CultureInfo.CurrentCulture = ci;
+			Assert.Equal(.05, vo2.GetBeamPosTolerance());
+			Assert.Equal(1.5, vo2.GetDrawScale());
+			Assert.False(vo2.GetDisplayTriplet3());
+		}
+
+		[Fact]
 		public void DrumRowsIconsAndGridFollowTheDrumList()
 		{
 			//	Pitch 30 has no icon; the others keep their own rows. 35 is in use, so the drum to add is 255.

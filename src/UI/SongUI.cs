@@ -173,6 +173,8 @@ namespace RenroRel.UI
 
 		public void RecordCommand()
 		{
+			if (!SongIsOpen())
+				return;
 			if (subWindows[iSelectedSubWindow].GetType() == typeof(WaveSubWindow))
 			{
 				WaveRecord();
@@ -1400,6 +1402,8 @@ namespace RenroRel.UI
 		public void Rewind()
 		{
 			audioPlayer.StopPlaying();
+			if (!SongIsOpen())
+				return;
 			int currMeasureIndex = 0, currMeasureIndex2 = 0, currMeasureIndex3 = 0;
 			MidiTime currMeasureErrorTicks = default(MidiTime);
 			song.TicksToBarTime(playBarAtTime, ref currMeasureIndex, ref currMeasureIndex2, ref currMeasureIndex3, ref currMeasureErrorTicks);
@@ -1428,6 +1432,8 @@ namespace RenroRel.UI
 		public void FastForward()
 		{
 			audioPlayer.StopPlaying();
+			if (!SongIsOpen())
+				return;
 			int currMeasureIndex = 0, currMeasureIndex2 = 0, currMeasureIndex3 = 0;
 			MidiTime currMeasureErrorTicks = default(MidiTime);
 			song.TicksToBarTime(playBarAtTime, ref currMeasureIndex, ref currMeasureIndex2, ref currMeasureIndex3, ref currMeasureErrorTicks);
@@ -1452,6 +1458,8 @@ namespace RenroRel.UI
 		public void ForwardToEnd()
 		{
 			audioPlayer.StopPlaying();
+			if (!SongIsOpen())
+				return;
 			PlayTimeNotify(song.GetSongLength().ticks);
 		}
 

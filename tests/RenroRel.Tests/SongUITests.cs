@@ -64,6 +64,15 @@ namespace RenroRel.Tests
 		}
 
 		[Fact]
+		public void TransportKeysWithNoSongOpenDoNothing()
+		{
+			SongUI ui = MakeUI(new List<string>());
+			foreach (KeyCommand k in new[] { KeyCommand.KC_RECORD, KeyCommand.KC_REWIND, KeyCommand.KC_FAST_FORWARD, KeyCommand.KC_FAST_FORWARD_TO_END })
+				ui.ExecuteKeyCommand(k);
+			Assert.False(ui.SongIsOpen());
+		}
+
+		[Fact]
 		public void OpenedSongShowsAWindowPerTrackAndDeleteTrackRemovesThatTrack()
 		{
 			Song s = new Song();

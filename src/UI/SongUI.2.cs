@@ -59,8 +59,9 @@ namespace RenroRel.UI
 		}
 
 		/// <summary>
-		/// Saves under a new name, then deletes the previous file if the name changed. An error
-		/// while deleting is ignored, and the rename still returns true.
+		/// Saves under a new name, then deletes the previous file if it is another file (the names
+		/// are compared as full paths, without case). An error while deleting is ignored, and the
+		/// rename still returns true.
 		/// </summary>
 		public bool Rename()
 		{
@@ -69,7 +70,7 @@ namespace RenroRel.UI
 			{
 				try
 				{
-					if (origFileName != null && origFileName.Length > 0 && origFileName != song.GetFileName())
+					if (origFileName != null && origFileName.Length > 0 && !string.Equals(Path.GetFullPath(origFileName), Path.GetFullPath(song.GetFileName()), StringComparison.OrdinalIgnoreCase))
 					{
 						if (File.Exists(origFileName))
 						{

@@ -130,7 +130,8 @@ namespace RenroRel
 
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
-            noteTicks = (int)noteTicksBox.Value;
+            // An emptied box keeps the note's own length.
+            noteTicks = (int)(noteTicksBox.Value ?? note.GetDuration().ticks);
             noteVelocity = (byte)velocitySlider.Value;
             noteOffVelocity = (byte)noteOffVelocitySlider.Value;
             if (showAccidentalOpt)
@@ -143,7 +144,8 @@ namespace RenroRel
 
         private void noteTicksBox_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double?> e)
         {
-            SetNoteImage((int)noteTicksBox.Value);
+            if (noteTicksBox.Value.HasValue)
+                SetNoteImage((int)noteTicksBox.Value);
         }
 
         /// <summary>
@@ -151,7 +153,7 @@ namespace RenroRel
         /// </summary>
         private void plusButton_Click(object sender, RoutedEventArgs e)
         {
-            MEnums.NoteDurationType noteType = CalcDurationType((int)noteTicksBox.Value);
+            MEnums.NoteDurationType noteType = CalcDurationType((int)(noteTicksBox.Value ?? 0));
             if((int)noteType < 16)
             {
                 noteType = (MEnums.NoteDurationType)((int)noteType + 1);
@@ -164,7 +166,7 @@ namespace RenroRel
         /// </summary>
         private void minusButton_Click(object sender, RoutedEventArgs e)
         {
-            MEnums.NoteDurationType noteType = CalcDurationType((int)noteTicksBox.Value);
+            MEnums.NoteDurationType noteType = CalcDurationType((int)(noteTicksBox.Value ?? 0));
             if((int)noteType > 0)
             {
                 noteType = (MEnums.NoteDurationType)((int)noteType - 1);

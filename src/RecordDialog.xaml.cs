@@ -198,13 +198,14 @@ namespace RenroRel
         }
 
         /// <summary>
-        /// The placement boxes are one-based and are converted back to zero-based. A failed
-        /// conversion keeps the dialog open.
+        /// The placement boxes are one-based and are converted back to zero-based. An empty box or
+        /// a failed conversion keeps the dialog open.
         /// </summary>
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
             // Meatball bounds checking.
-            if (!editSong.BarTimeToTicks((int)barsTextBox.Value - 1, (int)beatsTextBox.Value - 1, (int)ticksTextBox.Value, ref putRecordAtTime))
+            if (!barsTextBox.Value.HasValue || !beatsTextBox.Value.HasValue || !ticksTextBox.Value.HasValue ||
+                !editSong.BarTimeToTicks((int)barsTextBox.Value - 1, (int)beatsTextBox.Value - 1, (int)ticksTextBox.Value, ref putRecordAtTime))
             {
                 System.Windows.MessageBox.Show(this, "Invalid placement time.", "Music Masterworks", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
@@ -212,7 +213,8 @@ namespace RenroRel
             // This is a length, not a position, so the boxes are already zero-based and nothing is
             // subtracted. It is read only when fitting is on.
             bFitToTime = (fitToTimeCheckbox.IsChecked == true);
-            if (bFitToTime && !editSong.BarTimeToTicks((int)amountBarsBox.Value, (int)amountBeatsBox.Value, (int)amountTicksBox.Value, ref fitToTime))
+            if (bFitToTime && (!amountBarsBox.Value.HasValue || !amountBeatsBox.Value.HasValue || !amountTicksBox.Value.HasValue ||
+                !editSong.BarTimeToTicks((int)amountBarsBox.Value, (int)amountBeatsBox.Value, (int)amountTicksBox.Value, ref fitToTime)))
             {
                 System.Windows.MessageBox.Show(this, "Invalid fit-to time.", "Music Masterworks", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;

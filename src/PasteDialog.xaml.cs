@@ -40,10 +40,17 @@ namespace RenroRel
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // The radios always start at Insert and force-to-current, whatever method and
-            // assignment were passed in.
-            insertRadio.IsChecked = true;
-            forceToCurrentRadio.IsChecked = true;
+            // The radios start at the method and assignment passed in.
+            if (pasteMethod == MC_PasteBlock.PasteMethod.MIX)
+                mixRadio.IsChecked = true;
+            else if (pasteMethod == MC_PasteBlock.PasteMethod.OVERWRITE)
+                writeOverRadio.IsChecked = true;
+            else
+                insertRadio.IsChecked = true;
+            if (bAssignByChannelAndInstrument)
+                assignTracksByChannelRadio.IsChecked = true;
+            else
+                forceToCurrentRadio.IsChecked = true;
 
             int iBars = 0, iBeats = 0, iTicks = 0;
             MidiTime oTempTime = default(MidiTime);

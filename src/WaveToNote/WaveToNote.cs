@@ -23,7 +23,7 @@ namespace WaveToNote
 
         /// <summary>
         /// Microseconds of loud but unpitched segments waiting to be added to the start of the next
-        /// note. Kept across calls.
+        /// note. Each note conversion starts with none.
         /// </summary>
         uint uMicroSecondsOfNonZeroTimeFailingThreshhold;
         public delegate void ProgressCallback(string message, int percent);
@@ -395,6 +395,10 @@ namespace WaveToNote
                 uint uWaveLen = (uint)wvl.WltP.numSamplesNeeded((int)options.dLowestFrequencyDetected, (int)uSampleRatePerSecond);
                 if (uWaveLen <= uWaveBufferLen)
                 {
+                    // Without a periodicity step, a quiet or pitchless stretch still advances by
+                    // the wavelet's length, so the caller goes on through the buffer.
+                    if (uSampledSize == 0)
+                        uSampledSize = uWaveLen;
                     fixed (double* waveData = doubleBuffer)
                     {
                         double dMaxVol = double.MinValue,
@@ -418,7 +422,7 @@ namespace WaveToNote
                             double r, localConf;
                             wvl.WltP.wvlP(waveData, (int)uWaveLen, (int)uSampleRatePerSecond, out r, out localConf);
 
-                            if ((r > 0) && (dOutputFrequency > 0) && (localConf >= options.dWaveletConfidenceMin))
+                            if ((r > 0) && (localConf >= options.dWaveletConfidenceMin))
                             {
                                 methodUsed = WaveToFrequenciesOptions.ToFreqMethod.TO_FREQ_W;
                                 uSampledSize = uWaveLen;
@@ -734,11 +738,11 @@ namespace WaveToNote
         private unsafe void ConvertWaveToNotesPtr(short* pPWaveBuffer, uint uLenBuffer, uint dwSamplesPerSecond, WaveToNotesOptions wtnOptions)
         {
             _uSamplesPerSecond = (uint)dwSamplesPerSecond;
-            if (_aWMNotes == null)
-            {
-                _aWMNotes = new List<WMNote>();
-            }
-            // Filtering and merging start at this index, so notes already present are left alone.
+            // Each call converts its own buffer: DetectNotes builds the notes from the first
+            // segment on, so the notes and segments of an earlier call are dropped.
+            _aWMNotes = new List<WMNote>();
+            uMicroSecondsOfNonZeroTimeFailingThreshhold = 0;
+            // Filtering and merging start at this index, the first note of this call.
             int lastWMNote = _aWMNotes.Count;
             if (wtnOptions.dLowestFrequencyDetected <= 0.0)
             {
@@ -746,25 +750,18 @@ namespace WaveToNote
                 wtnOptions.dHighestFrequencyDetected = GetFrequencyOfPitch(wtnOptions.iHighestMIDIPitchDetected);
             }
 
-            if (_aFreqAnalysisSegments == null)
+            _aFreqAnalysisSegments = new List<FrequencyAnalysisSegment>();
+            // Frequency analysis and oversampling run on this buffer.
+            ConvertWaveToFrequenciesPtr(pPWaveBuffer, uLenBuffer, dwSamplesPerSecond, wtnOptions);
+            if (wtnOptions.iOversampleEveryNSamples > 0)
             {
-                _aFreqAnalysisSegments = new List<FrequencyAnalysisSegment>();
+                uint uWaveBufferOffset = 0;
+                int iFreqArrayIndex = 0;
+                OversampleFrequencies(pPWaveBuffer, ref uWaveBufferOffset, uLenBuffer, dwSamplesPerSecond, ref iFreqArrayIndex, wtnOptions, wtnOptions.iOversampleEveryNSamples);
             }
-            // Frequency analysis and oversampling run only when no segments exist, so later calls
-            // reuse the existing segments.
-            if (_aFreqAnalysisSegments.Count == 0)
+            if (_eError != WaveToNoteResult.WaveToFrequenciesResult.WTNConvertError.CONVERT_OK)
             {
-                ConvertWaveToFrequenciesPtr(pPWaveBuffer, uLenBuffer, dwSamplesPerSecond, wtnOptions);
-                if (wtnOptions.iOversampleEveryNSamples > 0)
-                {
-                    uint uWaveBufferOffset = 0;
-                    int iFreqArrayIndex = 0;
-                    OversampleFrequencies(pPWaveBuffer, ref uWaveBufferOffset, uLenBuffer, dwSamplesPerSecond, ref iFreqArrayIndex, wtnOptions, wtnOptions.iOversampleEveryNSamples);
-                }
-                if (_eError != WaveToNoteResult.WaveToFrequenciesResult.WTNConvertError.CONVERT_OK)
-                {
-                    return;
-                }
+                return;
             }
 
             // Words must be found before DetectNotes, which groups notes by them. The chunk is one
@@ -1582,7 +1579,7 @@ namespace WaveToNote
                 dHigherAverage /= iHigherAmount;
                 for (int i = 0; i < _aFreqAnalysisSegments.Count; i++)
                 {
-                    _aFreqAnalysisSegments[i].dMIDIPitch -= dHigherAverage;
+                    _aFreqAnalysisSegments[i].dMIDIPitch += dHigherAverage;
                 }
             }
             else if (iLowerAmount / 4 > iHigherAmount)
@@ -1590,7 +1587,7 @@ namespace WaveToNote
                 dLowerAverage /= iLowerAmount;
                 for (int i = 0; i < _aFreqAnalysisSegments.Count; i++)
                 {
-                    _aFreqAnalysisSegments[i].dMIDIPitch -= dLowerAverage;
+                    _aFreqAnalysisSegments[i].dMIDIPitch += dLowerAverage;
                 }
             }
 
@@ -1704,8 +1701,7 @@ namespace WaveToNote
 
         /// <summary>
         /// Does nothing unless a key and a positive fraction are given. Otherwise it corrects every
-        /// note, earlier calls' notes included, and re-estimates the key from the corrected
-        /// pitches.
+        /// note and re-estimates the key from the corrected pitches.
         /// </summary>
         public void CorrectNotesBasedOnKey(ref MusicalKey  musicalKey, double keyCorrectionFraction, WaveToNoteOptions.WaveToNotesOptions wtnOpt)
         {

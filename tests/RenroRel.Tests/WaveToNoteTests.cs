@@ -67,6 +67,41 @@ namespace RenroRel.Tests
 		}
 
 		[Fact]
+		public void EachTakeBecomesItsOwnNotesWithTheTuningTakenOut()
+		{
+			// Sung a third of a semitone sharp throughout: the tuning shift brings the notes back.
+			int iNote = iRate / 2, iStep = iNote + iRate * 15 / 100;
+			Func<int[], double, short[]> take = ( aPitches, dSharp ) =>
+			{
+				short[] wave = new short[iStep * aPitches.Length];
+				for( int n = 0; n < aPitches.Length; n++ )
+					AddTone( wave, n * iStep, iNote, WTN.GetFrequencyOfPitch( aPitches[n] + dSharp ), 4 );
+				return wave;
+			};
+			var w = new WTN();
+			short[] first = take( new[] { 60, 64, 67 }, 0.33 );
+			w.ConvertWaveToNotes( first, 0, (uint)first.Length, iRate, DefaultOpts() );
+			Assert.Equal( new byte[] { 60, 64, 67 }, w._aWMNotes.ConvertAll( m => m.ucPitch ) );
+			// A second take on the same converter gives the notes of that take alone.
+			short[] second = take( new[] { 62, 65 }, 0 );
+			w.ConvertWaveToNotes( second, 0, (uint)second.Length, iRate, DefaultOpts() );
+			Assert.Equal( new byte[] { 62, 65 }, w._aWMNotes.ConvertAll( m => m.ucPitch ) );
+		}
+
+		[Fact]
+		public void WaveletOnlyFindsTheToneAfterSilence()
+		{
+			// A quarter second of silence, then A3.
+			short[] wave = new short[iRate];
+			AddTone( wave, iRate / 4, iRate * 3 / 4, 220.0, 4 );
+			var o = DefaultOpts();
+			o.eToFreqMethod = WaveToFrequenciesOptions.ToFreqMethod.TO_FREQ_W;
+			var w = new WTN();
+			w.ConvertWaveToFrequencies( wave, 0, (uint)wave.Length, iRate, o );
+			Assert.Contains( w._aFreqAnalysisSegments, f => f.bWaveletMethod && Math.Abs( f.dFrequency - 220.0 ) < 3 );
+		}
+
+		[Fact]
 		public void KeyCorrectionMovesAnOutOfKeyNote()
 		{
 			var w = new WTN();

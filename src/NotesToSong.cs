@@ -106,7 +106,8 @@ namespace RenroRel
                         {
                             // Per the MIDI standard, controllers 101/100 = 0 select the pitch-bend
                             // range parameter and controller 6 sets it. Here 2 * 128 = 256 puts
-                            // bendSemitones/2 in the upper 7 bits of the 14-bit value.
+                            // bendSemitones/2 in the upper 7 bits of the 14-bit value. A tick
+                            // later 101/100 = 127 deselect it, so no later data entry changes it.
                             pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 101, 0);
                             outSong.PutMessage(oTime, pitchBendShift);
                             pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 100, 0);
@@ -114,9 +115,9 @@ namespace RenroRel
                             pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 6, (UInt16)((bendSemitones / 2) * 128));
                             outSong.PutMessage(oTime, pitchBendShift);
                             MidiTime oTimeNext = oTime + 1;
-                            pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 99, 137);
+                            pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 101, 127);
                             outSong.PutMessage(oTimeNext, pitchBendShift);
-                            pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 6, 8192);
+                            pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 100, 127);
                             outSong.PutMessage(oTimeNext, pitchBendShift);
                         }
 

@@ -105,6 +105,7 @@ namespace WaveToNoteOptions
       iOversampleEveryNSamples = wtnOpts.iOversampleEveryNSamples;
       iMinNotesForKeyCorrection = wtnOpts.iMinNotesForKeyCorrection;
       dPitchLikeliFraction = wtnOpts.dPitchLikeliFraction;
+      iVocalWordMinVolumeLevel = wtnOpts.iVocalWordMinVolumeLevel;
       bUseVocalWords = wtnOpts.bUseVocalWords;
     }
 

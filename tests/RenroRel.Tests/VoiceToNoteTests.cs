@@ -15,7 +15,7 @@ namespace RenroRel.Tests
 			d.GetType().GetProperty("Item", new[] { typeof(string) }).SetValue(d, o, new object[] { sName });
 		}
 
-		//	"time:pitch/length" of each note, "time:ccN" of each controller, in song order
+		//	"time:pitch/length" of each note, "time:ccN=value" of each controller, in song order
 		static string[] Msgs(Song s)
 		{
 			var l = new List<string>();
@@ -23,7 +23,7 @@ namespace RenroRel.Tests
 			for (it.TimeToTop(); it.TimeNotEnd(); it.TimeNextFiltered())
 				for (it.MsgToTop(); it.MsgNotEnd(); it.MsgNext())
 					l.Add(it.GetCurrentTime().ticks + ":" + (it.MsgX() is MidiMsgNote n ? n.GetPitch() + "/" + n.GetDuration().ticks
-						: "cc" + ((MidiMsgControlChange)it.MsgX()).GetControllerNumber()));
+						: "cc" + ((MidiMsgControlChange)it.MsgX()).GetControllerNumber() + "=" + ((MidiMsgControlChange)it.MsgX()).GetControlPos()));
 			return l.ToArray();
 		}
 
@@ -48,12 +48,12 @@ namespace RenroRel.Tests
 				Assert.Equal(480, s.GetTicksPerQuarter());
 				Assert.Equal(expected[iPolicy], string.Join(" ", Msgs(s)));
 			}
-			//	The pitch-bend range set-up ends one tick after each note's start
+			//	The pitch-bend range set-up ends one tick after each note's start by deselecting the parameter
 			Setting("WTNIncludePitchBend", true);
 			NotesToSong.ConvertNotesToSong(w, 480, 1.0 / 4, out s, 600000, 0, 0, new Instrument());
 			Setting("WTNIncludePitchBend", false);
 			Setting("WTNDeleteRests", 1);
-			Assert.Equal(new[] { "1:cc99", "401:cc99" }, Msgs(s).Where(m => m.EndsWith("cc99")));
+			Assert.Equal(new[] { "1:cc101=127", "1:cc100=127", "401:cc101=127", "401:cc100=127" }, Msgs(s).Where(m => m.EndsWith("=127")));
 			//	Quantize aligns the sung starts and lengths to the snap grid, here a half note (960 ticks)
 			Setting("WTNDeleteRests", 0);
 			Setting("WTNQuantize", true);

@@ -59,6 +59,9 @@ namespace RenroRel
         private DispatcherTimer timer = new DispatcherTimer();
 
         private bool inOnDataAvailable = false;
+        // WASAPI input runs OnDataAvailable on its capture thread while the UI timer draws, so
+        // the segments and the volume level are changed and read under this lock.
+        private readonly Object segmentsLock = new Object();
         private double volumeLevelNormed = 0;
         private double currentFrequency = 0;
         private double avgFrequency = 0;
@@ -93,8 +96,8 @@ namespace RenroRel
             // with integer division.
             pitchRange.Value = (RenroRel.Properties.Settings.Default.WTNHighPitch - RenroRel.Properties.Settings.Default.WTNLowPitch + 1) / 2;
 
-            // The buffer holds 33,554,432 samples, which is about 761 seconds at 44100 Hz or 699
-            // seconds at 48000 Hz.
+            // The buffer starts at 33,554,432 samples, which is about 761 seconds at 44100 Hz or 699
+            // seconds at 48000 Hz; OnDataAvailable doubles it when a block would not fit.
             waveBuffer = new short[1024 * 32 * 1024];
             bufferStartPos = 0;
             bufferEndPos = 0;
@@ -238,9 +241,12 @@ namespace RenroRel
                 volumeRect.Height = (float)mainCanvas.Height - 2;
 
                 mainCanvas.BeginDraw();
+                lock (segmentsLock)
+                {
                     inTuneD2D.Draw(GetDeviceDraw(mainCanvas.TwoDRenderTarget), wtn._aFreqAnalysisSegments, 
                     volumeLevelNormed, instrumentRect, graphRect, volumeRect, null,
                     iSelectedString, ref timeXOffset, ref currentTimeOffset, ref latestScrollPos, samplesPerSecond);
+                }
                 mainCanvas.EndDraw();
             }
         }
@@ -380,6 +386,9 @@ namespace RenroRel
                 currentAvgStartPos = wtn._aFreqAnalysisSegments.Count;
 
             uint nNewSamples = 0;
+            // Every format below gives at most one sample per two bytes.
+            if (bufferEndPos + e.BytesRecorded / 2 > waveBuffer.Length)
+                Array.Resize(ref waveBuffer, waveBuffer.Length * 2);
             // Every input format is reduced to mono 16-bit samples. For stereo only the first
             // channel of each frame is kept. 32-bit data is read as float and scaled by 32767, so
             // 0.5f becomes 16383.
@@ -422,43 +431,46 @@ namespace RenroRel
                 bufferEndPos += bytesRecordedInUShorts;
             }
 
-            // Analysis always runs from bufferStartPos to bufferEndPos. bufferStartPos advances
-            // only by the sample count of the segments this call produced, so any unconsumed tail
-            // is analysed again together with the next block.
-            wtn.ConvertWaveToFrequencies(waveBuffer, (UInt32)bufferStartPos, (UInt32)bufferEndPos, samplesPerSecond, options);
-
-            double dTotalFrequency = 0.0;
-            int nAvgFrequencyCount = 0;
-            double dTotalVolumeLevel = 0;
-            int nVolumeCount = wtn._aFreqAnalysisSegments.Count - currentAvgStartPos;
-            for (int f = currentAvgStartPos; f < wtn._aFreqAnalysisSegments.Count; f++)
+            lock (segmentsLock)
             {
-                if (wtn._aFreqAnalysisSegments[f].dFrequency > 0)
+                // Analysis always runs from bufferStartPos to bufferEndPos. bufferStartPos advances
+                // only by the sample count of the segments this call produced, so any unconsumed tail
+                // is analysed again together with the next block.
+                wtn.ConvertWaveToFrequencies(waveBuffer, (UInt32)bufferStartPos, (UInt32)bufferEndPos, samplesPerSecond, options);
+
+                double dTotalFrequency = 0.0;
+                int nAvgFrequencyCount = 0;
+                double dTotalVolumeLevel = 0;
+                int nVolumeCount = wtn._aFreqAnalysisSegments.Count - currentAvgStartPos;
+                for (int f = currentAvgStartPos; f < wtn._aFreqAnalysisSegments.Count; f++)
                 {
-                    dTotalFrequency += wtn._aFreqAnalysisSegments[f].dFrequency;
-                    nAvgFrequencyCount++;
-                    currentFrequency = wtn._aFreqAnalysisSegments[f].dFrequency;
+                    if (wtn._aFreqAnalysisSegments[f].dFrequency > 0)
+                    {
+                        dTotalFrequency += wtn._aFreqAnalysisSegments[f].dFrequency;
+                        nAvgFrequencyCount++;
+                        currentFrequency = wtn._aFreqAnalysisSegments[f].dFrequency;
+                    }
+                    dTotalVolumeLevel += wtn._aFreqAnalysisSegments[f].usAverageVolumeLevel;
+                    nNewSamples += wtn._aFreqAnalysisSegments[f].uSampledSize;
                 }
-                dTotalVolumeLevel += wtn._aFreqAnalysisSegments[f].usAverageVolumeLevel;
-                nNewSamples += wtn._aFreqAnalysisSegments[f].uSampledSize;
-            }
 
-            if (nAvgFrequencyCount > 0)
-                avgFrequency = dTotalFrequency / nAvgFrequencyCount;
+                if (nAvgFrequencyCount > 0)
+                    avgFrequency = dTotalFrequency / nAvgFrequencyCount;
 
-            if (nVolumeCount > 0)
-            {
-                volumeLevelNormed = dTotalVolumeLevel / nVolumeCount;
-                // Dividing by 32768 maps the average 16-bit level to roughly 0..1. For example, an
-                // average of 16384 gives 0.5.
-                volumeLevelNormed /= 32768.0;
-                bufferStartPos += (int)nNewSamples;
-            }
-            else
-            {
-                // When no new segments were produced, bufferStartPos is left unchanged and the
-                // meter reads zero.
-                volumeLevelNormed = 0.0;
+                if (nVolumeCount > 0)
+                {
+                    volumeLevelNormed = dTotalVolumeLevel / nVolumeCount;
+                    // Dividing by 32768 maps the average 16-bit level to roughly 0..1. For example, an
+                    // average of 16384 gives 0.5.
+                    volumeLevelNormed /= 32768.0;
+                    bufferStartPos += (int)nNewSamples;
+                }
+                else
+                {
+                    // When no new segments were produced, bufferStartPos is left unchanged and the
+                    // meter reads zero.
+                    volumeLevelNormed = 0.0;
+                }
             }
 
             if (waveInputType == WaveInputType.MME_INPUT)

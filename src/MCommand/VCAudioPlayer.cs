@@ -253,7 +253,12 @@ namespace RenroRel.MCommand
                 SongIO songIO = new SongIO();
                 MIDIToMemoryWriter memWriter = new MIDIToMemoryWriter(song.GetTicksPerQuarter(), null);
                 if (!songIO.SaveSongToMemory(memWriter, song, oPStartTime.ticks, oPEndTime.ticks, false, pPPlayFilter, dInitialPlayDelay, bMetronome ? this.metronomeInfo : null))
+                {
+                    // Nothing plays, so the song-to-wave recording started above stops too.
+                    if (loopbackRecorder.IsRecording)
+                        loopbackRecorder.StopRecording();
                     return false;
+                }
 
                 // The done-block and transfer-done events must exist before hVCSentBlock is set,
                 // because the helper opens them by name while handling the block.
@@ -771,6 +776,8 @@ namespace RenroRel.MCommand
                             this.recordInfoFile = MemoryMappedFile.OpenExisting("RecordInfoSharedMem" + Process.GetCurrentProcess().Id.ToString(), MemoryMappedFileRights.ReadWrite);
                             MemoryMappedViewAccessor accessor2 = this.recordInfoFile.CreateViewAccessor();
                             accessor2.Read<RecordInfoSharedMem>(0, out this.recordInfoStruct);
+                            accessor2.Dispose();
+                            this.recordInfoFile.Dispose();
                             this.recordInfoFile = null;
                             if (this.recordInfoStruct.uNumBytes > 0)
                             {
@@ -779,6 +786,8 @@ namespace RenroRel.MCommand
 
                                 byte[] mrData = new byte[this.recordInfoStruct.uNumBytes];
                                 accessor.ReadArray<byte>(0, mrData, 0, (int)this.recordInfoStruct.uNumBytes);
+                                accessor.Dispose();
+                                file.Dispose();
                                 Int32 iScoreTimeDelay = 0;
                                 if (this._bMetronomeOn)
                                     iScoreTimeDelay = this.metronomeInfo.iNumCountInBeats * this.metronomeInfo.iTicksPerBeat;
@@ -944,9 +953,14 @@ namespace RenroRel.MCommand
                     Properties.Settings.Default.DefaultOutMIDI = "Microsoft GS Wavetable Synth";
 
                     CloseAllEventHandles();
-                    // If the helper left no init error block, this call throws out of the catch
-                    // block.
-                    this.GetInitErrorSharedMemMsg();
+                    // If the helper left no init error block, the message below is reported.
+                    try
+                    {
+                        this.GetInitErrorSharedMemMsg();
+                    }
+                    catch (System.Exception)
+                    {
+                    }
                     if (this.sErrorMsg.Length == 0)
                         this.sErrorMsg = "Exception thrown in InitAudioSystem";
                     ret = false;
@@ -982,10 +996,9 @@ namespace RenroRel.MCommand
 
             try
             {
-                // Every process with this name is killed, not only the one this instance started.
-                Process[] processes = Process.GetProcessesByName("RenroRelAudio");
-                foreach (Process p in processes)
-                    p.Kill();
+                // Only the helper this instance started is killed; other instances keep theirs.
+                if (this.audioEXEProcess != null)
+                    this.audioEXEProcess.Kill();
                 this._bVCAudioEXERunning = false;
             }
             catch (System.Exception es)

@@ -738,9 +738,13 @@ namespace WaveToNote
         private unsafe void ConvertWaveToNotesPtr(short* pPWaveBuffer, uint uLenBuffer, uint dwSamplesPerSecond, WaveToNotesOptions wtnOptions)
         {
             _uSamplesPerSecond = (uint)dwSamplesPerSecond;
+            if (_aWMNotes == null)
+            {
+                _aWMNotes = new List<WMNote>();
+            }
             // Each call converts its own buffer: DetectNotes builds the notes from the first
             // segment on, so the notes and segments of an earlier call are dropped.
-            _aWMNotes = new List<WMNote>();
+            _aWMNotes.Clear();
             uMicroSecondsOfNonZeroTimeFailingThreshhold = 0;
             // Filtering and merging start at this index, the first note of this call.
             int lastWMNote = _aWMNotes.Count;
@@ -750,18 +754,25 @@ namespace WaveToNote
                 wtnOptions.dHighestFrequencyDetected = GetFrequencyOfPitch(wtnOptions.iHighestMIDIPitchDetected);
             }
 
-            _aFreqAnalysisSegments = new List<FrequencyAnalysisSegment>();
-            // Frequency analysis and oversampling run on this buffer.
-            ConvertWaveToFrequenciesPtr(pPWaveBuffer, uLenBuffer, dwSamplesPerSecond, wtnOptions);
-            if (wtnOptions.iOversampleEveryNSamples > 0)
+            if (_aFreqAnalysisSegments == null)
             {
-                uint uWaveBufferOffset = 0;
-                int iFreqArrayIndex = 0;
-                OversampleFrequencies(pPWaveBuffer, ref uWaveBufferOffset, uLenBuffer, dwSamplesPerSecond, ref iFreqArrayIndex, wtnOptions, wtnOptions.iOversampleEveryNSamples);
+                _aFreqAnalysisSegments = new List<FrequencyAnalysisSegment>();
             }
-            if (_eError != WaveToNoteResult.WaveToFrequenciesResult.WTNConvertError.CONVERT_OK)
+            _aFreqAnalysisSegments.Clear();
+            // Frequency analysis and oversampling run on this buffer.
+            if (_aFreqAnalysisSegments.Count == 0)
             {
-                return;
+                ConvertWaveToFrequenciesPtr(pPWaveBuffer, uLenBuffer, dwSamplesPerSecond, wtnOptions);
+                if (wtnOptions.iOversampleEveryNSamples > 0)
+                {
+                    uint uWaveBufferOffset = 0;
+                    int iFreqArrayIndex = 0;
+                    OversampleFrequencies(pPWaveBuffer, ref uWaveBufferOffset, uLenBuffer, dwSamplesPerSecond, ref iFreqArrayIndex, wtnOptions, wtnOptions.iOversampleEveryNSamples);
+                }
+                if (_eError != WaveToNoteResult.WaveToFrequenciesResult.WTNConvertError.CONVERT_OK)
+                {
+                    return;
+                }
             }
 
             // Words must be found before DetectNotes, which groups notes by them. The chunk is one

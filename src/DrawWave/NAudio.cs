@@ -111,13 +111,13 @@ namespace DrawWave
 
     /// <summary>
     /// Averages absolute values over the inclusive range startIndex..endIndex, crossing chunk
-    /// boundaries.
+    /// boundaries. Samples past the total count as silence, as in NAudioStereoWaveform.
     /// </summary>
     public double SectionVolumeLevel(int channel, int startIndex, int endIndex)
     {
       double dVolume = 0;
       var nSamples = endIndex - startIndex + 1;
-      var left = nSamples;
+      var left = Math.Min(endIndex, totalSamples - 1) - startIndex + 1;
       var s = startIndex;
       var chunk = SampleIndex(channel, ref s);
       while (left > 0)
@@ -182,8 +182,8 @@ namespace DrawWave
         }
       }
       // For example, samples -100, -300 and 200 give minAvg -200 and maxAvg 200.
-      minAvg = (short)(lowAccum / numMistakenlyLow);
-      maxAvg = (short)(highAccum / numMistakenlyHigh);
+      minAvg = (short)(lowAccum / Math.Max(1, numMistakenlyLow));
+      maxAvg = (short)(highAccum / Math.Max(1, numMistakenlyHigh));
     }
 
     public bool SaveWaveFile(string outFileName)
@@ -270,7 +270,7 @@ namespace DrawWave
         maxAvg = max;
         return;
       }
-      for (int i = startIndex; i < endIndex; ++i)
+      for (int i = startIndex; i <= endIndex; ++i)
       {
         if (waveArray[channel, i] <= 0)
         {
@@ -284,8 +284,8 @@ namespace DrawWave
         min = Math.Min(min, waveArray[channel, i]);
         max = Math.Max(max, waveArray[channel, i]);
       }
-      minAvg = (short) (lowAccum / numMistakenlyLow);
-      maxAvg = (short)(highAccum / numMistakenlyHigh);
+      minAvg = (short) (lowAccum / Math.Max(1, numMistakenlyLow));
+      maxAvg = (short)(highAccum / Math.Max(1, numMistakenlyHigh));
     }
 
     /// <summary>
@@ -336,7 +336,7 @@ namespace DrawWave
     /// <summary>
     /// Reads the whole data chunk into memory and converts it to 16-bit. Mono and stereo are
     /// accepted with IEEE float or 8, 16, 24 or 32-bit PCM, plain or extensible. Other channel
-    /// counts or PCM depths return false.
+    /// counts, encodings or PCM depths return false.
     /// </summary>
     static private bool LoadWaveFileToArray(string waveFileName, out short[,] wArray, out int sampPerSec)
     {
@@ -422,6 +422,10 @@ namespace DrawWave
               return false;
             }
           }
+          else
+          {
+            return false;
+          }
         }
         else if (wfR.WaveFormat.Channels == 1)
         {
@@ -488,6 +492,10 @@ namespace DrawWave
             {
               return false;
             }
+          }
+          else
+          {
+            return false;
           }
 
         }

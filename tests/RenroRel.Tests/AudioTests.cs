@@ -134,6 +134,15 @@ namespace RenroRel.Tests
 			stream.AddStreamingChunk( bytes, 4 );
 			stream.AddStreamingChunk( bytes.Skip( 4 ).ToArray(), 6 );
 			CheckSection( stream, 0, 100 );
+			// A range past the end counts the missing samples as silence, as in memory.
+			Assert.Equal( 700 / 4.0, stream.SectionVolumeLevel( 0, 3, 6 ) );
+
+			// Neither PCM nor float: refused.
+			string sMuLaw = Path.GetTempFileName();
+			using( var w = new WaveFileWriter( sMuLaw, WaveFormat.CreateMuLawFormat( 8000, 1 ) ) )
+				w.Write( new byte[] { 0xFF, 0x7F }, 0, 2 );
+			Assert.False( new NAudioStereoWaveform().LoadWaveFile( sMuLaw ) );
+			File.Delete( sMuLaw );
 		}
 
 		[Fact]

@@ -34,8 +34,8 @@ namespace DrawWave
       {
         renderT.Clear(backgroundColor);
       }
-      var brush = new SharpDX.Direct2D1.SolidColorBrush(renderT, SharpDX.Color.CornflowerBlue);
-      var brushT = new SharpDX.Direct2D1.SolidColorBrush(renderT, SharpDX.Color.MediumBlue);
+      using var brush = new SharpDX.Direct2D1.SolidColorBrush(renderT, SharpDX.Color.CornflowerBlue);
+      using var brushT = new SharpDX.Direct2D1.SolidColorBrush(renderT, SharpDX.Color.MediumBlue);
 
       double iIterTime = timeStart;
       // Seconds covered by one column. For example, 2 s across 400 px gives 0.005 s.

@@ -61,7 +61,7 @@ namespace RenroRel.TrackDraw
         public static void ClearRect(Object rToTarget, JalreLin.DrawRect rect)
         {
             SharpDX.Direct2D1.RenderTarget targ = (SharpDX.Direct2D1.RenderTarget)rToTarget;
-            SharpDX.Direct2D1.SolidColorBrush whiteBrush = new SharpDX.Direct2D1.SolidColorBrush(targ, SharpDX.Color.White);
+            using SharpDX.Direct2D1.SolidColorBrush whiteBrush = new SharpDX.Direct2D1.SolidColorBrush(targ, SharpDX.Color.White);
 
             SharpDX.RectangleF displayRect = rect.SharpDXRectF();
             // The cleared area reaches 20 pixels past the rectangle's right edge.

@@ -408,7 +408,7 @@ namespace RenroRel.TrackDraw
 			// gives 480*4/16 = 120 ticks.
 			iSnapTicks = Math.Max(1, (int) (songIter.GetSong().GetTicksPerQuarter() * 4 * GetSnapResolutionFunc()));
 			// The small addition keeps a value like 15.9999999 from truncating to 15. With 1/16
-			// this gives 16 snap cells per bar.
+			// this gives 16 snap cells per whole note.
 			iSnapBeats = (int)(1 / GetSnapResolutionFunc() + .0000001);
 			// For example, 48 pixels per quarter at scale 1.0 with 480 ticks per quarter is 0.1
 			// pixels per tick.
@@ -575,9 +575,9 @@ namespace RenroRel.TrackDraw
 			int iMeasureTicks = (int)(songIter.GetSong().GetTicksPerQuarter() * oTimeKey.GetFraction() * 4);
 			int iNumerator = (int)oTimeKey.GetNumerator();
 			float fBeatSpace = (float)(iMeasureTicks * m_dTicksToPixels / iNumerator);
-			// Computed once from the first bar's length. CalcNotePos uses it as the width of every
-			// hit.
-			fSnapWidth = (float)(iMeasureTicks * m_dTicksToPixels / iSnapBeats);
+			// One snap cell, the spacing DrawNote places hits at. CalcNotePos uses it as the width
+			// of every hit.
+			fSnapWidth = (float)(iSnapTicks * m_dTicksToPixels);
 
 			// Get bar number for the beginning of the measure left edge
 			MidiTime oBarRemainder = new MidiTime();
@@ -615,13 +615,13 @@ namespace RenroRel.TrackDraw
 				}
 
 				float fStartX2 = fBarStartX + this.fSnapWidth;
-				for (i = 1; i < iSnapBeats; i++)
+				for (i = 1; i * iSnapTicks < iMeasureTicks; i++)
 				{
 					drawDevice.DrawLine(fStartX2, miny, fStartX2, maxy, 112, 128, 144, 255);
 
 					fStartX2 += this.fSnapWidth;
 				}
-				drawDevice.DrawLine(fStartX2, drawArea.Top, fStartX2, maxy, 112, 128, 144, 255);
+				drawDevice.DrawLine(fCurX, drawArea.Top, fCurX, maxy, 112, 128, 144, 255);
 
 				lAtTime += iMeasureTicks;
 				// Signature changes are checked at each bar start, so a change takes effect from
@@ -647,7 +647,7 @@ namespace RenroRel.TrackDraw
 
 			// This is the end of the last bar drawn, which can lie past the right edge. Notes and
 			// lyrics up to it are drawn.
-			oLastVisibleTime = oLastBarStartTime + (MidiTime)iMeasureTicks;
+			oLastVisibleTime = (MidiTime)lAtTime;
 		}
 
 

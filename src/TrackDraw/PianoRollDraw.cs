@@ -623,7 +623,7 @@ namespace RenroRel.TrackDraw
 
             // Ends at the end of the last bar started. DrawPitchGuidelines and DrawNotes use this
             // as the right edge, so this method must run before them.
-            oLastVisibleTime = oLastBarStartTime + oNumTicksPerBar;
+            oLastVisibleTime = (MidiTime)lTimeToDraw;
         }
 
         private void DrawBarNumber(int lAtBar, DeviceDraw drawDevice, int iStartX, int iStartY)

@@ -452,7 +452,7 @@ namespace RenroRel.TrackDraw
             } while (!bDone);
 
             // The visible range ends one bar after the last bar start, past the right edge.
-            oLastVisibleTime = oLastBarStartTime + oPulse;
+            oLastVisibleTime = new MidiTime(i_BarAtTime_Ticks);
         }
 
         private void DrawBarNumber(int lAtBar, DeviceDraw drawDevice, float fStartX, float fStartY)

@@ -146,6 +146,33 @@ namespace RenroRel.Tests
 		}
 
 		[Fact]
+		public void DrumSnapGridAndLastVisibleTimeFollowTheMeter()
+		{
+			//	3/4 to bar 6, then 4/4: a bar is 90 px, a quarter snap cell 30 px
+			Song s = MakeSong(384, 38, 96);
+			s.SetTimeSig(0, 3, 4);
+			s.SetTimeSig(6, 4, 4);
+			List<DrawRect> items = new List<DrawRect>();
+			DrumDraw d = new DrumDraw(s, new ViewFilter(), new ViewOptions(),
+				(l, t, r, b, iTime, iInBar, iPos, iType) => items.Add(new DrawRect(l, t, r - l, b - t)), () => 0.25);
+			RecDraw dev = new RecDraw();
+			DrawRect na = DrawIt(d, dev, items, new DrawRect(0, 0, 600, 300));
+			Assert.Equal(30 - 1, items[0].Width);
+			Assert.Contains(dev.lines, l => l[0] == na.Left + 60 && l[1] == na.Top + 16);
+			int p = 0;												//	the drum to add, 35, is the first row
+			Assert.True(d.YToMIDIValue((int)(items[0].Top + items[0].Height / 2), ref p));
+			Assert.Equal(38, p);
+			//	six 3/4 bars fill the 507 px; the 4/4 after them is not seen
+			Assert.Equal(6 * 1152, d.LastVisibleTime);
+			WaveDraw w = new WaveDraw(s, new ViewFilter(), new ViewOptions(), null, () => 0.25, new Dictionary<string, DrawWave.IWaveform>());
+			DrawIt(w, dev, items, new DrawRect(0, 0, 600, 300));
+			Assert.Equal(6 * 1152, w.LastVisibleTime);
+			PianoRollDraw pr = new PianoRollDraw(s, new ViewFilter(), new ViewOptions(), (l, t, r, b, iTime, iInBar, iPos, iType) => { }, () => 0.25);
+			DrawIt(pr, dev, items, new DrawRect(0, 0, 800, 300));	//	its keys take 200 px more
+			Assert.Equal(6 * 1152, pr.LastVisibleTime);
+		}
+
+		[Fact]
 		public void ControllerValuesMapToTheGraphAndBack()
 		{
 			Song s = MakeSong(0, 60, 384);

@@ -316,16 +316,11 @@ namespace RenroRel.TrackDraw
 			{
 				if (viewOptions.m_bShowOtherText == false)
 					bShowTheLyric = false;
-				// Substring throws when the text is shorter than the prefix, so this guard is
-				// needed. Texts under 10 characters are never checked for the markers.
-				if (pTextMsg.GetText().Length >= 10)
-				{
-					// Audio, audio loop and SLR markers in the text are never shown
-					if (pTextMsg.GetText().Substring(0, 6) == "Audio:" ||
-						pTextMsg.GetText().Substring(0, 10) == "AudioLoop:" ||
-						pTextMsg.GetText().Substring(0, 4) == "SLR:")
-						bShowTheLyric = false;
-				}
+				// Audio, audio loop and SLR markers in the text are never shown
+				if (pTextMsg.GetText().StartsWith("Audio:") ||
+					pTextMsg.GetText().StartsWith("AudioLoop:") ||
+					pTextMsg.GetText().StartsWith("SLR:"))
+					bShowTheLyric = false;
 			}
 
 			if (bShowTheLyric)

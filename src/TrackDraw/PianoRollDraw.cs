@@ -495,13 +495,8 @@ namespace RenroRel.TrackDraw
             {
                 if (!viewOptions.m_bShowOtherText)
                     bProceed = false;
-                // Substring(0, 10) needs at least 10 characters, so prefixes are only checked on
-                // texts that long.
-                if (pTextMsg.GetText().Length >= 10)
-                {
-                    if (pTextMsg.GetText().Substring(0, 6) == "Audio:" || pTextMsg.GetText().Substring(0, 10) == "AudioLoop:" || pTextMsg.GetText().Substring(0, 4) == "SLR:")
-                        bProceed = false;
-                }
+                if (pTextMsg.GetText().StartsWith("Audio:") || pTextMsg.GetText().StartsWith("AudioLoop:") || pTextMsg.GetText().StartsWith("SLR:"))
+                    bProceed = false;
             }
 
 

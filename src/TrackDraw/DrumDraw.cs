@@ -44,7 +44,6 @@ namespace RenroRel.TrackDraw
 		/// </summary>
 		public byte newDrumType = 255;
 		int iSnapTicks;
-		int iSnapBeats;
 		float fSnapWidth;
 
 		public float fTopBuffer = 16;
@@ -402,9 +401,6 @@ namespace RenroRel.TrackDraw
 			// The snap resolution is a fraction of a whole note. With 480 ticks per quarter, 1/16
 			// gives 480*4/16 = 120 ticks.
 			iSnapTicks = Math.Max(1, (int) (songIter.GetSong().GetTicksPerQuarter() * 4 * GetSnapResolutionFunc()));
-			// The small addition keeps a value like 15.9999999 from truncating to 15. With 1/16
-			// this gives 16 snap cells per whole note.
-			iSnapBeats = (int)(1 / GetSnapResolutionFunc() + .0000001);
 			// For example, 48 pixels per quarter at scale 1.0 with 480 ticks per quarter is 0.1
 			// pixels per tick.
 			m_dTicksToPixels = viewOptions.m_iQuarterNumPixels * m_dXScale /

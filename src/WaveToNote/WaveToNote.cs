@@ -758,21 +758,18 @@ namespace WaveToNote
             {
                 _aFreqAnalysisSegments = new List<FrequencyAnalysisSegment>();
             }
+            // Frequency analysis and oversampling run on this buffer, from no segments.
             _aFreqAnalysisSegments.Clear();
-            // Frequency analysis and oversampling run on this buffer.
-            if (_aFreqAnalysisSegments.Count == 0)
+            ConvertWaveToFrequenciesPtr(pPWaveBuffer, uLenBuffer, dwSamplesPerSecond, wtnOptions);
+            if (wtnOptions.iOversampleEveryNSamples > 0)
             {
-                ConvertWaveToFrequenciesPtr(pPWaveBuffer, uLenBuffer, dwSamplesPerSecond, wtnOptions);
-                if (wtnOptions.iOversampleEveryNSamples > 0)
-                {
-                    uint uWaveBufferOffset = 0;
-                    int iFreqArrayIndex = 0;
-                    OversampleFrequencies(pPWaveBuffer, ref uWaveBufferOffset, uLenBuffer, dwSamplesPerSecond, ref iFreqArrayIndex, wtnOptions, wtnOptions.iOversampleEveryNSamples);
-                }
-                if (_eError != WaveToNoteResult.WaveToFrequenciesResult.WTNConvertError.CONVERT_OK)
-                {
-                    return;
-                }
+                uint uWaveBufferOffset = 0;
+                int iFreqArrayIndex = 0;
+                OversampleFrequencies(pPWaveBuffer, ref uWaveBufferOffset, uLenBuffer, dwSamplesPerSecond, ref iFreqArrayIndex, wtnOptions, wtnOptions.iOversampleEveryNSamples);
+            }
+            if (_eError != WaveToNoteResult.WaveToFrequenciesResult.WTNConvertError.CONVERT_OK)
+            {
+                return;
             }
 
             // Words must be found before DetectNotes, which groups notes by them. The chunk is one

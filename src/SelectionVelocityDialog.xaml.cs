@@ -88,14 +88,17 @@ namespace RenroRel
             }
             else
             {
-                // Value is scaled before Maximum is lowered, so a percent above 127 is not clamped
-                // before it is scaled.
+                // Both values are scaled before either Maximum is lowered, so a percent above 127 is
+                // not clamped before it is scaled; they are set once both boxes run to 127, since a
+                // change of one box rewrites the other from its slider.
+                int iStartVelocity = (int)(startVelocityTextBox.Value * 127 / 200);
+                int iEndVelocity = (int)(endVelocityTextBox.Value * 127 / 200);
                 startVelocityTextBox.StringFormat = "N0";
-                startVelocityTextBox.Value = (int)(startVelocityTextBox.Value * 127 / 200);
                 startVelocityTextBox.Maximum = 127;
                 endVelocityTextBox.StringFormat = "N0";
-                endVelocityTextBox.Value = (int)(endVelocityTextBox.Value * 127 / 200);
                 endVelocityTextBox.Maximum = 127;
+                startVelocityTextBox.Value = iStartVelocity;
+                endVelocityTextBox.Value = iEndVelocity;
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -36,13 +37,14 @@ namespace RenroRel
             endVelocitySlider.Value = (double)endVelocityTextBox.Value / (double)endVelocityTextBox.Maximum;
         }
         /// <summary>
-        /// Truncates, e.g. 0.5 × 127 = 63.5 gives 63. The resulting ValueChanged calls
-        /// UpdateSliders back, and this settles once a round trip yields the same integer.
+        /// Truncates, e.g. 0.5 × 127 = 63.5 gives 63, after rounding off the division's error, so
+        /// that 116/200 × 200 gives 116, not 115. The resulting ValueChanged calls UpdateSliders
+        /// back, and a round trip yields the same integer.
         /// </summary>
         private void UpdateFromSliders()
         {
-            startVelocityTextBox.Value = (int)(startVelocitySlider.Value*startVelocityTextBox.Maximum);
-            endVelocityTextBox.Value = (int)(endVelocitySlider.Value * endVelocityTextBox.Maximum);
+            startVelocityTextBox.Value = (int)Math.Round(startVelocitySlider.Value*startVelocityTextBox.Maximum, 6);
+            endVelocityTextBox.Value = (int)Math.Round(endVelocitySlider.Value * endVelocityTextBox.Maximum, 6);
         }
 
         /// <summary>

@@ -85,7 +85,7 @@ namespace RenroRel.MSong
         /// Maps instrument * 16 + channel to a track index. It is filled by GetClosestTrack and
         /// only valid while bICtoTrackMappingInit is true.
         /// </summary>
-        private ushort []uaaInstrumentChannelToTrackMapping = new ushort[16 * 128];
+        private ushort []uaaInstrumentChannelToTrackMapping = new ushort[NUM_TOTAL_INSTRUMENTS * NUM_TOTAL_CHANNELS];
         public bool bICtoTrackMappingInit;
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace RenroRel.MSong
 
         public int GetTicksPerQuarter()
         {
-            return (int)(iTicksPerQuarter);
+            return iTicksPerQuarter;
         }
 
         public void AddTrackZeroMessage(MidiMsg pMidiMsg)
@@ -239,7 +239,7 @@ namespace RenroRel.MSong
             if (iTempoIter < oTempos.Count)
             {
                 SongTempo pTempo = oTempos[iTempoIter];
-                oAtTime = (int)pTempo.GetAtTime().ticks;
+                oAtTime = pTempo.GetAtTime().ticks;
                 ulTempo = pTempo.GetTempo();
                 return true;
             }
@@ -286,9 +286,9 @@ namespace RenroRel.MSong
             // Tempo 500000 gives 120 quarters per minute. At 384 ticks per quarter that is 46080
             // ticks per minute, or 0.768 per millisecond, so a tick is about 1.302 ms and 384
             // ticks are 500 ms.
-            double dTicksPerMinute = (double)60000000 / (double)ulTempo;
-            double dTicksPerMillisecond = GetTicksPerQuarter() * dTicksPerMinute;
-            double dMillisecondsPerTick = 1 / (dTicksPerMillisecond / 60000);
+            double dBeatsPerMinute = (double)60000000 / ulTempo;
+            double dTicksPerMinute = GetTicksPerQuarter() * dBeatsPerMinute;
+            double dMillisecondsPerTick = 1 / (dTicksPerMinute / 60000);
 
             return ticks * dMillisecondsPerTick;
         }
@@ -296,9 +296,9 @@ namespace RenroRel.MSong
         public double TicksToMilliseconds(uint ulTempo, int ticks)
         {
             // Same arithmetic with the tempo passed in, so iTempoIter is not touched.
-            double dTicksPerMinute = (double)60000000 / (double)ulTempo;
-            double dTicksPerMillisecond = GetTicksPerQuarter() * dTicksPerMinute;
-            double dMillisecondsPerTick = 1 / (dTicksPerMillisecond / 60000);
+            double dBeatsPerMinute = (double)60000000 / ulTempo;
+            double dTicksPerMinute = GetTicksPerQuarter() * dBeatsPerMinute;
+            double dMillisecondsPerTick = 1 / (dTicksPerMinute / 60000);
 
             return ticks * dMillisecondsPerTick;
         }
@@ -355,7 +355,7 @@ namespace RenroRel.MSong
         public void GetTempoInfo(int iIndexNum, ref MidiTime oAtTime, ref uint ulTempo)
         {
             var oCurrentTempo = oTempos[iIndexNum];
-            oAtTime = (int)oCurrentTempo.GetAtTime().ticks;
+            oAtTime = oCurrentTempo.GetAtTime().ticks;
             ulTempo = oCurrentTempo.GetTempo();
         }
 
@@ -607,7 +607,7 @@ namespace RenroRel.MSong
 
                 // Dividing a per-minute rate by 60 gives a per-second rate. For example, 120 beats
                 // per minute at 384 ticks per quarter gives 768, so 1536 ticks add 2 seconds.
-                double dTicksPerMillisecond = GetTicksPerQuarter() * SongTempo.
+                double dTicksPerSecond = GetTicksPerQuarter() * SongTempo.
                     TempoToBeatsPerMinute(ulTempo) / 60;
 
                 //are we done yet?
@@ -617,7 +617,7 @@ namespace RenroRel.MSong
                 {
                     int iTicksIntoTempo = oTickTime.ticks -
                         oPreviousTime.ticks;
-                    dSeconds += iTicksIntoTempo / dTicksPerMillisecond;
+                    dSeconds += iTicksIntoTempo / dTicksPerSecond;
                     break;  //done
                 }
                 else
@@ -625,7 +625,7 @@ namespace RenroRel.MSong
                     //end of tempo range, add the tempo!
                     int iTicksIntoTempo = oAtTime.ticks -
                         oPreviousTime.ticks;
-                    dSeconds += iTicksIntoTempo / dTicksPerMillisecond;
+                    dSeconds += iTicksIntoTempo / dTicksPerSecond;
 
                     //now move to next tempo.
                     ulTempo = ulPreviousTempo;
@@ -642,7 +642,7 @@ namespace RenroRel.MSong
             // 8 + 3 = 11 bars, and bHasExtraBeats is true since 10 % 3 is 1.
             int iStoreIter;
             int iBarCount = 0;
-            int iCurrNumerator, iCurrDenominator, iCurrStoreLength;
+            int iCurrNumerator, iCurrDenominator, iNextStoreBar;
             int iCurrStoreBars = 0;
             MidiTime oTickTime = new MidiTime();
 
@@ -655,13 +655,13 @@ namespace RenroRel.MSong
             for (; iStoreIter < oTimeAndKeySigs.Count; ++iStoreIter)
             {
                 //Find out how long last store was
-                iCurrStoreLength = oTimeAndKeySigs[iStoreIter].GetAtBar();
-                iBarCount += iCurrStoreLength - iCurrStoreBars;
-                oTickTime += UtilFunc.barsiTOticks(iCurrStoreLength - iCurrStoreBars,
+                iNextStoreBar = oTimeAndKeySigs[iStoreIter].GetAtBar();
+                iBarCount += iNextStoreBar - iCurrStoreBars;
+                oTickTime += UtilFunc.barsiTOticks(iNextStoreBar - iCurrStoreBars,
                     iTicksPerQuarter,
                     iCurrNumerator,
                     iCurrDenominator);
-                iCurrStoreBars = iCurrStoreLength;
+                iCurrStoreBars = iNextStoreBar;
 
                 //Go onto next time & key signature
                 iCurrNumerator = oTimeAndKeySigs[iStoreIter].GetNumerator();
@@ -689,8 +689,8 @@ namespace RenroRel.MSong
             // Like GetNumBarsInSong but counts beats, and ends at oTimeSong without the length of
             // the last point's messages.
             int iStoreIter;
-            int iBarCount = 0;
-            int iCurrNumerator, iCurrDenominator, iCurrStoreLength;
+            int iBeatCount = 0;
+            int iCurrNumerator, iCurrDenominator, iNextStoreBar;
             int iCurrStoreBars = 0;
             MidiTime oTickTime = new MidiTime();
 
@@ -703,14 +703,14 @@ namespace RenroRel.MSong
             for (; iStoreIter < oTimeAndKeySigs.Count; ++iStoreIter)
             {
                 //Find out how long last store was
-                iCurrStoreLength = oTimeAndKeySigs[iStoreIter].GetAtBar();
-                iBarCount += UtilFunc.barsiTObeatsi(iCurrStoreLength - iCurrStoreBars,
+                iNextStoreBar = oTimeAndKeySigs[iStoreIter].GetAtBar();
+                iBeatCount += UtilFunc.barsiTObeatsi(iNextStoreBar - iCurrStoreBars,
                     iCurrNumerator);
-                oTickTime += UtilFunc.barsiTOticks(iCurrStoreLength - iCurrStoreBars,
+                oTickTime += UtilFunc.barsiTOticks(iNextStoreBar - iCurrStoreBars,
                     iTicksPerQuarter,
                     iCurrNumerator,
                     iCurrDenominator);
-                iCurrStoreBars = iCurrStoreLength;
+                iCurrStoreBars = iNextStoreBar;
 
                 //Go onto next time & key signature
                 iCurrNumerator = oTimeAndKeySigs[iStoreIter].GetNumerator();
@@ -719,11 +719,11 @@ namespace RenroRel.MSong
 
             //Count the current ending store.
             --iStoreIter;
-            iBarCount += UtilFunc.ticksDIVticksperbeatl(oTimeSong.ticks - oTickTime.ticks,
+            iBeatCount += UtilFunc.ticksDIVticksperbeatl(oTimeSong.ticks - oTickTime.ticks,
                 UtilFunc.ticksperqiTOticksperbeatl(iTicksPerQuarter,
                                 oTimeAndKeySigs[iStoreIter].GetDenominator()));
 
-            return iBarCount;
+            return iBeatCount;
         }
 
         public int GetNumBeatsToBar(int lToBar)
@@ -731,7 +731,7 @@ namespace RenroRel.MSong
             // Counts beats from bar 0 to the start of lToBar, each span in its own meter. A bar at
             // or before the next store's start is counted wholly in the current meter.
             int iStoreIter;
-            int iBarCount = 0;
+            int iBeatCount = 0;
             int iCurrNumerator, iNextStoreBar = 0;
             int iCurrStoreBars = 0;
 
@@ -747,12 +747,12 @@ namespace RenroRel.MSong
 
                 if (lToBar <= iNextStoreBar)
                 {
-                    iBarCount += UtilFunc.barsiTObeatsi(lToBar - iCurrStoreBars,
+                    iBeatCount += UtilFunc.barsiTObeatsi(lToBar - iCurrStoreBars,
                         iCurrNumerator);
-                    return (iBarCount);
+                    return (iBeatCount);
                 }
 
-                iBarCount += UtilFunc.barsiTObeatsi(iNextStoreBar - iCurrStoreBars,
+                iBeatCount += UtilFunc.barsiTObeatsi(iNextStoreBar - iCurrStoreBars,
                     iCurrNumerator);
                 iCurrStoreBars = iNextStoreBar;
 
@@ -761,10 +761,10 @@ namespace RenroRel.MSong
             }
 
             //Count the current ending store.
-            iBarCount += UtilFunc.barsiTObeatsi(lToBar - iNextStoreBar,
+            iBeatCount += UtilFunc.barsiTObeatsi(lToBar - iNextStoreBar,
                 iCurrNumerator);
 
-            return iBarCount;
+            return iBeatCount;
         }
 
         public void BeatsToBarAndBeats(int lInputBeats,
@@ -812,8 +812,8 @@ namespace RenroRel.MSong
         public bool HasDefaultKeySig()
         {
             return(oTimeAndKeySigs.Count == 1 &&
-                (int)oTimeAndKeySigs[0].eFlats == 0 && //no flats
-                (int)oTimeAndKeySigs[0].eMajorMinor == 0 &&//major
+                oTimeAndKeySigs[0].eFlats == TimeAndKeySignature.Flats.KEY_C && //no flats
+                oTimeAndKeySigs[0].eMajorMinor == TimeAndKeySignature.MajorMinor.MAJOR &&//major
                 oTimeAndKeySigs[0].iDenominator == 4 &&
                 oTimeAndKeySigs[0].iNumerator == 4);
 
@@ -1124,7 +1124,6 @@ namespace RenroRel.MSong
         public void PutTrack(byte ucDefaultChannel, Instrument oDefaultInstrument)
         {
             Track pTrack = new Track();
-            pTrack = new Track();
             pTrack.SetDefaultChannel(ucDefaultChannel);
             pTrack.SetDefaultInstrument(oDefaultInstrument);
             oTracks.Add(pTrack);
@@ -1369,19 +1368,19 @@ namespace RenroRel.MSong
             // of 255. With all 16 taken it returns 0, the same as when channel 0 is free.
             byte ucChannel = 0;
             Instrument oInstrument = new Instrument();
-            bool[] bTemp = new bool[NUM_TOTAL_CHANNELS];
+            bool[] baChannelTaken = new bool[NUM_TOTAL_CHANNELS];
 
             for (int i = 0; i < oTracks.Count; ++i)
             {
                 GetTrackDefaults(i, ref ucChannel, ref oInstrument);
-                if (ucChannel <= 15)
-                    bTemp[ucChannel] = true;
+                if (ucChannel < NUM_TOTAL_CHANNELS)
+                    baChannelTaken[ucChannel] = true;
             }
 
             //return first avaliable channel
             for(ucChannel = 0; ucChannel < NUM_TOTAL_CHANNELS; ++ucChannel)
             {
-                if (!bTemp[ucChannel])
+                if (!baChannelTaken[ucChannel])
                     return ucChannel;
             }
 

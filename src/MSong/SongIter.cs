@@ -212,7 +212,7 @@ namespace RenroRel.MSong
 
 			// The cast relies on both LeaveHole enums having the same numeric values in the same
 			// order.
-			oTimeIter.DeleteCurrentTime((SongTimeIter.LeaveHole)(int)eLeaveHole);
+			oTimeIter.DeleteCurrentTime((SongTimeIter.LeaveHole)eLeaveHole);
 			if (!oTimeIter.NotEnd())
 				TimeToBottom();
 
@@ -288,7 +288,7 @@ namespace RenroRel.MSong
 			for (int i = oGlChords.GetNumChordPatterns() - 1; i >= 0; i--)
 			{
 				bool bGoodChordPattern = true;
-				for (int j = 0; j < (int)oGlChords.chords[i].relativeNotes.Count; j++)
+				for (int j = 0; j < oGlChords.chords[i].relativeNotes.Count; j++)
 				{
 					// 99 marks a slot that is not checked.
 					int iRel = oGlChords.chords[i].relativeNotes[j];
@@ -313,7 +313,7 @@ namespace RenroRel.MSong
 			while (MsgNotEnd())
 			{
 				MidiMsgNote pNote = (MidiMsgNote)MsgX();
-				for (j = 0; j < (int)oGlChords.chords[iChordIndex].relativeNotes.Count; j++)
+				for (j = 0; j < oGlChords.chords[iChordIndex].relativeNotes.Count; j++)
 				{
 					int iRel = oGlChords.chords[iChordIndex].relativeNotes[j];
 					if (iRel != 99 && (ucBasisNote + iRel) == pNote.GetPitch())
@@ -330,7 +330,7 @@ namespace RenroRel.MSong
 		//		iChordIndex:	Index into chords array
 		public void PutChordPattern(MidiMsgNote pBasisNote, int iChordIndex, Chords oGlChords)
 		{
-			for (int j = 0; j < (int)oGlChords.chords[iChordIndex].relativeNotes.Count; j++)
+			for (int j = 0; j < oGlChords.chords[iChordIndex].relativeNotes.Count; j++)
 			{
 				int iRel = oGlChords.chords[iChordIndex].relativeNotes[j];
 				if (iRel != 99 && pBasisNote.GetPitch() + iRel <= 127)
@@ -359,7 +359,7 @@ namespace RenroRel.MSong
 					pOldNotes.Add((MidiMsgNote)pNote.MakeCopy());
 
 					if (baPitches != null)
-						baPitches[(int)pNote.GetPitch()] = true;
+						baPitches[pNote.GetPitch()] = true;
 
 					if (Math.Abs(ucBasisPitch - pNote.GetPitch()) < 12)
 						iNumCloseNotes++;
@@ -387,7 +387,7 @@ namespace RenroRel.MSong
 					// changing this one delta moves this point and everything after it. A delta of
 					// 100 shifted by -40 becomes 60. A result of 0 or less falls through to moving
 					// the points one by one.
-					MidiTime oNewDelta = (MidiTime)(oTimeIter.X().GetDeltaTime() + oAmountToShift);
+					MidiTime oNewDelta = oTimeIter.X().GetDeltaTime() + oAmountToShift;
 					if (oNewDelta > 0)		//	All good, do the simple no-filter change
 					{
 						oTimeIter.ChangeDeltaTime(oNewDelta);
@@ -439,7 +439,7 @@ namespace RenroRel.MSong
 							DeleteCurrentTime(LeaveHole.LEAVE_HOLE);
 
 						//	No need to sort when going in postive direction
-						oTimeIter.GoToOrMakeTime((MidiTime)(oSaveCurrentTime + oAmountToShift));
+						oTimeIter.GoToOrMakeTime(oSaveCurrentTime + oAmountToShift);
 						oMsgIter.ChangeTimePoint(oTimeIter.X());
 						for (int i = 0; i < iSaveMessages; i++)
 							oMsgIter.AddMessage(pSaveMessages[i]);
@@ -448,7 +448,7 @@ namespace RenroRel.MSong
 							bStopLoop = true;
 						else
 						{
-							GoToClosestTimeBefore((MidiTime)(oSaveCurrentTime - 1));
+							GoToClosestTimeBefore(oSaveCurrentTime - 1);
 
 							if (!oTimeIter.NotEnd() || oTimeIter.GetCurrentTime() < oStartTime ||
 									(oSaveCurrentTime + oAmountToShift == oTimeIter.GetCurrentTime()))
@@ -483,7 +483,7 @@ namespace RenroRel.MSong
 						if (oMsgIter.IsEmpty())
 							DeleteCurrentTime(LeaveHole.LEAVE_HOLE);
 
-						oTimeIter.GoToOrMakeTime((MidiTime)(oSaveCurrentTime + oAmountToShift));
+						oTimeIter.GoToOrMakeTime(oSaveCurrentTime + oAmountToShift);
 						oMsgIter.ChangeTimePoint(oTimeIter.X());
 						for (int i = 0; i < iSaveMessages; i++)
 							oMsgIter.AddMessage(pSaveMessages[i]);
@@ -616,7 +616,7 @@ namespace RenroRel.MSong
 		}
 		public MidiTime GetFilteredDeltaTime()	//	Filtered
 		{
-			return (MidiTime)(oFilteredTimeSkipped + oTimeIter.X().GetDeltaTime());
+			return oFilteredTimeSkipped + oTimeIter.X().GetDeltaTime();
 		}
 
 		public void GoToClosestTimeBefore(MidiTime oTime)
@@ -816,7 +816,7 @@ namespace RenroRel.MSong
 				}
 				MsgNext();
 			}
-			iMsgPos = (int)-1;
+			iMsgPos = -1;
 			return false;
 		}
 
@@ -865,8 +865,8 @@ namespace RenroRel.MSong
 				amtToShift = oTimeIter.X().GetDeltaTime();
 				//	If widen or shorten note to fit 
 				if (oSaveMsgIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
-					if ((MidiTime)((MidiMsgNote)oSaveMsgIter.MsgX()).GetDuration() < amtToShift)
-						amtToShift = (MidiTime)((MidiMsgNote)oSaveMsgIter.MsgX()).GetDuration();
+					if (((MidiMsgNote)oSaveMsgIter.MsgX()).GetDuration() < amtToShift)
+						amtToShift = ((MidiMsgNote)oSaveMsgIter.MsgX()).GetDuration();
 			}
 			else
 				amtToShift = (MidiTime)0;
@@ -971,7 +971,7 @@ namespace RenroRel.MSong
 			if (bDrag)
 			{
 				ShiftSongFiltered(oTimeIter.GetCurrentTime(), oAmountTime, true);
-				GoToClosestTimeAfter((MidiTime)(oSaveCurrentTime + oAmountTime));
+				GoToClosestTimeAfter(oSaveCurrentTime + oAmountTime);
 			}
 			else
 			{
@@ -987,11 +987,11 @@ namespace RenroRel.MSong
 				}
 				else
 					GoNonFilteredTime();	//	It doesn't end up on this time like is normal. Fix it
-				PutMessageAtTime(pMsg, (MidiTime)(oSaveCurrentTime + oAmountTime));
+				PutMessageAtTime(pMsg, oSaveCurrentTime + oAmountTime);
 				if (bStormPatch2010_01_23_delete_hole)
 				{
 					oTimeIter.SetMark(false);							//	Turn off all marks
-					SongTimeIter.ChangeTimeOfMarked((MidiTime)(oSaveCurrentTime + oAmountTime));
+					SongTimeIter.ChangeTimeOfMarked(oSaveCurrentTime + oAmountTime);
 				}
 			}
 			RestoreCurrentTimes(oTimeIter.pSong, this);
@@ -1019,9 +1019,9 @@ namespace RenroRel.MSong
 
 			byte ucInstrument = pMsg.GetInstrument();
 			// Instrument 255 is not checked against the instrument filter.
-			if (((uint)ucInstrument) != 255)
+			if (ucInstrument != 255)
 				//	Instrument is special
-				if (!viewFilter.IsInstrumentShown((byte)ucInstrument))
+				if (!viewFilter.IsInstrumentShown(ucInstrument))
 					return false;
 
 			return true;
@@ -1108,10 +1108,6 @@ namespace RenroRel.MSong
 		{
 			if (oEndTime < oStartTime)
 				return;
-
-			Song pTempSong = null;
-			if (pUndoSongToFill == null)
-				pUndoSongToFill = pTempSong;
 
 			//	Give the song to fill, music routines want "oEndTime" to include the last tick
 			//	Block copy may say block is from 0 to 240, Highlight shows 0-239
@@ -1235,7 +1231,7 @@ namespace RenroRel.MSong
 			SaveCurrentTimes(oTimeIter.GetSong(), this);
 
 			//	1) Delete the time
-			DeleteTimeRange(oAtTime, (MidiTime)(oAtTime + oAmountTime), LeaveHole.LEAVE_HOLE);
+			DeleteTimeRange(oAtTime, oAtTime + oAmountTime, LeaveHole.LEAVE_HOLE);
 			//	2) Then fix the rest of the song so the end is too.
 			ShiftSongFiltered(oAtTime, (MidiTime)(-oAmountTime.ticks), false);
 
@@ -1340,7 +1336,7 @@ namespace RenroRel.MSong
 							oTimeShiftAfterResize.ticks += oAmt.ticks;
 							ShiftSongFiltered(oTimeIter.GetCurrentTime(), oAmt, false);
 						}
-						GoToClosestTimeAfter((MidiTime)(oWhereAtNow + oAmt));
+						GoToClosestTimeAfter(oWhereAtNow + oAmt);
 						TimeNextFiltered();
 
 						// The end of the block moves with the shifted points, so the loop still
@@ -1582,19 +1578,19 @@ namespace RenroRel.MSong
 			MidiTime oMaxRange;
 			double dCresendoDelta;
 			int iNewVelocity;
-			double dTimeShiftAfterResize = 0.0;
+			double dCresendoPerTick = 0.0;
 
 			if (ucNewVelocity != 255 && ucCresendo != 255)
 			{
 				// Crescendo slope per tick. Going from 60 to 100 over 480 ticks, a note 240 ticks
 				// in gets 80. With percent mode, 80% of a velocity of 90 gives 72. A zero range or
 				// equal ends turn the crescendo off.
-				oMaxRange = (MidiTime)(oEndTime - oStartTime);
-				dCresendoDelta = (int)ucCresendo - (int)ucNewVelocity;
+				oMaxRange = oEndTime - oStartTime;
+				dCresendoDelta = ucCresendo - ucNewVelocity;
 				if (oMaxRange == 0 || dCresendoDelta == 0.0)
 					ucCresendo = 255;
 				else
-					dTimeShiftAfterResize = dCresendoDelta / (int)oMaxRange;
+					dCresendoPerTick = dCresendoDelta / (int)oMaxRange;
 			}
 
 			GoToClosestTimeAfter(oStartTime);
@@ -1615,17 +1611,17 @@ namespace RenroRel.MSong
 							{
 								if (bVelocityByPercent)
 								{
-									int percent_at_pos = (int)(ucNewVelocity + (((int)oTimeIter.GetCurrentTime()) - ((int)oStartTime)) * dTimeShiftAfterResize);
-									iNewVelocity = (((int)pNote.GetVelocity()) * percent_at_pos) / 100;
+									int percent_at_pos = (int)(ucNewVelocity + (((int)oTimeIter.GetCurrentTime()) - ((int)oStartTime)) * dCresendoPerTick);
+									iNewVelocity = (pNote.GetVelocity() * percent_at_pos) / 100;
 								}
 								else
-									iNewVelocity = (int)(ucNewVelocity + (((int)oTimeIter.GetCurrentTime()) - ((int)oStartTime)) * dTimeShiftAfterResize);
+									iNewVelocity = (int)(ucNewVelocity + (((int)oTimeIter.GetCurrentTime()) - ((int)oStartTime)) * dCresendoPerTick);
 							}
 							else
 							{
 								// In percent mode, a velocity of 90 at 50 gives 45.
 								if (bVelocityByPercent)
-									iNewVelocity = (((int)pNote.GetVelocity()) * ucNewVelocity) / 100;
+									iNewVelocity = (pNote.GetVelocity() * ucNewVelocity) / 100;
 								else
 									iNewVelocity = ucNewVelocity;
 							}
@@ -1698,7 +1694,7 @@ namespace RenroRel.MSong
 					GetOldNotes(ref pChordNotes, pBasisNote.GetPitch(),  ref iNumOldNotes,  /*out*/ ucaPitches);
 
 					//	Part 2)		Match a new chord pattern with the notes already on if possible
-					iChordIndex = MatchChordPattern((MidiMsgNote)pBasisNote, ucaPitches, oGlChords);
+					iChordIndex = MatchChordPattern(pBasisNote, ucaPitches, oGlChords);
 					if (iChordIndex == -1)
 					{
 						//	Part 3A)	If no new pattern possible and there are >=3 notes already on (this one and
@@ -1878,8 +1874,8 @@ namespace RenroRel.MSong
 		{
 			// With no visible notes before stopAtTime, the result stays at low 127 and high 0. The
 			// cursor is left at the end of the scanned range.
-			ucLowPitch = (byte)127;
-			ucHighPitch = (byte)0;
+			ucLowPitch = 127;
+			ucHighPitch = 0;
 			TimeToTop();
 			while (TimeNotEnd() && GetCurrentTime() < stopAtTime)
 			{

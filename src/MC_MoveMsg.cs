@@ -409,10 +409,10 @@ namespace RenroRel
         private MidiSong pSong;
         private int iSelIndex;
 
-        public MC_DeleteTimeKey(MidiSong vpPSong, int iPSelIndex)
+        public MC_DeleteTimeKey(MidiSong pPSong, int iPSelIndex)
             : base((int)MusicCommandEnum.MusicCmmdType.DELETE_TIME_KEY)
         {
-            pSong = vpPSong;
+            pSong = pPSong;
             iSelIndex = iPSelIndex;
         }
         public override bool CanUndo()

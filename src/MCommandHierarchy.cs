@@ -482,8 +482,8 @@ namespace RenroRel
             pSongIter.GoToClosestTimeAfter(oAtTime);
             if (pSongIter.TimeNotEnd())
             {
-                MidiTime tElapsed = new MidiTime(0);
-                pSongIter.DeleteCurrentMsgWithPointer(pMsg, false, ref tElapsed);
+                MidiTime oAmtTimeDeleted = new MidiTime(0);
+                pSongIter.DeleteCurrentMsgWithPointer(pMsg, false, ref oAmtTimeDeleted);
             }
             pSongIter.GetViewFilter().RestoreShowType();
             this.SongIterFromFilterCleanup();

@@ -46,8 +46,8 @@ namespace RenroRel
         {
             MidiStream pMidiStream = null;
             bool bOKToLoad = false;
-            bool seenComment = false;
-            bool seenComment2 = false;
+            bool bSeenAuthor = false;
+            bool bSeenInstructions = false;
             int iPreviousTimeSigMeasure = -1;
             int iNumOmittedTracksFromSong = 0;
             int iBankSelect = -1;
@@ -86,7 +86,7 @@ namespace RenroRel
                 MidiTime msgEndTime = default(MidiTime);
                 msgEndTime.ticks = 0;
                 int iCurrentMeasure = 0;
-                double dbTickPos = 0;
+                double dbBarPos = 0;
                 float fBarLen = 1.0f;
                 pTempoTrack.MsgToTop();
                 while ( pTempoTrack.MsgNotEnd() ) 
@@ -100,13 +100,13 @@ namespace RenroRel
                         MidiTimeMessage pMessageWithTime = (MidiTimeMessage)pTempoTrack.MsgX();
                         msgEndTime.ticks += (int)pMessageWithTime.GetDeltaTime();
                         // Bar length in ticks is ticksPerQuarter * num/den * 4. For example, 480
-                        // ticks per quarter in 3/4 gives 1440. dbTickPos counts fractional bars,
+                        // ticks per quarter in 3/4 gives 1440. dbBarPos counts fractional bars,
                         // using the bar length of the time signature in force before this message.
                         double dbTickLengthCurrMeasure = pSong.GetTicksPerQuarter() * fBarLen * 4.0;
-                        dbTickPos += pMessageWithTime.GetDeltaTime() / dbTickLengthCurrMeasure;
+                        dbBarPos += pMessageWithTime.GetDeltaTime() / dbTickLengthCurrMeasure;
                         // The small epsilon keeps sums like 1.9999999 from truncating to the
                         // previous measure.
-                        iCurrentMeasure = (int)( dbTickPos + 0.0000001 );
+                        iCurrentMeasure = (int)( dbBarPos + 0.0000001 );
                     }
                     switch ( pTempoTrack.MsgX().eType )
                     {
@@ -136,16 +136,16 @@ namespace RenroRel
                                     // the track-zero message list.
                                     if ( msgEndTime.ticks == 0 ) 
                                     {
-                                        if ( !seenComment ) 
+                                        if ( !bSeenAuthor ) 
                                         {
                                             pSong.SetAuthor( pMetaEvent.GetText() );
-                                            seenComment = true;
+                                            bSeenAuthor = true;
                                             bUsedText = true;
                                         }
-                                        else if ( !seenComment2 ) 
+                                        else if ( !bSeenInstructions ) 
                                         {
                                             pSong.SetInstructions( pMetaEvent.GetText() );
-                                            seenComment2 = true;
+                                            bSeenInstructions = true;
                                             bUsedText = true;
                                         }
                                     }
@@ -164,8 +164,8 @@ namespace RenroRel
                             break;
                         case MidiStreamMessage.MSMType.MSM_SET_TEMPO:
                             pTempoChange = (MSMSetTempo)pTempoTrack.MsgX();
-                            int iTempoTicks = 0;
-                            pSong.SetTempo( msgEndTime, pTempoChange.GetTempo(), false, ref iTempoTicks );
+                            int iTempoIndex = 0;
+                            pSong.SetTempo( msgEndTime, pTempoChange.GetTempo(), false, ref iTempoIndex );
                             break;
                         case MidiStreamMessage.MSMType.MSM_TIME_SIGNATURE:
                             // Only the first time signature in a measure is used, and later ones
@@ -249,7 +249,7 @@ namespace RenroRel
                         MSMControlChange pContChange;
                         MSMText pMetaEvent;
                         MSMSystemExclusive pSysExclusive;
-                        MSMMiscMetaEvent pMetaEvent2;
+                        MSMMiscMetaEvent pMiscMetaEvent;
                         MSMPolyAfterTouch pAfterTouchEventPoly;
                         MSMChannelAfterTouch pAfterTouchEventChannel;
                         MidiTimeMessage pMessageWithTime;
@@ -338,16 +338,16 @@ namespace RenroRel
                                         // over the slot. Its duration is reset to 0 until its own
                                         // note-off arrives. An orphan that never gets one stays at
                                         // 0 and is deleted by the cleanup pass.
-                                        for ( int iOrphChord = 0; iOrphChord < cOrphanList.Count; iOrphChord++ ) 
+                                        for ( int iOrphan = 0; iOrphan < cOrphanList.Count; iOrphan++ ) 
                                         {
-                                            if ( ( cOrphanList[iOrphChord].GetChannel() == pNoteMsg.GetChannel() ) && ( cOrphanList[iOrphChord].GetPitch() == pNoteMsg.GetPitch() ) ) 
+                                            if ( ( cOrphanList[iOrphan].GetChannel() == pNoteMsg.GetChannel() ) && ( cOrphanList[iOrphan].GetPitch() == pNoteMsg.GetPitch() ) ) 
                                             {
-                                                pNoteMsgArray[iChanPitchCombo] = cOrphanList[iOrphChord];
-                                                pStartNotes[iChanPitchCombo] += cOrphanList[iOrphChord].GetDuration().ticks;
-                                                cOrphanList[iOrphChord].ChangeDuration( 0 );
+                                                pNoteMsgArray[iChanPitchCombo] = cOrphanList[iOrphan];
+                                                pStartNotes[iChanPitchCombo] += cOrphanList[iOrphan].GetDuration().ticks;
+                                                cOrphanList[iOrphan].ChangeDuration( 0 );
                                                 // The loop breaks right after RemoveAt, so removing
                                                 // while indexing never skips an entry.
-                                                cOrphanList.RemoveAt( iOrphChord );
+                                                cOrphanList.RemoveAt( iOrphan );
 
                                                 break;
                                             }
@@ -415,8 +415,7 @@ namespace RenroRel
                                             }
                                             else
                                             {
-                                                MidiMsgText mtext = new MidiMsgText((ushort)sNumber, (MidiMsgText.TextType)pMetaEvent.GetTextType(), pMetaEvent.GetText());
-                                                pSong.PutMessage( msgEndTime, mtext );
+                                                pSong.PutMessage( msgEndTime, new MidiMsgText((ushort)sNumber, (MidiMsgText.TextType)pMetaEvent.GetTextType(), pMetaEvent.GetText()) );
                                             }
                                         }
                                     }
@@ -441,7 +440,7 @@ namespace RenroRel
                                     // Pitch wheel is stored as a control change with controller
                                     // number 255. The writer checks for 255 to emit a pitch wheel
                                     // message again.
-                                    pSong.PutMessage( msgEndTime, new MidiMsgControlChange( sChannel, (ushort)sNumber, 255, pPitchWheel.GetPressure() ) );
+                                    pSong.PutMessage( msgEndTime, new MidiMsgControlChange( sChannel, (ushort)sNumber, 255, pPitchWheel.GetPitchBend() ) );
                                     break;
                                 case MidiStreamMessage.MSMType.MSM_CONTROL_CHANGE:
                                     bSkipTrack = false;
@@ -480,8 +479,8 @@ namespace RenroRel
                                     bSkipTrack = false;
                                     if ( ( (MSMMiscMetaEvent)pTrack.MsgX() ).GetDataLength() > 0 ) 
                                     {
-                                        pMetaEvent2 = (MSMMiscMetaEvent)pTrack.MsgX();
-                                        pSong.PutMessage( msgEndTime, new MidiMsgNSMetaEvent( (ushort)sNumber, pMetaEvent2.GetMetaEventType(), pMetaEvent2.GetDataLength(), pMetaEvent2.GetData() ) );
+                                        pMiscMetaEvent = (MSMMiscMetaEvent)pTrack.MsgX();
+                                        pSong.PutMessage( msgEndTime, new MidiMsgNSMetaEvent( (ushort)sNumber, pMiscMetaEvent.GetMetaEventType(), pMiscMetaEvent.GetDataLength(), pMiscMetaEvent.GetData() ) );
                                     }
                                     break;
                                 case MidiStreamMessage.MSMType.MSM_CHANNEL_PREFIX:
@@ -539,7 +538,7 @@ namespace RenroRel
 
                 // The cleanup pass runs after all tracks are read, so orphans are resolved first.
                 // Any note whose duration is 0 or less is deleted.
-                MidiTime oBreakTime = new MidiTime(0);
+                MidiTime oAmtTimeDeleted = new MidiTime(0);
                 SongIter pSongIter = new SongIter(pSong, null, null, false);
                 pSongIter.TimeToTop();
                 while ( pSongIter.TimeNotEnd() ) 
@@ -552,7 +551,7 @@ namespace RenroRel
                             MidiMsgNote pNoteMsg = (MidiMsgNote)pSongIter.MsgX();
                             if ( pNoteMsg.GetDuration() <= 0 ) 
                             {
-                                pSongIter.DeleteCurrentMsg( false, ref oBreakTime );
+                                pSongIter.DeleteCurrentMsg( false, ref oAmtTimeDeleted );
                             }
                         }
                         pSongIter.MsgNext();
@@ -665,8 +664,8 @@ namespace RenroRel
         /// Parallel arrays: entry i pairs a playback time with its MIDI tick. Nothing in this class
         /// resets numNotifications, so entries from all written tracks merge into one sorted list.
         /// </summary>
-        public int[] aDirectXRefNotifyTimes = new int[10000];
-        public int[] aMIDINotifyTimes = new int[10000];
+        public int[] aDirectXRefNotifyTimes = new int[maxNotifyTimes];
+        public int[] aMIDINotifyTimes = new int[maxNotifyTimes];
         //-------------------------------------------------------
         // SaveSongToMemory
         //
@@ -677,10 +676,10 @@ namespace RenroRel
         {
             TimeAndKeySignature pNextTimeAndKeySig = null;
             uint uTempoChange = 0;
-            MidiTime oFirstSongTempoChange;
+            MidiTime oNextTimeSigTime;
             bool bMoreTimeSig;
             bool bMoreTempoChange;
-            MidiTime oLastTimeSig;
+            MidiTime oLastChangeOutTime;
             int iNextTimeSigMeasure;
             MidiMsgNote pNoteMsg;
             MidiMsgControlChange pContMsg;
@@ -696,12 +695,12 @@ namespace RenroRel
 
             List<SongTempo> pTempoArray = pSong.GetTempoArray();
 
-            int iNumCusomMetronomeTicks = 0;
+            int iNumCustomMetronomeTicks = 0;
             if (metronomeInfo != null) 
             {
                 // The count-in length is ticks per beat times count-in beats. For example, 480*4 =
                 // 1920. It delays everything after the start.
-                iNumCusomMetronomeTicks = metronomeInfo.iTicksPerBeat * metronomeInfo.iNumCountInBeats;
+                iNumCustomMetronomeTicks = metronomeInfo.iTicksPerBeat * metronomeInfo.iNumCountInBeats;
             }
 
             ViewFilter pViewFilter = null;
@@ -746,28 +745,28 @@ namespace RenroRel
             oWriter.WriteTempo( 0, uTempoChange );
             bMoreTimeSig = true;
             bMoreTempoChange = true;
-            oLastTimeSig = 0;
+            oLastChangeOutTime = 0;
             // int.MaxValue marks that no change is pending on that side.
-            oFirstSongTempoChange = int.MaxValue;
+            oNextTimeSigTime = int.MaxValue;
             msgEndTime = int.MaxValue;
 
             // This loop merges time signature changes and tempo changes into one ascending list on
-            // the tempo track. oLastTimeSig holds the output tick of the last change written,
-            // and oFirstSongTempoChange holds the next time signature's tick. When both fall on
+            // the tempo track. oLastChangeOutTime holds the output tick of the last change written,
+            // and oNextTimeSigTime holds the next time signature's tick. When both fall on
             // the same tick, the tempo is written first because the comparison is strict.
             do 
             {
-                if ( ( bMoreTimeSig ) && ( oFirstSongTempoChange.ticks == int.MaxValue ) ) 
+                if ( ( bMoreTimeSig ) && ( oNextTimeSigTime.ticks == int.MaxValue ) ) 
                 {
                     bMoreTimeSig = pSong.NextTimeAndKeySig( out pNextTimeAndKeySig );
                     if ( bMoreTimeSig ) 
                     {
                         iNextTimeSigMeasure = pNextTimeAndKeySig.GetAtBar();
-                        pSong.BarTimeToTicks( iNextTimeSigMeasure, 0, 0, ref oFirstSongTempoChange );
+                        pSong.BarTimeToTicks( iNextTimeSigMeasure, 0, 0, ref oNextTimeSigTime );
                     }
                     else
                     {
-                        oFirstSongTempoChange = int.MaxValue;
+                        oNextTimeSigTime = int.MaxValue;
                     }
                 }
                 if ( bMoreTempoChange && ( msgEndTime.ticks == int.MaxValue ) ) 
@@ -784,26 +783,26 @@ namespace RenroRel
                     // A change up to the start tick goes at the output start. A later one keeps
                     // its distance from the start, after the count-in, like the notes. For
                     // example, start 1000, count-in 1920: a change at 1480 goes at 2400.
-                    MidiTime msgChangeTime = ( oFirstSongTempoChange < msgEndTime ) ? oFirstSongTempoChange : msgEndTime;
+                    MidiTime msgChangeTime = ( oNextTimeSigTime < msgEndTime ) ? oNextTimeSigTime : msgEndTime;
                     MidiTime msgOutTime = 0;
                     if ( msgChangeTime.ticks > iTicksStartTime ) 
                     {
-                        msgOutTime = msgChangeTime - iTicksStartTime + iNumCusomMetronomeTicks;
+                        msgOutTime = msgChangeTime - iTicksStartTime + iNumCustomMetronomeTicks;
                     }
-                    if ( oFirstSongTempoChange < msgEndTime ) 
+                    if ( oNextTimeSigTime < msgEndTime ) 
                     {
-                        oWriter.WriteTimeSig( (uint)( msgOutTime - oLastTimeSig ).ticks, (byte)pNextTimeAndKeySig.GetNumerator(), (byte)pNextTimeAndKeySig.GetDenominator() );
+                        oWriter.WriteTimeSig( (uint)( msgOutTime - oLastChangeOutTime ).ticks, (byte)pNextTimeAndKeySig.GetNumerator(), (byte)pNextTimeAndKeySig.GetDenominator() );
                         // The key signature uses delta 0, so it lands on the same tick as its time
                         // signature.
                         oWriter.WriteKeySig( 0, (byte)pNextTimeAndKeySig.GetFlats(), (MIDIToMemoryWriter.ScaleType)pNextTimeAndKeySig.GetMajorMinor() );
-                        oFirstSongTempoChange = int.MaxValue;
+                        oNextTimeSigTime = int.MaxValue;
                     }
                     else 
                     {
-                        oWriter.WriteTempo( (uint)( msgOutTime - oLastTimeSig ).ticks, uTempoChange );
+                        oWriter.WriteTempo( (uint)( msgOutTime - oLastChangeOutTime ).ticks, uTempoChange );
                         msgEndTime = int.MaxValue;
                     }
-                    oLastTimeSig = msgOutTime;
+                    oLastChangeOutTime = msgOutTime;
                 }
             } 
             while ( bMoreTimeSig || bMoreTempoChange );
@@ -818,9 +817,7 @@ namespace RenroRel
             // time 0 of track index 0, so playback from mid-song starts in the right state.
             if ( bPutInPreviousControllers && ( iTicksStartTime > 0 ) ) 
             {
-                MidiTime oUpToTime;
-                oUpToTime = iTicksStartTime;
-                GetStartingControllerValues( pSong, pViewFilter, ref controllersSoFar, oUpToTime );
+                GetStartingControllerValues( pSong, pViewFilter, ref controllersSoFar, iTicksStartTime );
             }
 
             lastWriteTime = 0;
@@ -877,7 +874,7 @@ namespace RenroRel
                     // start: the count-in plays at that rate (changes up to the start tick go at
                     // the output start), so the first notification comes after it.
                     RunningMIDITimeToDirectXRefTime( pTempoArray, ref iMIDIDirectXRefTempoIter, pSong.GetTicksPerQuarter(), ref dDirectXRefTime, ref dTicksToSplitSeconds, ref iLastMidiTime, breakWritePos );
-                    dDirectXRefTime = iNumCusomMetronomeTicks * dTicksToSplitSeconds;
+                    dDirectXRefTime = iNumCustomMetronomeTicks * dTicksToSplitSeconds;
                     int iNoteNotifyIterPos = 0;
                     InsertNoteNotifyTime( ref iNoteNotifyIterPos, (int)dDirectXRefTime, iMinTimeBetweenNotifies, iTicksStartTime );
                     if ( iTicksStartTime > lastWriteTime ) 
@@ -885,7 +882,7 @@ namespace RenroRel
                         lastWriteTime = iTicksStartTime;
                     }
 
-                    bool bCustomDelayInsertedAlready2 = false;
+                    bool bCustomDelayInsertedAlready = false;
                     pSongIter.GoToClosestTimeAfter( iTicksStartTime );
                     while ( pSongIter.TimeNotEnd() && ( pSongIter.GetCurrentTime() <= iTicksEndTime ) ) 
                     {
@@ -897,9 +894,9 @@ namespace RenroRel
                         // each message the delta is reset to 0, so the other messages at the same
                         // time point go out at delta 0.
                         msgEndTime = pSongIter.GetCurrentTime() - breakWritePos;
-                        if ( !bCustomDelayInsertedAlready2 ) {
-                            msgEndTime += iNumCusomMetronomeTicks;
-                            bCustomDelayInsertedAlready2 = true;
+                        if ( !bCustomDelayInsertedAlready ) {
+                            msgEndTime += iNumCustomMetronomeTicks;
+                            bCustomDelayInsertedAlready = true;
                         }
                         RunningMIDITimeToDirectXRefTime( pTempoArray, ref iMIDIDirectXRefTempoIter, pSong.GetTicksPerQuarter(), ref dDirectXRefTime, ref dTicksToSplitSeconds, ref iLastMidiTime, pSongIter.GetCurrentTime() );
 
@@ -1012,7 +1009,7 @@ namespace RenroRel
                 int initialDelta = ( metronomeInfo.iTicksPerBeat - iTicksStartTime % metronomeInfo.iTicksPerBeat ) % metronomeInfo.iTicksPerBeat;
                 oWriter.MakeNewTrack();
                 MidiTime metronomeIter = iTicksStartTime + initialDelta;
-                MidiTime stopIter = lastWriteTime + iNumCusomMetronomeTicks;
+                MidiTime stopIter = lastWriteTime + iNumCustomMetronomeTicks;
                 // This adds 4000 quarter notes of ticks, for example 1,920,000 at 480 ticks per
                 // quarter. Clicks run until stopIter.
                 stopIter += pSong.GetTicksPerQuarter() * 4 * 1000; // Limit 1000 measures

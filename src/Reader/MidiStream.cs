@@ -81,12 +81,12 @@ namespace RenroRel.Reader
             // Without the top bit, 0x01E0 gives 480 ticks per quarter.
             if ((usDivision & 0x8000) > 0)
             {
-                iNegativeSMPTEformat = (int)(usDivision & 0x7f00) >> 8;
-                iTicksPerFrame = (int)(usDivision & 0x00ff);
+                iNegativeSMPTEformat = (usDivision & 0x7f00) >> 8;
+                iTicksPerFrame = usDivision & 0x00ff;
             }
             else
             {
-                iTicksPerQuarter = (int)usDivision;
+                iTicksPerQuarter = usDivision;
             }
         }
 
@@ -239,14 +239,14 @@ namespace RenroRel.Reader
         public Byte ucNumerator;
         public Byte ucDenominator;
         public Byte ucClocks;
-        public Byte ucQuotes;
+        public Byte ucThirtySecondsPerQuarter;
 
-        public MSMTimeSignature(UInt32 ulDeltaTime, Byte ucN, Byte ucD, Byte ucC, Byte ucQ)
+        public MSMTimeSignature(UInt32 ulDeltaTime, Byte ucN, Byte ucD, Byte ucC, Byte ucT)
             : base(MSMType.MSM_TIME_SIGNATURE, ulDeltaTime)
         {
             this.ucNumerator = ucN;
             // The file stores the denominator as a power of two, so raw 3 becomes 8. Raw values
-            // above 7 match no case and leave ucDenominator at 0. Clocks and quotes are kept raw.
+            // above 7 match no case and leave ucDenominator at 0. Clocks and 32nds are kept raw.
             switch (ucD)
             {
                 case 0: ucDenominator = 1; break;
@@ -259,7 +259,7 @@ namespace RenroRel.Reader
                 case 7: ucDenominator = 128; break;
             };
             this.ucClocks = ucC;
-            this.ucQuotes = ucQ;
+            this.ucThirtySecondsPerQuarter = ucT;
         }
 
         public Byte GetNumerator() { return ucNumerator; }
@@ -485,14 +485,14 @@ namespace RenroRel.Reader
 
     public class MSMPitchWheel : MSMChannelVoice
     {
-        UInt16 uPressure;
+        UInt16 uPitchBend;
 
-        public MSMPitchWheel(UInt32 ulPDeltaTime, Byte ucPChannel, UInt16 uPPressure)
+        public MSMPitchWheel(UInt32 ulPDeltaTime, Byte ucPChannel, UInt16 uPPitchBend)
             : base(MSMType.MSM_PITCH_WHEEL, ulPDeltaTime, ucPChannel)
         {
-            uPressure = uPPressure;
+            uPitchBend = uPPitchBend;
         }
-        public UInt16 GetPressure() { return uPressure; }
+        public UInt16 GetPitchBend() { return uPitchBend; }
     }
 
     public class MSMControlChange : MSMChannelVoice

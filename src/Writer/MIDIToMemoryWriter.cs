@@ -64,7 +64,7 @@ namespace RenroRel.Writer
         private const byte instrument_name = 0x04;
         private const byte lyric = 0x05;
         private const byte marker = 0x06;
-        private const byte cue_pobyte = 0x07;
+        private const byte cue_point = 0x07;
         private const byte channel_prefix = 0x20;
         private const byte end_of_track = 0x2f;
         private const byte set_tempo = 0x51;
@@ -234,7 +234,7 @@ namespace RenroRel.Writer
                         }
 
                         WriteCompressedNum(ulEarliestNoteOff);
-                        WriteUChar((byte)(0x80 + _aWaitingNoteOffs[iEarliest].Channel()));
+                        WriteUChar((byte)(ChannelVoiceEnum.note_off + _aWaitingNoteOffs[iEarliest].Channel()));
                         WriteUChar(_aWaitingNoteOffs[iEarliest].Pitch());
                         WriteUChar(_aWaitingNoteOffs[iEarliest].NoteOffVelocity());
                         _aWaitingNoteOffs.RemoveAt(iEarliest);
@@ -266,7 +266,7 @@ namespace RenroRel.Writer
                 {
                     WriteCompressedNum(ulDeltaTime);
                     ulDeltaTime = 0;
-                    WriteUChar((byte)(0x80 + ucChannel));
+                    WriteUChar((byte)(ChannelVoiceEnum.note_off + ucChannel));
                     WriteUChar(ucPitch);
                     WriteUChar(_aWaitingNoteOffs[i].NoteOffVelocity());
                     _aWaitingNoteOffs.RemoveAt(i);
@@ -300,7 +300,7 @@ namespace RenroRel.Writer
                 }
 
                 WriteCompressedNum(ulEarliestNoteOff);
-                WriteUChar((byte)(0x80 + _aWaitingNoteOffs[iEarliest].Channel()));
+                WriteUChar((byte)(ChannelVoiceEnum.note_off + _aWaitingNoteOffs[iEarliest].Channel()));
                 WriteUChar(_aWaitingNoteOffs[iEarliest].Pitch());
                 WriteUChar(_aWaitingNoteOffs[iEarliest].NoteOffVelocity());
 
@@ -312,8 +312,8 @@ namespace RenroRel.Writer
             }
 
             WriteCompressedNum(0);
-            WriteUChar(0xFF);
-            WriteUChar(0x2f);
+            WriteUChar(meta_event);
+            WriteUChar(end_of_track);
             WriteUChar(0x00);
 
             iMemoryPos = _iBufferPos;
@@ -366,8 +366,8 @@ namespace RenroRel.Writer
             byte ucMajorMinor;
 
             WriteCompressedNum(ulDeltaTime);
-            WriteUChar(0xff);
-            WriteUChar(0x59);
+            WriteUChar(meta_event);
+            WriteUChar(key_signature);
             WriteUChar(2);
             WriteUChar(ucFlats);
             if (eScaleType == ScaleType.MAJOR || eScaleType == ScaleType.PENTATONIC || eScaleType == ScaleType.WHOLE_STEP)
@@ -386,8 +386,8 @@ namespace RenroRel.Writer
             if (eScaleType > ScaleType.NATURAL_MINOR)
             {
                 WriteCompressedNum(0);
-                WriteUChar(0xff);
-                WriteUChar(0x06);
+                WriteUChar(meta_event);
+                WriteUChar(marker);
                 WriteCompressedNum(1);
                 WriteUChar((byte)eScaleType);
             }
@@ -396,8 +396,8 @@ namespace RenroRel.Writer
         public void WriteTimeSig(uint ulDeltaTime, byte ucNumerator, byte ucDenominator)
         {
             WriteCompressedNum(ulDeltaTime);
-            WriteUChar(0xff);
-            WriteUChar(0x58);
+            WriteUChar(meta_event);
+            WriteUChar(time_signature);
             WriteUChar(4);
             WriteUChar(ucNumerator);
 
@@ -438,8 +438,8 @@ namespace RenroRel.Writer
         public void WriteTempo(uint ulDeltaTime, uint ulTempo)
         {
             WriteCompressedNum(ulDeltaTime);
-            WriteUChar(0xff);
-            WriteUChar(0x51);
+            WriteUChar(meta_event);
+            WriteUChar(set_tempo);
             // Through WriteVarLenNum, the meta length byte comes out equal to the number of tempo
             // bytes that follow.
             WriteVarLenNum(ulTempo);
@@ -453,7 +453,7 @@ namespace RenroRel.Writer
 
             CheckWaiting(ref ulDeltaTime);
             WriteCompressedNum(ulDeltaTime);
-            WriteUChar(0xff);
+            WriteUChar(meta_event);
             WriteUChar((byte)e);
             // Length counts chars, and each char keeps only its low 8 bits.
             WriteCompressedNum((uint)s.Length);
@@ -474,14 +474,14 @@ namespace RenroRel.Writer
             {
                 WriteCompressedNum(ulDeltaTime);
                 ulDeltaTime = 0;
-                WriteUChar((byte)(0xB0 + ucChannel));
+                WriteUChar((byte)(ChannelVoiceEnum.control_change + ucChannel));
                 WriteUChar(0x00);
                 // Bank select is split over controller 0 (upper 7 bits) and controller 32 (lower 7
                 // bits). Example: bank 300 gives 2 and 44.
                 WriteUChar((byte)((iBank & 0b11111110000000) >> 7));
 
                 WriteCompressedNum(ulDeltaTime);
-                WriteUChar((byte)(0xB0 + ucChannel));
+                WriteUChar((byte)(ChannelVoiceEnum.control_change + ucChannel));
                 WriteUChar(0x20);
                 WriteUChar((byte)(iBank & 0b1111111));
                 _iLastBank = iBank;
@@ -490,24 +490,23 @@ namespace RenroRel.Writer
             {
                 WriteCompressedNum(ulDeltaTime);
                 ulDeltaTime = 0;
-                WriteUChar((byte)(0xC0 + ucChannel));
+                WriteUChar((byte)(ChannelVoiceEnum.program_change + ucChannel));
                 WriteUChar(ucInstrument);
                 _ucLastInstrument = ucInstrument;
             }
             WriteCompressedNum(ulDeltaTime);
-            WriteUChar((byte)(0x90 + ucChannel));
+            WriteUChar((byte)(ChannelVoiceEnum.note_on + ucChannel));
             WriteUChar(ucPitch);
             WriteUChar(ucVelocity);
             // The note-off is queued and written later by CheckWaiting or EndTrack once its
             // duration has elapsed.
-            WaitingNoteOff   wno = new WaitingNoteOff((int)uDuration, ucChannel, ucPitch, ucNoteOffVelocity);
-            _aWaitingNoteOffs.Add(wno);
+            _aWaitingNoteOffs.Add(new WaitingNoteOff((int)uDuration, ucChannel, ucPitch, ucNoteOffVelocity));
         }
         public void WritePitchWheel(uint ulDeltaTime, byte ucChannel, ushort uControlPos)
         {
             CheckWaiting(ref ulDeltaTime);
             WriteCompressedNum(ulDeltaTime);
-            WriteUChar((byte)(0xE0 + ucChannel));
+            WriteUChar((byte)(ChannelVoiceEnum.pitch_wheel + ucChannel));
             // 14-bit value, low 7 bits first. Example: 8192 gives 0x00 0x40.
             WriteUChar((byte)(uControlPos & 0b1111111));
             WriteUChar((byte)((uControlPos & 0b11111110000000) >> 7));
@@ -517,7 +516,7 @@ namespace RenroRel.Writer
         {
             CheckWaiting(ref ulDeltaTime);
             WriteCompressedNum(ulDeltaTime);
-            WriteUChar((byte)(0xB0 + ucChannel));
+            WriteUChar((byte)(ChannelVoiceEnum.control_change + ucChannel));
             WriteUChar(ucControlType);
             WriteUChar(ucControlPos);
         }
@@ -540,7 +539,7 @@ namespace RenroRel.Writer
         {
             CheckWaiting(ref ulDeltaTime);
             WriteCompressedNum(ulDeltaTime);
-            WriteUChar(0xFF);
+            WriteUChar(meta_event);
             WriteUChar(ucType);
             WriteCompressedNum(ucDataLen);
             for (uint i=0;i<ucDataLen;i++)
@@ -553,7 +552,7 @@ namespace RenroRel.Writer
         {
             CheckWaiting(ref ulDeltaTime);
             WriteCompressedNum(ulDeltaTime);
-            WriteUChar((byte)(0xA0 + ucChannel));
+            WriteUChar((byte)(ChannelVoiceEnum.poly_AfterTouch + ucChannel));
             WriteUChar(ucNote);
             WriteUChar(ucEffectAmount);
         }
@@ -562,7 +561,7 @@ namespace RenroRel.Writer
         {
             CheckWaiting(ref ulDeltaTime);
             WriteCompressedNum(ulDeltaTime);
-            WriteUChar((byte)(0xD0 + ucChannel));
+            WriteUChar((byte)(ChannelVoiceEnum.channel_AfterTouch + ucChannel));
             WriteUChar(ucEffectAmount);
         }
         #endregion

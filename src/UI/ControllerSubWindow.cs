@@ -125,17 +125,17 @@ namespace RenroRel.UI
             Nullable<bool> dialogResult = graphEqDlg.ShowDialog();
             if (dialogResult == true)
             {
-                byte ucValue = ((ControllerDraw)(drawTrack)).ucControllerViewed;
+                byte ucController = ((ControllerDraw)(drawTrack)).ucControllerViewed;
                 SongIter sIter = new SongIter(song, viewFilter, null, false);
                 // Existing values of this controller in the range are removed first, so the curve
                 // replaces them and does not interleave with them. With eraseSection set, this
                 // clear is the whole edit.
                 cmmdProcessor.Execute(new MC_ClearBlock(sIter, start, end, 
-                    MidiMsg.MidiMsgType.MIDIMSG_CONTROLCHANGE, ucValue));
+                    MidiMsg.MidiMsgType.MIDIMSG_CONTROLCHANGE, ucController));
                 if (graphEqDlg.eraseSection == false)
                 {
                     ControllerGraphType graph = graphEqDlg.GetControllerGraph();
-                    graph.AdjustForHighVal(MEnums.iaControllerRangesHigh[ucValue]);
+                    graph.AdjustForHighVal(MEnums.iaControllerRangesHigh[ucController]);
                     MidiTime putTime = new MidiTime(start);
                     // Integer step of a sixteenth of a quarter. At 480 ticks per quarter that is
                     // 30 ticks.
@@ -156,7 +156,7 @@ namespace RenroRel.UI
                         int ccValue = (int)(graph.GetGraphPoint(pos));
                         // On/off controllers are snapped to the two extremes: 64 and above gives
                         // 127, below gives 0.
-                        if (MEnums.baControllerOnOff[ucValue] == 1)
+                        if (MEnums.baControllerOnOff[ucController] == 1)
                         {
                             if (ccValue >= 64)
                                 ccValue = 127;
@@ -170,7 +170,7 @@ namespace RenroRel.UI
                             cmmdProcessor.Execute(new MC_PutMsgAtTime(sIter,
                                 putTime, new MidiMsgControlChange(song.oTracks[uPlacementTrack].GetDefaultChannel(),
                                                                         uPlacementTrack,
-                                                                        ucValue,
+                                                                        ucController,
                                                                         (ushort)ccValue)));
                               prevValue = ccValue;
                         }

@@ -115,23 +115,23 @@ namespace RenroRel.UI
                     // computed values.
                     if (defaultDrumNoteLen == song.GetTicksPerQuarter() / 64)
                     {
-                        NewNoteDurationFunc((int)0, false, false);
+                        NewNoteDurationFunc(0, false, false);
                     }
                     else if (defaultDrumNoteLen == song.GetTicksPerQuarter() / 32)
                     {
-                        NewNoteDurationFunc((int)1, false, false);
+                        NewNoteDurationFunc(1, false, false);
                     }
                     else if (defaultDrumNoteLen == song.GetTicksPerQuarter() / 16)
                     {
-                        NewNoteDurationFunc((int)2, false, false);
+                        NewNoteDurationFunc(2, false, false);
                     }
                     else if (defaultDrumNoteLen == song.GetTicksPerQuarter() / 8)
                     {
-                        NewNoteDurationFunc((int)3, false, false);
+                        NewNoteDurationFunc(3, false, false);
                     }
                     else
                     {
-                        NewNoteDurationFunc((int)4, false, false);
+                        NewNoteDurationFunc(4, false, false);
                     }
 
                     // The options object handed to the dialog is the one copied to every track.
@@ -153,11 +153,11 @@ namespace RenroRel.UI
                 if (me == null || me.doubleClick || !me.leftMouseButton)
                 {
                     MidiMsgNote note = (MidiMsgNote)(oSelectIter.MsgX());
-                    int iBar = 0, iBeat = 0, iMarker = 0; MidiTime iRemainder = new MidiTime();
+                    int iBar = 0, iBeat = 0, iTicks = 0; MidiTime iRemainder = new MidiTime();
                     song.TicksToBarTime(oSelectIter.GetCurrentTime(), ref iBar,
-                        ref iBeat, ref iMarker, ref iRemainder);
+                        ref iBeat, ref iTicks, ref iRemainder);
                     NotePropertiesDialog notePropertiesDialog =
-                        new NotePropertiesDialog(iBar, iBeat, iMarker,
+                        new NotePropertiesDialog(iBar, iBeat, iTicks,
                                                  note, song.GetTicksPerQuarter(), false);
                     notePropertiesDialog.ShowInTaskbar = false;
                     notePropertiesDialog.Owner = Application.Current.MainWindow;

@@ -38,10 +38,10 @@ namespace RenroRel.UI
 		}
 		public override bool MouseChangeItemInY(MouseEvent me)
 		{
-			int num = 0;
-			if (this.drawTrack.YToMIDIValue((int)me.upNoteAreaY, ref num))
+			int iPitch = 0;
+			if (this.drawTrack.YToMIDIValue((int)me.upNoteAreaY, ref iPitch))
 			{
-				byte pitchRaw = (byte)num;
+				byte pitchRaw = (byte)iPitch;
 				MidiMsgNote midiMsgNote = (MidiMsgNote)this.oSelectIter.MsgX();
 				// The duration is read before the pitch command runs and sets the preview length.
 				int ticks = midiMsgNote.GetDuration().ticks;
@@ -60,9 +60,9 @@ namespace RenroRel.UI
 		{
 			// The selection iterator sees only note messages, starting at the first time that
 			// passes the filter.
-			ViewFilter viewFilter = new ViewFilter(this.viewFilter);
-			viewFilter.SetShowOnlyType(MidiMsg.MidiMsgType.MIDIMSG_NOTE);
-			this.oSelectIter = new SongIter(this.song, viewFilter, null, true);
+			ViewFilter selectFilter = new ViewFilter(this.viewFilter);
+			selectFilter.SetShowOnlyType(MidiMsg.MidiMsgType.MIDIMSG_NOTE);
+			this.oSelectIter = new SongIter(this.song, selectFilter, null, true);
 			this.oSelectIter.RegisterAutoUpdate();
 			this.oSelectIter.TimeToTop();
 			this.oSelectIter.MsgToTop();
@@ -87,10 +87,10 @@ namespace RenroRel.UI
 			if (this.oSelectIter.OnMsg() && this.oSelectIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 			{
 				MidiMsgNote pNote = (MidiMsgNote)this.oSelectIter.MsgX();
-				bool flag = false;
-				bool flag2 = false;
-				int closestNoteDurationIndex = this.GetClosestNoteDurationIndex(pNote, ref flag, ref flag2);
-				this.NewNoteDurationFunc(closestNoteDurationIndex, flag, flag2);
+				bool bDotted = false;
+				bool bTriplet = false;
+				int closestNoteDurationIndex = this.GetClosestNoteDurationIndex(pNote, ref bDotted, ref bTriplet);
+				this.NewNoteDurationFunc(closestNoteDurationIndex, bDotted, bTriplet);
 				return;
 			}
 			// −1 tells the callback that no note is selected.
@@ -113,7 +113,7 @@ namespace RenroRel.UI
 		}
 		public override void PitchChanged()
 		{
-			string[] array = new string[]
+			string[] saSharpNames = new string[]
 			{
 				"C{0}",
 				"C#{0}",
@@ -128,7 +128,7 @@ namespace RenroRel.UI
 				"A#{0}",
 				"B{0}"
 			};
-			string[] array2 = new string[]
+			string[] saFlatNames = new string[]
 			{
 				"C{0}",
 				"Db{0}",
@@ -146,23 +146,23 @@ namespace RenroRel.UI
 			if (this.oSelectIter.OnMsg() && this.oSelectIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 			{
 				MidiMsgNote midiMsgNote = (MidiMsgNote)this.oSelectIter.MsgX();
-				int num = 0;
-				byte b = 0;
-				byte b2 = 0;
+				int lAtBar = 0;
+				byte ucNumerator = 0;
+				byte ucDenominator = 0;
 				TimeAndKeySignature.Flats flats = TimeAndKeySignature.Flats.KEY_C;
 				TimeAndKeySignature.MajorMinor majorMinor = TimeAndKeySignature.MajorMinor.MAJOR;
-				this.song.GetTimeKeyInfo(0, out num, out b, out b2, out flats, out majorMinor);
+				this.song.GetTimeKeyInfo(0, out lAtBar, out ucNumerator, out ucDenominator, out flats, out majorMinor);
 				string strTxt;
 				// A negative flats value selects flat names; otherwise sharps are used. The key is
 				// read at time 0, not at the note's time. The octave number is pitch / 12, so
 				// pitch 60 shows as "C5" and 61 as "C#5" or "Db5".
 				if ((int)flats < 0)
 				{
-					strTxt = string.Format(array2[(int)(midiMsgNote.GetPitch() % 12)], (int)(midiMsgNote.GetPitch() / 12));
+					strTxt = string.Format(saFlatNames[midiMsgNote.GetPitch() % 12], midiMsgNote.GetPitch() / 12);
 				}
 				else
 				{
-					strTxt = string.Format(array[(int)(midiMsgNote.GetPitch() % 12)], (int)(midiMsgNote.GetPitch() / 12));
+					strTxt = string.Format(saSharpNames[midiMsgNote.GetPitch() % 12], midiMsgNote.GetPitch() / 12);
 				}
 				this.SetPitchGuideTextFunc(strTxt);
 			}
@@ -175,18 +175,18 @@ namespace RenroRel.UI
 		/// </summary>
 		protected int GetClosestNoteDurationIndex(MidiMsgNote pNote, ref bool bDotted, ref bool bTriplet)
 		{
-			float num = (float)pNote.GetDuration().ticks / ((float)this.song.GetTicksPerQuarter() * 4f);
+			float fNoteFraction = (float)pNote.GetDuration().ticks / ((float)this.song.GetTicksPerQuarter() * 4f);
 			bDotted = false;
 			bTriplet = false;
-			int num2 = -1;
-			// The loop ends as soon as num2 is set, so the first matching entry decides.
-			for (int i = 0; num2 == -1 && i < this.faNoteDurations.Length; i++)
+			int iClosestIndex = -1;
+			// The loop ends as soon as iClosestIndex is set, so the first matching entry decides.
+			for (int i = 0; iClosestIndex == -1 && i < this.faNoteDurations.Length; i++)
 			{
-				if (num == this.faNoteDurations[i])
+				if (fNoteFraction == this.faNoteDurations[i])
 				{
-					num2 = i;
+					iClosestIndex = i;
 					// An exact match at index 2, 4, 6 or 8 is reported as a triplet.
-					switch (num2)
+					switch (iClosestIndex)
 					{
 					case 2:
 					case 4:
@@ -198,7 +198,7 @@ namespace RenroRel.UI
 				}
 				else
 				{
-					if (num < this.faNoteDurations[i])
+					if (fNoteFraction < this.faNoteDurations[i])
 					{
 						// Lengths shorter than the first entry map to index 0 with neither flag
 						// set.
@@ -206,53 +206,53 @@ namespace RenroRel.UI
 						{
 							return 0;
 						}
-						float num3 = num - this.faNoteDurations[i - 1];
-						float num4 = this.faNoteDurations[i] - num;
-						if (num3 < num4)
+						float fDistBelow = fNoteFraction - this.faNoteDurations[i - 1];
+						float fDistAbove = this.faNoteDurations[i] - fNoteFraction;
+						if (fDistBelow < fDistAbove)
 						{
-							num2 = i - 1;
+							iClosestIndex = i - 1;
 						}
 						else
 						{
-							num2 = i;
+							iClosestIndex = i;
 						}
 						// A length exactly 1.5× an entry one or two below is taken as that entry
 						// dotted, even when another entry lies nearer.
-						if (i >= 2 && num == (double)this.faNoteDurations[i - 2] * 1.5)
+						if (i >= 2 && fNoteFraction == (double)this.faNoteDurations[i - 2] * 1.5)
 						{
-							num2 = i - 2;
+							iClosestIndex = i - 2;
 							bDotted = true;
 						}
 						else
 						{
-							if (i >= 1 && num == (double)this.faNoteDurations[i - 1] * 1.5)
+							if (i >= 1 && fNoteFraction == (double)this.faNoteDurations[i - 1] * 1.5)
 							{
-								num2 = i - 1;
+								iClosestIndex = i - 1;
 								bDotted = true;
 							}
 						}
 					}
 					else
 					{
-						if (num == (double)this.faNoteDurations[i] / 3.0)
+						if (fNoteFraction == (double)this.faNoteDurations[i] / 3.0)
 						{
 							bTriplet = true;
-							num2 = i;
+							iClosestIndex = i;
 						}
 					}
 				}
 			}
 			// For a length longer than every entry, the last index is used, dotted only if the
 			// length is exactly 1.5× that entry.
-			if (num2 == -1)
+			if (iClosestIndex == -1)
 			{
-				num2 = this.faNoteDurations.Length - 1;
-				if (num == (double)this.faNoteDurations[num2] * 1.5)
+				iClosestIndex = this.faNoteDurations.Length - 1;
+				if (fNoteFraction == (double)this.faNoteDurations[iClosestIndex] * 1.5)
 				{
 					bDotted = true;
 				}
 			}
-			return num2;
+			return iClosestIndex;
 		}
 		public NoteSubWindow.NoteTrackType GetTrackType()
 		{
@@ -298,24 +298,24 @@ namespace RenroRel.UI
 		}
 		public override void ShowDraggedItemPos(float X, float Y, int iNoteDuration, ref DrawRect selectRect, ref char cDrawSymbol)
 		{
-			float num = -1f;
-			float num2 = -1f;
-			float num3 = -1f;
-			float num4 = -1f;
+			float fNoteX = -1f;
+			float fNoteX2 = -1f;
+			float fNoteY = -1f;
+			float fNoteY2 = -1f;
 			// This placeholder note is used only for measuring; its pitch is replaced before
 			// CalcNotePos runs.
 			MidiMsgNote pMsg = new MidiMsgNote(255, 0, 0, (MidiTime)iNoteDuration, 0, 0, 0, 0, MidiMsgNote.AccidentalType.AT_DEFAULT);
 			MidiTime time=new MidiTime();
 			int iTimeX = 0;
-			int num5 = (int)((double)X - this.subWinRectNoteArea.Left);
-			int num6 = (int)((double)Y - this.subWinRectNoteArea.Top);
-			if (num5 >= 0 && (double)num5 < this.subWinRectNoteArea.Width)
+			int xInNoteArea = (int)((double)X - this.subWinRectNoteArea.Left);
+			int yInNoteArea = (int)((double)Y - this.subWinRectNoteArea.Top);
+			if (xInNoteArea >= 0 && (double)xInNoteArea < this.subWinRectNoteArea.Width)
 			{
-				int num7 = 0;
-				bool flag = this.drawTrack.YToMIDIValue(num6, ref num7);
-				byte pitchRaw = (byte)num7;
-				bool flag2 = this.drawTrack.XToTime(num5, ref time, true, this.song.GetTicksPerQuarter());
-				if (flag2)
+				int iPitch = 0;
+				bool bPitchValid = this.drawTrack.YToMIDIValue(yInNoteArea, ref iPitch);
+				byte pitchRaw = (byte)iPitch;
+				bool bTimeValid = this.drawTrack.XToTime(xInNoteArea, ref time, true, this.song.GetTicksPerQuarter());
+				if (bTimeValid)
 				{
 					// Times are passed relative to the drawer's left edge. When X doesn't map to a
 					// time, the selection's time is used, though nothing is drawn in that case.
@@ -325,20 +325,20 @@ namespace RenroRel.UI
 				{
 					iTimeX = this.oSelectIter.GetCurrentTime().ticks - this.drawTrack.LeftEdgeTime;
 				}
-				if (flag2 & flag)
+				if (bTimeValid & bPitchValid)
 				{
 					pMsg.ucPitch = pitchRaw;
 					// CalcNotePos returns pane-relative positions. Horizontal ones are shifted by
 					// the note area's left edge, and vertical ones by the bordered rect's top.
-					this.drawTrack.CalcNotePos(pMsg, iTimeX, ref num, ref num3, ref num2, ref num4, ref cDrawSymbol, this.subWinRectWithBorder);
-					num += this.subWinRectNoteArea.Left;
-					num2 += this.subWinRectNoteArea.Left;
-					num3 += this.subWinRectWithBorder.Top;
-					num4 += this.subWinRectWithBorder.Top;
-					selectRect.Left = num;
-					selectRect.Top = num3;
-					selectRect.Width = num2 - num;
-					selectRect.Height = num4 - num3;
+					this.drawTrack.CalcNotePos(pMsg, iTimeX, ref fNoteX, ref fNoteY, ref fNoteX2, ref fNoteY2, ref cDrawSymbol, this.subWinRectWithBorder);
+					fNoteX += this.subWinRectNoteArea.Left;
+					fNoteX2 += this.subWinRectNoteArea.Left;
+					fNoteY += this.subWinRectWithBorder.Top;
+					fNoteY2 += this.subWinRectWithBorder.Top;
+					selectRect.Left = fNoteX;
+					selectRect.Top = fNoteY;
+					selectRect.Width = fNoteX2 - fNoteX;
+					selectRect.Height = fNoteY2 - fNoteY;
 					return;
 				}
 				// A Left and Top of −1 with zero size marks that there is nothing to show.
@@ -359,34 +359,34 @@ namespace RenroRel.UI
 		public override bool RightPointerClickOnPoint(MouseEvent me, RenroRel.MSong.MidiTime oAtTime)
 		{
 			this.rightClickTime = oAtTime;
-			List<string> list = new List<string>();
+			List<string> disableItems = new List<string>();
 			SongIter iter = new SongIter(this.oSelectIter);
 			RenroRel.MSong.MidiTime atTime;
 			if (this.HasLyricNearby(ref iter, ref oAtTime, SubWindow.HasLyricType.NORMAL_LYRIC, 0, out atTime) == null)
 			{
-				list.Add("rightChangeLyric");
-				list.Add("rightDeleteLyric");
+				disableItems.Add("rightChangeLyric");
+				disableItems.Add("rightDeleteLyric");
 			}else if(oAtTime == atTime)
 			{
-				list.Add("rightAddLyric");
+				disableItems.Add("rightAddLyric");
 			}
 			if (this.oGlobalEdit.GetClipboard() == null)
 			{
-				list.Add("rightPaste");
+				disableItems.Add("rightPaste");
 			}
-			this.PopupMenuFunc("rightClickMenu", list);
+			this.PopupMenuFunc("rightClickMenu", disableItems);
 			return true;
 		}
 		public override bool PointerClickOnPoint(MouseEvent me, RenroRel.MSong.MidiTime oAtTime)
 		{
-			int num = 0;
-			bool flag = this.drawTrack.YToMIDIValue((int)me.upNoteAreaY, ref num);
-			byte b = (byte)num;
-			if (flag)
+			int iPitch = 0;
+			bool bPitchValid = this.drawTrack.YToMIDIValue((int)me.upNoteAreaY, ref iPitch);
+			byte ucPitch = (byte)iPitch;
+			if (bPitchValid)
 			{
 				if (GlobalSettings.GetBoolSetting("MoveNoteToKey"))
 				{
-					this.MoveToClosestPitch(ref b, SubWindow.PitchChangeOption.MOVE_TO_PITCH);
+					this.MoveToClosestPitch(ref ucPitch, SubWindow.PitchChangeOption.MOVE_TO_PITCH);
 				}
 				// New notes default to velocity 96 and note-off 0. If a note is selected, its
 				// velocities are copied instead.
@@ -399,7 +399,7 @@ namespace RenroRel.UI
 				}
 				// The note goes to uPlacementTrack with that track's default channel, bank and
 				// instrument.
-				this.cmmdProcessor.Execute(new MC_PutMsgAtTime(this.oSelectIter, oAtTime, new MidiMsgNote(this.song.oTracks[(int)this.uPlacementTrack].GetDefaultChannel(), this.uPlacementTrack, b, (RenroRel.MSong.MidiTime)this.GetNoteDurationFunc(), velocity, this.song.oTracks[(int)this.uPlacementTrack].GetDefaultInstrument().GetBank(), this.song.oTracks[(int)this.uPlacementTrack].GetDefaultInstrument().instrument, noteOffVelocity, MidiMsgNote.AccidentalType.AT_DEFAULT)));
+				this.cmmdProcessor.Execute(new MC_PutMsgAtTime(this.oSelectIter, oAtTime, new MidiMsgNote(this.song.oTracks[this.uPlacementTrack].GetDefaultChannel(), this.uPlacementTrack, ucPitch, (RenroRel.MSong.MidiTime)this.GetNoteDurationFunc(), velocity, this.song.oTracks[this.uPlacementTrack].GetDefaultInstrument().GetBank(), this.song.oTracks[this.uPlacementTrack].GetDefaultInstrument().instrument, noteOffVelocity, MidiMsgNote.AccidentalType.AT_DEFAULT)));
 				this.NoteDurationChanged();
 				this.EnsureSelectIsShown(SubWindow.SelShownEnum.CHECK_PITCH);
 				if (GlobalSettings.GetBoolSetting("PlayOnHesitation"))
@@ -425,16 +425,16 @@ namespace RenroRel.UI
 		}
 		/// <summary>
 		/// Chooses between the key note found upward from ucPitch−1 and the one found downward from
-		/// ucPitch+1. With num at 1, the upward candidate wins unless it is at least two semitones
-		/// farther. In flat keys (negative flats) num is −1, so the downward candidate wins
-		/// whenever it is no farther.
+		/// ucPitch+1. With iUpwardBias at 1, the upward candidate wins unless it is at least two
+		/// semitones farther. In flat keys (negative flats) iUpwardBias is −1, so the downward
+		/// candidate wins whenever it is no farther.
 		/// </summary>
 		private void MoveToClosestPitch(ref byte ucPitch, SubWindow.PitchChangeOption ePCO)
 		{
 			RenroRel.MSong.TimeAndKeySignature timeAndKeySignature = null;
 			// The key is looked up only under the same conditions MovePitchInKey uses; without a
-			// lookup, num stays 1.
-			int num = 1;
+			// lookup, iUpwardBias stays 1.
+			int iUpwardBias = 1;
 			if (ePCO == SubWindow.PitchChangeOption.MOVE_TO_PITCH || (ePCO != SubWindow.PitchChangeOption.ONE_HALF_STEP && this.MovePitchInKeyOn()))
 			{
 				if (this.oSelectIter.TimeNotEnd())
@@ -447,19 +447,19 @@ namespace RenroRel.UI
 				}
 				if ((int)timeAndKeySignature.GetFlats() < 0)
 				{
-					num = -1;
+					iUpwardBias = -1;
 				}
 			}
-			byte pitch = (byte)(ucPitch - 1);
-			this.MovePitchInKey(ref pitch, 1, ePCO);
-			byte pitch2 = (byte)(ucPitch + 1);
-			this.MovePitchInKey(ref pitch2, -1, ePCO);
-			if ((int)(pitch - ucPitch) > (int)(ucPitch - pitch2) + num)
+			byte ucPitchUp = (byte)(ucPitch - 1);
+			this.MovePitchInKey(ref ucPitchUp, 1, ePCO);
+			byte ucPitchDown = (byte)(ucPitch + 1);
+			this.MovePitchInKey(ref ucPitchDown, -1, ePCO);
+			if (ucPitchUp - ucPitch > ucPitch - ucPitchDown + iUpwardBias)
 			{
-				ucPitch = pitch2;
+				ucPitch = ucPitchDown;
 				return;
 			}
-			ucPitch = pitch;
+			ucPitch = ucPitchUp;
 		}
 		public override void AddNoteAtEnd()
 		{
@@ -486,7 +486,7 @@ namespace RenroRel.UI
 			{
 				startTime = new RenroRel.MSong.MidiTime(0);
 			}
-			bool flag = false;
+			bool bPlayNewNote = false;
 			// The new note copies the selection, placed right after it, only when the selection
 			// sits at that last time. Otherwise it starts after the longest message at that time,
 			// using pitch 59 moved up one step and the current new-note duration. Only this second
@@ -496,14 +496,14 @@ namespace RenroRel.UI
 				startTime += ((MidiMsgNote)this.oSelectIter.MsgX()).GetDuration();
 				noteDurationRaw = ((MidiMsgNote)this.oSelectIter.MsgX()).GetDuration();
 				pitchRaw = ((MidiMsgNote)this.oSelectIter.MsgX()).GetPitch();
-				velocity = (int)((MidiMsgNote)this.oSelectIter.MsgX()).GetVelocity();
-				noteOffVelocity = (int)((MidiMsgNote)this.oSelectIter.MsgX()).GetNoteOffVelocity();
+				velocity = ((MidiMsgNote)this.oSelectIter.MsgX()).GetVelocity();
+				noteOffVelocity = ((MidiMsgNote)this.oSelectIter.MsgX()).GetNoteOffVelocity();
 			}
 			else
 			{
 				pitchRaw = 59;
 				this.MovePitchInKey(ref pitchRaw, 1, SubWindow.PitchChangeOption.USE_MOVE_TO_PITCH_OPTION);
-				flag = true;
+				bPlayNewNote = true;
 				velocity = 96;
 				noteOffVelocity = 0;
 				noteDurationRaw = (RenroRel.MSong.MidiTime)this.GetNoteDurationFunc();
@@ -512,14 +512,14 @@ namespace RenroRel.UI
 					startTime += iter.GetLongestMessageInFilter();
 				}
 			}
-			this.cmmdProcessor.Execute(new MC_PutMsgAtTime(this.oSelectIter, startTime, new MidiMsgNote(this.song.oTracks[(int)this.uPlacementTrack].GetDefaultChannel(), this.uPlacementTrack, pitchRaw, noteDurationRaw, (byte)velocity, this.song.oTracks[(int)this.uPlacementTrack].GetDefaultInstrument().GetBank(), this.song.oTracks[(int)this.uPlacementTrack].GetDefaultInstrument().instrument, (byte)noteOffVelocity, MidiMsgNote.AccidentalType.AT_DEFAULT)));
+			this.cmmdProcessor.Execute(new MC_PutMsgAtTime(this.oSelectIter, startTime, new MidiMsgNote(this.song.oTracks[this.uPlacementTrack].GetDefaultChannel(), this.uPlacementTrack, pitchRaw, noteDurationRaw, (byte)velocity, this.song.oTracks[this.uPlacementTrack].GetDefaultInstrument().GetBank(), this.song.oTracks[this.uPlacementTrack].GetDefaultInstrument().instrument, (byte)noteOffVelocity, MidiMsgNote.AccidentalType.AT_DEFAULT)));
 			this.EnsureSelectIsShown(SubWindow.SelShownEnum.CHECK_PITCH);
 			this.NoteDurationChanged();
-			if (GlobalSettings.GetBoolSetting("PlayOnHesitation") & flag)
+			if (GlobalSettings.GetBoolSetting("PlayOnHesitation") & bPlayNewNote)
 			{
-				RenroRel.MSong.MidiTime startTime2 = this.oSelectIter.GetCurrentTime();
+				RenroRel.MSong.MidiTime playStartTime = this.oSelectIter.GetCurrentTime();
 				RenroRel.MSong.MidiTime endTime = new RenroRel.MSong.MidiTime(this.oSelectIter.GetCurrentTime().ticks + noteDurationRaw.ticks);
-				this.PlayRangeFunc(startTime2, endTime);
+				this.PlayRangeFunc(playStartTime, endTime);
 			}
 		}
 		public override void AddNoteAfterSelect()
@@ -537,7 +537,7 @@ namespace RenroRel.UI
 			RenroRel.MSong.MidiTime duration = ((MidiMsgNote)this.oSelectIter.MsgX()).GetDuration();
 			byte pitch = ((MidiMsgNote)this.oSelectIter.MsgX()).GetPitch();
 			byte velocity = ((MidiMsgNote)this.oSelectIter.MsgX()).GetVelocity();
-			this.cmmdProcessor.Execute(new MC_PutMsgAtTime(this.oSelectIter, startTime, new MidiMsgNote(this.song.oTracks[(int)this.uPlacementTrack].GetDefaultChannel(), this.uPlacementTrack, pitch, duration, velocity, this.song.oTracks[(int)this.uPlacementTrack].GetDefaultInstrument().GetBank(), this.song.oTracks[(int)this.uPlacementTrack].GetDefaultInstrument().instrument, ((MidiMsgNote)this.oSelectIter.MsgX()).GetNoteOffVelocity(), MidiMsgNote.AccidentalType.AT_DEFAULT)));
+			this.cmmdProcessor.Execute(new MC_PutMsgAtTime(this.oSelectIter, startTime, new MidiMsgNote(this.song.oTracks[this.uPlacementTrack].GetDefaultChannel(), this.uPlacementTrack, pitch, duration, velocity, this.song.oTracks[this.uPlacementTrack].GetDefaultInstrument().GetBank(), this.song.oTracks[this.uPlacementTrack].GetDefaultInstrument().instrument, ((MidiMsgNote)this.oSelectIter.MsgX()).GetNoteOffVelocity(), MidiMsgNote.AccidentalType.AT_DEFAULT)));
 			this.EnsureSelectIsShown(SubWindow.SelShownEnum.CHECK_PITCH);
 			this.NoteDurationChanged();
 		}
@@ -556,7 +556,7 @@ namespace RenroRel.UI
 				{
 					this.MovePitchInKey(ref pitch, 4, SubWindow.PitchChangeOption.USE_MOVE_TO_PITCH_OPTION);
 				}
-				this.cmmdProcessor.Execute(new MC_AddMultipleMsg(this.oSelectIter, new MidiMsgNote(this.song.oTracks[(int)this.uPlacementTrack].GetDefaultChannel(), this.uPlacementTrack, pitch, midiMsgNote.GetDuration(), midiMsgNote.GetVelocity(), this.song.oTracks[(int)this.uPlacementTrack].GetDefaultInstrument().GetBank(), this.song.oTracks[(int)this.uPlacementTrack].GetDefaultInstrument().instrument, midiMsgNote.GetNoteOffVelocity(), MidiMsgNote.AccidentalType.AT_DEFAULT)));
+				this.cmmdProcessor.Execute(new MC_AddMultipleMsg(this.oSelectIter, new MidiMsgNote(this.song.oTracks[this.uPlacementTrack].GetDefaultChannel(), this.uPlacementTrack, pitch, midiMsgNote.GetDuration(), midiMsgNote.GetVelocity(), this.song.oTracks[this.uPlacementTrack].GetDefaultInstrument().GetBank(), this.song.oTracks[this.uPlacementTrack].GetDefaultInstrument().instrument, midiMsgNote.GetNoteOffVelocity(), MidiMsgNote.AccidentalType.AT_DEFAULT)));
 				this.NoteDurationChanged();
 				this.EnsureSelectIsShown(SubWindow.SelShownEnum.CHECK_PITCH);
 				if (GlobalSettings.GetBoolSetting("PlayOnHesitation"))
@@ -585,8 +585,7 @@ namespace RenroRel.UI
 				// Stepping up from the last entry wraps to index 0. The index is turned back into
 				// ticks as fraction × 4 × ticks per quarter, e.g. 0.125 × 4 × 480 = 240.
 				closestNoteDurationIndex = ++closestNoteDurationIndex % this.faNoteDurations.Length;
-				RenroRel.MSong.MidiTime midiTime = (RenroRel.MSong.MidiTime)((int)((double)this.faNoteDurations[closestNoteDurationIndex] * 4.0 * (double)this.song.GetTicksPerQuarter()));
-				this.ChangeNoteDuration((float)midiTime.ticks);
+				this.ChangeNoteDuration((int)((double)this.faNoteDurations[closestNoteDurationIndex] * 4.0 * (double)this.song.GetTicksPerQuarter()));
 			}
 		}
 		public override void DecreaseNoteDuration()
@@ -596,15 +595,14 @@ namespace RenroRel.UI
 			{
 				bool bDot = false;
 				bool bTrip = false;
-				int num = this.GetClosestNoteDurationIndex((MidiMsgNote)this.oSelectIter.MsgX(), ref bDot, ref bTrip);
+				int closestNoteDurationIndex = this.GetClosestNoteDurationIndex((MidiMsgNote)this.oSelectIter.MsgX(), ref bDot, ref bTrip);
 				// Stepping down from index 0 wraps to the last entry.
-				num--;
-				if (num < 0)
+				closestNoteDurationIndex--;
+				if (closestNoteDurationIndex < 0)
 				{
-					num = this.faNoteDurations.Length - 1;
+					closestNoteDurationIndex = this.faNoteDurations.Length - 1;
 				}
-				RenroRel.MSong.MidiTime midiTime = (RenroRel.MSong.MidiTime)((int)((double)this.faNoteDurations[num] * 4.0 * (double)this.song.GetTicksPerQuarter()));
-				this.ChangeNoteDuration((float)midiTime.ticks);
+				this.ChangeNoteDuration((int)((double)this.faNoteDurations[closestNoteDurationIndex] * 4.0 * (double)this.song.GetTicksPerQuarter()));
 			}
 		}
 		public override void IncreaseNoteVelocity()
@@ -612,17 +610,17 @@ namespace RenroRel.UI
 			if (this.oSelectIter.TimeNotEnd() && this.oSelectIter.MsgNotEnd() && this.oSelectIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 			{
 				MidiMsgNote midiMsgNote = (MidiMsgNote)this.oSelectIter.MsgX();
-				byte b = midiMsgNote.GetVelocity();
+				byte ucVelocity = midiMsgNote.GetVelocity();
 				// Velocities up to 126 go up by 4 and are clamped at 127 (100 → 104, 126 → 127),
 				// and 127 stays unchanged. The byte sum cannot overflow, since 126 + 4 = 130.
-				if (b <= 126)
+				if (ucVelocity <= 126)
 				{
-					b += 4;
-					if (b > 127)
+					ucVelocity += 4;
+					if (ucVelocity > 127)
 					{
-						b = 127;
+						ucVelocity = 127;
 					}
-					this.cmmdProcessor.Execute(new MC_NoteProperties(this.oSelectIter, b, midiMsgNote.GetDuration(), midiMsgNote.GetNoteOffVelocity(), midiMsgNote.GetAccidental(), this.oGlobalEdit));
+					this.cmmdProcessor.Execute(new MC_NoteProperties(this.oSelectIter, ucVelocity, midiMsgNote.GetDuration(), midiMsgNote.GetNoteOffVelocity(), midiMsgNote.GetAccidental(), this.oGlobalEdit));
 				}
 			}
 		}
@@ -631,20 +629,20 @@ namespace RenroRel.UI
 			if (this.oSelectIter.TimeNotEnd() && this.oSelectIter.MsgNotEnd() && this.oSelectIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 			{
 				MidiMsgNote midiMsgNote = (MidiMsgNote)this.oSelectIter.MsgX();
-				byte b = midiMsgNote.GetVelocity();
+				byte ucVelocity = midiMsgNote.GetVelocity();
 				// Velocities below 5 are left as they are.
-				if (b >= 5)
+				if (ucVelocity >= 5)
 				{
 					// Values above 124 drop to 124 instead of by 4: 127 → 124, 100 → 96.
-					if (b > 124)
+					if (ucVelocity > 124)
 					{
-						b = 124;
+						ucVelocity = 124;
 					}
 					else
 					{
-						b = (byte)((int)b - 4);
+						ucVelocity = (byte)(ucVelocity - 4);
 					}
-					this.cmmdProcessor.Execute(new MC_NoteProperties(this.oSelectIter, b, midiMsgNote.GetDuration(), midiMsgNote.GetNoteOffVelocity(), midiMsgNote.GetAccidental(), this.oGlobalEdit));
+					this.cmmdProcessor.Execute(new MC_NoteProperties(this.oSelectIter, ucVelocity, midiMsgNote.GetDuration(), midiMsgNote.GetNoteOffVelocity(), midiMsgNote.GetAccidental(), this.oGlobalEdit));
 				}
 			}
 		}
@@ -713,8 +711,8 @@ namespace RenroRel.UI
 		{
 			if (this.oSelectIter.OnMsg() && this.oSelectIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 			{
-				double num = (double)((MidiMsgNote)this.oSelectIter.MsgX()).GetDuration().ticks;
-				if (num > (double)this.song.GetTicksPerQuarter() / 8.0 && num < (double)this.song.GetTicksPerQuarter() * 3.0)
+				double dDuration = (double)((MidiMsgNote)this.oSelectIter.MsgX()).GetDuration().ticks;
+				if (dDuration > (double)this.song.GetTicksPerQuarter() / 8.0 && dDuration < (double)this.song.GetTicksPerQuarter() * 3.0)
 				{
 					if (bIsChecked)
 					{
@@ -729,15 +727,15 @@ namespace RenroRel.UI
 		{
 			if (this.oSelectIter.OnMsg() && this.oSelectIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 			{
-				float num = (float)((MidiMsgNote)this.oSelectIter.MsgX()).GetDuration().ticks;
+				float fDuration = (float)((MidiMsgNote)this.oSelectIter.MsgX()).GetDuration().ticks;
 				// Only lengths strictly between an eighth of a quarter and three quarters qualify:
 				// 60 < ticks < 1440 at 480 per quarter.
-				if ((double)num > (double)this.song.GetTicksPerQuarter() / 8.0 && (double)num < (double)this.song.GetTicksPerQuarter() * 3.0)
+				if ((double)fDuration > (double)this.song.GetTicksPerQuarter() / 8.0 && (double)fDuration < (double)this.song.GetTicksPerQuarter() * 3.0)
 				{
 					// A triplet scales the length by 2/3 and the reverse scales it by 1.5, both
 					// truncated to whole ticks. So 480 → 320 → 480, but 100 → 66 → 99.
-					num *= 0.6666667f;
-					this.ChangeNoteDuration(num);
+					fDuration *= 0.6666667f;
+					this.ChangeNoteDuration(fDuration);
 				}
 			}
 		}
@@ -745,11 +743,11 @@ namespace RenroRel.UI
 		{
 			if (this.oSelectIter.OnMsg() && this.oSelectIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 			{
-				float num = (float)((MidiMsgNote)this.oSelectIter.MsgX()).GetDuration().ticks;
-				if ((double)num > (double)this.song.GetTicksPerQuarter() / 8.0 && (double)num < (double)this.song.GetTicksPerQuarter() * 3.0)
+				float fDuration = (float)((MidiMsgNote)this.oSelectIter.MsgX()).GetDuration().ticks;
+				if ((double)fDuration > (double)this.song.GetTicksPerQuarter() / 8.0 && (double)fDuration < (double)this.song.GetTicksPerQuarter() * 3.0)
 				{
-					num *= 1.5f;
-					this.ChangeNoteDuration(num);
+					fDuration *= 1.5f;
+					this.ChangeNoteDuration(fDuration);
 				}
 			}
 		}
@@ -762,10 +760,10 @@ namespace RenroRel.UI
 				{
 					MidiMsgNote midiMsgNote = (MidiMsgNote)midiMsg;
 					// Moves down only if the result stays at or above 0.
-					if ((int)midiMsgNote.GetPitch() - 12 >= 0)
+					if (midiMsgNote.GetPitch() - 12 >= 0)
 					{
-						byte b = (byte)((int)midiMsgNote.GetPitch() - 12);
-						this.cmmdProcessor.Execute(new MC_ChangePitch(this.oSelectIter, ((MidiMsgNote)midiMsg).GetPitch(), b, this.oGlobalEdit));
+						byte ucNewPitch = (byte)(midiMsgNote.GetPitch() - 12);
+						this.cmmdProcessor.Execute(new MC_ChangePitch(this.oSelectIter, ((MidiMsgNote)midiMsg).GetPitch(), ucNewPitch, this.oGlobalEdit));
 						this.EnsureSelectIsShown(SubWindow.SelShownEnum.CHECK_PITCH);
 						this.SetHesitatePlayTimer(midiMsgNote.GetDuration().ticks);
 					}
@@ -780,12 +778,12 @@ namespace RenroRel.UI
 				if (midiMsg.GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 				{
 					MidiMsgNote midiMsgNote = (MidiMsgNote)midiMsg;
-					byte b = (byte)((int)midiMsgNote.GetPitch() + 12);
+					byte ucNewPitch = (byte)(midiMsgNote.GetPitch() + 12);
 					// Moves up only if the result stays below 128; the byte holds up to 139, so it
 					// cannot wrap.
-					if ((int)b < 128)
+					if (ucNewPitch < 128)
 					{
-						this.cmmdProcessor.Execute(new MC_ChangePitch(this.oSelectIter, ((MidiMsgNote)midiMsg).GetPitch(), b, this.oGlobalEdit));
+						this.cmmdProcessor.Execute(new MC_ChangePitch(this.oSelectIter, ((MidiMsgNote)midiMsg).GetPitch(), ucNewPitch, this.oGlobalEdit));
 						this.EnsureSelectIsShown(SubWindow.SelShownEnum.CHECK_PITCH);
 						this.SetHesitatePlayTimer(midiMsgNote.GetDuration().ticks);
 					}
@@ -795,7 +793,7 @@ namespace RenroRel.UI
 		public override void SetCurrentNoteToPitch(int iLetterPitch)
 		{
 			// Offsets from the octave base, indexed by iLetterPitch.
-			int[] array = new int[]
+			int[] iaLetterOffsets = new int[]
 			{
 				-3,
 				-1,
@@ -818,7 +816,7 @@ namespace RenroRel.UI
 					// itself, or the next in-key note above it when key snapping applies. Example:
 					// pitch 58 → 61 / 12 = 5 → base 60; offset −1 gives 58, and one step up gives
 					// 59 in semitone mode. iLetterPitch must be 0..8.
-					byte pitch = (byte)((((int)midiMsgNote.GetPitch() + 3) / 12 * 12 + array[iLetterPitch]) - 1);
+					byte pitch = (byte)(((midiMsgNote.GetPitch() + 3) / 12 * 12 + iaLetterOffsets[iLetterPitch]) - 1);
 					if (this.MovePitchInKey(ref pitch, 1, SubWindow.PitchChangeOption.USE_MOVE_TO_PITCH_OPTION))
 					{
 						this.cmmdProcessor.Execute(new MC_ChangePitch(this.oSelectIter, ((MidiMsgNote)midiMsg).GetPitch(), pitch, this.oGlobalEdit));
@@ -836,7 +834,7 @@ namespace RenroRel.UI
 				if (this.oSelectIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 				{
 					MidiMsgNote midiMsgNote = (MidiMsgNote)this.oSelectIter.MsgX();
-					this.cmmdProcessor.Execute(new MC_InsertMsg(this.oSelectIter, new MidiMsgNote(this.song.oTracks[(int)this.uPlacementTrack].GetDefaultChannel(), this.uPlacementTrack, midiMsgNote.GetPitch(), midiMsgNote.GetDuration(), midiMsgNote.GetVelocity(), this.song.oTracks[(int)this.uPlacementTrack].GetDefaultInstrument().GetBank(), this.song.oTracks[(int)this.uPlacementTrack].GetDefaultInstrument().instrument, midiMsgNote.GetNoteOffVelocity(), MidiMsgNote.AccidentalType.AT_DEFAULT), midiMsgNote.GetDuration()));
+					this.cmmdProcessor.Execute(new MC_InsertMsg(this.oSelectIter, new MidiMsgNote(this.song.oTracks[this.uPlacementTrack].GetDefaultChannel(), this.uPlacementTrack, midiMsgNote.GetPitch(), midiMsgNote.GetDuration(), midiMsgNote.GetVelocity(), this.song.oTracks[this.uPlacementTrack].GetDefaultInstrument().GetBank(), this.song.oTracks[this.uPlacementTrack].GetDefaultInstrument().instrument, midiMsgNote.GetNoteOffVelocity(), MidiMsgNote.AccidentalType.AT_DEFAULT), midiMsgNote.GetDuration()));
 				}
 				this.EnsureSelectIsShown(SubWindow.SelShownEnum.CHECK_PITCH);
 				this.NoteDurationChanged();
@@ -853,7 +851,7 @@ namespace RenroRel.UI
 		/// </summary>
 		public bool MovePitchInKey(ref byte ucPitch, int iDirection, SubWindow.PitchChangeOption ePCO = SubWindow.PitchChangeOption.USE_MOVE_TO_PITCH_OPTION)
 		{
-			byte b = ucPitch;
+			byte ucOrigPitch = ucPitch;
 			if (ePCO == SubWindow.PitchChangeOption.MOVE_TO_PITCH || (ePCO != SubWindow.PitchChangeOption.ONE_HALF_STEP && this.MovePitchInKeyOn()))
 			{
 				RenroRel.MSong.TimeAndKeySignature timeAndKeySignature = null;
@@ -876,7 +874,7 @@ namespace RenroRel.UI
 			// This catches both overshoot past 127 and wraparound below 0.
 			if (ucPitch > 127)
 			{
-				ucPitch = b;
+				ucPitch = ucOrigPitch;
 				return false;
 			}
 			return true;
@@ -913,8 +911,8 @@ namespace RenroRel.UI
 			ViewSettings viewSettings = new ViewSettings(this.song, this.GetViewFilter(), this.GetTrackType());
 			viewSettings.ShowInTaskbar = false;
 			viewSettings.Owner = Application.Current.MainWindow;
-			bool? flag = viewSettings.ShowDialog();
-			if (flag.GetValueOrDefault() && flag != null)
+			bool? result = viewSettings.ShowDialog();
+			if (result == true)
 			{
 				// Track properties change only when a single track is selected. Channel and
 				// instrument defaults are set for all selected tracks.
@@ -946,8 +944,8 @@ namespace RenroRel.UI
 					StaffOptionsDialog staffOptionsDialog = new StaffOptionsDialog(pViewOptions);
 					staffOptionsDialog.ShowInTaskbar = false;
 					staffOptionsDialog.Owner = Application.Current.MainWindow;
-					bool? flag = staffOptionsDialog.ShowDialog();
-					if (!flag.GetValueOrDefault() || flag == null || !staffOptionsDialog.applyChangesToAllTracks)
+					bool? result = staffOptionsDialog.ShowDialog();
+					if (result != true || !staffOptionsDialog.applyChangesToAllTracks)
 					{
 						return;
 					}
@@ -957,8 +955,8 @@ namespace RenroRel.UI
 					PianoRollOptDlg pianoRollOptDlg = new PianoRollOptDlg(pViewOptions);
 					pianoRollOptDlg.ShowInTaskbar = false;
 					pianoRollOptDlg.Owner = Application.Current.MainWindow;
-					bool? flag = pianoRollOptDlg.ShowDialog();
-					if (!flag.GetValueOrDefault() || flag == null || !pianoRollOptDlg.applyChangesToAllTracks)
+					bool? result = pianoRollOptDlg.ShowDialog();
+					if (result != true || !pianoRollOptDlg.applyChangesToAllTracks)
 					{
 						return;
 					}
@@ -979,13 +977,13 @@ namespace RenroRel.UI
 				this.oSelectIter.GoToClosestTimeAfter(this.pSelectionRange.GetStartTime());
 				if (this.oSelectIter.TimeNotEnd() && this.oSelectIter.MsgX().GetMIDIType() == MidiMsg.MidiMsgType.MIDIMSG_NOTE)
 				{
-					velocity = (int)((MidiMsgNote)this.oSelectIter.MsgX()).GetVelocity();
+					velocity = ((MidiMsgNote)this.oSelectIter.MsgX()).GetVelocity();
 				}
 				SelectionVelocityDialog selectionVelocityDialog = new SelectionVelocityDialog(velocity);
 				selectionVelocityDialog.ShowInTaskbar = false;
 				selectionVelocityDialog.Owner = Application.Current.MainWindow;
-				bool? flag = selectionVelocityDialog.ShowDialog();
-				if (flag.GetValueOrDefault() && flag != null)
+				bool? result = selectionVelocityDialog.ShowDialog();
+				if (result == true)
 				{
 					this.cmmdProcessor.Execute(new MC_SelectionProperties(this.oSelectIter, this.pSelectionRange.GetStartTime(), this.pSelectionRange.GetEndTime(), selectionVelocityDialog.velocityByPercent, selectionVelocityDialog.newVelocity, selectionVelocityDialog.cresendoVelocity, pInst, pitch));
 					this.EnsureSelectIsShown(SubWindow.SelShownEnum.CHECK_PITCH);
@@ -998,17 +996,17 @@ namespace RenroRel.UI
 		{
 			// Both iterators must be on note messages or on none, since a cast to MidiMsgNote
 			// throws for any other message type.
-			MidiMsgNote midiMsgNote = (MidiMsgNote)firstNoteIter.MsgX();
-			MidiMsgNote midiMsgNote2 = (MidiMsgNote)nextNoteIter.MsgX();
-			if (midiMsgNote != null && midiMsgNote2 != null)
+			MidiMsgNote firstNote = (MidiMsgNote)firstNoteIter.MsgX();
+			MidiMsgNote nextNote = (MidiMsgNote)nextNoteIter.MsgX();
+			if (firstNote != null && nextNote != null)
 			{
 				// Both ends start with offset −6 and an upward curve. The duration is the time
 				// between the two notes.
-				SlurWin slurWin = new SlurWin(this.song, firstNoteIter.GetCurrentTime(), midiMsgNote.GetPitch(), -6, midiMsgNote2.GetPitch(), -6, true, nextNoteIter.GetCurrentTime() - firstNoteIter.GetCurrentTime());
+				SlurWin slurWin = new SlurWin(this.song, firstNoteIter.GetCurrentTime(), firstNote.GetPitch(), -6, nextNote.GetPitch(), -6, true, nextNoteIter.GetCurrentTime() - firstNoteIter.GetCurrentTime());
 				slurWin.ShowInTaskbar = false;
 				slurWin.Owner = Application.Current.MainWindow;
-				bool? flag = slurWin.ShowDialog();
-				if (flag.GetValueOrDefault() && flag != null)
+				bool? result = slurWin.ShowDialog();
+				if (result == true)
 				{
 					string strTxt = "";
 					MidiMsgText.CreateSlurText(slurWin.pitchStart, slurWin.offsetStart, slurWin.pitchEnd, slurWin.offsetEnd, slurWin.curveUpward, slurWin.duration, ref strTxt);
@@ -1040,15 +1038,15 @@ namespace RenroRel.UI
 					{
 						MidiMsgNote midiMsgNote = (MidiMsgNote)this.oSelectIter.MsgX();
 						int startMeasure = 0;
-						int num = 0;
-						int num2 = 0;
-						RenroRel.MSong.MidiTime startTime = default(RenroRel.MSong.MidiTime);
-						this.song.TicksToBarTime(this.oSelectIter.GetCurrentTime(), ref startMeasure, ref num, ref num2, ref startTime);
-						NotePropertiesDialog notePropertiesDialog = new NotePropertiesDialog(startMeasure, num, num2, midiMsgNote, this.song.GetTicksPerQuarter(), true);
+						int iBeats = 0;
+						int iTicks = 0;
+						RenroRel.MSong.MidiTime ticksIntoBar = default(RenroRel.MSong.MidiTime);
+						this.song.TicksToBarTime(this.oSelectIter.GetCurrentTime(), ref startMeasure, ref iBeats, ref iTicks, ref ticksIntoBar);
+						NotePropertiesDialog notePropertiesDialog = new NotePropertiesDialog(startMeasure, iBeats, iTicks, midiMsgNote, this.song.GetTicksPerQuarter(), true);
 						notePropertiesDialog.ShowInTaskbar = false;
 						notePropertiesDialog.Owner = Application.Current.MainWindow;
-						bool? flag = notePropertiesDialog.ShowDialog();
-						if (flag.GetValueOrDefault() && flag != null)
+						bool? result = notePropertiesDialog.ShowDialog();
+						if (result == true)
 						{
 							this.cmmdProcessor.Execute(new MC_NoteProperties(this.oSelectIter, notePropertiesDialog.noteVelocity, new RenroRel.MSong.MidiTime(notePropertiesDialog.noteTicks), notePropertiesDialog.noteOffVelocity, notePropertiesDialog.accidentalType, this.oGlobalEdit));
 							this.EnsureSelectIsShown(SubWindow.SelShownEnum.CHECK_PITCH);

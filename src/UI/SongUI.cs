@@ -28,7 +28,7 @@ namespace RenroRel.UI
 		public delegate void NewNoteDuration(int iNoteDurationIndex, bool bDotted, bool bTriplet);
 		public delegate void GetNoteButtonDur(out int iNoteDurationIndex, out bool bDotted, out bool bTriplet);
 		public delegate void UpdateVertScrollPos(int scrollIndex, double dPosition);
-		public delegate void UpdateTimeScrollPos(int beatPosition, int totalNumBeats);
+		public delegate void UpdateTimeScrollPos(int iLeftBar, int iNumBars);
 		public delegate void SetPitchGuideText(string pitchGuideText);
 		public delegate void UpdateProgressBar(string taskText, int progressPercent);
 		public delegate void MsgBox(string message, int msgType, string header = null);
@@ -238,7 +238,7 @@ namespace RenroRel.UI
 			ViewFilter viewFilter = new ViewFilter();
 			viewFilter.SetAllTracks(false);
 			UInt16 uNewTrack = song.NumActiveTracks();
-			viewFilter.SetTrackShown((UInt16)(uNewTrack), true);
+			viewFilter.SetTrackShown(uNewTrack, true);
 			// The first argument wraps at 16; example: track 17 passes 1.
 			song.PutTrack((Byte)(uNewTrack % 16), new Instrument((byte)0));
 			// Drum views show channel 9, the General MIDI percussion channel counted from zero.
@@ -246,7 +246,7 @@ namespace RenroRel.UI
 				viewFilter.SetChannelShown(9, true);
 			else
 				viewFilter.SetChannelShown((song.oTracks[uNewTrack].GetDefaultChannel()), true);
-			viewFilter.SetInstrumentShown((byte)(song.oTracks[uNewTrack].GetDefaultInstrument().instrument), true);
+			viewFilter.SetInstrumentShown(song.oTracks[uNewTrack].GetDefaultInstrument().instrument, true);
 
 			SubWindow oNewWindow;
 			if (eType == ViewTrackType.PIANO_ROLL_VIEW || eType == ViewTrackType.STAFF_VIEW || eType == ViewTrackType.DEFAULT_VIEW)
@@ -341,10 +341,10 @@ namespace RenroRel.UI
 			newStartTime.ticks -= errorBeyondMeasure.ticks;
 			for (int i = 0; i < subWindows.Count; i++)
 				subWindows[i].SetLeftEdgeTime(newStartTime, resetSelection);
-			int totalNumBeats = song.GetNumBarsInSong(out bLastPartEmpty);
+			int totalNumBars = song.GetNumBarsInSong(out bLastPartEmpty);
 			// An empty last part adds one scroll position.
-			if (bLastPartEmpty) totalNumBeats++;
-			UpdateTimeScrollPosFunc(iLeftBars, totalNumBeats);
+			if (bLastPartEmpty) totalNumBars++;
+			UpdateTimeScrollPosFunc(iLeftBars, totalNumBars);
 		}
 
 		/// <summary>
@@ -1404,24 +1404,24 @@ namespace RenroRel.UI
 			audioPlayer.StopPlaying();
 			if (!SongIsOpen())
 				return;
-			int currMeasureIndex = 0, currMeasureIndex2 = 0, currMeasureIndex3 = 0;
+			int currBar = 0, currBeat = 0, currPart = 0;
 			MidiTime currMeasureErrorTicks = default(MidiTime);
-			song.TicksToBarTime(playBarAtTime, ref currMeasureIndex, ref currMeasureIndex2, ref currMeasureIndex3, ref currMeasureErrorTicks);
-			if (currMeasureIndex3 > 0)
+			song.TicksToBarTime(playBarAtTime, ref currBar, ref currBeat, ref currPart, ref currMeasureErrorTicks);
+			if (currPart > 0)
 			{
-				currMeasureIndex3 = 0;
+				currPart = 0;
 			}
-			else if (currMeasureIndex2 > 0)
-				currMeasureIndex2--;
-			else if (currMeasureIndex > 0)
+			else if (currBeat > 0)
+				currBeat--;
+			else if (currBar > 0)
 				if (playBarAtTime.ticks > 0)
 				{
 					// One tick before the bar start falls in the previous bar's last beat;
 					// clearing the part gives that beat's start.
-					song.TicksToBarTime(new MidiTime(playBarAtTime.ticks - 1), ref currMeasureIndex, ref currMeasureIndex2, ref currMeasureIndex3, ref currMeasureErrorTicks);
-					currMeasureIndex3 = 0;
+					song.TicksToBarTime(new MidiTime(playBarAtTime.ticks - 1), ref currBar, ref currBeat, ref currPart, ref currMeasureErrorTicks);
+					currPart = 0;
 				}
-			song.BarTimeToTicks(currMeasureIndex, currMeasureIndex2, currMeasureIndex3, ref playBarAtTime);
+			song.BarTimeToTicks(currBar, currBeat, currPart, ref playBarAtTime);
 			PlayTimeNotify(playBarAtTime.ticks);
 		}
 
@@ -1434,23 +1434,23 @@ namespace RenroRel.UI
 			audioPlayer.StopPlaying();
 			if (!SongIsOpen())
 				return;
-			int currMeasureIndex = 0, currMeasureIndex2 = 0, currMeasureIndex3 = 0;
+			int currBar = 0, currBeat = 0, currPart = 0;
 			MidiTime currMeasureErrorTicks = default(MidiTime);
-			song.TicksToBarTime(playBarAtTime, ref currMeasureIndex, ref currMeasureIndex2, ref currMeasureIndex3, ref currMeasureErrorTicks);
-			if (currMeasureIndex3 > 0)
+			song.TicksToBarTime(playBarAtTime, ref currBar, ref currBeat, ref currPart, ref currMeasureErrorTicks);
+			if (currPart > 0)
 			{
-				currMeasureIndex2++;
-				currMeasureIndex3 = 0;
+				currBeat++;
+				currPart = 0;
 			}
 			else
-				currMeasureIndex2++;
+				currBeat++;
 			// A false result is taken to mean the beat does not exist in this bar, so the move
 			// goes to beat 0 of the following bar.
-			if (!song.BarTimeToTicks(currMeasureIndex, currMeasureIndex2, currMeasureIndex3, ref playBarAtTime))
+			if (!song.BarTimeToTicks(currBar, currBeat, currPart, ref playBarAtTime))
 			{
-				currMeasureIndex++;
-				currMeasureIndex2 = 0;
-				song.BarTimeToTicks(currMeasureIndex, currMeasureIndex2, currMeasureIndex3, ref playBarAtTime);
+				currBar++;
+				currBeat = 0;
+				song.BarTimeToTicks(currBar, currBeat, currPart, ref playBarAtTime);
 			}
 			PlayTimeNotify(playBarAtTime.ticks);
 		}

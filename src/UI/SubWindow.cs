@@ -32,7 +32,7 @@ namespace RenroRel.UI
         /// PasteBlock, GetDefaultPlacementVars or SetDefaultTrackChannelInstrument index
         /// song.oTracks with it.
         /// </summary>
-        protected ushort uPlacementTrack = 65535;
+        protected ushort uPlacementTrack = ushort.MaxValue;
         protected MSong.Song song;
         public SongIter oSelectIter;
 
@@ -89,7 +89,7 @@ namespace RenroRel.UI
         public delegate void PopupMenu(string menuName, List<string> disableItems);
         protected PopupMenu PopupMenuFunc = null;
 
-        public delegate bool AddWaveToCache(string msgText,
+        public delegate bool AddWaveToCache(string origWaveFileName,
                                       bool useOrigNameCacheKey,
                                       MSong.Song song,
                                       out string wavFileName, out int numRep);
@@ -319,7 +319,7 @@ namespace RenroRel.UI
         public virtual MEnums.MouseDownArea PointerUp(MouseEvent me)
         {
             MidiTime tUpTime = new MidiTime(0);
-            bool b;
+            bool bTimeValid;
             MidiTime startTime = new MidiTime(0);
             MidiTime endTime = new MidiTime(0);
 
@@ -338,21 +338,21 @@ namespace RenroRel.UI
             if (me.bMouseDownOnNote)
             {
                 EraseDraggedNote(me);
-                int a = IsInMouseHotSpot(me.upX, me.upY);
-                if (a >= 0)
+                int iHotSpot = IsInMouseHotSpot(me.upX, me.upY);
+                if (iHotSpot >= 0)
                 {
                     if (me.leftMouseButton && me.bMouseDownOnNote && oSelectIter.TimeNotEnd())
                     {
-                        if (oSelectIter.GetCurrentTime() != oMouseHotSpots[a].GetAtTime())
+                        if (oSelectIter.GetCurrentTime() != oMouseHotSpots[iHotSpot].GetAtTime())
                         {
                             // Move a copy so oSelectIter stays on the first note. A slur is made
                             // only when the copy lands exactly on the target's time; if the
                             // closest earlier time differs, nothing is created.
                             SongIter tempIter = new SongIter(oSelectIter);
-                            tempIter.GoToClosestTimeBefore(oMouseHotSpots[a].GetAtTime());
-                            if (tempIter.GetCurrentTime() == oMouseHotSpots[a].GetAtTime())
+                            tempIter.GoToClosestTimeBefore(oMouseHotSpots[iHotSpot].GetAtTime());
+                            if (tempIter.GetCurrentTime() == oMouseHotSpots[iHotSpot].GetAtTime())
                             {
-                                tempIter.GoMsgPos(oMouseHotSpots[a].GetMsgPos());
+                                tempIter.GoMsgPos(oMouseHotSpots[iHotSpot].GetMsgPos());
                                 CreateSlur(oSelectIter, tempIter);
                             }
                             MouseClear(me);
@@ -366,8 +366,8 @@ namespace RenroRel.UI
                 }
                 if (me.leftMouseButton)
                 {
-                    b = drawTrack.XToTime((int)me.upNoteAreaX, ref tUpTime, true, song.GetTicksPerQuarter());
-                    if ((me.upNoteAreaX != me.downNoteAreaX) && b & b)
+                    bTimeValid = drawTrack.XToTime((int)me.upNoteAreaX, ref tUpTime, true, song.GetTicksPerQuarter());
+                    if ((me.upNoteAreaX != me.downNoteAreaX) && bTimeValid)
                     {
                         if (tUpTime != me.msgTime)
                         {
@@ -393,7 +393,7 @@ namespace RenroRel.UI
                     }
                     if (me.upNoteAreaY != me.downNoteAreaY)
                     {
-                        if (b)
+                        if (bTimeValid)
                         {
                             // select is already set from MouseDown()
                             oSelectIter.GoToClosestTime(me.msgTime);
@@ -417,10 +417,9 @@ namespace RenroRel.UI
             {
                 if (me.leftMouseButton)
                 {
-                    bool bRange = true;
                     startTime = me.oMouseDownTime;
-                    b = drawTrack.XToTime((int)me.upNoteAreaX, ref endTime, true, song.GetTicksPerQuarter());
-                    if (bRange && b)
+                    bTimeValid = drawTrack.XToTime((int)me.upNoteAreaX, ref endTime, true, song.GetTicksPerQuarter());
+                    if (bTimeValid)
                     {
                         // Order the ends so the range always runs from the earlier time to the
                         // later one, whichever way the drag went.
@@ -939,7 +938,7 @@ namespace RenroRel.UI
             }
 
             // If the selection is left of the view, it becomes the new left edge.
-            if (oSelectIter.GetCurrentTime() < (MidiTime)leftEdgeTime)
+            if (oSelectIter.GetCurrentTime() < leftEdgeTime)
             {
                 ChangeTimePosForAll(oSelectIter.GetCurrentTime(), false);
                 return true;
@@ -1101,7 +1100,7 @@ namespace RenroRel.UI
                 case KeyCommand.KC_PITCH_E:
                 case KeyCommand.KC_PITCH_F:
                 case KeyCommand.KC_PITCH_G:
-                    SetCurrentNoteToPitch((int)keyCommand - 41);
+                    SetCurrentNoteToPitch(keyCommand - KeyCommand.KC_PITCH_A);
                     break;
                 case KeyCommand.KC_DOWN_OCTAVE:
                     MoveCurrentNoteDownOctave();
@@ -1642,7 +1641,7 @@ namespace RenroRel.UI
             {
                 if (lyricIter.GetViewFilter() != null)
                 {
-                    lyricIter.GetViewFilter().SetShowOnlyDetail(7);
+                    lyricIter.GetViewFilter().SetShowOnlyDetail((int)MidiMsgText.TextType.TT_CUE_POINT);
                 }
             }
             // The search window runs from oAtTime up to, but not including, oAtTime plus half a
@@ -1650,7 +1649,7 @@ namespace RenroRel.UI
             // 240) counts. Only the first time in that window is searched.
             lyricIter.GoToClosestTimeAfter(oAtTime);
 
-            MidiMsgText atTimeSlur = null;
+            MidiMsgText msgText = null;
 
             MidiMsgText atTimeText = null;
             int iNumAtTimeHits = 0;
@@ -1662,13 +1661,13 @@ namespace RenroRel.UI
                 while (lyricIter.MsgNotEnd())
                 {
                     // The cast relies on the text-only filter set above.
-                    atTimeSlur = (MidiMsgText)lyricIter.MsgX();
+                    msgText = (MidiMsgText)lyricIter.MsgX();
                     // The Math.Min lengths keep Substring in range for short texts. Any text with
                     // none of the three prefixes counts as a normal lyric.
                     if (eLyricType == HasLyricType.NORMAL_LYRIC &&
-                        !  ( (atTimeSlur.GetText().Substring(0, Math.Min(6, atTimeSlur.GetText().Length)) == "Audio:") ||
-                          (atTimeSlur.GetText().Substring(0, Math.Min(10, atTimeSlur.GetText().Length)) == "AudioLoop:") ||
-                          (atTimeSlur.GetText().Substring(0, Math.Min(4, atTimeSlur.GetText().Length)) == "SLR:")) )
+                        !  ( (msgText.GetText().Substring(0, Math.Min(6, msgText.GetText().Length)) == "Audio:") ||
+                          (msgText.GetText().Substring(0, Math.Min(10, msgText.GetText().Length)) == "AudioLoop:") ||
+                          (msgText.GetText().Substring(0, Math.Min(4, msgText.GetText().Length)) == "SLR:")) )
                     {
                         if (atTimeText == null)
                         {
@@ -1676,7 +1675,7 @@ namespace RenroRel.UI
                             // the first. Non-matching messages do not advance the count.
                             if (iNumAtTimeHits == iAtTimeLyricIndex)
                             {
-                                atTimeText = atTimeSlur;
+                                atTimeText = msgText;
                             }
                             ++iNumAtTimeHits;
                         }
@@ -1685,14 +1684,14 @@ namespace RenroRel.UI
                     {
                         if (eLyricType == HasLyricType.AUDIO_CUE_LYRIC)
                         {
-                            if (atTimeSlur.GetText().Substring(0, Math.Min(6, atTimeSlur.GetText().Length)) == "Audio:" ||
-                                atTimeSlur.GetText().Substring(0, Math.Min(10, atTimeSlur.GetText().Length)) == "AudioLoop:")
+                            if (msgText.GetText().Substring(0, Math.Min(6, msgText.GetText().Length)) == "Audio:" ||
+                                msgText.GetText().Substring(0, Math.Min(10, msgText.GetText().Length)) == "AudioLoop:")
                             {
                                 if (atTimeText == null)
                                 {
                                     if (iNumAtTimeHits == iAtTimeLyricIndex)
                                     {
-                                        atTimeText = atTimeSlur;
+                                        atTimeText = msgText;
                                     }
                                     ++iNumAtTimeHits;
                                 }
@@ -1700,13 +1699,13 @@ namespace RenroRel.UI
                         }
                         else if (eLyricType == HasLyricType.SLUR_LYRIC)
                         {
-                            if (atTimeSlur.GetText().Substring(0, Math.Min(4, atTimeSlur.GetText().Length)) == "SLR:")
+                            if (msgText.GetText().Substring(0, Math.Min(4, msgText.GetText().Length)) == "SLR:")
                             {
                                 if (atTimeText == null)
                                 {
                                     if (iNumAtTimeHits == iAtTimeLyricIndex)
                                     {
-                                        atTimeText = atTimeSlur;
+                                        atTimeText = msgText;
                                     }
                                     ++iNumAtTimeHits;
                                 }
@@ -1794,14 +1793,14 @@ namespace RenroRel.UI
 
             if (slurText != null)
             {
-                byte soStart = 0, soEnd = 0;
-                Int32 poStart = 0, poEnd = 0;
+                byte ucPitchStart = 0, ucPitchEnd = 0;
+                Int32 iOffsetStart = 0, iOffsetEnd = 0;
                 bool curveUp = false;
                 MidiTime duration = new MidiTime(0);
                 // The existing slur text fills the dialog, and the edited values are written back
                 // as new slur text.
-                slurText.ParseSlurText(ref soStart, ref poStart, ref soEnd, ref poEnd, ref curveUp, ref duration);
-                SlurWin slurWinDlg = new SlurWin(song, oAtTime, soStart, poStart, soEnd, poEnd, curveUp,
+                slurText.ParseSlurText(ref ucPitchStart, ref iOffsetStart, ref ucPitchEnd, ref iOffsetEnd, ref curveUp, ref duration);
+                SlurWin slurWinDlg = new SlurWin(song, oAtTime, ucPitchStart, iOffsetStart, ucPitchEnd, iOffsetEnd, curveUp,
                     duration);
                 slurWinDlg.ShowInTaskbar = false;
                 slurWinDlg.Owner = Application.Current.MainWindow;

@@ -252,8 +252,7 @@ namespace RenroRel.UI
 			Nullable<bool> result = dlg.ShowDialog();
 			if (result == true)
 			{
-				string filename = dlg.FileName;
-				if (!mappGuts.SaveSong(filename, song, true))
+				if (!mappGuts.SaveSong(dlg.FileName, song, true))
 					return false;
 				iNumCommandsAtLastSave = cmmdProcessor.NumCommandsExecuted();
 				return true;
@@ -503,7 +502,7 @@ namespace RenroRel.UI
 			VoiceToNoteOptWin oVoiceToNoteOptWin = new VoiceToNoteOptWin();
 			oVoiceToNoteOptWin.ShowInTaskbar = false;
 			oVoiceToNoteOptWin.Owner = Application.Current.MainWindow;
-			Nullable<bool> result = oVoiceToNoteOptWin.ShowDialog();
+			oVoiceToNoteOptWin.ShowDialog();
 		}
 
 		/// <summary>

@@ -37,8 +37,8 @@ namespace RenroRel
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
             // Comparing with true turns an unset (null) check state into false.
-            Properties.Settings.Default.MetronomeOnMIDI = (bool)(metronomeRecordMIDI.IsChecked == true);
-            Properties.Settings.Default.MetronomeOnWave = (bool)(metronomeRecordWave.IsChecked == true);
+            Properties.Settings.Default.MetronomeOnMIDI = metronomeRecordMIDI.IsChecked == true;
+            Properties.Settings.Default.MetronomeOnWave = metronomeRecordWave.IsChecked == true;
 
             Properties.Settings.Default.MetronomeCountInBeats = (int)countInBox.Value;
 
@@ -47,7 +47,7 @@ namespace RenroRel
             Properties.Settings.Default.MetronomePitch = (int)pitchBox.Value;
             Properties.Settings.Default.MetronomeVolume = (int)volumeBox.Value;
 
-            Properties.Settings.Default.MetronomeTimeSig = (bool)(useTimeSigForBeat.IsChecked == true);
+            Properties.Settings.Default.MetronomeTimeSig = useTimeSigForBeat.IsChecked == true;
             Properties.Settings.Default.MetronomeBeatEvery = (int)beatEveryBox.Value;
             Properties.Settings.Default.MetronomeNoteDuration = (int)beatNoteDuration.Value;
 

@@ -43,17 +43,17 @@ namespace RenroRel
 
             // Nominal lengths in quarter notes for the 17 duration types, in the same order as the
             // images. With 480 ticks per quarter: 30, 45, 60, 80, 90, 120 ... 1920.
-            double[] minMult = { 1.0 / 16, 3.0 / 32, 1.0 / 8, 1.0 / 6, 3.0 / 16, 1.0 / 4, 1.0 / 3, 3.0 / 8, 1.0 / 2, 2.0 / 3, 3.0 / 4, 1.0, 4.0 / 3, 3.0 / 2, 2.0, 3.0, 4.0 };
+            double[] nominalMult = { 1.0 / 16, 3.0 / 32, 1.0 / 8, 1.0 / 6, 3.0 / 16, 1.0 / 4, 1.0 / 3, 3.0 / 8, 1.0 / 2, 2.0 / 3, 3.0 / 4, 1.0, 4.0 / 3, 3.0 / 2, 2.0, 3.0, 4.0 };
             // Lowest tick count for each type, lying between neighbouring nominal lengths, e.g.
             // 2.5/32 sits between 2/32 and 3/32. The first is 0, so any non-negative length finds
             // a type.
-            double[] mult = { 0, 2.5 / 32, 3.5 / 32, 0.1458333332, 0.1770833332, 7.0 / 32, 0.2916666, 0.3541666, 14.0 / 32, 0.5833332, 0.7083332, 28.0 / 32, 1.16664, 1.4164, 56.0 / 32, 2.5, 3.5 };
+            double[] minMult = { 0, 2.5 / 32, 3.5 / 32, 0.1458333332, 0.1770833332, 7.0 / 32, 0.2916666, 0.3541666, 14.0 / 32, 0.5833332, 0.7083332, 28.0 / 32, 1.16664, 1.4164, 56.0 / 32, 2.5, 3.5 };
             minNoteDurationsForType = new List<int>();
             noteDurations = new List<int>();
             for(int i = 0; i < 17; i++)
             {
-                minNoteDurationsForType.Add((int)(mult[i] * iTicksPerQuarterNote));
-                noteDurations.Add((int)(minMult[i] * iTicksPerQuarterNote));
+                minNoteDurationsForType.Add((int)(minMult[i] * iTicksPerQuarterNote));
+                noteDurations.Add((int)(nominalMult[i] * iTicksPerQuarterNote));
             }
 
             // Setting noteTicksBox.Value below raises ValueChanged, which reads the thresholds and
@@ -154,7 +154,7 @@ namespace RenroRel
         private void plusButton_Click(object sender, RoutedEventArgs e)
         {
             MEnums.NoteDurationType noteType = CalcDurationType((int)(noteTicksBox.Value ?? 0));
-            if((int)noteType < 16)
+            if(noteType < MEnums.NoteDurationType.NDT_1)
             {
                 noteType = (MEnums.NoteDurationType)((int)noteType + 1);
                 noteTicksBox.Value = noteDurations[(int)noteType];

@@ -33,8 +33,8 @@ namespace RenroRel
         {
             // The boxes get their XAML value 0 before the sliders exist; the sliders start at 0 too.
             if (endVelocitySlider == null) return;
-            startVelocitySlider.Value = (double)startVelocityTextBox.Value / (double)startVelocityTextBox.Maximum;
-            endVelocitySlider.Value = (double)endVelocityTextBox.Value / (double)endVelocityTextBox.Maximum;
+            startVelocitySlider.Value = (double)startVelocityTextBox.Value / startVelocityTextBox.Maximum;
+            endVelocitySlider.Value = (double)endVelocityTextBox.Value / endVelocityTextBox.Maximum;
         }
         /// <summary>
         /// Truncates, e.g. 0.5 × 127 = 63.5 gives 63, after rounding off the division's error, so

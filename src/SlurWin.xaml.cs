@@ -51,8 +51,8 @@ namespace RenroRel
                 endPitchCombo.Items.Add(pitch);
             }
 
-            startPitchCombo.SelectedIndex = (int)127-pitchStart;
-            endPitchCombo.SelectedIndex = (int)127-pitchEnd;
+            startPitchCombo.SelectedIndex = 127 - pitchStart;
+            endPitchCombo.SelectedIndex = 127 - pitchEnd;
 
             // The offset combos list -12..12, so index = offset + 12, and offset 0 is index 12.
             startVertCombo.SelectedIndex = offsetStart + 12;
@@ -69,9 +69,9 @@ namespace RenroRel
             // back.
             song.AmountTicksToBarTime(startTime, duration, ref bars, ref beats, ref ticks);
 
-            barsTextBox.Value = (int)bars;
-            beatsTextBox.Value = (int)beats;
-            ticksTextBox.Value = (int)ticks;
+            barsTextBox.Value = bars;
+            beatsTextBox.Value = beats;
+            ticksTextBox.Value = ticks;
         }
 
         private void OKButton_Click(object sender, RoutedEventArgs e)

@@ -40,7 +40,7 @@ namespace RenroRel
         void UpdateListBox()
         {
             temposListView.Items.Clear();
-            UInt32 tempoMSec = 0;
+            UInt32 microsecondsPerBeat = 0;
             MSong.MidiTime tempoTime = new MSong.MidiTime();
 
             // add each tempo to the list box
@@ -49,7 +49,7 @@ namespace RenroRel
 
             // The first tempo is always listed at time zero, and the do-loop always adds it, so
             // the list is never empty.
-            song.FirstTempo(ref tempoMSec);
+            song.FirstTempo(ref microsecondsPerBeat);
             do
             {
                 // convert time to bar time
@@ -58,13 +58,13 @@ namespace RenroRel
 
                 // 6e8 divided by microseconds per beat gives tenths of BPM, truncated: 500000
                 // gives 1200, shown as 120; 444444 gives 135.
-                double bpm = ((int)((60 * 10000000.0) / tempoMSec)) / 10.0;
+                double bpm = ((int)((60 * 10000000.0) / microsecondsPerBeat)) / 10.0;
                 // Measure and beat are shown from 1 and ticks from 0, so bar time 0,0,0 displays
                 // as 1:1:0.
                 temposListView.Items.Add(new TempoItem(String.Format("{0}:{1}:{2}",
                     iMeasure + 1, iBeat + 1, iTick),
                     bpm.ToString()));
-            } while (song.NextTempo(ref tempoTime, ref tempoMSec));
+            } while (song.NextTempo(ref tempoTime, ref microsecondsPerBeat));
         }
 
         private void OKButton_Click(object sender, RoutedEventArgs e)

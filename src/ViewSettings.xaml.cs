@@ -108,8 +108,7 @@ namespace RenroRel
                 // SetTrackOptions and OKButton_Click parse this text back with Substring(6), which
                 // skips "Track ". For example, "Track 12" becomes index 11, so the label format
                 // must not change.
-                string name = "Track " + (i + 1);
-                trackSelector.Items.Add(name);
+                trackSelector.Items.Add("Track " + (i + 1));
             }
             //setup the allowable instruments in the list view - the ordering should not change the instrument number
             for (int i = 0; i < MEnums.saMidiMap.Length; i++)
@@ -122,8 +121,7 @@ namespace RenroRel
                     BankCombo.Items.Add("No Bank Selection");
                 else
                 {
-                    string strNumBank = "Bank " + i;
-                    BankCombo.Items.Add(strNumBank);
+                    BankCombo.Items.Add("Bank " + i);
                 }
             }
 
@@ -131,8 +129,7 @@ namespace RenroRel
             for (int i = 0; i < 16; i++)
             {
                 // Shown as 1–16, but the combo index 0–15 is used directly as the channel.
-                string strNumTracks = "Channel " + (i + 1);
-                ChannelCombo.Items.Add(strNumTracks);
+                ChannelCombo.Items.Add("Channel " + (i + 1));
             }
 
             SelectTracksBasedOnViewFilter();

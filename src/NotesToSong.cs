@@ -126,7 +126,7 @@ namespace RenroRel
                         UInt32 uCurrentMicrosecondsInNote = 0;
                         double dNotePitchFrequency = WaveToNote.WaveToNote.GetFrequencyOfPitch(oMidiMessage.GetPitch());
                         int iLastPBLevelEmitted = 0;
-                        int iLastPBTimeEmitted = -1, iLastPBPrecedingTime = -1, iLastVolEmitted = -1;
+                        int iLastPBTimeEmitted = -1, iLastPBPrecedingLevel = -1, iLastVolEmitted = -1;
 
                         aRecentPBLevels.Clear();
                         // Reference level for expression: the note's detected volume scaled by
@@ -223,12 +223,12 @@ namespace RenroRel
                                         // Skips a repeat of the previous level and a second bend
                                         // on the same tick. Both trackers advance even when
                                         // nothing is sent.
-                                        if (iLastPBLevelEmitted != iLastPBPrecedingTime && oPBTime != iLastPBTimeEmitted)
+                                        if (iLastPBLevelEmitted != iLastPBPrecedingLevel && oPBTime != iLastPBTimeEmitted)
                                         {
                                             pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 0xff, (UInt16)iLastPBLevelEmitted);
                                             outSong.PutMessage(oPBTime, pitchBendShift);
                                         }
-                                        iLastPBPrecedingTime = iLastPBLevelEmitted;
+                                        iLastPBPrecedingLevel = iLastPBLevelEmitted;
                                         iLastPBTimeEmitted = oPBTime.ticks;
                                     }
                                 }
@@ -246,10 +246,10 @@ namespace RenroRel
                             pitchBendShift = new MidiMsgControlChange(ucDefaultChannel, uDefaultTrack, 11, 8192);
                             outSong.PutMessage(oPBTime, pitchBendShift);
                         }
-                        // iLastPBPrecedingTime holds the last computed bend level. Its initial -1
+                        // iLastPBPrecedingLevel holds the last computed bend level. Its initial -1
                         // also differs from 8192, so a centre reset is sent even when no bend was
                         // emitted.
-                        if (bIncludePitchBend && iLastPBPrecedingTime != 8192)
+                        if (bIncludePitchBend && iLastPBPrecedingLevel != 8192)
                         {
                             MidiTime oPBTime = new MidiTime(oTime.ticks);
                             UInt32 uMicroseconds = (UInt32)((uCurrentMicrosecondsInNote * 1000000.0) / wtn._uSamplesPerSecond);

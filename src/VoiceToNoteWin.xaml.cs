@@ -522,12 +522,12 @@ namespace RenroRel
                     writer = null;
                 }
 
-                string pullPath = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WaveToNote.wav");
+                string fullPath = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WaveToNote.wav");
 
                 // The writer must be created after CreateWaveInDevice, because it takes the
                 // capture device's format. Each start overwrites WaveToNote.wav in the roaming
                 // AppData folder.
-                writer = new WaveFileWriter(pullPath, waveIn.WaveFormat);
+                writer = new WaveFileWriter(fullPath, waveIn.WaveFormat);
             }
             stopwatch.Start();
             waveIn.StartRecording();

@@ -213,7 +213,6 @@ namespace RenroRel.MCommand
         {
             lock (LockingVar)
             {
-                string sName = null;
 
                 // Negative times are clamped to zero.
                 if (oPStartTime.ticks < 0)
@@ -246,7 +245,7 @@ namespace RenroRel.MCommand
                 int iDummy = 0;
                 // Fills the metronome's ticks per beat and note duration in place. The offset is
                 // not used here.
-                this.SetMetronomeBeatDuration(song, (int)oPStartTime.ticks, ref this.metronomeInfo.iTicksPerBeat, ref this.metronomeInfo.iMetronomeDuration, ref iDummy);
+                this.SetMetronomeBeatDuration(song, oPStartTime.ticks, ref this.metronomeInfo.iTicksPerBeat, ref this.metronomeInfo.iMetronomeDuration, ref iDummy);
 
                 PlayInfoSharedMem playInfo = default(PlayInfoSharedMem); 
 
@@ -262,8 +261,7 @@ namespace RenroRel.MCommand
 
                 // The done-block and transfer-done events must exist before hVCSentBlock is set,
                 // because the helper opens them by name while handling the block.
-                sName = "RenroRelAudioDoneProcessingBlock" + Process.GetCurrentProcess().Id.ToString() + "_" + this._uPlayIter.ToString();
-                this.hVCDoneBlock = new EventWaitHandle(false, EventResetMode.AutoReset, sName);
+                this.hVCDoneBlock = new EventWaitHandle(false, EventResetMode.AutoReset, "RenroRelAudioDoneProcessingBlock" + Process.GetCurrentProcess().Id.ToString() + "_" + this._uPlayIter.ToString());
 
                 this.hMRTransferDone = new EventWaitHandle(false, EventResetMode.AutoReset, "MRTransferDone" + Process.GetCurrentProcess().Id.ToString() + "_" + this._uPlayIter.ToString());
 
@@ -280,7 +278,7 @@ namespace RenroRel.MCommand
                 playInfo.recordMIDI = bRecordMIDI ? 1 : 0;
                 playInfo.recordWave = 0;
 
-                this.AddWaveData(ref playInfo, song, (int)oPStartTime.ticks, (int)oPEndTime.ticks, pPPlayFilter, dInitialPlayDelay);
+                this.AddWaveData(ref playInfo, song, oPStartTime.ticks, oPEndTime.ticks, pPPlayFilter, dInitialPlayDelay);
 
                 MemoryMappedFile fileNotifyTimes = null;
                 if (songIO.numNotifications > 0)
@@ -304,7 +302,7 @@ namespace RenroRel.MCommand
                 if (bRecordMIDI == false && eRecordSongToWave != VCAudioPlayer.WaveRecordType.RECORD_WAVE)
                 {
                     //Make sure the wave has a chance to stop if doing no notifies and no wave plays.
-                    Int32 iTicksPlayed = ((int)oPEndTime.ticks - (int)oPStartTime.ticks);
+                    Int32 iTicksPlayed = (oPEndTime.ticks - oPStartTime.ticks);
                     double dMilliseconds = song.TicksToMilliseconds(oPStartTime, iTicksPlayed);
                     playInfo.stopPlayTime = (uint)((dMilliseconds + 500.0)*10.0);
                 }
@@ -496,16 +494,16 @@ namespace RenroRel.MCommand
 
             UInt32 uTempo = song.GetTempoAt(new MidiTime(startTime));
             // The same conversion is applied to the whole range using the tempo at startTime. With
-            // 480 ticks per quarter and a uTempo of 500000, dInputQN is 960, so a 480-tick delta
-            // adds 0.5 to dPlayTime.
-            double dInputQN = (double)song.GetTicksPerQuarter() * 1000000.0 / uTempo;
-            double dDivisorToMillis = 1.0 / dInputQN;
+            // 480 ticks per quarter and a uTempo of 500000, dTicksPerSecond is 960, so a 480-tick
+            // delta adds 0.5 to dPlayTime.
+            double dTicksPerSecond = song.GetTicksPerQuarter() * 1000000.0 / uTempo;
+            double dSecondsPerTick = 1.0 / dTicksPerSecond;
 
             songIter.GoToClosestTimeAfter(new MidiTime(startTime));
             while (songIter.GetCurrentTime() <= (MidiTime)endTime && songIter.TimeNotEnd())
             {
                 // Seconds from the start of the range to this time point.
-                double dPlayTime = (songIter.GetCurrentTime().ticks - startTime) * dDivisorToMillis;
+                double dPlayTime = (songIter.GetCurrentTime().ticks - startTime) * dSecondsPerTick;
                 songIter.MsgToTop();
                 while (songIter.MsgNotEnd())
                 {
@@ -545,8 +543,7 @@ namespace RenroRel.MCommand
                 Int64 iOffset = 0;
                 for(Int32 i = 0; i < arrWaveFiles.Count; i++)
                 {
-                    float fTime = (float) awPlayTime[i];
-                    accessor.Write(iOffset, fTime);
+                    accessor.Write(iOffset, awPlayTime[i]);
                     accessor.Write(iOffset + 8, aliRepeats[i]);
                     byte[] ansiFileName = Encoding.ASCII.GetBytes(arrWaveFiles[i]);
                     // ASCII gives one byte per character, so the string length equals the byte
@@ -636,14 +633,14 @@ namespace RenroRel.MCommand
             bBankChange = false;
             bLastBankChange = false;
 
-            double dDivisorToMillis = 0.1 * song.GetTicksPerQuarter() / uTempo;
+            double dTicksPer100ns = 0.1 * song.GetTicksPerQuarter() / uTempo;
 
             SongIter recordIter = new SongIter(song, null, null, false);
 
             // Each record is an 8-byte timestamp, a 4-byte channel numbered 1 to 16, a 4-byte
             // message length, and then that many message bytes. Status bytes are matched exactly,
             // and the channel comes from the record header.
-            while (iDataIndex < (Int64)recordInfoStruct.uNumBytes)
+            while (iDataIndex < recordInfoStruct.uNumBytes)
             {
                 unsafe
                 {
@@ -657,7 +654,7 @@ namespace RenroRel.MCommand
                     // Timestamps are scaled into song ticks and rounded to nearest. With 480 ticks
                     // per quarter and a uTempo of 500000, the factor is 0.000096, so a difference
                     // of 10,000,000 becomes 960 ticks. Negative results clamp to tick 0.
-                    int iTime = (int)(((Int64)uAtTime - (Int64)recordInfoStruct.startingTime) * dDivisorToMillis + 0.5);
+                    int iTime = (int)(((Int64)uAtTime - (Int64)recordInfoStruct.startingTime) * dTicksPer100ns + 0.5);
                     if (iTime < 0)
                         iTime = 0;
                     MidiTime atTime = (MidiTime)iTime;
@@ -673,7 +670,7 @@ namespace RenroRel.MCommand
                         if (recordNotes[iChannel, recordData[iDataIndex + 1]].ucVelocity > 0)
                         {
                             Int32 iStartTime = recordNotes[iChannel, recordData[iDataIndex + 1]].oAtTime.ticks;
-                            Int32 iNoteDur = (int)atTime.ticks - recordNotes[iChannel, recordData[iDataIndex + 1]].oAtTime.ticks;
+                            Int32 iNoteDur = atTime.ticks - recordNotes[iChannel, recordData[iDataIndex + 1]].oAtTime.ticks;
                             // Notes that end before the count-in ends are dropped, and a note
                             // ending exactly at the boundary is kept. A note started inside the
                             // count-in is moved to its end, keeping its duration. Then every start

@@ -144,7 +144,7 @@ namespace WaveToNote
             bVolumeHighEnough = true;
 
             uint average = 0;
-            uint lowestVolume = 0;
+            uint uAdjacentDiffSum = 0;
             double averageDiff = double.MaxValue; // The smaller the better - how close it is to actual time - nothing to do with volume
             short lastPureSample = -1;
             double lastPureSampleValue = -1;
@@ -163,7 +163,7 @@ namespace WaveToNote
                 // Sums sample-to-sample changes. This grows with high-frequency content and noise
                 // and sets the base of the match threshold. It reads one sample past the segment,
                 // which the size check above allows.
-                lowestVolume += (uint)Math.Abs(*pStamp - *(pStamp + 1));
+                uAdjacentDiffSum += (uint)Math.Abs(*pStamp - *(pStamp + 1));
             }
             // The mean absolute sample over one period must reach uMinimumAverageVolume.
             // bVolumeHighEnough stays true on this return.
@@ -180,7 +180,7 @@ namespace WaveToNote
             int numConsecutiveHits = 0;
             int numFrequenciesSampled = 0;
 
-            double thresholdWaveAdjust = lowestVolume * options.dThreshholdMultiplier;
+            double thresholdWaveAdjust = uAdjacentDiffSum * options.dThreshholdMultiplier;
             double dLowVolumeMultiplierCalc = 0;
             double lastDAverageAdjMultMod = 0,
                    lastPowerExp = 0,
@@ -208,10 +208,10 @@ namespace WaveToNote
                     lowVolumeLogMultPerFreq[ui] = Math.Pow(ui * options.dThreshholdFreqModMult, options.dThreshholdFreqModExp);
                 }
             }
-            // The threshold for lag d is lowestVolume × dThreshholdMultiplier plus (lowestVolume ×
-            // d × dThreshholdFreqModMult) raised to dThreshholdFreqModExp, so longer periods are
-            // allowed a larger total difference.
-            dLowVolumeMultiplierCalc = Math.Pow(lowestVolume, options.dThreshholdFreqModExp);
+            // The threshold for lag d is uAdjacentDiffSum × dThreshholdMultiplier plus
+            // (uAdjacentDiffSum × d × dThreshholdFreqModMult) raised to dThreshholdFreqModExp, so
+            // longer periods are allowed a larger total difference.
+            dLowVolumeMultiplierCalc = Math.Pow(uAdjacentDiffSum, options.dThreshholdFreqModExp);
 
             // For different frequencies...
             for (uint d = uHighestFreqPos; d <= uLowestFreqPos; d++)
@@ -300,20 +300,20 @@ namespace WaveToNote
             if ((numBeforeHit > 0) && (numAfterHit > 0) &&
                 ((numBeforeHit + numAfterHit) >= options.iNumBeforeAfterMustHit) && ((numFrequenciesSampled) < ((uLowestFreqPos - uHighestFreqPos + 1) / options.dTotalFreqMaxDivisor)))
             {
-                uint addedFrequencies = (uint)(uSampleRatePerSecond / dOutputFrequency + 0.5);
+                uint uBestLag = (uint)(uSampleRatePerSecond / dOutputFrequency + 0.5);
                 // Refines between neighbouring lags by moving toward the better-scoring neighbour
                 // by best / (best + neighbour); scores 0.2 and 0.3 move 40% of the way. Both
                 // neighbour scores are set here because both hit counts are positive. Equal
                 // neighbours leave the frequency unchanged.
                 if (lastSampleValue2 < lastPureSampleValue)
                 {
-                    double freqOneBelow = (double)uSampleRatePerSecond / (addedFrequencies - 1);
+                    double freqOneBelow = (double)uSampleRatePerSecond / (uBestLag - 1);
                     double fracPower = averageDiff / (averageDiff + lastSampleValue2);
                     dOutputFrequency = dOutputFrequency + ((freqOneBelow - dOutputFrequency) * fracPower);
                 }
                 else if (lastPureSampleValue < lastSampleValue2)
                 {
-                    double freqOneBelow = (double)uSampleRatePerSecond / (addedFrequencies + 1);
+                    double freqOneBelow = (double)uSampleRatePerSecond / (uBestLag + 1);
                     double fracPower = averageDiff / (averageDiff + lastPureSampleValue);
                     dOutputFrequency = dOutputFrequency + ((freqOneBelow - dOutputFrequency) * fracPower);
                 }
@@ -405,7 +405,7 @@ namespace WaveToNote
                                dMinVol = double.MaxValue;
                         for (int i = 0; i < uWaveLen; i++)
                         {
-                            waveData[i] = (double)(waveBuffer[i]);
+                            waveData[i] = waveBuffer[i];
                             if (waveData[i] > dMaxVol)
                             {
                                 dMaxVol = waveData[i];
@@ -497,7 +497,7 @@ namespace WaveToNote
             {
                 _aFreqAnalysisSegments = new List<FrequencyAnalysisSegment>();
             }
-            _uSamplesPerSecond = (uint)uSamplesPerSecond;
+            _uSamplesPerSecond = uSamplesPerSecond;
             _eError = WaveToFrequenciesResult.WTNConvertError.CONVERT_OK;
             _uUnusedSamplesAtEnd = 0;
             // A non-positive lowest frequency means both limits are taken from the MIDI pitch
@@ -512,7 +512,7 @@ namespace WaveToNote
                 _eError = WaveToNoteResult.WaveToFrequenciesResult.WTNConvertError.CONVERT_OK;
                 return;
             }
-            uint bytesProcessed = 0;
+            uint samplesProcessed = 0;
             uint sampledSize = 0;
             bool bInOmittedSegment = false;
             uint uOmittedSegmentsSizeCount = 0;
@@ -525,7 +525,7 @@ namespace WaveToNote
                 {
                     // ulong keeps position × 100 from overflowing a uint beyond about 42.9 million
                     // samples.
-                    int progress = (int)((ulong)bytesProcessed * 100 / uLenBuffer);
+                    int progress = (int)((ulong)samplesProcessed * 100 / uLenBuffer);
                     if (progress != lastProgress)
                     {
                         progressCallbackFunc.Invoke("Wave-to-Frequency Conversion", progress);
@@ -535,13 +535,13 @@ namespace WaveToNote
 
                 _aFreqAnalysisSegments.Add(new FrequencyAnalysisSegment());
                 _aFreqAnalysisSegments[_aFreqAnalysisSegments.Count - 1].uSampledSize = 0;
-                uint overallSize = uLenBuffer - bytesProcessed;
+                uint overallSize = uLenBuffer - samplesProcessed;
                 double dOutFreq = 0, dConfidence = 0;
                 bool bVolumeHigh = false;
                 ushort usVolLevel = 0;
                 WaveToFrequenciesOptions.ToFreqMethod eMethodUsed;
                 sampledSize = _aFreqAnalysisSegments[_aFreqAnalysisSegments.Count - 1].uSampledSize;
-                WaveToNoteResult.WaveToFrequenciesResult.WTFError ret = DoWaveToFrequencyAtTime(pWaveBuffer + bytesProcessed, overallSize, (uint)uSamplesPerSecond, wtnOptions,
+                WaveToNoteResult.WaveToFrequenciesResult.WTFError ret = DoWaveToFrequencyAtTime(pWaveBuffer + samplesProcessed, overallSize, uSamplesPerSecond, wtnOptions,
                                                             out sampledSize, out dOutFreq, out dConfidence, out bVolumeHigh,
                                                             out usVolLevel, out eMethodUsed);
                 _aFreqAnalysisSegments[_aFreqAnalysisSegments.Count - 1].dFrequency = dOutFreq;
@@ -556,7 +556,7 @@ namespace WaveToNote
                     _uUnusedSamplesAtEnd = overallSize;
                 }
 
-                bytesProcessed += sampledSize;
+                samplesProcessed += sampledSize;
                 // Consecutive pitchless segments collapse into the first of the run. Its size is
                 // set to the run's total when a pitched segment follows or the buffer ends.
                 if (dOutFreq <= 0)
@@ -584,7 +584,7 @@ namespace WaveToNote
                         bInOmittedSegment = false;
                     }
                 }
-            } while (sampledSize > 0 && bytesProcessed < uLenBuffer);
+            } while (sampledSize > 0 && samplesProcessed < uLenBuffer);
             if (bInOmittedSegment)
             {
                 _aFreqAnalysisSegments[_aFreqAnalysisSegments.Count - 1].uSampledSize = uOmittedSegmentsSizeCount;
@@ -612,14 +612,14 @@ namespace WaveToNote
                 uTotalBufferSize += _aFreqAnalysisSegments[freqI].uSampledSize;
             }
 
-            uint bytesProcessed = 0;
+            uint samplesProcessed = 0;
             int lastProgress = -1;
             int freqArrayIndex;
             for (freqArrayIndex = iFreqArrayIndex; freqArrayIndex < _aFreqAnalysisSegments.Count; freqArrayIndex++)
             {
                 if (progressCallbackFunc != null)
                 {
-                    int progress = (int)((ulong)bytesProcessed * 100 / uTotalBufferSize);
+                    int progress = (int)((ulong)samplesProcessed * 100 / uTotalBufferSize);
                     if (progress != lastProgress)
                     {
                         progressCallbackFunc.Invoke("Oversampling...", progress);
@@ -628,8 +628,8 @@ namespace WaveToNote
                 }
 
                 uint uSampledSize = _aFreqAnalysisSegments[freqArrayIndex].uSampledSize;
-                uint freqPosHere = bytesProcessed + _aFreqAnalysisSegments[freqArrayIndex].uSampledSize;
-                uint workPos = bytesProcessed;
+                uint freqPosHere = samplesProcessed + _aFreqAnalysisSegments[freqArrayIndex].uSampledSize;
+                uint workPos = samplesProcessed;
                 uint uFreqSegSize = _aFreqAnalysisSegments[freqArrayIndex].uSampledSize;
                 if (uSampledSize >= iOversampleEveryNSamples * 2)
                 {
@@ -645,7 +645,7 @@ namespace WaveToNote
 
                         if (oversampledStart >= uWaveBufferLen)
                         {
-                            uWaveBufferOffset += bytesProcessed;
+                            uWaveBufferOffset += samplesProcessed;
                             iFreqArrayIndex = freqArrayIndex;
                             return;
                         }
@@ -654,7 +654,7 @@ namespace WaveToNote
                                                                                   out usAverageVolumeLevel, out methodUsed);
                         if (ret == WaveToNoteResult.WaveToFrequenciesResult.WTFError.WTF_BUFFER_TOO_SMALL)
                         {
-                            uWaveBufferOffset += bytesProcessed;
+                            uWaveBufferOffset += samplesProcessed;
                             iFreqArrayIndex = freqArrayIndex;
                             return;
                         }
@@ -666,7 +666,7 @@ namespace WaveToNote
                             // so it ends where the original did. A 2000-sample segment split at
                             // 500, with 300 silent samples after it, gives 500 + 1500, and the 300
                             // stay.
-                            uint numInOmittedSegments = (uint)(uFreqSegSize - offsetInFreqSeg);
+                            uint numInOmittedSegments = uFreqSegSize - offsetInFreqSeg;
                             for (int i2 = freqArrayIndex + 1; i2 < _aFreqAnalysisSegments.Count; i2++)
                             {
                                 if (_aFreqAnalysisSegments[i2].dFrequency != 0)
@@ -688,7 +688,7 @@ namespace WaveToNote
                             _aFreqAnalysisSegments.Insert(freqArrayIndex + 1, freqAnalSegment);
 
                             // Put the rest of this current segment in the original (main pos known) by changing the original segment's size, and...
-                            _aFreqAnalysisSegments[freqArrayIndex].uSampledSize = oversampledStart - bytesProcessed;
+                            _aFreqAnalysisSegments[freqArrayIndex].uSampledSize = oversampledStart - samplesProcessed;
                             // Now remove unneeded segments backward from oversampling  (those that are representing the same time slots):
                             int numRunningBackToRemove = (int)(numInOmittedSegments - (uSampledSize - offsetInFreqSeg));
                             while (numRunningBackToRemove > 0)
@@ -707,23 +707,23 @@ namespace WaveToNote
                             // Later offsets are compared with the inserted segment, and the next
                             // split shortens it the same way.
                             freqArrayIndex++;
-                            bytesProcessed = oversampledStart;
+                            samplesProcessed = oversampledStart;
                         }
                     }
                 }
                 // Continue on, oversampling done.
-                if (bytesProcessed + _aFreqAnalysisSegments[freqArrayIndex].uSampledSize >= uWaveBufferLen)
+                if (samplesProcessed + _aFreqAnalysisSegments[freqArrayIndex].uSampledSize >= uWaveBufferLen)
                 {
-                    uWaveBufferOffset += bytesProcessed;
+                    uWaveBufferOffset += samplesProcessed;
                     iFreqArrayIndex = freqArrayIndex;
                     return;
                 }
                 else
                 {
-                    bytesProcessed += _aFreqAnalysisSegments[freqArrayIndex].uSampledSize;
+                    samplesProcessed += _aFreqAnalysisSegments[freqArrayIndex].uSampledSize;
                 }
             } // freq segment by segment
-            uWaveBufferOffset += bytesProcessed;
+            uWaveBufferOffset += samplesProcessed;
             iFreqArrayIndex = freqArrayIndex;
         } // oversample frequencies
 
@@ -737,7 +737,7 @@ namespace WaveToNote
 
         private unsafe void ConvertWaveToNotesPtr(short* pPWaveBuffer, uint uLenBuffer, uint dwSamplesPerSecond, WaveToNotesOptions wtnOptions)
         {
-            _uSamplesPerSecond = (uint)dwSamplesPerSecond;
+            _uSamplesPerSecond = dwSamplesPerSecond;
             if (_aWMNotes == null)
             {
                 _aWMNotes = new List<WMNote>();
@@ -747,7 +747,7 @@ namespace WaveToNote
             _aWMNotes.Clear();
             uMicroSecondsOfNonZeroTimeFailingThreshhold = 0;
             // Filtering and merging start at this index, the first note of this call.
-            int lastWMNote = _aWMNotes.Count;
+            int iNumNotesStartedWith = _aWMNotes.Count;
             if (wtnOptions.dLowestFrequencyDetected <= 0.0)
             {
                 wtnOptions.dLowestFrequencyDetected = GetFrequencyOfPitch(wtnOptions.iLowestMIDIPitchDetected);
@@ -785,9 +785,9 @@ namespace WaveToNote
 
             // cleanup unwanted notes
 
-            FilterNotes(lastWMNote, wtnOptions);
-            AdjustNotePitch(lastWMNote, wtnOptions);
-            MergeNotes(lastWMNote, wtnOptions);
+            FilterNotes(iNumNotesStartedWith, wtnOptions);
+            AdjustNotePitch(iNumNotesStartedWith, wtnOptions);
+            MergeNotes(iNumNotesStartedWith, wtnOptions);
 
             _eError = WaveToNoteResult.WaveToFrequenciesResult.WTNConvertError.CONVERT_OK;
             return;
@@ -800,7 +800,7 @@ namespace WaveToNote
         public unsafe void FindVocalWords(short* waveBuffer, int bufferLen, int samplesPerSecond, int chunkSize, int minVolumeLevel)
         {
 
-            List<uint> newBuffer = new List<uint>();
+            List<uint> chunkSums = new List<uint>();
             int count = 0;
             uint curr = 0;
             for (short* p = waveBuffer; p < waveBuffer + bufferLen; p++)
@@ -810,7 +810,7 @@ namespace WaveToNote
 
                 if (count % chunkSize == 0)
                 {
-                    newBuffer.Add(curr);
+                    chunkSums.Add(curr);
                     curr = 0;
                 }
             }
@@ -818,7 +818,7 @@ namespace WaveToNote
             // A trailing partial chunk is kept only if it holds sound.
             if (curr > 0)
             {
-                newBuffer.Add(curr);
+                chunkSums.Add(curr);
             }
 
             vocalWords = new List<VocalWord>();
@@ -835,11 +835,11 @@ namespace WaveToNote
 
             // Stops two short of the end so i + 1 and i + 2 exist. The last two chunks never start
             // or end a word, and a word still open here is not recorded.
-            for (int i = 0; i < newBuffer.Count - 2; i++)
+            for (int i = 0; i < chunkSums.Count - 2; i++)
             {
-                if (newBuffer[i] >= minVolumeLevelAdj)
+                if (chunkSums[i] >= minVolumeLevelAdj)
                 {
-                    if (!start || i == newBuffer.Count - 1)
+                    if (!start || i == chunkSums.Count - 1)
                     {
                         start = true;
                         startPos = i;
@@ -847,7 +847,7 @@ namespace WaveToNote
                         avgSamples = 0;
 
                     }
-                    else if (newBuffer[i] < newBuffer[i + 1] && newBuffer[i] < newBuffer[i + 2] && newBuffer[i] < avgHist * gapLimitAv && i - startPos >= minByWordLen)
+                    else if (chunkSums[i] < chunkSums[i + 1] && chunkSums[i] < chunkSums[i + 2] && chunkSums[i] < avgHist * gapLimitAv && i - startPos >= minByWordLen)
                     {
                         // A dip quieter than both following chunks and below 60% of the word's
                         // running average splits a word of at least 5 chunks, 100 ms with 20000 µs
@@ -861,7 +861,7 @@ namespace WaveToNote
                     else
                     {
                         // Running mean over the word's chunks after its first.
-                        avgHist = (avgHist * avgSamples) + newBuffer[i];
+                        avgHist = (avgHist * avgSamples) + chunkSums[i];
                         avgSamples++;
                         avgHist /= avgSamples;
                     }
@@ -1221,7 +1221,7 @@ namespace WaveToNote
                 }
                 else if (noteInKey[(int)musicalKey, uJustChoppedOffPitch % 12] && !noteInKey[(int)musicalKey, (uJustChoppedOffPitch + 1) % 12] && retActualPitch != uJustChoppedOffPitch)
                 {
-                    retActualPitch = (byte)uJustChoppedOffPitch;
+                    retActualPitch = uJustChoppedOffPitch;
                 }
             }
             return retActualPitch;
@@ -1275,17 +1275,17 @@ namespace WaveToNote
                 possibleOctavePitchesSum.Add(0);
             }
             var historyPitchSumSeries = new List<double>();
-            int noteCounter = 0;
+            int lastProgress = 0;
             var allPitches = CreateListAllPitches();
             for (int i = 0; i < _aFreqAnalysisSegments.Count; i++)
             {
                 if (progressCallbackFunc != null)
                 {
                     int progress = i * 100 / _aFreqAnalysisSegments.Count;
-                    if (progress != noteCounter)
+                    if (progress != lastProgress)
                     {
                         progressCallbackFunc.Invoke("Wave-to-Frequency Conversion", progress);
-                        noteCounter = progress;
+                        lastProgress = progress;
                     }
                 }
                 // Times are uint microseconds: 1765 samples at 44100 Hz give 40022 µs, and the
@@ -1306,11 +1306,11 @@ namespace WaveToNote
                     if (bNearInTimeToNote)
                     {
                         appended = SamePitch(_aWMNotes[_aWMNotes.Count - 1].dMiddleOctAvePitch, dAveragePitch, wtnOptions.dNoteDiffFractionSameNote);
-                        int iCabOctaveOffset = 0;
+                        int iOctaveOffset = 0;
                         double dSameAveragePitchSoFar = dAveragePitch;
                         if (appended)
                         {
-                            _aWMNotes[_aWMNotes.Count - 1].dMiddleOctAvePitch = CalculateAveragePitchWithOctaveAdjust(_aWMNotes[_aWMNotes.Count - 1].dMiddleOctAvePitch, timesOutputSame[_aWMNotes.Count - 1], dAveragePitch, 1, wtnOptions.dNoteDiffFractionSameNote, out iCabOctaveOffset);
+                            _aWMNotes[_aWMNotes.Count - 1].dMiddleOctAvePitch = CalculateAveragePitchWithOctaveAdjust(_aWMNotes[_aWMNotes.Count - 1].dMiddleOctAvePitch, timesOutputSame[_aWMNotes.Count - 1], dAveragePitch, 1, wtnOptions.dNoteDiffFractionSameNote, out iOctaveOffset);
                             // timesOutputSame keeps one count per note, in step with _aWMNotes; it
                             // weights the note's average pitch in later averaging.
                             timesOutputSame[_aWMNotes.Count - 1] = ++timesOutputSame[_aWMNotes.Count - 1];
@@ -1347,35 +1347,35 @@ namespace WaveToNote
                                 lastNoteActualIndex = potentialPitchMatch * (configNoteHistorySize * 2 + 1);
                                 if (appended)
                                 {
-                                    int numAveragesAway = 0;
-                                    _aWMNotes[potentialPitchMatch].dMiddleOctAvePitch = CalculateAveragePitchWithOctaveAdjust(_aWMNotes[potentialPitchMatch].dMiddleOctAvePitch, timesOutputSame[potentialPitchMatch], _aWMNotes[_aWMNotes.Count - 1].dMiddleOctAvePitch, timesOutputSame[_aWMNotes.Count - 1], wtnOptions.dNoteDiffFractionSameNote, out numAveragesAway);
-                                    if (numAveragesAway > 0)
+                                    int numOctavesAway = 0;
+                                    _aWMNotes[potentialPitchMatch].dMiddleOctAvePitch = CalculateAveragePitchWithOctaveAdjust(_aWMNotes[potentialPitchMatch].dMiddleOctAvePitch, timesOutputSame[potentialPitchMatch], _aWMNotes[_aWMNotes.Count - 1].dMiddleOctAvePitch, timesOutputSame[_aWMNotes.Count - 1], wtnOptions.dNoteDiffFractionSameNote, out numOctavesAway);
+                                    if (numOctavesAway > 0)
                                     {
                                         // Shifts the earlier note's octave slots by
-                                        // numAveragesAway so they line up with the current note's
+                                        // numOctavesAway so they line up with the current note's
                                         // frame. With +1, slot k takes the old slot k + 1 and the
                                         // top slot is zero-filled, and the earlier note's middle
                                         // pitch is raised by 12 to match.
-                                        historyPitchSumSeries.RemoveRange(lastNoteActualIndex, numAveragesAway);
-                                        for (int iActualPitch = 0; iActualPitch < numAveragesAway; iActualPitch++)
+                                        historyPitchSumSeries.RemoveRange(lastNoteActualIndex, numOctavesAway);
+                                        for (int iActualPitch = 0; iActualPitch < numOctavesAway; iActualPitch++)
                                         {
-                                            historyPitchSumSeries.Insert(lastNoteActualIndex + (configNoteHistorySize * 2 + 1) - numAveragesAway, 0);
+                                            historyPitchSumSeries.Insert(lastNoteActualIndex + (configNoteHistorySize * 2 + 1) - numOctavesAway, 0);
                                         }
                                     }
-                                    else if (numAveragesAway < 0)
+                                    else if (numOctavesAway < 0)
                                     {
-                                        // For a negative offset the top -numAveragesAway slots are
+                                        // For a negative offset the top -numOctavesAway slots are
                                         // dropped and zeros are inserted at the block start, so
-                                        // slot k takes the old slot k + numAveragesAway.
-                                        var startClearVal = lastNoteActualIndex + (configNoteHistorySize * 2 + 1) + numAveragesAway; // numAveragesAway is negative already
+                                        // slot k takes the old slot k + numOctavesAway.
+                                        var startClearVal = lastNoteActualIndex + (configNoteHistorySize * 2 + 1) + numOctavesAway; // numOctavesAway is negative already
                                         var endClearVal = (lastNoteActualIndex + configNoteHistorySize * 2 + 1) - 1;
                                         historyPitchSumSeries.RemoveRange(startClearVal, endClearVal - startClearVal + 1);
-                                        for (int iActualPitch = 0; iActualPitch < -numAveragesAway; iActualPitch++)
+                                        for (int iActualPitch = 0; iActualPitch < -numOctavesAway; iActualPitch++)
                                         {
                                             historyPitchSumSeries.Insert(lastNoteActualIndex, 0);
                                         }
                                     }
-                                    _aWMNotes[potentialPitchMatch].dMiddleOctAvePitch += numAveragesAway * 12.0;
+                                    _aWMNotes[potentialPitchMatch].dMiddleOctAvePitch += numOctavesAway * 12.0;
                                     for (int k = 0; k < (configNoteHistorySize * 2 + 1); k++)
                                     {
                                         possibleOctavePitchesSum[k] += historyPitchSumSeries[lastNoteActualIndex + k];
@@ -1388,7 +1388,7 @@ namespace WaveToNote
                                     {
                                         possibleOctavePitchesSum[k] = historyPitchSumSeries[lastNoteActualIndex + k];
                                     }
-                                    _aWMNotes[potentialPitchMatch].dMiddleOctAvePitch = CalculateAveragePitchWithOctaveAdjust(_aWMNotes[potentialPitchMatch].dMiddleOctAvePitch, timesOutputSame[potentialPitchMatch], dAveragePitch, 1, wtnOptions.dNoteDiffFractionSameNote, out iCabOctaveOffset);
+                                    _aWMNotes[potentialPitchMatch].dMiddleOctAvePitch = CalculateAveragePitchWithOctaveAdjust(_aWMNotes[potentialPitchMatch].dMiddleOctAvePitch, timesOutputSame[potentialPitchMatch], dAveragePitch, 1, wtnOptions.dNoteDiffFractionSameNote, out iOctaveOffset);
                                     iTimesPitchWasSimilarInState = timesOutputSame[potentialPitchMatch] + 1;
                                 }
                                 // Notes after the matched one are dropped along with their history
@@ -1402,10 +1402,10 @@ namespace WaveToNote
                         }
                         if (appended)
                         {
-                            // Slot 10 is the note's own octave. iCabOctaveOffset moves this
+                            // Slot 10 is the note's own octave. iOctaveOffset moves this
                             // segment's confidence to the slot of the octave it was heard in, e.g.
                             // a segment an octave above adds to slot 11.
-                            possibleOctavePitchesSum[configNoteHistorySize + iCabOctaveOffset] += _aFreqAnalysisSegments[i].dConfidence;
+                            possibleOctavePitchesSum[configNoteHistorySize + iOctaveOffset] += _aFreqAnalysisSegments[i].dConfidence;
                             ucPitch = (byte)(_aWMNotes[_aWMNotes.Count - 1].dMiddleOctAvePitch + 0.5);
                             int iOctavePitchIndex = -1;
                             double dOctavePitchProbab = 0;
@@ -1743,15 +1743,15 @@ namespace WaveToNote
                     (int)MusicalKey.D_MINOR, (int)MusicalKey.D_SHARP_MINOR, (int)MusicalKey.A_MINOR, (int)MusicalKey.G_SHARP_MINOR,
                     (int)MusicalKey.E_MINOR, (int)MusicalKey.C_SHARP_MINOR, (int)MusicalKey.B_MINOR, (int)MusicalKey.F_SHARP_MINOR
                 };
-                int knownNote = -1;
+                int bestKey = -1;
                 for(int k=0;k<keyProbabilities.Length;k++)
                 {
-                    if (knownNote == -1 || keyProbabilities[sequence[k]] > keyProbabilities[knownNote])
+                    if (bestKey == -1 || keyProbabilities[sequence[k]] > keyProbabilities[bestKey])
                     {
-                        knownNote = sequence[k];
+                        bestKey = sequence[k];
                     }
                 }
-                musicalKey = (MusicalKey)knownNote;
+                musicalKey = (MusicalKey)bestKey;
             }
         }
 

@@ -50,8 +50,8 @@ namespace DrawWave
         wavef.SectionMinMaxAvg(channel, iIterIndex, iPixelEndIndex, out sMin, out sMax, out sMinAvg, out sMaxAvg);
         // Maps a sample to y: -32767 lands on Bottom, and 32767 lands at 65534/65536 of Height
         // above it.
-        float iMin = (float) drawArea.Bottom - (sMin + 32767.0f) / 65536.0f * (float) drawArea.Height;
-        float iMax = (float) drawArea.Bottom - (sMax + 32767.0f) / 65536.0f * (float) drawArea.Height;
+        float iMin = drawArea.Bottom - (sMin + 32767.0f) / 65536.0f * drawArea.Height;
+        float iMax = drawArea.Bottom - (sMax + 32767.0f) / 65536.0f * drawArea.Height;
         // Lines shorter than a pixel are widened half a pixel each way, so flat audio still shows.
         if (iMin - iMax < 1.0f)
         {
@@ -66,8 +66,8 @@ namespace DrawWave
         p1.Y = iMax;
         renderT.DrawLine(p0, p1, brushT);
 
-        float iMinAvg = (float)drawArea.Bottom - (sMinAvg + 32767.0f) / 65536.0f * (float) drawArea.Height;
-        float iMaxAvg = (float)drawArea.Bottom - (sMaxAvg + 32767.0f) / 65536.0f * (float)drawArea.Height;
+        float iMinAvg = drawArea.Bottom - (sMinAvg + 32767.0f) / 65536.0f * drawArea.Height;
+        float iMaxAvg = drawArea.Bottom - (sMaxAvg + 32767.0f) / 65536.0f * drawArea.Height;
         // The average band is kept at least one pixel inside the min/max line. It is drawn only if
         // it is still at least a pixel tall.
         if (iMinAvg >= iMin - 1.0f)

@@ -76,7 +76,7 @@ namespace DrawWave
     /// chunk, walking from the first chunk. With chunks of 1000 and 500, index 1200 gives chunk 1,
     /// offset 200. At or past the total it returns -1 and leaves sampleIndex unchanged.
     /// </summary>
-    public int SampleIndex(int channel, ref int sampleIndex)
+    public int SampleChunk(int channel, ref int sampleIndex)
     {
       int chunkIndex = 0;
       int chunkStartSample = 0;
@@ -99,13 +99,13 @@ namespace DrawWave
     /// </summary>
     public short SampleValue(int channel, int sampleIndex)
     {
-      int chunkNum = SampleIndex(channel, ref sampleIndex);
+      int chunkNum = SampleChunk(channel, ref sampleIndex);
       return waves[chunkNum][channel, sampleIndex];
     }
 
     public float SampleValueFloat(int channel, int sampleIndex)
     {
-      int chunkNum = SampleIndex(channel, ref sampleIndex);
+      int chunkNum = SampleChunk(channel, ref sampleIndex);
       return waves[chunkNum][channel, sampleIndex];
     }
 
@@ -119,7 +119,7 @@ namespace DrawWave
       var nSamples = endIndex - startIndex + 1;
       var left = Math.Min(endIndex, totalSamples - 1) - startIndex + 1;
       var s = startIndex;
-      var chunk = SampleIndex(channel, ref s);
+      var chunk = SampleChunk(channel, ref s);
       while (left > 0)
       {
         dVolume += Math.Abs(waves[chunk][channel, s]);
@@ -141,7 +141,7 @@ namespace DrawWave
     /// </summary>
     public void SectionMinMaxAvg(int channel, int startIndex, int endIndex, out short min, out short max, out short minAvg, out short maxAvg)
     {
-      int numMistakenlyLow = 0, numMistakenlyHigh = 0;
+      int numLow = 0, numHigh = 0;
       double lowAccum = 0, highAccum = 0;
       min = Int16.MaxValue;
       max = Int16.MinValue;
@@ -156,7 +156,7 @@ namespace DrawWave
         return;
       }
       int sampleNum = startIndex;
-      int chunkNum = SampleIndex(channel, ref sampleNum);
+      int chunkNum = SampleChunk(channel, ref sampleNum);
       // The range is inclusive, so it holds endIndex - startIndex + 1 samples.
       for (int i = endIndex - startIndex + 1; i > 0; --i)
       {
@@ -164,12 +164,12 @@ namespace DrawWave
         if (sample <= 0)
         {
           lowAccum += sample;
-          numMistakenlyLow++;
+          numLow++;
         }
         else
         {
           highAccum += sample;
-          numMistakenlyHigh++;
+          numHigh++;
         }
         min = Math.Min(min, sample);
         max = Math.Max(max, sample);
@@ -182,8 +182,8 @@ namespace DrawWave
         }
       }
       // For example, samples -100, -300 and 200 give minAvg -200 and maxAvg 200.
-      minAvg = (short)(lowAccum / Math.Max(1, numMistakenlyLow));
-      maxAvg = (short)(highAccum / Math.Max(1, numMistakenlyHigh));
+      minAvg = (short)(lowAccum / Math.Max(1, numLow));
+      maxAvg = (short)(highAccum / Math.Max(1, numHigh));
     }
 
     public bool SaveWaveFile(string outFileName)
@@ -240,7 +240,7 @@ namespace DrawWave
 
     public float SampleValueFloat(int channel, int sampleIndex)
     {
-      return (float) waveArray[channel, sampleIndex];
+      return waveArray[channel, sampleIndex];
     }
 
     public double SectionVolumeLevel(int channel, int startIndex, int endIndex)
@@ -256,7 +256,7 @@ namespace DrawWave
 
     public void SectionMinMaxAvg(int channel, int startIndex, int endIndex, out short min, out short max, out short minAvg, out short maxAvg)
     {
-      int numMistakenlyLow = 0, numMistakenlyHigh = 0;
+      int numLow = 0, numHigh = 0;
       double lowAccum = 0, highAccum = 0;
       min = Int16.MaxValue;
       max = Int16.MinValue;
@@ -275,17 +275,17 @@ namespace DrawWave
         if (waveArray[channel, i] <= 0)
         {
           lowAccum += waveArray[channel, i];
-          numMistakenlyLow++;
+          numLow++;
         } else
         {
           highAccum += waveArray[channel, i];
-          numMistakenlyHigh++;
+          numHigh++;
         }
         min = Math.Min(min, waveArray[channel, i]);
         max = Math.Max(max, waveArray[channel, i]);
       }
-      minAvg = (short) (lowAccum / Math.Max(1, numMistakenlyLow));
-      maxAvg = (short)(highAccum / Math.Max(1, numMistakenlyHigh));
+      minAvg = (short) (lowAccum / Math.Max(1, numLow));
+      maxAvg = (short)(highAccum / Math.Max(1, numHigh));
     }
 
     /// <summary>

@@ -158,7 +158,7 @@ namespace RenroRel.TrackDraw
 
         public enum MasterSlave { NEITHER, MASTER, SLAVE};
 
-        public virtual bool CalcNotePos(MidiMsgNote pNote, int leftEdgeTime, ref float fNoteX, ref float fNoteY,
+        public virtual bool CalcNotePos(MidiMsgNote pNote, int lTimeFromBegin, ref float fNoteX, ref float fNoteY,
             ref float fNoteX2, ref float fNoteY2,
             ref char cDrawSymbol, DrawRect drawArea)
         {
@@ -282,7 +282,7 @@ namespace RenroRel.TrackDraw
             }
             else if (eMasterSlave == MasterSlave.SLAVE)
             {
-                drawArea.Top += (int)1;
+                drawArea.Top += 1;
                 drawArea.Height -= (iBorderWidth + 1);
             }
             else

@@ -147,13 +147,13 @@ namespace RenroRel.TrackDraw
         {
 
             // Integer division: 1 for a 0-127 controller, 129 for a high of 16383.
-            int     octaveSpan = MEnums.iaControllerRangesHigh[ucControllerViewed] / 127;
+            int     valueScale = MEnums.iaControllerRangesHigh[ucControllerViewed] / 127;
 
 
 
-            // Example: span 1, value 63, graphHeight 100, bottom 200 gives 200 - 5 - 63 * 100 /
+            // Example: scale 1, value 63, graphHeight 100, bottom 200 gives 200 - 5 - 63 * 100 /
             // 127, about 145.4.
-            return noteDrawArea.Bottom - graphMargin - controllerValue / octaveSpan * graphHeight / 127.0f;
+            return noteDrawArea.Bottom - graphMargin - controllerValue / valueScale * graphHeight / 127.0f;
         }
 
         /// <summary>
@@ -214,10 +214,6 @@ namespace RenroRel.TrackDraw
 
         {
 
-            int     octaveSpan = MEnums.iaControllerRangesHigh[ucControllerViewed] / 127;
-
-
-
             if (iY < noteDrawArea.Top + graphMargin)
 
             {
@@ -238,7 +234,7 @@ namespace RenroRel.TrackDraw
 
             {
 
-                value = (int)((MEnums.iaControllerRangesHigh[ucControllerViewed] - (double)(iY - noteDrawArea.Top - graphMargin) / (double)graphHeight * MEnums.iaControllerRangesHigh[ucControllerViewed]));
+                value = (int)((MEnums.iaControllerRangesHigh[ucControllerViewed] - (double)(iY - noteDrawArea.Top - graphMargin) / graphHeight * MEnums.iaControllerRangesHigh[ucControllerViewed]));
 
             }
 

@@ -271,8 +271,7 @@ namespace RenroRel.TrackDraw
             // list in place. Items added later go into this group until AddTimeGroup is called
             // again.
             m_olDrawItems.Add(new List<DrawItemInfo>());
-            int iIndex = m_olDrawItems.Count - 1;
-            return m_olDrawItems[iIndex];
+            return m_olDrawItems[m_olDrawItems.Count - 1];
         }
 
         public int NumTimeGroups()

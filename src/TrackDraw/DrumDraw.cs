@@ -60,7 +60,7 @@ namespace RenroRel.TrackDraw
 		/// </summary>
 		public override float GetInstrumentAreaHeight()
 		{
-			return (float)(iKeyHeight * this.GetNumDrumTypes()) + fTopBuffer;
+			return iKeyHeight * this.GetNumDrumTypes() + fTopBuffer;
 		}
 
 		/// <summary>
@@ -455,7 +455,7 @@ namespace RenroRel.TrackDraw
 			int iSnapTicks;
 
 			// Get the time based on the x axis value
-			double ticks = (double)X / m_dTicksToPixels;
+			double ticks = X / m_dTicksToPixels;
 			oAtTime = (MidiTime)(int)(LeftEdgeTime + ticks);
 
 			// If we need to snap it, recalculate the time to snap to the beginning of the snap size that contains it
@@ -485,7 +485,7 @@ namespace RenroRel.TrackDraw
 			{
 				return false;
 			}
-			X =  (int)(((double)oTime.ticks) * m_dTicksToPixels);
+			X =  (int)(oTime.ticks * m_dTicksToPixels);
 			return true;
 		}
 
@@ -496,7 +496,7 @@ namespace RenroRel.TrackDraw
 		{
 			Byte ucPitch = 0;
 			bool b = NoteYToPitch(iY, ref ucPitch);
-			value = (int)ucPitch;
+			value = ucPitch;
 			return b;
 		}
 
@@ -512,10 +512,10 @@ namespace RenroRel.TrackDraw
 		/// </summary>
 		public int GetDrumIndex(int iY)
 		{
-			double drumIndex = iY - noteDrawArea.Top - fTopBuffer;
+			double dRowsY = iY - noteDrawArea.Top - fTopBuffer;
 			
-			if (drumIndex >= 0)
-				return (int)(drumIndex / iKeyHeight);
+			if (dRowsY >= 0)
+				return (int)(dRowsY / iKeyHeight);
 			else
 				return -1;
 		}
@@ -552,8 +552,8 @@ namespace RenroRel.TrackDraw
 			float fCurX = drawArea.Left;
 			int lCurBar = 0;
 			int iBeatValue = 0;
-			int iQuarterNoteValue = 0;
-			bool bTempoKeyChanged = false;
+			int iRemainTicks = 0;
+			bool bTimeKeyChanged = false;
 			bool bPastEnd = false;
 			TimeAndKeySignature oTimeKey = null;
 
@@ -564,7 +564,7 @@ namespace RenroRel.TrackDraw
 			// The fraction is the signature as a share of a whole note. 3/4 gives 0.75, so 480
 			// ticks per quarter gives 1440 ticks per bar.
 			int iMeasureTicks = (int)(songIter.GetSong().GetTicksPerQuarter() * oTimeKey.GetFraction() * 4);
-			int iNumerator = (int)oTimeKey.GetNumerator();
+			int iNumerator = oTimeKey.GetNumerator();
 			float fBeatSpace = (float)(iMeasureTicks * m_dTicksToPixels / iNumerator);
 			// One snap cell, the spacing DrawNote places hits at. CalcNotePos uses it as the width
 			// of every hit.
@@ -572,13 +572,13 @@ namespace RenroRel.TrackDraw
 
 			// Get bar number for the beginning of the measure left edge
 			MidiTime oBarRemainder = new MidiTime();
-			songIter.GetSong().TicksToBarTime((MidiTime)lAtTime, ref lCurBar, ref iBeatValue, ref iQuarterNoteValue, ref oBarRemainder);
+			songIter.GetSong().TicksToBarTime((MidiTime)lAtTime, ref lCurBar, ref iBeatValue, ref iRemainTicks, ref oBarRemainder);
 			lAtTime -= oBarRemainder.ticks;
 
 			
 			float miny = drawArea.Top + fTopBuffer;
 
-			float maxy = (float)(miny + (iKeyHeight * this.GetNumDrumTypes()));
+			float maxy = miny + (iKeyHeight * this.GetNumDrumTypes());
 
 			do
 			{
@@ -617,11 +617,11 @@ namespace RenroRel.TrackDraw
 				lAtTime += iMeasureTicks;
 				// Signature changes are checked at each bar start, so a change takes effect from
 				// the next bar drawn.
-				songIter.GetSong().NextTimeKeyAt((MidiTime)lAtTime, out oTimeKey, out bTempoKeyChanged);
-				if (bTempoKeyChanged)
+				songIter.GetSong().NextTimeKeyAt((MidiTime)lAtTime, out oTimeKey, out bTimeKeyChanged);
+				if (bTimeKeyChanged)
 				{
 					iMeasureTicks = (int) (songIter.GetSong().GetTicksPerQuarter() * oTimeKey.GetFraction() * 4);
-					iNumerator = (int) oTimeKey.GetNumerator();
+					iNumerator = oTimeKey.GetNumerator();
 					fBeatSpace = (float)(iMeasureTicks * m_dTicksToPixels / iNumerator);
 				}
 
@@ -687,11 +687,11 @@ namespace RenroRel.TrackDraw
 		{
 			Byte ucPitch = pNote.GetPitch();
 
-			float fClipRight = (float)drawArea.Width;
-			float fClipBottom = (float)drawArea.Height;
+			float fClipRight = drawArea.Width;
+			float fClipBottom = drawArea.Height;
 			
 			// Calculate x pos
-			fNoteX = (int)(((double)lTimeFromBegin) * m_dTicksToPixels) + 1;
+			fNoteX = (int)(lTimeFromBegin * m_dTicksToPixels) + 1;
 			fNoteY = this.NotePosToPixelY(ucPitch, iKeyHeight) + 1 + fTopBuffer;
 						
 			fNoteX2 = fNoteX + fSnapWidth - 1;

@@ -74,7 +74,7 @@ namespace RenroRel.TrackDraw
                 EnsureHighPitchNotBlackKey();
                 // Inverse of SetVertScrollPos: top pitch 120 maps to 0 and 24 maps to 1. For top
                 // pitch 72: 1 - 48 / 96 = 0.5.
-                dNewVertScrollPos = 1.0 - ((double)iHighPitchShown - 24.0) / 96.0;
+                dNewVertScrollPos = 1.0 - (iHighPitchShown - 24.0) / 96.0;
                 return true;
             }
             else if (ucPitch < iLowPitchShown)
@@ -85,7 +85,7 @@ namespace RenroRel.TrackDraw
                 if ((iHighPitchShown % 12 > 0) && (iaNoteToScroller[iHighPitchShown % 12] == iaNoteToScroller[(iHighPitchShown % 12) - 1]))
                     iHighPitchShown--;
                 EnsureHighPitchNotBlackKey();
-                dNewVertScrollPos = 1.0 - ((double)iHighPitchShown - 24.0) / 96.0;
+                dNewVertScrollPos = 1.0 - (iHighPitchShown - 24.0) / 96.0;
                 return true;
             }
             return false;
@@ -137,7 +137,7 @@ namespace RenroRel.TrackDraw
                     }
                     else
                     {
-                        scrollPos = 1 - (((double)iMaxPitch - 24.0) / 96.0);
+                        scrollPos = 1 - ((iMaxPitch - 24.0) / 96.0);
 
                     }
                 }
@@ -177,8 +177,8 @@ namespace RenroRel.TrackDraw
             base.Draw(drawDevice, ref drawArea, ref noteArea, bIsSelectedTrack, eMasterSlave, selRange, placementInstrument);   //draw panner
             noteArea = drawArea;
 
-            m_dXScale = (double)viewOptions.GetDrawScale();
-            m_dYScale = (double)viewOptions.GetDrawScale();
+            m_dXScale = viewOptions.GetDrawScale();
+            m_dYScale = viewOptions.GetDrawScale();
 
             lastDrawXScale = m_dXScale;
             lastDrawYScale = m_dYScale;
@@ -206,7 +206,7 @@ namespace RenroRel.TrackDraw
             }
             // With 96 px per quarter at scale 1 and 480 ticks per quarter, this is 0.2 px per
             // tick.
-            m_dTicksToPixels = (viewOptions.m_iQuarterNumPixels * m_dXScale) / (double)(songIter.GetSong().GetTicksPerQuarter());
+            m_dTicksToPixels = (viewOptions.m_iQuarterNumPixels * m_dXScale) / songIter.GetSong().GetTicksPerQuarter();
 
             // Lyric stacking restarts on every draw.
             fLastLyricX2Pos = 0;
@@ -311,7 +311,7 @@ namespace RenroRel.TrackDraw
                     switch (pMidiMsg.GetMIDIType())
                     {
                         case MidiMsg.MidiMsgType.MIDIMSG_NOTE:
-                            DrawNote(drawDevice, (MidiMsgNote)pMidiMsg, lTimeFromBegin, tempSongIter.GetCurrentTime(), (int)tempSongIter.MsgPos(), drawArea, bInSelection);
+                            DrawNote(drawDevice, (MidiMsgNote)pMidiMsg, lTimeFromBegin, tempSongIter.GetCurrentTime(), tempSongIter.MsgPos(), drawArea, bInSelection);
                             break;
                         case MidiMsg.MidiMsgType.MIDIMSG_TEXT:
                             DrawLyric(drawDevice, (int)(lTimeFromBegin * m_dTicksToPixels), (MidiMsgText)pMidiMsg, drawArea, bInSelection);
@@ -332,7 +332,7 @@ namespace RenroRel.TrackDraw
                 oAtTime = LeftEdgeTime;
                 return true;
             }
-            double dTempTime = (((double)X) / m_dTicksToPixels);
+            double dTempTime = X / m_dTicksToPixels;
             oAtTime = (int)(LeftEdgeTime + dTempTime);
             if (bSnap)
             {
@@ -536,16 +536,16 @@ namespace RenroRel.TrackDraw
         public override float GetDefaultLyricYPos()
         {
             // The default is two key heights above the bottom, with the height capped at 10000.
-            return (float)(Math.Min(10000f, noteDrawArea.Height) - iKeyHeight * 2);
+            return Math.Min(10000f, noteDrawArea.Height) - iKeyHeight * 2;
         }
 
         private void DrawBarGuidelines(DeviceDraw drawDevice, DrawRect drawArea, int iNumWhiteKeysInWin)
         {
             int lTimeToDraw, iBar, iBeat, iTick, lTickAtBarStart;
             int lXCoord = 0;
-            int iHalfKeyHeights = iNumWhiteKeysInWin * iKeyHeight;
+            int iKeysHeight = iNumWhiteKeysInWin * iKeyHeight;
             iBar = 0; iBeat = 0; iTick = 0;
-            int iNumTicksPerBeat;
+            int iNumPixelsPerBeat;
             bool bTimeKeyChange = false;
             bool bExited = false;
             TimeAndKeySignature tempTimeKeySig = null;
@@ -554,17 +554,16 @@ namespace RenroRel.TrackDraw
             // Bar length in ticks is the signature fraction times 4 quarters. For 3/4 at 480 ticks
             // per quarter this is 0.75 * 4 * 480 = 1440.
             MidiTime oNumTicksPerBar = new MidiTime((int)((float)songIter.GetSong().GetTicksPerQuarter() * (tempTimeKeySig.GetFraction() * 4.0)));
-            // Despite the name, this value is in pixels: 1440 ticks * 0.2 px per tick / 3 = 96 px
-            // per beat.
-            iNumTicksPerBeat = (int)((oNumTicksPerBar.ticks * m_dTicksToPixels) / (float)tempTimeKeySig.GetNumerator());
-            MidiTime oDummyMidiTime;
-            oDummyMidiTime = new MidiTime();
-            songIter.GetSong().TicksToBarTime((MidiTime)lTimeToDraw, ref iBar, ref iBeat, ref iTick, ref oDummyMidiTime);
-            lTimeToDraw -= oDummyMidiTime.ticks;
+            // In pixels: 1440 ticks * 0.2 px per tick / 3 = 96 px per beat.
+            iNumPixelsPerBeat = (int)((oNumTicksPerBar.ticks * m_dTicksToPixels) / tempTimeKeySig.GetNumerator());
+            MidiTime oTicksIntoBar;
+            oTicksIntoBar = new MidiTime();
+            songIter.GetSong().TicksToBarTime((MidiTime)lTimeToDraw, ref iBar, ref iBeat, ref iTick, ref oTicksIntoBar);
+            lTimeToDraw -= oTicksIntoBar.ticks;
 
             // Starts X left of the area by the beats and ticks already elapsed in the current bar,
             // so the first bar line lands at the end of that bar.
-            lXCoord -= (int)((float)iBeat * iNumTicksPerBeat + iTick * m_dTicksToPixels);
+            lXCoord -= (int)((float)iBeat * iNumPixelsPerBeat + iTick * m_dTicksToPixels);
             numBarsInView = 0;
 
             do
@@ -581,19 +580,19 @@ namespace RenroRel.TrackDraw
                 {
                     bExited = true;
                     // The last bar counts only for the fraction of it that lies inside the area.
-                    numBarsInView += (float)(1.0f - ((lXCoord - drawArea.Width) / (float)(oNumTicksPerBar.ticks * m_dTicksToPixels)));
+                    numBarsInView += 1.0f - ((lXCoord - drawArea.Width) / (float)(oNumTicksPerBar.ticks * m_dTicksToPixels));
                 }
                 else
                     numBarsInView += 1.0f;
 
                 oLastBarStartTime = (MidiTime)lTimeToDraw;
 
-                drawDevice.DrawLine(drawArea.Left + lXCoord, drawArea.Top, drawArea.Left + lXCoord, drawArea.Top + iHalfKeyHeights + 1, 112, 128, 144, 255);
+                drawDevice.DrawLine(drawArea.Left + lXCoord, drawArea.Top, drawArea.Left + lXCoord, drawArea.Top + iKeysHeight + 1, 112, 128, 144, 255);
 
                 {
                     int mark;
 
-                    mark = lXCoord - iNumTicksPerBeat;
+                    mark = lXCoord - iNumPixelsPerBeat;
                     // Beat ticks are 4 pixels tall and run backwards from the bar line just drawn.
                     // Any that fall left of the area are skipped.
                     for (int iBeatCount = 1; iBeatCount < tempTimeKeySig.GetNumerator(); iBeatCount++)
@@ -601,7 +600,7 @@ namespace RenroRel.TrackDraw
                         if (mark >= 0)
                             drawDevice.DrawLine(drawArea.Left + mark, drawArea.Top, drawArea.Left + mark,
                                         drawArea.Top + 4, 112, 128, 144, 255);
-                        mark -= iNumTicksPerBeat;
+                        mark -= iNumPixelsPerBeat;
                     }
                 }
 
@@ -612,7 +611,7 @@ namespace RenroRel.TrackDraw
                 if (bTimeKeyChange == true)
                 {
                     oNumTicksPerBar = (MidiTime)(int)(songIter.GetSong().GetTicksPerQuarter() * (tempTimeKeySig.GetFraction() * 4.0));
-                    iNumTicksPerBeat = (int)((oNumTicksPerBar.ticks * m_dTicksToPixels) / (float)tempTimeKeySig.GetNumerator());
+                    iNumPixelsPerBeat = (int)((oNumTicksPerBar.ticks * m_dTicksToPixels) / tempTimeKeySig.GetNumerator());
                 }
             } while (bExited == false);
 
@@ -697,7 +696,7 @@ namespace RenroRel.TrackDraw
             // The step is kept in tenths of a pixel so that integer rounding does not build up
             // across segments. Length 305 over 4 segments gives a step of 762, so segment 1 runs
             // from 76 to 152. Only even segments are drawn, which leaves gaps between them.
-            int gStep = (int)((((double)(fEndX - fStartX)) / ((double)iNumSegments)) * 10);
+            int gStep = (int)((((double)(fEndX - fStartX)) / iNumSegments) * 10);
             for (int i = 0; i < iNumSegments; i++)
             {
                 if (i % 2 == 0)
@@ -726,10 +725,10 @@ namespace RenroRel.TrackDraw
             for (iRows = (iNumWhiteKeysInWin + iRowInOct + 7 - iNumWhitesInFirstExtraRow) / 7, iRow = 0; iRow < iRows; iRow++)
             {
                 int iHoldTop;
-                int iOct2 = iScrollPos / 7 + iRow + 1;
+                int iOctave = iScrollPos / 7 + iRow + 1;
                 // octaveColorsLight has 12 entries, so drawing stops before an octave index of 12
                 // would overrun it.
-                if (iOct2 >= 12)
+                if (iOctave >= 12)
                     break;
                 if (iRow > 0)	//second page goes page from top of note region
                     iCol = 0;
@@ -749,7 +748,7 @@ namespace RenroRel.TrackDraw
                     whiteKeyRect.Width = iPianoKeysWidth - 1;
                     Tuple<byte, byte, byte> fillColor = new Tuple<byte, byte, byte>(255, 255, 255);
                     if (viewOptions.m_bColorPianoKeys)
-                        fillColor = octaveColorsLight[iOct2];
+                        fillColor = octaveColorsLight[iOctave];
                     drawDevice.DrawFilledRectangle(whiteKeyRect, fillColor.Item1, fillColor.Item2, fillColor.Item3, 255, true, 0, 0, 0, 255);
 
                     iTopNoteVisible += iKeyHeight;
@@ -846,7 +845,7 @@ namespace RenroRel.TrackDraw
             if (fNoteX2 < fNoteX + 1)
                 fNoteX2 = fNoteX + 1;
             // Height is 2 pixels short of a key, which leaves a gap between adjacent pitches.
-            fNoteY2 = fNoteY + (float)(iKeyHeight - 2);
+            fNoteY2 = fNoteY + (iKeyHeight - 2);
 
             if (fNoteY < 0)
                 fNoteY = 0;

@@ -857,13 +857,13 @@ namespace RenroRel.TrackDraw
         }
 
         /// <summary>
-        /// leftEdgeTime is the note's time from the left edge. X is from the note area's left, Y
+        /// lTimeFromBegin is the note's time from the left edge. X is from the note area's left, Y
         /// from drawArea's top; the symbol is the note's character for the drag preview.
         /// </summary>
-        public override bool CalcNotePos(MidiMsgNote pNote, int leftEdgeTime, ref float fNoteX, ref float fNoteY,
+        public override bool CalcNotePos(MidiMsgNote pNote, int lTimeFromBegin, ref float fNoteX, ref float fNoteY,
             ref float fNoteX2, ref float fNoteY2, ref char cDrawSymbol, DrawRect drawArea)
         {
-            int iTime = m_LeftEdgeTime.ticks + leftEdgeTime, i = MeasureAt(iTime), iAlter;
+            int iTime = m_LeftEdgeTime.ticks + lTimeFromBegin, i = MeasureAt(iTime), iAlter;
             if (i < 0 || !TimeToX(iTime, ref fNoteX))
                 return false;
             int d = Spell(pNote.GetPitch(), pNote.GetAccidental(), oMeasures[i].GetTimeKeySig(), out iAlter), c = SubClefOf(d);

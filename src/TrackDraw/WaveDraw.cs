@@ -232,10 +232,8 @@ namespace RenroRel.TrackDraw
         {
             WavePlayInfo ret = new WavePlayInfo();
 
-            MidiTime tickTime;
-            tickTime = drawIter.GetCurrentTime();
             double dCueStart = 0;
-            drawIter.GetSong().TicksToSeconds(tickTime, ref dCueStart);
+            drawIter.GetSong().TicksToSeconds(drawIter.GetCurrentTime(), ref dCueStart);
             dCueStart *= 1000000.0;
 
             ret.wavef = waveCache[waveFileName];
@@ -351,28 +349,28 @@ namespace RenroRel.TrackDraw
             uint ui32LastTempo = ui32Tempo;
             MidiTime oNextTempoTime = new MidiTime(0);
             int numTicksLen = 0;
-            double useradStart = wavePlay.waveStartTime;
+            double waveMicrosReached = wavePlay.waveStartTime;
             while (oNextTempoTime < oLastVisibleTime && song.NextTempo(ref oNextTempoTime, ref ui32LastTempo))
             {
                 double microsecondsInTempo = (ui32Tempo * (oNextTempoTime.ticks - oPrevTempoTime.ticks)) / (double)song.GetTicksPerQuarter();
-                double microsMinusOld = wavePlay.waveEndTime - useradStart;
+                double microsLeft = wavePlay.waveEndTime - waveMicrosReached;
 
                 // stop here.  we are finished.
-                if (microsMinusOld < microsecondsInTempo)
+                if (microsLeft < microsecondsInTempo)
                 {
                     break;
                 }
 
                 // This tempo's whole span is used up; the rest of the clip starts at the change.
                 numTicksLen += oNextTempoTime.ticks - oPrevTempoTime.ticks;
-                useradStart += microsecondsInTempo;
+                waveMicrosReached += microsecondsInTempo;
 
                 ui32Tempo = ui32LastTempo;
                 oPrevTempoTime = oNextTempoTime;
             }
             // Remaining microseconds become ticks at the current tempo, in microseconds per
             // quarter: 1,000,000 µs at 480 ticks per quarter and tempo 500,000 is 960 ticks.
-            numTicksLen += (int)(((wavePlay.waveEndTime - useradStart) * song.GetTicksPerQuarter()) / ui32Tempo);
+            numTicksLen += (int)(((wavePlay.waveEndTime - waveMicrosReached) * song.GetTicksPerQuarter()) / ui32Tempo);
             this.DrawWaveSection(drawDevice, drawArea, wavePlay, numYSections, song, numTicksLen);
         }
 
@@ -383,54 +381,53 @@ namespace RenroRel.TrackDraw
             bool bNewTimeKeySignatureFound = false;
             bool bDone = false;
             TimeAndKeySignature oCurTimeKeySig = null;
-            MidiTime oPulse;
+            MidiTime oTicksPerBar;
 
             // Goto time to start drawing lines at
             i_BarAtTime_Ticks = m_LeftEdgeTime.ticks;
             songIter.GetSong().TimeKeyAt(new MidiTime(i_BarAtTime_Ticks), out oCurTimeKeySig);
 
             // Get the num ticks in ?bar intervals
-            oPulse = new MidiTime((int)(songIter.GetSong().GetTicksPerQuarter() * oCurTimeKeySig.GetFraction() * 4));
-            // Despite the name, this is pixels per beat: one bar's width in pixels divided by the
-            // numerator.
-            int iNumQuarterFractionTicks = (int)(oPulse.ticks * m_dTicksToPixels / oCurTimeKeySig.GetNumerator());
+            oTicksPerBar = new MidiTime((int)(songIter.GetSong().GetTicksPerQuarter() * oCurTimeKeySig.GetFraction() * 4));
+            // Pixels per beat: one bar's width in pixels divided by the numerator.
+            int iNumPixelsPerBeat = (int)(oTicksPerBar.ticks * m_dTicksToPixels / oCurTimeKeySig.GetNumerator());
 
             // Get left offset to start drawing the grid from
-            int iFractionOffsetTick_Ticks;
-            MidiTime oBarStartTime = default(MidiTime);
-            songIter.GetSong().TicksToBarTime(new MidiTime(i_BarAtTime_Ticks), ref o_Measure, ref o_Beat, ref o_Pulse, ref oBarStartTime);
+            int iBarX;
+            MidiTime oTicksIntoBar = default(MidiTime);
+            songIter.GetSong().TicksToBarTime(new MidiTime(i_BarAtTime_Ticks), ref o_Measure, ref o_Beat, ref o_Pulse, ref oTicksIntoBar);
 
-            i_BarAtTime_Ticks = i_BarAtTime_Ticks - oBarStartTime.ticks;
+            i_BarAtTime_Ticks = i_BarAtTime_Ticks - oTicksIntoBar.ticks;
             // Pixel offset of the bar holding the left edge. It is zero or negative, since that
             // bar starts at or before the edge.
-            iFractionOffsetTick_Ticks = -(int)((o_Beat * iNumQuarterFractionTicks + o_Pulse * m_dTicksToPixels));
+            iBarX = -(int)((o_Beat * iNumPixelsPerBeat + o_Pulse * m_dTicksToPixels));
 
             float fXScaleFactor = (float)(4 * m_dYScale);
             do
             {
                 // Draw bar number
-                if (viewOptions.m_bShowBarNumbers && iFractionOffsetTick_Ticks >= 0)
+                if (viewOptions.m_bShowBarNumbers && iBarX >= 0)
                 {
-                    DrawBarNumber(o_Measure, drawDevice, drawArea.Left + iFractionOffsetTick_Ticks, drawArea.Top);
+                    DrawBarNumber(o_Measure, drawDevice, drawArea.Left + iBarX, drawArea.Top);
                 }
 
                 o_Measure++;
                 // Advances to the next bar before its line is drawn, so the beat ticks below walk
                 // leftward through the bar just passed.
-                iFractionOffsetTick_Ticks += (int)(oPulse.ticks * m_dTicksToPixels);
+                iBarX += (int)(oTicksPerBar.ticks * m_dTicksToPixels);
 
                 // The line crossing the right edge is still drawn, clipped, before the loop ends.
-                if (iFractionOffsetTick_Ticks >= drawArea.Width)
+                if (iBarX >= drawArea.Width)
                 {
                     bDone = true;
                 }
 
                 oLastBarStartTime = new MidiTime(i_BarAtTime_Ticks);
-                drawDevice.DrawLine(drawArea.Left + iFractionOffsetTick_Ticks,
-                    drawArea.Top, drawArea.Left + iFractionOffsetTick_Ticks, drawArea.Bottom,
+                drawDevice.DrawLine(drawArea.Left + iBarX,
+                    drawArea.Top, drawArea.Left + iBarX, drawArea.Bottom,
                     112, 128, 144);
 
-                i = iFractionOffsetTick_Ticks - iNumQuarterFractionTicks;
+                i = iBarX - iNumPixelsPerBeat;
                 for (o_Beat = 1; o_Beat < oCurTimeKeySig.GetNumerator(); o_Beat++)
                 {
                     // Beat ticks left of the edge are skipped. The ticks are short marks,
@@ -439,15 +436,15 @@ namespace RenroRel.TrackDraw
                         drawDevice.DrawLine(drawArea.Left + i, drawArea.Top, drawArea.Left + i, drawArea.Top + fXScaleFactor,
                             112, 128, 144);
 
-                    i -= iNumQuarterFractionTicks;
+                    i -= iNumPixelsPerBeat;
                 }
 
-                i_BarAtTime_Ticks += oPulse.ticks;
+                i_BarAtTime_Ticks += oTicksPerBar.ticks;
                 songIter.GetSong().NextTimeKeyAt(new MidiTime(i_BarAtTime_Ticks), out oCurTimeKeySig, out bNewTimeKeySignatureFound);
                 if (bNewTimeKeySignatureFound)
                 {
-                    oPulse = new MidiTime((int)(songIter.GetSong().GetTicksPerQuarter() * oCurTimeKeySig.GetFraction() * fXScaleFactor));
-                    iNumQuarterFractionTicks = (int)(oPulse.ticks * m_dTicksToPixels / oCurTimeKeySig.GetNumerator());
+                    oTicksPerBar = new MidiTime((int)(songIter.GetSong().GetTicksPerQuarter() * oCurTimeKeySig.GetFraction() * fXScaleFactor));
+                    iNumPixelsPerBeat = (int)(oTicksPerBar.ticks * m_dTicksToPixels / oCurTimeKeySig.GetNumerator());
                 }
             } while (!bDone);
 
@@ -465,9 +462,8 @@ namespace RenroRel.TrackDraw
 
         public override float MIDIValueToY(int controllerValue)
         {
-            int controllerMaxValue = MEnums.iaControllerRangesHigh[ucControllerViewed] / 127;
-            float returnY = this.noteDrawArea.Bottom - graphMargin - ((controllerValue + 1) / controllerMaxValue) * graphHeight / 127;
-            return returnY;
+            int valueScale = MEnums.iaControllerRangesHigh[ucControllerViewed] / 127;
+            return this.noteDrawArea.Bottom - graphMargin - ((controllerValue + 1) / valueScale) * graphHeight / 127;
         }
 
         public override DrawRect GetSubWinPlayBarRect()
